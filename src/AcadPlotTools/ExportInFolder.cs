@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using CadBatchPrint.Core;
+using Newtonsoft.Json;
+
+namespace AcadPlotTools {
+    public sealed class PrintItem {
+        public string SheetName;
+        public string PaperName;
+        public string Description;
+        public double WidthMm;
+        public double HeightMm;
+        public bool IsPreferred;
+    }
+
+    public sealed class SelectionOptions {
+        public string NameFilter;
+        public double? MaxDifferencePercent;
+        public bool MatchAspectRatio;
+        public bool IncludeFlagged;
+    }
+
+    /// <summary>
+    /// Builds the sheet-preset list shown to the user and turns a chosen preset into fixed paper
+    /// dimensions in millimetres.
+    /// </summary>
+    public static class PaperSizeHelper {
+        public const string CustomSizeLabel = "自定义";
+
+        public static readonly string[] PaperNames = BuildPaperNames();
+
+        static string[] BuildPaperNames() {
+            var aa = new List<string> {
+                "A0",
+                "A1横版",
+                "A1",
+                "A2横版",
+                "A2"
+            };
+            // Each base size gets a plain extended entry plus four fixed extensions, e.g. "A1加长"
+            // and "A1加长50%".
+            foreach (string ad in new[] { "A1横版", "A1", "A2横版", "A2" }) {
+                aa.Add(ad + "加长");
+                foreach (string ag in new[] { "50%", "25%", "75%", "加长一倍" })
+                    aa.Add(ad + "加长" + ag);
+            }
+            aa.Add(CustomSizeLabel);
+            return aa.ToArray();
+        }
+
+        public static CadBatchPrint.Core.SheetSizingOverride ResolvePaper(string aa, double ab, double ac, double ad, double ae) {
+            // The custom label takes the caller's paper sizes unchanged; the drawing size is
+            // ignored.
+            if (aa == CustomSizeLabel) return CadBatchPrint.Core.SheetSizingOverride.ForPaper(ad, ae);
+            // 匹配自身的下拉选项；横版不改变尺寸。
+            var match = System.Text.RegularExpressions.Regex.Match(
+                aa ?? string.Empty, @"^A([0-3])(?:横版)?(加长(50%|25%|75%|加长一倍)?)?$");
+            if (!match.Success) throw new ArgumentException("不支持的版式预设。", nameof(aa));
+
+            // The index selects from the tables below; index 0 gives 1189 x 841, index 3 gives 420
+            // x 297.
+            int baseIndex = int.Parse(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+            double[] longSides = { 1189, 841, 594, 420, 297 };
+            double[] shortSides = { 841, 594, 420, 297, 210 };
+            double longMm = longSides[baseIndex];
+            double shortMm = shortSides[baseIndex];
+
+            if (match.Groups[2].Success) {
+                string extension = match.Groups[3].Value;
+                // A plain extension stretches the long side to match the drawing's aspect ratio
+                // and never shrinks it. For A1 with a 3000 x 1000 drawing, the long side becomes
+                // max(841, 3 x 594) = 1782.
+                if (extension.Length == 0) {
+                    CadBatchPrint.Core.SheetSizingOverride.RequirePositive(ab, "drawing width");
+                    CadBatchPrint.Core.SheetSizingOverride.RequirePositive(ac, "drawing height");
+                    longMm = Math.Max(longMm, Math.Max(ab, ac) / Math.Min(ab, ac) * shortMm);
+                } else {
+                    // The labels do not map to the same fraction: "50%" adds 0.25 and "25%" adds
+                    // 0.5. So A1加长50% gives 841 x 1.25 = 1051.25.
+                    double extra = extension == "50%" ? 0.25 :
+                        extension == "25%" ? 0.5 :
+                        extension == "75%" ? 0.75 : 1.0;
+                    longMm *= (1.0 + extra);
+                }
+            }
+            return CadBatchPrint.Core.SheetSizingOverride.ForPaper(longMm, shortMm);
+        }
+
+        /// <summary>用已解析数值判断尺寸覆盖是否在 0.005mm 内相等。null 与非 FixedPaper 永不相等，
+        /// NaN 同样。</summary>
+        public static bool SamePaper(CadBatchPrint.Core.SheetSizingOverride aa, CadBatchPrint.Core.SheetSizingOverride ab) {
+            return aa != null && ab != null
+                && aa.Mode == CadBatchPrint.Core.SheetSizingOverrideMode.FixedPaper
+                && ab.Mode == CadBatchPrint.Core.SheetSizingOverrideMode.FixedPaper
+                && Math.Abs(aa.PaperLongMm - ab.PaperLongMm) < 0.005
+                && Math.Abs(aa.PaperShortMm - ab.PaperShortMm) < 0.005;
+        }
+
+        /// <summary>返回满足过滤条件的 items 下标（保持原顺序）。
+        /// 关键词：按 Description 匹配，大小写不敏感。
+        /// 任一筛选开启时，只保留面积不超过同组最大面积×比例%、长短边比 &lt; 1.1 或被标记优选的项。
+        /// </summary>
+        public static List<int> SelectIndices(IList<PrintItem> aa, SelectionOptions ab) {
+            if (aa == null) throw new ArgumentNullException(nameof(aa));
+            if (ab == null) throw new ArgumentNullException(nameof(ab));
+            if (ab.MaxDifferencePercent.HasValue) {
+                if (!(IsFinite(ab.MaxDifferencePercent.Value) && ab.MaxDifferencePercent.Value >= 0 && ab.MaxDifferencePercent.Value <= 100))
+                    throw new ArgumentOutOfRangeException(nameof(ab));
+            }
+
+            // First pass: the largest valid area for each sheet+paper group, with keys compared
+            // case-insensitively. Null items are skipped in both passes.
+            var ac = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+            foreach (PrintItem ak in aa) {
+                if (ak == null) continue;
+                string al = GroupKey(ak);
+                double am = Area(ak);
+                double an;
+                if (!ac.TryGetValue(al, out an) || an < am) ac[al] = am;
+            }
+
+            string ad = (ab.NameFilter ?? string.Empty).Trim();
+            // With no criterion enabled, every item that passes the name filter is kept. With any
+            // criterion enabled, an item must meet at least one of them.
+            bool ae = ab.MaxDifferencePercent.HasValue || ab.MatchAspectRatio || ab.IncludeFlagged;
+            var af = new List<int>();
+            for (int ap = 0; ap < aa.Count; ap++) {
+                PrintItem ar = aa[ap];
+                if (ar == null) continue;
+                if (ad.Length > 0 && (ar.Description ?? string.Empty).IndexOf(ad, StringComparison.CurrentCultureIgnoreCase) < 0) continue;
+
+                double @as = Area(ar);
+                double at = ac[GroupKey(ar)];
+                // A zero area, from a non-positive or non-finite size, never passes. With 50%, a
+                // group max of 1000 keeps items of area up to 500.
+                bool au = ab.MaxDifferencePercent.HasValue && @as > 0 && at > 0 && @as <= at * ab.MaxDifferencePercent.Value / 100.0;
+                bool av = ab.MatchAspectRatio
+                    && IsFinite(ar.WidthMm) && IsFinite(ar.HeightMm)
+                    && Math.Min(ar.WidthMm, ar.HeightMm) > 0
+                    && (Math.Max(ar.WidthMm, ar.HeightMm) / Math.Min(ar.WidthMm, ar.HeightMm)) < 1.1;
+                if (ae && !au && !av && !(ab.IncludeFlagged && ar.IsPreferred)) continue;
+                af.Add(ap);
+            }
+            return af;
+        }
+
+        /// <summary>图纸名 + 纸张名 的分组键。</summary>
+        static string GroupKey(PrintItem aa) {
+            // The 0x1F separator keeps sheet "ab" with paper "c" from colliding with sheet "a"
+            // with paper "bc".
+            return aa.SheetName + "\x1F" + aa.PaperName;
+        }
+
+        /// <summary>面积 = WidthMm*HeightMm；尺寸非正或结果非有限时返回 0。</summary>
+        static double Area(PrintItem aa) {
+            double ab = aa.WidthMm * aa.HeightMm;
+            return (aa.WidthMm > 0 && aa.HeightMm > 0 && IsFinite(ab)) ? ab : 0;
+        }
+
+        static bool IsFinite(double aa) { return !double.IsNaN(aa) && !double.IsInfinity(aa); }
+    }
+}

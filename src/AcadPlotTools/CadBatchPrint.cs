@@ -1,5 +1,7 @@
 using System;
 using Autodesk.AutoCAD.DatabaseServices;
+using DrawingSize = AcadPlotTools.SheetRect;
+using DrawingSizeMode = CadBatchPrint.Core.OutputSizingMode;
 
 namespace AcadPlotTools
 {

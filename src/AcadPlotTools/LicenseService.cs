@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using CadBatchPrint.Core;
 using Resources;
 
 namespace AcadPlotTools
@@ -36,7 +37,7 @@ namespace AcadPlotTools
         /// <summary>
         /// Windows DPAPI 加密后的授权验证码文件路径。
         /// </summary>
-        private static string GetCodeFilePath() => System.IO.Path.Combine(GetDataDirectory(), CacheHelpers.BuildHashPath(ComputeAssemblyHash()));
+        private static string GetCodeFilePath() => System.IO.Path.Combine(GetDataDirectory(), LicensePolicy.RuntimeLeaseFileName(ComputeAssemblyHash()));
         /// <summary>
         /// 本机离线授权到期时间文件路径。
         /// </summary>
@@ -62,7 +63,7 @@ namespace AcadPlotTools
         /// <summary>
         /// 读取本机缓存授权状态，不向服务器重新验证。
         /// </summary>
-        public static CacheRecord LoadLicense() {
+        public static LicenseStatus LoadLicense() {
             // A missing or empty token is not an error here: the failure record gets any offline
             // expiry that is still pending, so the interface can show the grace period.
             string token = ReadStoredToken();
@@ -71,41 +72,41 @@ namespace AcadPlotTools
         /// <summary>
         /// 判断当前缓存授权是否覆盖指定软件。
         /// </summary>
-        public static bool TryValidateLicense(string productName, out CacheRecord license) {
+        public static bool TryValidateLicense(string productName, out LicenseStatus license) {
             // This reads only local files and never contacts a server, so it can run before every
             // command without network delay.
             license = LoadLicense();
             // An unverified licence fails for every product, and the log records the reason code
             // or status.
-            if (!license.IsLocked) {
-                WriteLog(LazyStrings.GetString1882(), LazyStrings.GetString1883(), productName + LazyStrings.LookupString963() + (license.Signature ?? license.Key));
+            if (!license.IsValid) {
+                WriteLog(LazyStrings.GetString1882(), LazyStrings.GetString1883(), productName + LazyStrings.LookupString963() + (license.ServerStatus ?? license.StateText));
                 return false;
             }
             // Product names match without regard to case, which agrees with the case-insensitive
             // Distinct applied to the token's product list.
-            bool covered = CacheHelpers.ContainsIgnoreCase((IEnumerable<string>)license.Tags, productName);
+            bool covered = LicensePolicy.HasFeature((IEnumerable<string>)license.Features, productName);
             if (!covered) WriteLog(LazyStrings.GetString1882(), LazyStrings.GetString1883(), productName + LazyStrings.GetString1884());
             return covered;
         }
         /// <summary>
         /// 联网刷新缓存授权；服务器不可达时沿用有效的本机缓存。
         /// </summary>
-        public static async Task<CacheRecord> LoadLicenseAsync() {
+        public static async Task<LicenseStatus> LoadLicenseAsync() {
             string token = ReadStoredToken();
             // With nothing stored there is nothing to send, so the local result, including the
             // offline expiry, is returned as is.
             if (string.IsNullOrWhiteSpace(token)) return LoadLicense();
             // The cached token is verified before the network call. It can then stand in for the
             // server answer when the servers cannot be reached.
-            CacheRecord cached = VerifyToken(token);
-            CacheRecord fresh = await SendRequestAsync(LazyStrings.GetString2993(), new Dictionary<string, object>(){{LazyStrings.GetString2994(), token}}).ConfigureAwait(false);
+            LicenseStatus cached = VerifyToken(token);
+            LicenseStatus fresh = await SendRequestAsync(LazyStrings.GetString2993(), new Dictionary<string, object>(){{LazyStrings.GetString2994(), token}}).ConfigureAwait(false);
             // A verified server answer always wins, and SendRequestAsync has already saved its
             // token.
-            if (fresh.IsLocked) return fresh;
+            if (fresh.IsValid) return fresh;
             // The compared status is the one SendRequestAsync gives only after every server
             // failed. Only in that case does a still valid local token outrank the failed refresh;
             // any real server rejection is returned.
-            return cached.IsLocked && fresh.Signature == LazyStrings.GetString2995() ? cached : fresh;
+            return cached.IsValid && fresh.ServerStatus == LazyStrings.GetString2995() ? cached : fresh;
         }
         /// <summary>
         /// 启动时检查授权；本机缓存有效时直接返回，异常只写入日志。
@@ -116,12 +117,12 @@ namespace AcadPlotTools
                 // the backup file still goes on to an online refresh.
                 string token = ReadProtectedFile(GetCodeFilePath());
                 // A valid local licence makes startup return without any network traffic.
-                if (!string.IsNullOrWhiteSpace(token) && VerifyToken(token).IsLocked) return;
+                if (!string.IsNullOrWhiteSpace(token) && VerifyToken(token).IsValid) return;
                 // With no token in either file there is nothing to refresh, and activation must
                 // come from the user.
                 if (string.IsNullOrWhiteSpace(ReadStoredToken())) return;
-                CacheRecord result = await LoadLicenseAsync().ConfigureAwait(false);
-                WriteLog(LazyStrings.GetString2996(), result.IsLocked ? LazyStrings.GetString2998() : LazyStrings.GetString2997(), result.Signature ?? result.Key);
+                LicenseStatus result = await LoadLicenseAsync().ConfigureAwait(false);
+                WriteLog(LazyStrings.GetString2996(), result.IsValid ? LazyStrings.GetString2998() : LazyStrings.GetString2997(), result.ServerStatus ?? result.StateText);
             } catch (Exception ex) {
                 // Startup must never throw into the host application, so only the exception type
                 // name is logged and the message is not.
@@ -159,39 +160,39 @@ namespace AcadPlotTools
         /// <summary>
         /// 使用用户提供的授权码向授权服务器验证并缓存结果。
         /// </summary>
-        public static Task<CacheRecord> ActivateAsync(string code, string user) => SendRequestAsync(LazyStrings.GetString1885(), new Dictionary<string, object> { {LazyStrings.GetString1886(), (code ?? string.Empty).Trim()}, {LazyStrings.GetString1887(), (user ?? string.Empty).Trim()}});
+        public static Task<LicenseStatus> ActivateAsync(string code, string user) => SendRequestAsync(LazyStrings.GetString1885(), new Dictionary<string, object> { {LazyStrings.GetString1886(), (code ?? string.Empty).Trim()}, {LazyStrings.GetString1887(), (user ?? string.Empty).Trim()}});
         /// <summary>
         /// 优先读取本机授权缓存；仅缓存无效时才访问服务器。
         /// </summary>
-        public static Task<CacheRecord> RefreshLicenseAsync() {
-            CacheRecord license = LoadLicense();
+        public static Task<LicenseStatus> RefreshLicenseAsync() {
+            LicenseStatus license = LoadLicense();
             // Only an invalid local licence goes to the server. A valid one is wrapped in an
             // already completed task with its display text replaced, and no request is made.
-            if (!license.IsLocked) return SendRequestAsync(LazyStrings.GetString1889(), new Dictionary<string, object>());
-            license.Version = LazyStrings.GetString1888();
-            TaskCompletionSource<CacheRecord> completion = new TaskCompletionSource<CacheRecord>();
+            if (!license.IsValid) return SendRequestAsync(LazyStrings.GetString1889(), new Dictionary<string, object>());
+            license.Detail = LazyStrings.GetString1888();
+            TaskCompletionSource<LicenseStatus> completion = new TaskCompletionSource<LicenseStatus>();
             completion.SetResult(license);
             return completion.Task;
         }
         /// <summary>
         /// 向服务器重新校验已保存的授权；被服务器拒绝时清理本机授权缓存。
         /// </summary>
-        public static async Task<CacheRecord> ValidateLicenseAsync() {
+        public static async Task<LicenseStatus> ValidateLicenseAsync() {
             string token = ReadStoredToken();
             if (string.IsNullOrWhiteSpace(token)) return LoadLicense();
             // The token goes to the server even if it fails local checks, so the server decides
             // whether it is still valid.
-            CacheRecord result = await SendRequestAsync(LazyStrings.GetString3011(), new Dictionary<string, object>{{LazyStrings.GetString2994(), token}}).ConfigureAwait(false);
+            LicenseStatus result = await SendRequestAsync(LazyStrings.GetString3011(), new Dictionary<string, object>{{LazyStrings.GetString2994(), token}}).ConfigureAwait(false);
             // Only this one rejection status deletes the stored token files. Network failures and
             // other statuses leave them in place, so offline use keeps working.
-            if (result.Signature == LazyStrings.GetString1954()) ClearCachedFiles();
+            if (result.ServerStatus == LazyStrings.GetString1954()) ClearCachedFiles();
             return result;
         }
         /// <summary>
         /// The caller's dictionary is filled in place with the common fields and reused for each
         /// server. Fields with the same keys are overwritten on every attempt.
         /// </summary>
-        private static async Task<CacheRecord> SendRequestAsync(string action, Dictionary<string, object> payload) {
+        private static async Task<LicenseStatus> SendRequestAsync(string action, Dictionary<string, object> payload) {
             // This text is reported only if no server gave a usable answer. Each failed attempt
             // replaces it, so the last server's error is what the user sees.
             string lastError = LazyStrings.GetString3006();
@@ -221,11 +222,11 @@ namespace AcadPlotTools
                     // is then copied onto the record so callers can tell activation outcomes
                     // apart.
                     if (!string.IsNullOrWhiteSpace(token)) {
-                        CacheRecord verified = VerifyToken(token);
-                        verified.Signature = status;
+                        LicenseStatus verified = VerifyToken(token);
+                        verified.ServerStatus = status;
                         // The token is saved and the offline grace is cleared only when
                         // verification passed. An unverifiable token is returned but never stored.
-                        if (verified.IsLocked) { SaveToken(token); SaveOfflineExpiry(null); }
+                        if (verified.IsValid) { SaveToken(token); SaveOfflineExpiry(null); }
                         return verified;
                     }
                     DateTime parsed;
@@ -233,11 +234,11 @@ namespace AcadPlotTools
                     // null and leaves any saved deadline untouched.
                     DateTime? offlineUntil = DateTime.TryParse((string)response[LazyStrings.GetString3007()], out parsed) ? (DateTime?)parsed.ToUniversalTime() : null;
                     if (offlineUntil.HasValue) SaveOfflineExpiry(offlineUntil);
-                    CacheRecord rejected = new CacheRecord { IsLocked = false, Key = DescribeStatus(status), Signature = status, Version = (string)response[LazyStrings.GetString3008()] ?? LazyStrings.GetString3009(), LastAccessUtc = offlineUntil, ContentType = string.Empty, ETag = string.Empty, Label = string.Empty };
+                    LicenseStatus rejected = new LicenseStatus { IsValid = false, StateText = DescribeStatus(status), ServerStatus = status, Detail = (string)response[LazyStrings.GetString3008()] ?? LazyStrings.GetString3009(), NextBindUtc = offlineUntil, Customer = string.Empty, LicenseId = string.Empty, Edition = string.Empty };
                     // Statuses that IsKnownName accepts are treated as that server's failure, so
                     // the next server is tried. Any other status is final and returned at once.
-                    if (CacheHelpers.IsKnownName(status)) {
-                        lastError = rejected.Version;
+                    if (LicensePolicy.ShouldTryNextEndpoint(status)) {
+                        lastError = rejected.Detail;
                         continue;
                     }
                     return rejected;
@@ -292,7 +293,7 @@ namespace AcadPlotTools
         /// <summary>
         /// 校验服务器签发的授权令牌；格式固定为 base64url(payload).base64url(signature)。
         /// </summary>
-        private static CacheRecord VerifyToken(string token) {
+        private static LicenseStatus VerifyToken(string token) {
             try {
                 // A token is exactly two dot-separated parts. Extra dots make the length differ
                 // from 2, and the token is rejected before any decoding.
@@ -311,7 +312,7 @@ namespace AcadPlotTools
                 // Compares the clock with the latest issue time already accepted, using a
                 // 15-minute tolerance. This catches a system clock set back to stretch an expired
                 // lease.
-                if (lastValid.HasValue && CacheHelpers.IsOlderThan(DateTime.UtcNow, lastValid.Value, TimeSpan.FromMinutes(15))) return Failure(LazyStrings.GetString1905(), LazyStrings.GetString1906(), LazyStrings.GetString1907());
+                if (lastValid.HasValue && LicensePolicy.IsClockRollback(DateTime.UtcNow, lastValid.Value, TimeSpan.FromMinutes(15))) return Failure(LazyStrings.GetString1905(), LazyStrings.GetString1906(), LazyStrings.GetString1907());
                 // A missing lease end reads as 0, which is 1970, so the check below rejects it.
                 DateTime leaseEnd = FromUnixSeconds(((long?)json[LazyStrings.GetString1908()]).GetValueOrDefault());
                 // Five minutes of clock skew is allowed. A lease that ended at 10:00 still passes
@@ -328,7 +329,7 @@ namespace AcadPlotTools
                 // An expiry of zero or less means none. A null expiry is passed to IsExpired,
                 // which gets the same 5-minute tolerance as the lease.
                 DateTime? expires = expiresSeconds > 0 ? (DateTime?)FromUnixSeconds(expiresSeconds) : null;
-                if (CacheHelpers.IsExpired(DateTime.UtcNow, expires, TimeSpan.FromMinutes(5))) return Failure(LazyStrings.GetString1919(), LazyStrings.GetString1920(), LazyStrings.GetString1921());
+                if (LicensePolicy.IsEntitlementExpired(DateTime.UtcNow, expires, TimeSpan.FromMinutes(5))) return Failure(LazyStrings.GetString1919(), LazyStrings.GetString1920(), LazyStrings.GetString1921());
                 // Blank entries are dropped and duplicates that differ only in case are merged. A
                 // missing or non-array field gives an empty list.
                 List<string> products = (json[LazyStrings.GetString1922()] as JArray)?.Values<string>()
@@ -348,9 +349,9 @@ namespace AcadPlotTools
                 SaveLastValidTime(issued);
                 string expiryText = !expires.HasValue ? (licenseType == LazyStrings.GetString1889() ? LazyStrings.GetString1930() : LazyStrings.GetString1929()) : LazyStrings.GetString1931() + expires.Value.ToLocalTime().ToString(LazyStrings.GetString1932());
                 string reminder = BuildReminder(expires, leaseEnd);
-                // The licence code is stored only in masked form. IsRenewable is false for the
+                // The licence code is stored only in masked form. CanUnbind is false for the
                 // type that is also used as the refresh action name.
-                return new CacheRecord { IsLocked = true, Key = licenseType == LazyStrings.GetString1889() ? LazyStrings.GetString1934() : LazyStrings.GetString1933(), ContentType = MaskCode((string)json[LazyStrings.GetString1935()]), ETag = (string)json[LazyStrings.GetString1936()] ?? string.Empty, Label = licenseType == LazyStrings.GetString1889() ? LazyStrings.GetString1938() : LazyStrings.GetString1937(), CreatedUtc = leaseEnd, ExpiresUtc = expires, Tags = products, Version = expiryText + LazyStrings.GetString1939() + leaseEnd.ToLocalTime().ToString(LazyStrings.GetString288()) + reminder, Signature = licenseType, IsRenewable = licenseType != LazyStrings.GetString1889() };
+                return new LicenseStatus { IsValid = true, StateText = licenseType == LazyStrings.GetString1889() ? LazyStrings.GetString1934() : LazyStrings.GetString1933(), Customer = MaskCode((string)json[LazyStrings.GetString1935()]), LicenseId = (string)json[LazyStrings.GetString1936()] ?? string.Empty, Edition = licenseType == LazyStrings.GetString1889() ? LazyStrings.GetString1938() : LazyStrings.GetString1937(), ExpiresUtc = leaseEnd, EntitlementExpiresUtc = expires, Features = products, Detail = expiryText + LazyStrings.GetString1939() + leaseEnd.ToLocalTime().ToString(LazyStrings.GetString288()) + reminder, ServerStatus = licenseType, CanUnbind = licenseType != LazyStrings.GetString1889() };
             }
             catch (Exception ex) {
                 // Any decode, parse or crypto exception counts as an invalid token and is never
@@ -506,11 +507,11 @@ namespace AcadPlotTools
         /// <summary>
         /// 生成未验证状态时使用的统一响应对象，包括离线验签失败等本机错误。
         /// </summary>
-        private static CacheRecord Failure(string code, string message, string status = null) { return new CacheRecord { IsLocked = false, Key = code, Version = message, Signature = status, ContentType = LazyStrings.GetString42(), ETag = LazyStrings.GetString42(), Label = LazyStrings.GetString42() }; }
+        private static LicenseStatus Failure(string code, string message, string status = null) { return new LicenseStatus { IsValid = false, StateText = code, Detail = message, ServerStatus = status, Customer = LazyStrings.GetString42(), LicenseId = LazyStrings.GetString42(), Edition = LazyStrings.GetString42() }; }
         /// <summary>
         /// 给本机缓存结果补充离线授权到期时间。
         /// </summary>
-        private static CacheRecord WithOfflineExpiry(CacheRecord record) { record.LastAccessUtc = LoadOfflineExpiry(); return record; }
+        private static LicenseStatus WithOfflineExpiry(LicenseStatus record) { record.NextBindUtc = LoadOfflineExpiry(); return record; }
         /// <summary>
         /// 优先读取按程序集摘要命名的授权文件，为空时读取备用文件。
         /// </summary>

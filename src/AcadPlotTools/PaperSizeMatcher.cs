@@ -1,4 +1,5 @@
 using System;
+using PaperSize = AcadPlotTools.SheetRect;
 
 namespace AcadPlotTools
 {

@@ -70,11 +70,10 @@ namespace AcadPlotTools
             // scheme keeps its own flag.
             PrintScheme normalizedScheme = PrintSchemeStore.CloneScheme(task.Settings);
             normalizedScheme.ReusableOnly = false;
-            // This overwrites the "settings" node, which assumes the serializer names that
-            // property in lower case.
-            jo["settings"] = JObject.FromObject(normalizedScheme);
+            // This overwrites the "Settings" node written above.
+            jo["Settings"] = JObject.FromObject(normalizedScheme);
             if (task.SchemeSnapshot != null)
-                jo["schemeSnapshot"] = JObject.FromObject(PrintSchemeStore.PrepareForStorage(task.SchemeSnapshot));
+                jo["SchemeSnapshot"] = JObject.FromObject(PrintSchemeStore.PrepareForStorage(task.SchemeSnapshot));
             // Paths inside the task folder are written relative to it, so the folder can be moved
             // as a whole.
             ConvertLocalTaskPaths(jo, path, toRelative: true);
@@ -92,14 +91,14 @@ namespace AcadPlotTools
             JObject document = JObject.Parse(File.ReadAllText(path, Encoding.UTF8));
             // A missing or null schemaVersion counts as 0 and is rejected; 1 is the only version
             // accepted.
-            int schemaVersion = document["schemaVersion"]?.Value<int?>() ?? 0;
+            int schemaVersion = document["SchemaVersion"]?.Value<int?>() ?? 0;
             if (schemaVersion != 1)
                 throw new InvalidDataException(CadBatchPrintLocalization.Text("无法识别的任务文档版本或格式。"));
             // These four nodes are checked on the raw JSON because deserialization would silently
             // default them.
-            if (document["taskId"] == null || document["settings"] == null || document["sources"] == null || document["sheets"] == null)
+            if (document["TaskId"] == null || document["Settings"] == null || document["Sources"] == null || document["Sheets"] == null)
                 throw new InvalidDataException(CadBatchPrintLocalization.Text("任务缺少文档编号、方案或图框记录。"));
-            JObject settingsNode = document["settings"] as JObject;
+            JObject settingsNode = document["Settings"] as JObject;
             // Every public instance field of PrintScheme except ReusableOnly must be present, so a
             // file written with fewer fields fails instead of loading defaults.
             foreach (System.Reflection.FieldInfo field in typeof(PrintScheme).GetFields(
@@ -125,17 +124,17 @@ namespace AcadPlotTools
         private static void ConvertLocalTaskPaths(JObject document, string taskFilePath, bool toRelative)
         {
             string taskDirectory = Path.GetDirectoryName(Path.GetFullPath(taskFilePath));
-            ConvertPathArray(document["outputFiles"] as JArray, taskDirectory, toRelative);
+            ConvertPathArray(document["OutputFiles"] as JArray, taskDirectory, toRelative);
 
             // A missing or non-array "sources" node is treated as empty, and entries that are not
             // objects are skipped.
-            foreach (JObject source in (document["sources"] as JArray ?? new JArray()).OfType<JObject>())
+            foreach (JObject source in (document["Sources"] as JArray ?? new JArray()).OfType<JObject>())
             {
                 ConvertPathProperty(source, nameof(PrintTaskSource.OriginalPath), taskDirectory, toRelative);
                 ConvertPathProperty(source, nameof(PrintTaskSheet.OutputPath), taskDirectory, toRelative);
-                ConvertPathArray(source["outputFiles"] as JArray, taskDirectory, toRelative);
+                ConvertPathArray(source["OutputFiles"] as JArray, taskDirectory, toRelative);
             }
-            foreach (JObject sheet in (document["sheets"] as JArray ?? new JArray()).OfType<JObject>())
+            foreach (JObject sheet in (document["Sheets"] as JArray ?? new JArray()).OfType<JObject>())
                 ConvertPathProperty(sheet, nameof(PrintTaskSheet.OutputPath), taskDirectory, toRelative);
         }
 
@@ -257,7 +256,7 @@ namespace AcadPlotTools
                     {
                         // Both the length and the hash must match the recorded values; the hash
                         // comparison ignores case.
-                        var snapshot = FileFingerprint.FromContent(source.SnapshotPath);
+                        var snapshot = PrintSourceIdentity.Capture(source.SnapshotPath);
                         if (snapshot.Length != source.SnapshotLength
                             || !string.Equals(
                                 snapshot.Sha256,
@@ -292,9 +291,9 @@ namespace AcadPlotTools
                         {
                             // With a recorded hash the content is hashed; otherwise only the
                             // length and last-write time are compared.
-                            FileFingerprint original = string.IsNullOrWhiteSpace(source.OriginalSha256)
-                                ? FileFingerprint.FromMetadata(source.OriginalPath)
-                                : FileFingerprint.FromContent(source.OriginalPath);
+                            PrintSourceIdentity original = string.IsNullOrWhiteSpace(source.OriginalSha256)
+                                ? PrintSourceIdentity.CaptureMetadata(source.OriginalPath)
+                                : PrintSourceIdentity.Capture(source.OriginalPath);
                             bool changed = !string.IsNullOrWhiteSpace(source.OriginalSha256)
                                 ? !string.Equals(original.Sha256, source.OriginalSha256, StringComparison.OrdinalIgnoreCase)
                                 : original.Length != source.OriginalLength || original.LastWriteUtc != source.OriginalLastWriteUtc;
@@ -369,7 +368,7 @@ namespace AcadPlotTools
                     {
                         try
                         {
-                            var file = FileFingerprint.FromContent(sheet.OutputPath);
+                            var file = PrintSourceIdentity.Capture(sheet.OutputPath);
                             if (!string.Equals(file.Sha256, sheet.OutputSha256, StringComparison.OrdinalIgnoreCase))
                                 issues.Add(new ValidationIssue { Code = sheet.SourceGuid, Category = sheet.SheetId, Location = PrintTaskIssueCodes.OutputCertificateChanged, Message = CadBatchPrintLocalization.Text("PDF 与保存任务中的完整性记录不一致。"), IsProblem = false });
                         }
@@ -588,7 +587,7 @@ namespace AcadPlotTools
                 {
                     try
                     {
-                        var current = FileFingerprint.FromContent(dependencyPath);
+                        var current = PrintSourceIdentity.Capture(dependencyPath);
                         if (current.Length != dependency.Length || !string.Equals(current.Sha256, dependency.Sha256, StringComparison.OrdinalIgnoreCase))
                             AddSourceIssue(issues, source, CadBatchPrintLocalization.Text("保存任务后相关文件已更新。"), CadBatchPrintLocalization.Text("重新扫描以生成新的相关文件记录。") + " " + dependency.RelativePath);
                     }

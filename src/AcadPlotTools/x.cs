@@ -26,7 +26,7 @@ namespace AcadPlotTools
             if (document == null) throw new ArgumentNullException(LazyStrings.Ut());
             if (document.Settings == null)
                 throw new ArgumentException(LazyStrings.WB(), LazyStrings.Ut());
-            if (document.OutputKind != PrintTaskOutputKind.BatchPrint)
+            if (document.OutputKind != PrintTaskOutputKind.Pdf)
                 throw new ArgumentException(
                     LazyStrings.Wb(),
                     LazyStrings.Ut());
@@ -95,8 +95,8 @@ namespace AcadPlotTools
                         LazyStrings.WD());
 
                 // Validate sheet geometry before path grouping.
-                RequirePositiveFinite(layout.a().A, LazyStrings.WG());
-                RequirePositiveFinite(layout.a().a, LazyStrings.Wg());
+                RequirePositiveFinite(layout.Paper.Width, LazyStrings.WG());
+                RequirePositiveFinite(layout.Paper.Height, LazyStrings.Wg());
                 string outputDirectory = ResolveOutputDirectory(document.Settings, source);
                 // The existence check only runs with the default probe, so an injected pathExists
                 // keeps planning off the file system; a file sitting where the output folder
@@ -113,7 +113,7 @@ namespace AcadPlotTools
                 else if (splitMode == 1)
                 {
                     groupKey = LazyStrings.WI() + sheet.SheetId;
-                    baseName = FileNameBuilder.BuildFileName(document.Settings.SinglePdfNameTemplate, canonicalStem, index, sheet.DrawingNumber, sheet.DrawingName, layout.FormatSize(), string.IsNullOrWhiteSpace(sheet.LayoutName) ? sheet.SpaceName : sheet.LayoutName);
+                    baseName = FileNameBuilder.BuildFileName(document.Settings.SinglePdfNameTemplate, canonicalStem, index, sheet.DrawingNumber, sheet.DrawingName, layout.FormatSize, string.IsNullOrWhiteSpace(sheet.LayoutName) ? sheet.SpaceName : sheet.LayoutName);
                 }
                 else if (splitMode == 5)
                 {
@@ -133,15 +133,15 @@ namespace AcadPlotTools
                 {
                     string sizeKey;
                     if (splitMode == 2)
-                        sizeKey = LazyStrings.Pq() + FormatNumber(layout.a().a, 3) + LazyStrings.PR();
+                        sizeKey = LazyStrings.Pq() + FormatNumber(layout.Paper.Height, 3) + LazyStrings.PR();
                     else if (splitMode == 3)
-                        sizeKey = FormatNumber(layout.a().A, 3) + LazyStrings.Wj() + FormatNumber(layout.a().a, 3) + LazyStrings.PR();
+                        sizeKey = FormatNumber(layout.Paper.Width, 3) + LazyStrings.Wj() + FormatNumber(layout.Paper.Height, 3) + LazyStrings.PR();
                     else
                     {
                         // The value from D() goes into the key with 6 decimals, so two layouts
                         // differing only beyond that rounding share one output.
-                        RequirePositiveFinite(layout.D(), LazyStrings.WK());
-                        sizeKey = LazyStrings.PS() + FormatNumber(layout.D(), 6);
+                        RequirePositiveFinite(layout.Scale, LazyStrings.WK());
+                        sizeKey = LazyStrings.PS() + FormatNumber(layout.Scale, 6);
                     }
                     // The directory is folded into the key in upper case so that sheets of the
                     // same size going to folders that differ only in case share one output file,

@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using AcadPlotTools;
 using CadBatchPrint.Core;
 using Resources;
+using SizingMode = CadBatchPrint.Core.OutputSizingMode;
 
 namespace App.BatchPrint
 {
@@ -89,7 +90,7 @@ namespace App.BatchPrint
             SheetSizingOverride sizing = request.SizingOverride;
             // Any override other than None marks the layout as Custom, even when it keeps the
             // request's mode.
-            if (sizing != null && sizing.Mode != SheetSizingOverrideMode.None)
+            if (sizing != null && sizing.Mode != SheetSizingOverrideMode.Inherit)
             {
                 source = LayoutSource.Custom;
                 if (sizing.Mode == SheetSizingOverrideMode.FixedScale)

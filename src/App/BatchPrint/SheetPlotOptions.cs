@@ -9,7 +9,7 @@ namespace App.BatchPrint
         /// margins fit inside the paper.
         /// </summary>
         public double LeftMargin, BottomMargin, RightMargin, TopMargin, PaperWidth, PaperHeight;
-        public global::AcadPlotTools.PaperOrientation Layout;
+        public OutputSizingMode Layout;
         public double PlotWidth, PlotHeight, ScaleFactor;
         /// <summary>
         /// Null means there is no fixed scale or paper override for this sheet.

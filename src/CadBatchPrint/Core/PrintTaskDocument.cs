@@ -36,7 +36,7 @@ namespace CadBatchPrint.Core
         /// </summary>
         public void SetScheme(PrintScheme scheme)
         {
-            SchemeSnapshot = scheme == null ? null : PrintSchemeStore.PrepareForStorage(scheme);
+            SchemeSnapshot = scheme == null ? null : AcadPlotTools.PrintSchemeStore.PrepareForStorage(scheme);
             SchemeId = SchemeSnapshot == null ? string.Empty : SchemeSnapshot.Id;
             SchemeRevision = SchemeSnapshot == null ? 0 : SchemeSnapshot.Revision;
         }
@@ -69,8 +69,8 @@ namespace CadBatchPrint.Core
         {
             // A file on disk is identified by content: its path, length, write time and SHA-256
             // are all captured together.
-            var identity = FileFingerprint.FromContent(path);
-            OriginalPath = identity.FilePath; OriginalLength = identity.Length;
+            var identity = PrintSourceIdentity.Capture(path);
+            OriginalPath = identity.Path; OriginalLength = identity.Length;
             OriginalLastWriteUtc = identity.LastWriteUtc; OriginalSha256 = identity.Sha256;
             if (string.IsNullOrWhiteSpace(DisplayName)) DisplayName = System.IO.Path.GetFileName(path);
         }
@@ -83,14 +83,14 @@ namespace CadBatchPrint.Core
             // A path that does not exist yet is treated as an unsaved drawing, and its size and
             // time are left unset.
             if (!System.IO.File.Exists(path)) { OriginalWasUnsaved = true; return; }
-            try { var identity = FileFingerprint.FromMetadata(path); OriginalLength = identity.Length; OriginalLastWriteUtc = identity.LastWriteUtc; }
+            try { var identity = PrintSourceIdentity.CaptureMetadata(path); OriginalLength = identity.Length; OriginalLastWriteUtc = identity.LastWriteUtc; }
             catch (System.IO.IOException) { Warnings.Add(CadBatchPrint.Core.UiText.OpenSourceMetadataUnavailable); }
             catch (UnauthorizedAccessException) { Warnings.Add(CadBatchPrint.Core.UiText.OpenSourceMetadataUnauthorized); }
         }
         public void CaptureSnapshotIdentity(string path)
         {
-            var identity = FileFingerprint.FromContent(path);
-            SnapshotPath = identity.FilePath; SnapshotLength = identity.Length;
+            var identity = PrintSourceIdentity.Capture(path);
+            SnapshotPath = identity.Path; SnapshotLength = identity.Length;
             // Once a snapshot file is captured, the source is no longer session-only.
             SnapshotSha256 = identity.Sha256; SessionOnly = false;
         }

@@ -169,7 +169,7 @@ namespace Analysis
 			}
 			if (visited >= 80000)
 			{
-				List<string> names = state.SeenNames;
+				HashSet<string> names = state.SeenNames;
 				string text = sourceId.Handle.Value.ToString() + Resources.LazyStrings.LookupString959() + (ownerName ?? string.Empty);
 				names.Add(text);
 			}
@@ -315,13 +315,13 @@ namespace Analysis
 			// or one that is not expanded still appears in the results itself.
 			results.Add(new BlockOccurrence
 			{
-				A = entity,
-				dki = transform,
-				dkj = ownerId,
-				a = sourceId,
-				dkk = ownerName,
-				dkl = depth,
-				dkm = isWorld
+				Entity = entity,
+				Transform = transform,
+				BlockId = ownerId,
+				EntityId = sourceId,
+				LayoutName = ownerName,
+				Depth = depth,
+				IsIdentityTransform = isWorld
 			});
 			// Progress is reported every 2048 nested groups, when the low 11 bits of GroupCount
 			// are zero.
@@ -510,7 +510,7 @@ namespace Analysis
 			{
 				try
 				{
-					BlockReference blockReference = occurrence.A as BlockReference;
+					BlockReference blockReference = occurrence.Entity as BlockReference;
 					if (blockReference != null)
 					{
 						ObjectId recordId = (blockReference.IsDynamicBlock ? blockReference.DynamicBlockTableRecord : blockReference.BlockTableRecord);
@@ -536,9 +536,9 @@ namespace Analysis
 									}
 									Extents3d extents;
 									bool hasExtents = global::Analysis.ScaleResolver.TryGetGeometricExtents(blockReference, out extents);
-									if (hasExtents && !occurrence.dkm)
+									if (hasExtents && !occurrence.IsIdentityTransform)
 									{
-										extents.TransformBy(occurrence.dki);
+										extents.TransformBy(occurrence.Transform);
 									}
 									results.Add(new EntitySnapshot
 									{
@@ -548,10 +548,10 @@ namespace Analysis
 										MaxY = maxY,
 										Extents = extents,
 										IsValid = hasExtents,
-										OwnerId = occurrence.dkj,
-										cur = occurrence.a,
-										Label = occurrence.dkk,
-										Origin = (occurrence.dkm ? blockReference.Position : blockReference.Position.TransformBy(occurrence.dki)),
+										OwnerId = occurrence.BlockId,
+										ReferenceId = occurrence.EntityId,
+										Label = occurrence.LayoutName,
+										Origin = (occurrence.IsIdentityTransform ? blockReference.Position : blockReference.Position.TransformBy(occurrence.Transform)),
 										Width = blockReference.Rotation * 180.0 / Math.PI,
 										Depth = Math.Abs(blockReference.ScaleFactors.X),
 										Elevation = Math.Abs(blockReference.ScaleFactors.Y)
@@ -590,18 +590,18 @@ namespace Analysis
 				foreach (BlockOccurrence occurrence in occurrences)
 				{
 					// Only polylines under the same owner as the snapshot are candidates.
-					if (occurrence.dkj != snapshot.OwnerId)
+					if (occurrence.BlockId != snapshot.OwnerId)
 					{
 						continue;
 					}
-					Autodesk.AutoCAD.DatabaseServices.Polyline polyline = occurrence.A as Autodesk.AutoCAD.DatabaseServices.Polyline;
+					Autodesk.AutoCAD.DatabaseServices.Polyline polyline = occurrence.Entity as Autodesk.AutoCAD.DatabaseServices.Polyline;
 					if (polyline == null || !global::Analysis.ScaleResolver.TryGetVertices(polyline))
 					{
 						continue;
 					}
 					double first;
 					double second;
-					global::BlockSizing.SheetExtractor.MeasureCorners(polyline, occurrence.dki, scale, out first, out second);
+					global::BlockSizing.SheetExtractor.MeasureCorners(polyline, occurrence.Transform, scale, out first, out second);
 					double measuredLong = Math.Max(first, second);
 					double measuredShort = Math.Min(first, second);
 					if (Math.Abs(measuredLong - longSide) <= tolerance && Math.Abs(measuredShort - shortSide) <= tolerance)
@@ -611,9 +611,9 @@ namespace Analysis
 						{
 							continue;
 						}
-						if (!occurrence.dkm)
+						if (!occurrence.IsIdentityTransform)
 						{
-							extents.TransformBy(occurrence.dki);
+							extents.TransformBy(occurrence.Transform);
 						}
 						// Among polylines within tolerance on both sides, the one with the
 						// smallest summed deviation wins; on equal deviation the first one met is
@@ -660,7 +660,7 @@ namespace Analysis
 					list.Add(new SheetInfo
 					{
 						ViewportId = snapshot.OwnerId,
-						SheetId = snapshot.cur,
+						SheetId = snapshot.ReferenceId,
 						LayoutName = snapshot.Label,
 						Layout = EntityKind.A,
 						Extents = snapshot.PreviousExtents,
@@ -711,7 +711,7 @@ namespace Analysis
 					list.Add(new SheetInfo
 					{
 						ViewportId = snapshot.OwnerId,
-						SheetId = snapshot.cur,
+						SheetId = snapshot.ReferenceId,
 						LayoutName = snapshot.Label,
 						Layout = EntityKind.A,
 						Extents = extents,
@@ -749,7 +749,7 @@ namespace Analysis
 					list.Add(new SheetInfo
 					{
 						ViewportId = snapshot.OwnerId,
-						SheetId = snapshot.cur,
+						SheetId = snapshot.ReferenceId,
 						LayoutName = snapshot.Label,
 						Layout = EntityKind.A,
 						Extents = extents,

@@ -573,7 +573,7 @@ namespace Analysis
                 {
                     continue;
                 }
-                if (!(occurrence.IsWorldSpace))
+                if (!(occurrence.IsIdentityTransform))
                 {
                     // Blocks not in world space are transformed into world coordinates before
                     // comparing with candidate frames.
@@ -586,7 +586,7 @@ namespace Analysis
                 {
                     continue;
                 }
-                blocks.Add(new BlockExtent { Bounds = extents, EntityId = occurrence.Id, LayerName = occurrence.LayerName, Label = name });
+                blocks.Add(new BlockExtent { Bounds = extents, EntityId = occurrence.EntityId, LayerName = occurrence.LayoutName, Label = name });
                 // Collection stops at 2000 blocks to bound the later matching loop.
                 if ((blocks.Count >= 2000))
                 {

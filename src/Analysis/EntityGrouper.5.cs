@@ -451,8 +451,8 @@ namespace Analysis
                 if (size.HasValue)
                 {
                     item.PaperSize = size.Value.Name;
-                    item.ScaleFactor = size.Value.Scale;
-                    item.Rotation = size.Value.Rotation;
+                    item.ScaleFactor = size.Value.Width;
+                    item.Rotation = size.Value.Length;
                 }
                 item.IsPrinted = true;
                 // Raising Sequence to at least TextHeightLimit + 25 ranks the merged frame above

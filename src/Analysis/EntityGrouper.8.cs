@@ -350,7 +350,7 @@ namespace Analysis
                 SheetSize? groupPaperRatio = ScaleResolver.MatchSheetSize(EntityGrouper.Width(sheet) * Scale, EntityGrouper.Height(sheet) * Scale, Tolerances);
                 // A match counts only if it is standard and its name does not contain
                 // LookupString1169. A null name is treated as GetString42.
-                return groupPaperRatio.HasValue && EntityGrouper.IsStandardSize(groupPaperRatio.Value.Scale) && !(groupPaperRatio.Value.Name ?? Resources.LazyStrings.GetString42()).Contains(Resources.LazyStrings.LookupString1169());
+                return groupPaperRatio.HasValue && EntityGrouper.IsStandardSize(groupPaperRatio.Value.Width) && !(groupPaperRatio.Value.Name ?? Resources.LazyStrings.GetString42()).Contains(Resources.LazyStrings.LookupString1169());
             }
         }
 

@@ -9,13 +9,29 @@ namespace Analysis
 {
     internal static partial class EntityGrouper
     {
+        /// <summary>
+        /// Sheets in rows (SplitGroups with PlotSizingMode.ByRow); the rows come from RowSweepIterator.
+        /// </summary>
+        private static IEnumerable<SheetInfo> ClusterWithTolerance(List<SheetInfo> entities, SizingOptions options, double tolerance)
+        {
+            return new RowSweepIterator(-2) { Entities = entities, Options = options, Tolerance = tolerance };
+        }
+
+        /// <summary>
+        /// Sheets in columns (SplitGroups otherwise); the columns come from ColumnSweepIterator.
+        /// </summary>
+        private static IEnumerable<SheetInfo> MatchGroups(List<SheetInfo> entities, SizingOptions options, double tolerance)
+        {
+            return new ColumnSweepIterator(-2) { Entities = entities, Options = options, Threshold = tolerance };
+        }
+
         private sealed partial class ColumnSweepIterator : IEnumerable<SheetInfo>, IEnumerable, IEnumerator<SheetInfo>, IDisposable, IEnumerator
         {
             private void DisposeRowEnumerator()
             {
                 // Moving to -1 before disposing means a throwing Dispose still leaves the iterator
                 // finished.
-                this.del = -1;
+                this.state = -1;
                 if (this.groupSource != null) this.groupSource.Dispose();
             }
 
@@ -23,7 +39,7 @@ namespace Analysis
             {
                 // This returns to the between-groups state so that the outer loop asks for the
                 // next group.
-                this.del = -3;
+                this.state = -3;
                 if (this.entityEnumerator != null) this.entityEnumerator.Dispose();
             }
 
@@ -53,10 +69,10 @@ namespace Analysis
                 {
                     // State 0 runs the grouping pass once, on the first MoveNext. With an empty
                     // entity list no groups form, and the first call returns false.
-                    switch (this.del)
+                    switch (this.state)
                     {
                         case 0:
-                            this.del = -1;
+                            this.state = -1;
                             this.groups = new List<List<SheetInfo>>();
                             // Sheets are visited by the MinXE key ascending, then the MaxYC key
                             // descending. This fixes which sheet becomes the head of each column,
@@ -141,18 +157,18 @@ namespace Analysis
                             // Otherwise columns are ordered by the MinOfMinX key ascending. The
                             // ordering is deferred and is evaluated when groupSource is first
                             // advanced.
-                            this.dev = !this.options.ForceOrientation
+                            this.orderedGroups = !this.options.ForceOrientation
                                 ? this.groups.OrderBy<List<SheetInfo>, double>(Selectors.Instance.MinOfMinX)
                                 : this.groups.OrderByDescending<List<SheetInfo>, double>(Selectors.Instance.MaxOfMaxX);
                             // The state moves to -3 (between groups). The loop below then pulls
                             // the first group.
-                            this.groupSource = this.dev.GetEnumerator();
-                            this.del = -3;
+                            this.groupSource = this.orderedGroups.GetEnumerator();
+                            this.state = -3;
                             break;
                         // State 1 means a sheet was just yielded. Resuming moves to -4 to keep
                         // reading the same group.
                         case 1:
-                            this.del = -4;
+                            this.state = -4;
                             this.entityCurrent = null;
                             break;
                         // Any other state (-1 finished or running, -2 not yet enumerated) yields
@@ -164,7 +180,7 @@ namespace Analysis
 
                     while (true)
                     {
-                        if (this.del == -4)
+                        if (this.state == -4)
                         {
                             // State -4 means an inner enumerator is live. When it is exhausted, it
                             // is disposed and the loop falls through to fetch the next group.
@@ -172,7 +188,7 @@ namespace Analysis
                             {
                                 this.entityCurrent = this.entityEnumerator.Current;
                                 this.current = this.entityCurrent;
-                                this.del = 1;
+                                this.state = 1;
                                 handled = true;
                                 return true;
                             }
@@ -198,7 +214,7 @@ namespace Analysis
                             ? this.group2.OrderByDescending<SheetInfo, double>(Selectors.Instance.MaxYD)
                             : this.group2.OrderBy<SheetInfo, double>(Selectors.Instance.MinYD);
                         this.entityEnumerator = this.orderedEntities.GetEnumerator();
-                        this.del = -4;
+                        this.state = -4;
                     }
                 }
                 finally
@@ -219,9 +235,9 @@ namespace Analysis
                 // The same instance is reused only if it has never been enumerated (-2) and the
                 // call is on the creating thread. Otherwise a fresh instance is made, so
                 // concurrent or repeated enumerations never share state.
-                if (this.del == -2 && this.initialThreadId == Environment.CurrentManagedThreadId)
+                if (this.state == -2 && this.initialThreadId == Environment.CurrentManagedThreadId)
                 {
-                    this.del = 0;
+                    this.state = 0;
                     expr_15 = this;
                 }
                 else

@@ -189,7 +189,7 @@ namespace Analysis
                     // overlaps the 70 reported after the loop.
                     ReportProgress(options, 36 + (ruleIndex * 7), GetCheckName(rule));
                     Stopwatch ruleWatch = Stopwatch.StartNew();
-                    rule.A(transaction, occurrences, options, drawingScale, sheets);
+                    rule.Apply(transaction, occurrences, options, drawingScale, sheets);
                     ruleWatch.Stop();
                     ReportLines.Add(string.Format(LazyStrings.wg(), rule.GetType().Name, ruleWatch.ElapsedMilliseconds, sheets.Count));
                     ruleIndex++;
@@ -209,7 +209,7 @@ namespace Analysis
                 SnapToPolylines(snapshots, occurrences, drawingScale, options);
                 // Layout candidates are gathered into a separate list here. Further down they are
                 // added only after filtering, so the filters do not remove them.
-                if (options.dir)
+                if (options.EnableSheetMatching)
                 {
                     AddLayoutCandidates(transaction, database, options, layoutSheets);
                 }
@@ -219,24 +219,24 @@ namespace Analysis
                     foreach (BlockOccurrence occurrence in occurrences)
                     {
                         Extents3d extents;
-                        if (ScaleResolver.TryGetGeometricExtents(occurrence.A, out extents))
+                        if (ScaleResolver.TryGetGeometricExtents(occurrence.Entity, out extents))
                         {
-                            if (!occurrence.dkm)
+                            if (!occurrence.IsIdentityTransform)
                             {
                                 // The extents are moved into the outer drawing space with the
                                 // occurrence's transform, unless its flag says they are already
                                 // there.
-                                extents.TransformBy(occurrence.dki);
+                                extents.TransformBy(occurrence.Transform);
                             }
 
                             exclusionRules.Add(new ExclusionRule
                             {
                                 Bounds = extents,
                                 Anchor = new Point2d((extents.MinPoint.X + extents.MaxPoint.X) * 0.5, (extents.MinPoint.Y + extents.MaxPoint.Y) * 0.5),
-                                LayerId = occurrence.a,
-                                Text = occurrence.dkk,
-                                StyleId = occurrence.dkj,
-                                Index = occurrence.dkl
+                                LayerId = occurrence.EntityId,
+                                Text = occurrence.LayoutName,
+                                StyleId = occurrence.BlockId,
+                                Index = occurrence.Depth
                             });
                         }
                     }
@@ -346,7 +346,7 @@ namespace Analysis
                 ReportLines.Add(string.Format(LazyStrings.wr(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsKindH)));
             }
 
-            reporter.Blocked = ApplyExclusionRules(reporter.Blocked, candidates, options);
+            reporter.Blocked = MergeReferenceCandidates(reporter.Blocked, candidates, options);
             if (candidates.Count > 0)
             {
                 ReportLines.Add(string.Format(LazyStrings.wS(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsKindI)));
@@ -381,7 +381,7 @@ namespace Analysis
 
             // In this rotation mode with single-drawing clipping, named sheets take over the list
             // when there are any. If there are none, the list is kept and a line is logged.
-            if (options.RotationMode == global::Detection.dv.a && !options.IsBatchMode && options.ClipToSheet)
+            if (options.RotationMode == FilterMode.Default && !options.IsBatchMode && options.ClipToSheet)
             {
                 List<SheetInfo> named = reporter.Blocked.Where(Selectors.Instance.IsNamedEntity).ToList();
                 if (named.Count > 0)
@@ -397,8 +397,8 @@ namespace Analysis
 
             // Layout sheets are added in every other mode. In this clipping mode they are added
             // only as a fallback when nothing else is left.
-            bool useLayoutFallback = options.RotationMode == global::Detection.dv.a && !options.IsBatchMode && options.ClipToSheet && reporter.Blocked.Count == 0;
-            List<SheetInfo> layoutAdditions = ((options.RotationMode != global::Detection.dv.a || options.IsBatchMode) || useLayoutFallback) ? layoutSheets.Where(reporter.IsUnblocked).ToList() : new List<SheetInfo>();
+            bool useLayoutFallback = options.RotationMode == FilterMode.Default && !options.IsBatchMode && options.ClipToSheet && reporter.Blocked.Count == 0;
+            List<SheetInfo> layoutAdditions = ((options.RotationMode != FilterMode.Default || options.IsBatchMode) || useLayoutFallback) ? layoutSheets.Where(reporter.IsUnblocked).ToList() : new List<SheetInfo>();
             reporter.Blocked.AddRange(layoutAdditions);
             if (layoutAdditions.Count > 0)
             {
@@ -487,9 +487,9 @@ namespace Analysis
                 SheetSize? size = ScaleResolver.MatchSheetSize(sheet.Width, sheet.Height, options);
                 if (size.HasValue)
                 {
-                    sheet.Rotation = size.Value.a;
-                    sheet.ScaleFactor = size.Value.dgq;
-                    sheet.PaperSize = size.Value.A;
+                    sheet.Rotation = size.Value.Length;
+                    sheet.ScaleFactor = size.Value.Width;
+                    sheet.PaperSize = size.Value.Name;
                     sheet.FileName = (sheet.FileName ?? string.Empty) + LazyStrings.wY();
                 }
             }
@@ -564,12 +564,12 @@ namespace Analysis
             HashSet<ObjectId> seenBlocks = new HashSet<ObjectId>();
             foreach (BlockOccurrence occurrence in occurrences)
             {
-                if (occurrence.dkl != 0)
+                if (occurrence.Depth != 0)
                 {
                     continue;
                 }
 
-                BlockReference blockReference = occurrence.A as BlockReference;
+                BlockReference blockReference = occurrence.Entity as BlockReference;
                 if (blockReference == null)
                 {
                     continue;

@@ -30,19 +30,19 @@ namespace BlockSizing
             public double MaxY = double.MinValue;
         }
 
-        public EntityKind SourceKind() { return EntityKind.Model; }
+        public EntityKind Kind => EntityKind.Model;
 
         /// <summary>
         /// Appends new sheets to the sheets list and removes paper sheets inside them. Any hatch
         /// that throws while being read is skipped, so one bad entity does not stop the batch.
         /// </summary>
-        public void ExtractPages(Transaction transaction, IList<BlockOccurrence> occurrences, SizingOptions options, double unitScale, List<SheetInfo> sheets)
+        public void Apply(Transaction transaction, IList<BlockOccurrence> occurrences, SizingOptions options, double unitScale, List<SheetInfo> sheets)
         {
             // Faza 1: pełne wypełnienia Hatch o 8 pętlach układających się w siatkę — kandydaci na ramki.
             List<HatchCandidate> candidates = new List<HatchCandidate>();
             foreach (BlockOccurrence occurrence in occurrences)
             {
-                Hatch hatch = occurrence.A as Hatch;
+                Hatch hatch = occurrence.Entity as Hatch;
                 if (hatch == null) continue;
                 try
                 {
@@ -64,7 +64,7 @@ namespace BlockSizing
                             // moved by the occurrence transform.
                             Point3d planePoint = new Point3d(vertex.Vertex.X, vertex.Vertex.Y, hatch.Elevation)
                                 .TransformBy(Matrix3d.PlaneToWorld(hatch.Normal));
-                            Point3d worldPoint = planePoint.TransformBy(occurrence.dki);
+                            Point3d worldPoint = planePoint.TransformBy(occurrence.Transform);
                             points.Add(new GridDetector.GridPoint(worldPoint.X, worldPoint.Y));
                         }
                         // A 4-point loop is accepted only when it is a closed triangle whose last
@@ -99,12 +99,12 @@ namespace BlockSizing
             // Faza 2: zliczenie narożników Polyline leżących wewnątrz BB hatcha.
             foreach (BlockOccurrence other in occurrences)
             {
-                Polyline polyline = other.A as Polyline;
+                Polyline polyline = other.Entity as Polyline;
                 if (polyline == null || polyline.NumberOfVertices == 0) continue;
                 Point3d corner;
                 // Only the first vertex of each polyline is tested, after the same occurrence
                 // transform as the hatch points.
-                try { corner = polyline.GetPoint3dAt(0).TransformBy(other.dki); } catch { continue; }
+                try { corner = polyline.GetPoint3dAt(0).TransformBy(other.Transform); } catch { continue; }
                 foreach (HatchCandidate candidate in candidates)
                 {
                     // A candidate that already meets every phase-3 condition is skipped for the
@@ -114,8 +114,8 @@ namespace BlockSizing
                         && candidate.MaxY - candidate.MinY > (candidate.Bounds.MaxPoint.Y - candidate.Bounds.MinPoint.Y) * 0.4) continue;
                     // Corners count only when they share the candidate's a and dkk values. When
                     // dkl is positive, dkj must match as well.
-                    if (other.a != candidate.Entity.a || other.dkk != candidate.Entity.dkk) continue;
-                    if (candidate.Entity.dkl > 0 && other.dkj != candidate.Entity.dkj) continue;
+                    if (other.EntityId != candidate.Entity.EntityId || other.LayoutName != candidate.Entity.LayoutName) continue;
+                    if (candidate.Entity.Depth > 0 && other.BlockId != candidate.Entity.BlockId) continue;
                     Point3d min = candidate.Bounds.MinPoint, max = candidate.Bounds.MaxPoint;
                     // A 2% border on each side is excluded. On a 1000-unit-wide box, X must lie
                     // strictly between 20 and 980.
@@ -149,16 +149,16 @@ namespace BlockSizing
                 // on a and dkk are removed, and only when they lie strictly inside the box. Edges
                 // that touch are kept.
                 removed += sheets.RemoveAll(sheet => sheet.Layout == EntityKind.Paper && !sheet.IsPrinted && !sheet.HasError && !sheet.IsExcluded
-                    && sheet.SheetId == candidate.Entity.a && sheet.LayoutName == candidate.Entity.dkk
+                    && sheet.SheetId == candidate.Entity.EntityId && sheet.LayoutName == candidate.Entity.LayoutName
                     && sheet.Extents.MinPoint.X > candidate.Bounds.MinPoint.X && sheet.Extents.MinPoint.Y > candidate.Bounds.MinPoint.Y
                     && sheet.Extents.MaxPoint.X < candidate.Bounds.MaxPoint.X && sheet.Extents.MaxPoint.Y < candidate.Bounds.MaxPoint.Y);
                 sheets.Add(new SheetInfo()
                 {
-                    ViewportId = candidate.Entity.dkj, SheetId = candidate.Entity.a, LayoutName = candidate.Entity.dkk, Layout = SourceKind(),
-                    Label = candidate.Entity.A.Layer, Title = candidate.Entity.A.Layer,
+                    ViewportId = candidate.Entity.BlockId, SheetId = candidate.Entity.EntityId, LayoutName = candidate.Entity.LayoutName, Layout = Kind,
+                    Label = candidate.Entity.Entity.Layer, Title = candidate.Entity.Entity.Layer,
                     Extents = candidate.Bounds, Width = boxWidth * unitScale, Height = boxHeight * unitScale, IsSelected = true, IsPrinted = true,
-                    PaperSize = size?.A ?? LazyStrings.GetString42(), ScaleFactor = size?.dgq ?? 0,
-                    Rotation = size?.a ?? 0.0
+                    PaperSize = size?.Name ?? LazyStrings.GetString42(), ScaleFactor = size?.Width ?? 0,
+                    Rotation = size?.Length ?? 0.0
                 });
                 added++;
             }

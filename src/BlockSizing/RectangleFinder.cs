@@ -11,9 +11,9 @@ namespace BlockSizing
 {
     internal sealed class RectangleFinder : IDrawingSheetRule
     {
-        public EntityKind Mode => EntityKind.Sheet;
+        public EntityKind Kind => EntityKind.Sheet;
 
-        public void CollectRectangles(Transaction transaction,
+        public void Apply(Transaction transaction,
             IList<BlockOccurrence> occurrences,
             SizingOptions options, double unitScale,
             List<SheetInfo> results)
@@ -43,7 +43,7 @@ namespace BlockSizing
                         double length = Math.Sqrt(dx * dx + dy * dy);
                         if (length < minLength) continue;
 
-                        bool included = ScaleResolver.AnyPatternMatches(occurrence.A.Layer, options.ExtendedPaperNames);
+                        bool included = ScaleResolver.AnyPatternMatches(occurrence.Entity.Layer, options.ExtendedPaperNames);
                         bool flagged = false;
                         var edge = new EdgeSegment
                         {
@@ -51,12 +51,12 @@ namespace BlockSizing
                             MaxX = Math.Max(start.X, end.X),
                             MinY = Math.Min(start.Y, end.Y),
                             MaxY = Math.Max(start.Y, end.Y),
-                            Layer = occurrence.A.Layer,
-                            BlockId = occurrence.dkj,
-                            ObjectId = occurrence.A.ObjectId,
-                            IsPolyline = occurrence.A is Polyline,
-                            OwnerId = occurrence.a,
-                            OwnerTag = occurrence.dkk,
+                            Layer = occurrence.Entity.Layer,
+                            BlockId = occurrence.BlockId,
+                            ObjectId = occurrence.Entity.ObjectId,
+                            IsPolyline = occurrence.Entity is Polyline,
+                            OwnerId = occurrence.EntityId,
+                            OwnerTag = occurrence.LayoutName,
                             IsIncludedLayer = included,
                             IsFlagged = flagged
                         };
@@ -184,9 +184,9 @@ namespace BlockSizing
                             Extents = new Extents3d(new Point3d(x1, y1, 0), new Point3d(x2, y2, 0)),
                             Width = wMm, Height = hMm,
                             IsSelected = true,
-                            PaperSize = (size.HasValue ? size.Value.A : null) ?? LazyStrings.GetString42(),
-                            ScaleFactor = size.HasValue ? size.Value.dgq : 0,
-                            Rotation = size.HasValue ? size.Value.a : 0
+                            PaperSize = (size.HasValue ? size.Value.Name : null) ?? LazyStrings.GetString42(),
+                            ScaleFactor = size.HasValue ? size.Value.Width : 0,
+                            Rotation = size.HasValue ? size.Value.Length : 0
                         });
                     }
                     if (candidateCount > options.MaxEntities) break;
@@ -202,15 +202,15 @@ namespace BlockSizing
 
         private static IEnumerable<Point3d[]> GetSegments(BlockOccurrence occurrence, SizingOptions options)
         {
-            Line line = occurrence.A as Line;
-            if (line != null) { yield return new[] { line.StartPoint.TransformBy(occurrence.dki), line.EndPoint.TransformBy(occurrence.dki) }; yield break; }
-            Polyline bent = occurrence.A as Polyline;
+            Line line = occurrence.Entity as Line;
+            if (line != null) { yield return new[] { line.StartPoint.TransformBy(occurrence.Transform), line.EndPoint.TransformBy(occurrence.Transform) }; yield break; }
+            Polyline bent = occurrence.Entity as Polyline;
             // Only open, three-vertex polylines on an extended-paper layer and off the
             // allowed-sheet layers are considered. They are treated as one L-shaped corner.
             if (bent == null || bent.Closed || bent.NumberOfVertices != 3 || !ScaleResolver.AnyPatternMatches(bent.Layer, options.ExtendedPaperNames) || ScaleResolver.AnyPatternMatches(bent.Layer, options.AllowedSheetNames)) yield break;
             // Any arc segment disqualifies the polyline.
             for (int index = 0; index < 3; index++) if (Math.Abs(bent.GetBulgeAt(index)) > 1e-10) yield break;
-            Point3d p1 = bent.GetPoint3dAt(0).TransformBy(occurrence.dki), p2 = bent.GetPoint3dAt(1).TransformBy(occurrence.dki), p3 = bent.GetPoint3dAt(2).TransformBy(occurrence.dki);
+            Point3d p1 = bent.GetPoint3dAt(0).TransformBy(occurrence.Transform), p2 = bent.GetPoint3dAt(1).TransformBy(occurrence.Transform), p3 = bent.GetPoint3dAt(2).TransformBy(occurrence.Transform);
             Vector3d v1 = p2 - p1, v2 = p3 - p2;
             // The two legs must be nonzero and perpendicular, with the cosine of their angle
             // within 1e-5.
@@ -261,7 +261,7 @@ namespace BlockSizing
                         inner.Extents = new Extents3d(new Point3d(v.MinX, v.MinY, 0), new Point3d(outerLink.MinX, v.MaxY, 0));
                         inner.Width = (outerLink.MinX - v.MinX) * unitScale; inner.Height = (v.MaxY - v.MinY) * unitScale;
                         SheetSize? fragmentLabel = ScaleResolver.MatchSheetSize(inner.Width, inner.Height, options);
-                        if (fragmentLabel.HasValue) { inner.PaperSize = fragmentLabel.Value.A; inner.Rotation = fragmentLabel.Value.a; inner.ScaleFactor = fragmentLabel.Value.dgq; }
+                        if (fragmentLabel.HasValue) { inner.PaperSize = fragmentLabel.Value.Name; inner.Rotation = fragmentLabel.Value.Length; inner.ScaleFactor = fragmentLabel.Value.Width; }
                         inner.ViewportId = v.BlockId; inner.IsReady = inner.IsPrinted = true; inner.FileName = LazyStrings.adh();
                         count++; matched = true; break;
                     }
@@ -364,7 +364,7 @@ namespace BlockSizing
         {
             // Without a matched size, the sheet is never treated as small.
             if (!label.HasValue) return false;
-            string drawing = label.Value.A ?? LazyStrings.GetString42();
+            string drawing = label.Value.Name ?? LazyStrings.GetString42();
             return drawing.StartsWith(LazyStrings.GetString167(), StringComparison.OrdinalIgnoreCase) ||
                 drawing.StartsWith(LazyStrings.GetString168(), StringComparison.OrdinalIgnoreCase);
         }

@@ -13,7 +13,7 @@ namespace BlockSizing
     {
         public EntityKind Kind => EntityKind.Model;
 
-        public void ProcessEntries(Transaction transaction, IList<BlockOccurrence> entries, SizingOptions options, double unitScale, List<SheetInfo> sheets)
+        public void Apply(Transaction transaction, IList<BlockOccurrence> entries, SizingOptions options, double unitScale, List<SheetInfo> sheets)
         {
             foreach (BlockOccurrence entry in entries)
             {
@@ -22,7 +22,7 @@ namespace BlockSizing
                 try
                 {
                     Polyline polyline;
-                    if ((polyline = entry.A as Polyline) == null)
+                    if ((polyline = entry.Entity as Polyline) == null)
                     {
                         continue;
                     }
@@ -41,7 +41,7 @@ namespace BlockSizing
                         // In this branch, only outlines whose matched paper name starts with one
                         // of the two small-sheet prefixes are kept. The others are skipped
                         // outright rather than falling through to the general path.
-                        MeasureCorners(polyline, entry.dki, unitScale, out var sheetWidth, out var sheetHeight);
+                        MeasureCorners(polyline, entry.Transform, unitScale, out var sheetWidth, out var sheetHeight);
                         SheetSize? sheetSize = ScaleResolver.MatchSheetSize(sheetWidth, sheetHeight, options);
                         if (!IsSmallSheet(sheetSize))
                         {
@@ -53,26 +53,26 @@ namespace BlockSizing
                         }
                         // When dkm is false, the extents are moved by dki here. MeasureCorners
                         // always applies dki, whatever the value of dkm.
-                        if (!entry.dkm)
+                        if (!entry.IsIdentityTransform)
                         {
-                            sheetExtents.TransformBy(entry.dki);
+                            sheetExtents.TransformBy(entry.Transform);
                         }
                         sheets.Add(new SheetInfo
                         {
-                            ViewportId = entry.dkj,
-                            SheetId = entry.a,
-                            LayoutName = entry.dkk,
+                            ViewportId = entry.BlockId,
+                            SheetId = entry.EntityId,
+                            LayoutName = entry.LayoutName,
                             Layout = EntityKind.Model,
                             Label = polyline.Layer,
                             Title = polyline.Layer,
                             Extents = sheetExtents,
-                            DrawingSize = BoundingBoxTools.GetTransformedCorners(polyline, entry.dki),
+                            DrawingSize = BoundingBoxTools.GetTransformedCorners(polyline, entry.Transform),
                             Width = sheetWidth,
                             Height = sheetHeight,
                             IsSelected = true,
-                            PaperSize = sheetSize.Value.A ?? LazyStrings.GetString42(),
-                            ScaleFactor = sheetSize.Value.dgq,
-                            Rotation = sheetSize.Value.a
+                            PaperSize = sheetSize.Value.Name ?? LazyStrings.GetString42(),
+                            ScaleFactor = sheetSize.Value.Width,
+                            Rotation = sheetSize.Value.Length
                         });
                         continue;
                     }
@@ -80,11 +80,11 @@ namespace BlockSizing
                     {
                         continue;
                     }
-                    if (!entry.dkm)
+                    if (!entry.IsIdentityTransform)
                     {
-                        extents.TransformBy(entry.dki);
+                        extents.TransformBy(entry.Transform);
                     }
-                    MeasureCorners(polyline, entry.dki, unitScale, out var width, out var height);
+                    MeasureCorners(polyline, entry.Transform, unitScale, out var width, out var height);
                     SheetSize? matchedSize = ScaleResolver.MatchSheetSize(width, height, options);
                     if (!matchedSize.HasValue)
                     {
@@ -106,20 +106,20 @@ namespace BlockSizing
                     }
                     sheets.Add(new SheetInfo
                     {
-                        ViewportId = entry.dkj,
-                        SheetId = entry.a,
-                        LayoutName = entry.dkk,
+                        ViewportId = entry.BlockId,
+                        SheetId = entry.EntityId,
+                        LayoutName = entry.LayoutName,
                         Layout = EntityKind.Model,
                         Label = polyline.Layer,
                         Title = polyline.Layer,
                         Extents = extents,
-                        DrawingSize = BoundingBoxTools.GetTransformedCorners(polyline, entry.dki),
+                        DrawingSize = BoundingBoxTools.GetTransformedCorners(polyline, entry.Transform),
                         Width = width,
                         Height = height,
                         IsSelected = true,
-                        PaperSize = matchedSize.HasValue ? (matchedSize.Value.A ?? LazyStrings.GetString42()) : LazyStrings.GetString42(),
-                        ScaleFactor = (matchedSize.HasValue ? matchedSize.Value.dgq : 0.0),
-                        Rotation = (matchedSize.HasValue ? matchedSize.Value.a : 0.0)
+                        PaperSize = matchedSize.HasValue ? (matchedSize.Value.Name ?? LazyStrings.GetString42()) : LazyStrings.GetString42(),
+                        ScaleFactor = (matchedSize.HasValue ? matchedSize.Value.Width : 0.0),
+                        Rotation = (matchedSize.HasValue ? matchedSize.Value.Length : 0.0)
                     });
                 }
                 catch
@@ -137,7 +137,7 @@ namespace BlockSizing
             {
                 return false;
             }
-            string paperName = sheetSize.Value.A ?? LazyStrings.GetString42();
+            string paperName = sheetSize.Value.Name ?? LazyStrings.GetString42();
             return paperName.StartsWith(LazyStrings.GetString167(), StringComparison.OrdinalIgnoreCase) || paperName.StartsWith(LazyStrings.GetString168(), StringComparison.OrdinalIgnoreCase);
         }
 
@@ -365,10 +365,10 @@ namespace BlockSizing
             bool isExtended = bestLength > longSide + 1.0;
             sheetSize = new SheetSize
             {
-                A = (isExtended ? string.Format(LazyStrings.adC(), paperName, bestScale) : string.Format(LazyStrings.adb(), paperName, bestScale)),
-                dgq = shortSide,
-                a = bestLength,
-                dgr = bestScale
+                Name = (isExtended ? string.Format(LazyStrings.adC(), paperName, bestScale) : string.Format(LazyStrings.adb(), paperName, bestScale)),
+                Width = shortSide,
+                Length = bestLength,
+                Multiplier = bestScale
             };
             return true;
         }

@@ -12,9 +12,9 @@ namespace BlockSizing
 {
     internal sealed class SheetSizeDetector : IDrawingSheetRule
     {
-        public EntityKind DefaultCategory() => EntityKind.A;
+        public EntityKind Kind => EntityKind.A;
 
-        public void CollectBlockEntries(Transaction tr, IList<BlockOccurrence> occurrences, SizingOptions options, double unitScale, List<SheetInfo> results)
+        public void Apply(Transaction tr, IList<BlockOccurrence> occurrences, SizingOptions options, double unitScale, List<SheetInfo> results)
         {
             var blockNames = new Dictionary<ObjectId, string>();
             var drawingNameCache = new Dictionary<ObjectId, bool>();
@@ -27,7 +27,7 @@ namespace BlockSizing
             {
                 try
                 {
-                    var blockRef = occurrence.A as BlockReference;
+                    var blockRef = occurrence.Entity as BlockReference;
                     if (blockRef == null) continue;
                     // Dynamic block references resolve to their anonymous record, so all per-name
                     // caches key on the dynamic definition. That way every variant of one dynamic
@@ -78,20 +78,20 @@ namespace BlockSizing
                     if (!isFrame && excludedLayer) continue;
                     if (!isFrame && !hasPrefix) continue;
 
-                    var hasFrame = TryFindFramePolyline(tr, blockRef, occurrence.dki, unitScale, options, out var frameExtents, out var frameWidth, out var frameHeight, out var frameSize);
+                    var hasFrame = TryFindFramePolyline(tr, blockRef, occurrence.Transform, unitScale, options, out var frameExtents, out var frameWidth, out var frameHeight, out var frameSize);
                     var hasExtents = ScaleResolver.TryGetGeometricExtents(blockRef, out var extents);
                     var usedChildExtents = false;
                     var allowChildExtents = layerFrame || ScaleResolver.AnyPatternMatches(blockName, options.StandardPaperNames) || HasSheetKeyword(blockName);
                     // Child extents are counted as valid only when at least two children
                     // contributed. A single child is more likely an inner object than the sheet
                     // outline.
-                    if (!hasExtents && isFrame && allowChildExtents && TryGetChildExtents(tr, blockRef, occurrence.dki, out var childExtents, out var childCount)) { extents = childExtents; hasExtents = childCount >= 2; usedChildExtents = hasExtents; }
+                    if (!hasExtents && isFrame && allowChildExtents && TryGetChildExtents(tr, blockRef, occurrence.Transform, out var childExtents, out var childCount)) { extents = childExtents; hasExtents = childCount >= 2; usedChildExtents = hasExtents; }
                     if (hasExtents)
                     {
                         // occurrence.dki is applied only when dkm is false. This assumes that in
                         // the other case the extents are already in the target space, so applying
                         // it twice would shift the sheet.
-                        if (!occurrence.dkm) extents.TransformBy(occurrence.dki);
+                        if (!occurrence.IsIdentityTransform) extents.TransformBy(occurrence.Transform);
                     }
                     else if (isFrame && hasFrame)
                     {
@@ -114,7 +114,7 @@ namespace BlockSizing
                     var frameShortSide = hasFrame ? Math.Min(frameWidth, frameHeight) : 0d;
                     // The frame's short side, when a frame was found, anchors the dynamic scale.
                     // This keeps extra geometry outside the frame from inflating the scale.
-                    if (options.div && blockRef.IsDynamicBlock && isFrame && TryApplyDynamicScale(blockRef, frameShortSide, ref extents, ref width, ref height, unitScale, options, out var scaledSize))
+                    if (options.EnableFrameDetection && blockRef.IsDynamicBlock && isFrame && TryApplyDynamicScale(blockRef, frameShortSide, ref extents, ref width, ref height, unitScale, options, out var scaledSize))
                     {
                         dynamicSize = scaledSize;
                         fromDynamic = true;
@@ -128,7 +128,7 @@ namespace BlockSizing
                     SheetSize layoutSize;
                     // Layout fitting runs only when nothing else produced a size and the name has
                     // no sheet keyword. It may shrink extents, width and height in place.
-                    if (!fromDynamic && !matchedByName && options.div && !hasKeyword && TryFitNamedLayout(blockName, ref extents, ref width, ref height, unitScale, options, out layoutSize))
+                    if (!fromDynamic && !matchedByName && options.EnableFrameDetection && !hasKeyword && TryFitNamedLayout(blockName, ref extents, ref width, ref height, unitScale, options, out layoutSize))
                         dynamicSize = layoutSize;
                     // Size sources are tried in a fixed priority: large-sheet match, name-based
                     // candidate, dynamic/layout fit, name+scale, named size, name ratio, then
@@ -181,7 +181,7 @@ namespace BlockSizing
                     // The reported ScaleFactor is the paper short side (dgq), not the scale (dgr),
                     // and Rotation takes the paper long side. When nothing matched, both are 0 and
                     // the paper size is the empty-name fallback.
-                    results.Add(new SheetInfo { Title = blockRef.Layer, Width = width, Height = height, Extents = extents, PaperSize = size?.A ?? LazyStrings.GetString42(), ScaleFactor = size?.dgq ?? 0d, Rotation = size?.a ?? 0d, ViewportId = occurrence.dkj, SheetId = occurrence.a, LayoutName = occurrence.dkk, Layout = EntityKind.A, Weight = blockRef.Rotation, Label = blockName, IsSelected = usedFrame, IsPrinted = hasTitleBlock, IsDuplicate = usedChildExtents });
+                    results.Add(new SheetInfo { Title = blockRef.Layer, Width = width, Height = height, Extents = extents, PaperSize = size?.Name ?? LazyStrings.GetString42(), ScaleFactor = size?.Width ?? 0d, Rotation = size?.Length ?? 0d, ViewportId = occurrence.BlockId, SheetId = occurrence.EntityId, LayoutName = occurrence.LayoutName, Layout = EntityKind.A, Weight = blockRef.Rotation, Label = blockName, IsSelected = usedFrame, IsPrinted = hasTitleBlock, IsDuplicate = usedChildExtents });
                 }
                 catch
                 {
@@ -348,7 +348,7 @@ namespace BlockSizing
                 double shortTolerance = Math.Max(options.AbsoluteTolerance, entry.Short * options.RatioTolerance);
                 double longTolerance = Math.Max(options.AbsoluteTolerance, entry.Long * options.RatioTolerance);
                 if (Math.Abs(shortSide - entry.Short) <= shortTolerance && Math.Abs(longSide - entry.Long) <= longTolerance)
-                    return new SheetSize { A = entry.Label, dgq = entry.Short, a = entry.Long, dgr = 1d };
+                    return new SheetSize { Name = entry.Label, Width = entry.Short, Length = entry.Long, Multiplier = 1d };
             }
             return ScaleResolver.MatchSheetSize(width, height, options);
         }
@@ -398,11 +398,11 @@ namespace BlockSizing
                 if (Math.Abs(shortSide - scaledShort) > Math.Max(options.AbsoluteTolerance, scaledShort * options.RatioTolerance)) continue;
                 double ratio = scaledLong > 0d ? longSide / scaledLong : 0d;
                 if (Math.Abs(longSide - scaledLong) <= Math.Max(options.AbsoluteTolerance, scaledLong * options.RatioTolerance))
-                    return new SheetSize { A = string.Format(LazyStrings.adb(), paperName, scale), dgq = paperShort, a = paperLong, dgr = scale };
+                    return new SheetSize { Name = string.Format(LazyStrings.adb(), paperName, scale), Width = paperShort, Length = paperLong, Multiplier = scale };
                 // For an extended match, the paper long side is taken as the measured long side
                 // divided by the scale, so the label reflects the actual extension.
                 if (ratio >= 1.18 && ratio <= options.MaxScaleRatio && IsExtensionRatio(ratio))
-                    return new SheetSize { A = string.Format(LazyStrings.adC(), paperName, scale), dgq = paperShort, a = longSide / scale, dgr = scale };
+                    return new SheetSize { Name = string.Format(LazyStrings.adC(), paperName, scale), Width = paperShort, Length = longSide / scale, Multiplier = scale };
             }
             return null;
         }
@@ -457,7 +457,7 @@ namespace BlockSizing
                         if (Math.Abs(longSide - extendedLong) <= longTolerance && score < bestScore)
                         {
                             string sizeLabel = factor > 1.001 ? string.Format(LazyStrings.adC(), label, scale) : string.Format(LazyStrings.adb(), label, scale);
-                            best = new SheetSize { A = sizeLabel, dgq = paperShort, a = paperLong * factor, dgr = scale };
+                            best = new SheetSize { Name = sizeLabel, Width = paperShort, Length = paperLong * factor, Multiplier = scale };
                             bestScore = score;
                         }
                     }
@@ -481,7 +481,7 @@ namespace BlockSizing
             if (shortSide <= 0 || longSide / shortSide < 1.32 || longSide / shortSide > 1.52) return false;
             var match = ScaleResolver.MatchSheetSize(width, height, options);
             if (!match.HasValue) return false;
-            string label = match.Value.A ?? LazyStrings.GetString42();
+            string label = match.Value.Name ?? LazyStrings.GetString42();
             if (label.Contains(LazyStrings.LookupString1169())) return false;
             bool hasPrefix = upperName.StartsWith(LazyStrings.RX()) || upperName.StartsWith(LazyStrings.Rx());
             if (!hasPrefix) return false;
@@ -491,11 +491,11 @@ namespace BlockSizing
 
         private static bool MatchesScaledSize(double width, double height, SheetSize size, SizingOptions options)
         {
-            if (size.dgq <= 0d || size.a <= 0d || size.dgr <= 0d) return false;
+            if (size.Width <= 0d || size.Length <= 0d || size.Multiplier <= 0d) return false;
             double shortSide = Math.Min(width, height);
             double longSide = Math.Max(width, height);
-            double scaledShort = size.dgq * size.dgr;
-            double scaledLong = size.a * size.dgr;
+            double scaledShort = size.Width * size.Multiplier;
+            double scaledLong = size.Length * size.Multiplier;
             double shortTolerance = Math.Max(options.AbsoluteTolerance, scaledShort * options.RatioTolerance);
             double longTolerance = Math.Max(options.AbsoluteTolerance, scaledLong * options.RatioTolerance);
             return Math.Abs(shortSide - scaledShort) <= shortTolerance && Math.Abs(longSide - scaledLong) <= longTolerance;
@@ -685,7 +685,7 @@ namespace BlockSizing
             width = newWidth; height = newHeight;
             string text = string.IsNullOrWhiteSpace(info.Text) ? info.Label : info.Text.Replace(LazyStrings.GetString78(), LazyStrings.GetString42());
             string label = info.Ratio > 0.001 ? string.Format(LazyStrings.adb(), text, scale) : string.Format(LazyStrings.adb(), info.Label, scale);
-            size = new SheetSize { A = label, dgq = paperShort, a = paperLong * (1d + info.Ratio), dgr = scale };
+            size = new SheetSize { Name = label, Width = paperShort, Length = paperLong * (1d + info.Ratio), Multiplier = scale };
             return true;
         }
 
@@ -797,7 +797,7 @@ namespace BlockSizing
             // A long side more than one unit past the base paper length marks the size as
             // extended.
             bool extended = best.Item5 > builder.Long + 1d;
-            size = new SheetSize { A = extended ? string.Format(LazyStrings.adC(), paperName, best.Item4) : string.Format(LazyStrings.adb(), paperName, best.Item4), dgq = builder.Short, a = best.Item5, dgr = best.Item4 };
+            size = new SheetSize { Name = extended ? string.Format(LazyStrings.adC(), paperName, best.Item4) : string.Format(LazyStrings.adb(), paperName, best.Item4), Width = builder.Short, Length = best.Item5, Multiplier = best.Item4 };
             return true;
         }
 

@@ -12,9 +12,9 @@ namespace Detection
     {
         private const int MaxInlineBlockRecursionEntities = 200000;
 
-        public EntityKind Category => EntityKind.Paper;
+        public EntityKind Kind => EntityKind.Paper;
 
-        public void DetectRectangles(Autodesk.AutoCAD.DatabaseServices.Transaction transaction, IList<BlockOccurrence> candidateFeatures, SizingOptions options, double scale, List<SheetInfo> sheets)
+        public void Apply(Autodesk.AutoCAD.DatabaseServices.Transaction transaction, IList<BlockOccurrence> candidateFeatures, SizingOptions options, double scale, List<SheetInfo> sheets)
         {
             if (candidateFeatures == null || candidateFeatures.Count == 0)
                 return;
@@ -139,7 +139,7 @@ namespace Detection
                 sheet.IsPrinted = true;
                 sheet.PaperSize = (size.HasValue ? size.Value.Name : null) ?? LazyStrings.GetString42();
                 sheet.ScaleFactor = size.HasValue ? size.Value.Width : 0d;
-                sheet.Rotation = size.HasValue ? size.Value.Height : 0d;
+                sheet.Rotation = size.HasValue ? size.Value.Length : 0d;
                 sheets.Add(sheet);
             }
 
@@ -1175,8 +1175,8 @@ namespace Detection
             // Expected sides come from the matched size times its scale. The tolerance is the
             // larger of the absolute and relative tolerances, for example max(5, 420 * 0.02 = 8.4)
             // = 8.4.
-            double expectedShort = size.Value.Width * size.Value.Scale;
-            double expectedLong = size.Value.Height * size.Value.Scale;
+            double expectedShort = size.Value.Width * size.Value.Multiplier;
+            double expectedLong = size.Value.Length * size.Value.Multiplier;
             double shortTolerance = Math.Max(options.AbsoluteTolerance, expectedShort * options.RatioTolerance);
             double longTolerance = Math.Max(options.AbsoluteTolerance, expectedLong * options.RatioTolerance);
             if (Math.Abs(shortSide - expectedShort) > shortTolerance || Math.Abs(longSide - expectedLong) > longTolerance)

@@ -289,7 +289,9 @@ namespace Analysis
         Unknown,
         Layout2,
         Model,
-        Any2
+        Any2,
+        None = Default,
+        Auto = Default
     }
     /// <summary>
     /// None is zero, so an unassigned DrawingInfo marks a field that carries no drawing
@@ -308,7 +310,13 @@ namespace Analysis
         Revision,
         Project,
         Stage,
-        Sheet
+        Sheet,
+        A,
+        c,
+        E,
+        e,
+        f,
+        g
     }
     /// <summary>
     /// Millimeters is zero and is the unit an unset MeasureUnit field holds.
@@ -317,7 +325,9 @@ namespace Analysis
     {
         Millimeters,
         Centimeters,
-        Inches
+        Inches,
+        KeepClustered,
+        KeepAll
     }
     /// <summary>
     /// None is zero. It is distinct from Other, so an unset kind is never mistaken for a classified
@@ -330,7 +340,13 @@ namespace Analysis
         Sheet,
         Paper,
         Generated,
-        Other
+        Other,
+        Block,
+        A = Block,
+        Frame = Block,
+        Standard = Block,
+        Polyline = Model,
+        c = Other
     }
     /// <summary>
     /// None is zero and Other is the last member. Inserting a member before Other changes Other's
@@ -342,7 +358,11 @@ namespace Analysis
         Title,
         Number,
         Scale,
-        Other
+        Other,
+        A,
+        a,
+        b,
+        C
     }
     /// <summary>
     /// FitToPaper is zero, so sizing falls back to fitting unless FixedScale is set explicitly.
@@ -350,7 +370,12 @@ namespace Analysis
     public enum PlotSizingMode
     {
         FitToPaper,
-        FixedScale
+        FixedScale,
+        Auto = FitToPaper,
+        ByRow = FitToPaper,
+        TopToBottom = FitToPaper,
+        Fixed = FixedScale,
+        LeftToRight = FixedScale
     }
 }
 
@@ -393,18 +418,18 @@ namespace Analysis
 {
     /// <summary>
     /// This is a value type, so copying an occurrence copies the Entity reference and the Transform
-    /// matrix, not the entity itself. A default instance has a null Entity and null BlockName,
-    /// Depth 0 and IsVisible false.
+    /// matrix, not the entity itself. A default instance has a null Entity and null LayoutName,
+    /// Depth 0 and IsIdentityTransform false.
     /// </summary>
     struct BlockOccurrence
     {
         public Autodesk.AutoCAD.DatabaseServices.Entity Entity;
         public Autodesk.AutoCAD.Geometry.Matrix3d Transform;
         public Autodesk.AutoCAD.DatabaseServices.ObjectId BlockId;
-        public Autodesk.AutoCAD.DatabaseServices.ObjectId OwnerId;
-        public string BlockName;
+        public Autodesk.AutoCAD.DatabaseServices.ObjectId EntityId;
+        public string LayoutName;
         public int Depth;
-        public bool IsVisible;
+        public bool IsIdentityTransform;
     }
     /// <summary>
     /// Each rule reports its Kind and works inside the caller's transaction.
@@ -421,16 +446,16 @@ namespace Analysis
     }
 
     /// <summary>
-    /// A default SheetSize has a null Name and zero Width, Height and Scale. Code reading a size
+    /// A default SheetSize has a null Name and zero Width, Length and Multiplier. Code reading a size
     /// should not assume these were filled in.
     /// </summary>
     public struct SheetSize
     {
         public string Name;
         public double Width;
-        public double Height;
-        public double Scale;
-        public bool IsRotated;
+        public double Length;
+        public double Multiplier;
+        public bool IsValid;
     }
 }
 

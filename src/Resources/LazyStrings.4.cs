@@ -1610,6 +1610,7 @@ namespace Resources
         public static string aDY() => StringCache[2750] ?? DecodeAndCache(2750, 71014, 24);
         public static string aDy() => StringCache[2751] ?? DecodeAndCache(2751, 71038, 24);
         public static string adD() => StringCache[2752] ?? DecodeAndCache(2752, 71062, 24);
+        public static string @add() => StringCache[2797] ?? DecodeAndCache(2797, 72142, 24);
         public static string adE() => StringCache[2753] ?? DecodeAndCache(2753, 71086, 24);
         public static string ade() => StringCache[2754] ?? DecodeAndCache(2754, 71110, 24);
         public static string adF() => StringCache[2755] ?? DecodeAndCache(2755, 71134, 24);

@@ -254,7 +254,7 @@ namespace AcadPlotTools
 			SortedDictionary<string, string> snapshot = CaptureSnapshot(database);
 			// An 8-character suffix from a new GUID keeps the temporary names distinct for nested
 			// xref saves that share the same directory.
-			string suffix = Guid.NewGuid().ToString(Resources.LazyStrings.GetString90()).Substring(0, 8);
+			string suffix = Guid.NewGuid().ToString().Substring(0, 8);
 			string bundledTempPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(targetPath),
 				Resources.LazyStrings.VP() + suffix + Resources.LazyStrings.Vp());
 			string intermediatePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(targetPath),

@@ -475,7 +475,7 @@ namespace AcadPlotTools
         /// <summary>
         /// 将字节数组转换为小写十六进制字符串。
         /// </summary>
-        private static string ToHex(byte[] bytes) => BitConverter.ToString(bytes).Replace(LazyStrings.LookupString945(), string.Empty).ToLowerInvariant();
+        private static string ToHex(byte[] bytes) => global::CadBatchPrint.Core.LicenseService.Hex(bytes);
         /// <summary>
         /// 将十六进制字符串解码为原始字节数组。
         /// </summary>
@@ -527,7 +527,7 @@ namespace AcadPlotTools
         /// <summary>
         /// 以进程 ID 和 GUID 命名临时文件，降低并发写入冲突。
         /// </summary>
-        private static void WriteFileAtomic(string path, byte[] bytes) { string tempPath = path + LazyStrings.GetString1506() + GetProcessId().ToString() + LazyStrings.GetString1506() + Guid.NewGuid().ToString(LazyStrings.GetString90()) + LazyStrings.GetString1507(); try { System.IO.File.WriteAllBytes(tempPath, bytes); if (System.IO.File.Exists(path)) System.IO.File.Replace(tempPath, path, null); else System.IO.File.Move(tempPath, path); } finally { try { if (System.IO.File.Exists(tempPath)) System.IO.File.Delete(tempPath); } catch { } } }
+        private static void WriteFileAtomic(string path, byte[] bytes) { string tempPath = path + LazyStrings.GetString1506() + GetProcessId().ToString() + LazyStrings.GetString1506() + Guid.NewGuid().ToString() + LazyStrings.GetString1507(); try { System.IO.File.WriteAllBytes(tempPath, bytes); if (System.IO.File.Exists(path)) System.IO.File.Replace(tempPath, path, null); else System.IO.File.Move(tempPath, path); } finally { try { if (System.IO.File.Exists(tempPath)) System.IO.File.Delete(tempPath); } catch { } } }
         /// <summary>
         /// 获取当前进程 ID，失败时返回 0 作为文件名的无害占位值。
         /// </summary>

@@ -13,7 +13,7 @@ namespace AcadPlotTools {
     internal static class PdfMerger {
         internal static void AddBookmarksToFile(string pdfPath, IList<string> bookmarks) {
             if (bookmarks==null||bookmarks.Count==0)return;
-            string tempPath=pdfPath+Resources.LazyStrings.Tt()+Guid.NewGuid().ToString(Resources.LazyStrings.GetString90())+Resources.LazyStrings.Oz();
+            string tempPath=pdfPath+Resources.LazyStrings.Tt()+Guid.NewGuid().ToString()+Resources.LazyStrings.Oz();
             try {
                 using(PdfDocument document=PdfReader.Open(pdfPath,PdfDocumentOpenMode.Modify)) {
                     // Extra bookmarks beyond the page count, or pages beyond the bookmark count,
@@ -47,7 +47,7 @@ namespace AcadPlotTools {
             List<XPdfForm> forms=new List<XPdfForm>();
             // Output goes to a uniquely named temporary file first, so a failed save never leaves
             // a partial file at outputPath.
-            string tempPath=outputPath+Resources.LazyStrings.OZ()+Guid.NewGuid().ToString(Resources.LazyStrings.GetString90())+Resources.LazyStrings.Oz();
+            string tempPath=outputPath+Resources.LazyStrings.OZ()+Guid.NewGuid().ToString()+Resources.LazyStrings.Oz();
             try {
                 using(PdfDocument output=new PdfDocument()) {
                     for(int fileIndex=0;fileIndex<files.Count;fileIndex++) {

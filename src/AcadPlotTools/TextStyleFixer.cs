@@ -16,6 +16,8 @@ namespace AcadPlotTools
         private const string DefaultShxFile = "txt.shx";
         private const string DefaultBigFontFile = "gbcbig.shx";
         private const string DefaultTypeFace = "Microsoft YaHei";
+        private const string LocalFontFolderName = "CadBatchPrint";
+        private const string PluginFiles = "Fonts";
 
         /// <summary>
         /// 本地字体存放目录
@@ -298,7 +300,7 @@ namespace AcadPlotTools
                             ? existingRegisteredShx
                             : wantsShx
                                 ? (!string.IsNullOrWhiteSpace(fallbackShx) ? fallbackShx : ResolveDefaultShxFile(db, currentFileName))
-                                : Shx.DefaultKaiTi;
+                                : DefaultTypeFace;
                         bool isOverride = wantsShx && IsOverrideReplacement(currentFileName, chosen);
                         // Patchable needs a non-empty choice. If a big font hint is present, it
                         // also needs a local same-named file, so a guessed replacement is never
@@ -349,7 +351,7 @@ namespace AcadPlotTools
                                 // Only the face name changes. Bold, italic, character set and
                                 // pitch are copied from the old descriptor so the style keeps its
                                 // look.
-                                record.Font = new FontDescriptor(Shx.DefaultKaiTi, old.Bold, old.Italic, old.CharacterSet, old.PitchAndFamily);
+                                record.Font = new FontDescriptor(DefaultTypeFace, old.Bold, old.Italic, old.CharacterSet, old.PitchAndFamily);
                             }
                         }
                     }

@@ -21,7 +21,7 @@ namespace App.BatchPrint
             // The temp file sits in the target's directory so the replace or move stays on one
             // volume; the GUID keeps concurrent writers from colliding.
             string tmp = Path.Combine(dir, Resources.LazyStrings.OZ() + Path.GetFileName(full)
-                + Resources.LazyStrings.OZ() + Guid.NewGuid().ToString(Resources.LazyStrings.GetString90()) + Resources.LazyStrings.Oz());
+                + Resources.LazyStrings.OZ() + Guid.NewGuid().ToString() + Resources.LazyStrings.Oz());
             try
             {
                 // CreateNew fails instead of reusing a leftover temp file.

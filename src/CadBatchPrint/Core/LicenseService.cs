@@ -376,7 +376,7 @@ namespace CadBatchPrint.Core
         }
         private static string HashText(string text) { using (SHA256 sha = SHA256.Create()) return Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(text))); }
         private static byte[] RandomBytes(int count) { byte[] bytes = new byte[count]; using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes); return bytes; }
-        private static string Hex(byte[] value) { return BitConverter.ToString(value).Replace("-", string.Empty).ToLowerInvariant(); }
+        internal static string Hex(byte[] value) { return BitConverter.ToString(value).Replace("-", string.Empty).ToLowerInvariant(); }
         private static byte[] HexBytes(string value) { return Enumerable.Range(0, value.Length / 2).Select(i => Convert.ToByte(value.Substring(i * 2, 2), 16)).ToArray(); }
         private static string Base64Url(byte[] value) { return Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
         /// <summary>

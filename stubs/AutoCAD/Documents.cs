@@ -46,7 +46,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// <summary>Runs the callback at once: commands of the stand-in host already run in the command context.</summary>
         public Task ExecuteInCommandContextAsync(Func<object, Task> callback, object data) => callback(data);
 
-        internal Document Open(string fileName, bool forReadOnly)
+        internal Document OpenFile(string fileName, bool forReadOnly)
         {
             string path = Path.GetFullPath(fileName);
             if (documents.Any(d => string.Equals(d.Name, path, StringComparison.OrdinalIgnoreCase)))
@@ -59,7 +59,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             return document;
         }
 
-        internal void Close(Document document)
+        internal void CloseDocument(Document document)
         {
             if (!documents.Contains(document)) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "The document is not open.");
             DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
@@ -75,13 +75,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         /// <summary>Opens a drawing file and makes it the active document.</summary>
         public static Document Open(this DocumentCollection documents, string fileName, bool forReadOnly) =>
-            documents.Open(fileName, forReadOnly);
+            documents.OpenFile(fileName, forReadOnly);
     }
 
     public static class DocumentExtension
     {
         /// <summary>Closes the document and drops its unsaved changes.</summary>
-        public static void CloseAndDiscard(this Document document) => Core.Application.DocumentManager.Close(document);
+        public static void CloseAndDiscard(this Document document) => Core.Application.DocumentManager.CloseDocument(document);
     }
 
     /// <summary>An open drawing: the file's database, an editor for prompts, and the state it was saved in.</summary>

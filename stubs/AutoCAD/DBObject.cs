@@ -131,11 +131,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
             else IsDisposed = true;
         }
 
-        /// <summary>Writes the object's own properties, for the drawing file and for undo on abort.</summary>
-        internal virtual void Write(JObject o) { }
+        /// <summary>For an object outside any database (a copy, an exploded part): the database its ids point into.</summary>
+        internal Database Source { get; set; }
+
+        internal Database IdBase => Database ?? Source;
+
+        /// <summary>Writes the object's own state, for the drawing file and for undo on abort: every public
+        /// property that can be read and set, and what a kind adds in its override.</summary>
+        internal virtual void Write(JObject o) => DrawingFile.WriteProperties(this, o);
 
         /// <summary>Reads back what <see cref="Write"/> wrote.</summary>
-        internal virtual void Read(JObject o) { }
+        internal virtual void Read(JObject o) => DrawingFile.ReadProperties(this, o);
 
         /// <summary>The objects this one owns and writes nested inside it in the drawing file.</summary>
         internal virtual IEnumerable<ObjectId> Owned => Enumerable.Empty<ObjectId>();

@@ -41,12 +41,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Filename { get; internal set; } = "";
         public bool IsDisposed { get; private set; }
 
+        [Saved]
         public ObjectId BlockTableId { get; internal set; }
+        [Saved]
         public ObjectId LayerTableId { get; internal set; }
+        [Saved]
         public ObjectId TextStyleTableId { get; internal set; }
+        [Saved]
         public ObjectId LinetypeTableId { get; internal set; }
+        [Saved]
+        public ObjectId ViewportTableId { get; internal set; }
+        [Saved]
         public ObjectId NamedObjectsDictionaryId { get; internal set; }
+        [Saved]
         public ObjectId LayoutDictionaryId { get; internal set; }
+        [Saved]
         public ObjectId PlotStyleNameDictionaryId { get; internal set; }
 
         /// <summary>The current layer.</summary>
@@ -56,8 +65,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public UnitsValue Insunits { get; set; } = UnitsValue.Millimeters;
         /// <summary>True while model space is the current space.</summary>
         public bool TileMode { get; set; } = true;
-        /// <summary>False: colour-dependent plot styles (CTB); true: named plot styles (STB).</summary>
-        public bool PlotStyleMode { get; set; }
+        /// <summary>True: colour-dependent plot styles (CTB); false: named plot styles (STB).</summary>
+        public bool PlotStyleMode { get; set; } = true;
 
         internal DBObject Lookup(long handle) => objects.TryGetValue(handle, out DBObject obj) ? obj : null;
 
@@ -121,6 +130,30 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
+        /// <summary>The active viewport of model space.</summary>
+        public ObjectId CurrentViewportTableRecordId =>
+            (ViewportTableId.Target as ViewportTable)?.Find("*Active")?.ObjectId ?? ObjectId.Null;
+
+        /// <summary>The box of model space's visible entities; (1e20, 1e20, 1e20) to (-1e20, -1e20, -1e20) when
+        /// it has none.</summary>
+        public Point3d Extmin => ModelExtents(true);
+
+        public Point3d Extmax => ModelExtents(false);
+
+        private Point3d ModelExtents(bool min)
+        {
+            var box = new Extents3d();
+            bool any = false;
+            foreach (Entity entity in ModelSpaceRecord?.Live ?? Enumerable.Empty<Entity>())
+            {
+                if (!entity.Visible) continue;
+                try { box.AddExtents(entity.GeometricExtents); any = true; }
+                catch (Runtime.Exception) { }
+            }
+            if (!any) return min ? new Point3d(1e20, 1e20, 1e20) : new Point3d(-1e20, -1e20, -1e20);
+            return min ? box.MinPoint : box.MaxPoint;
+        }
+
         private void BuildDefaultDrawing()
         {
             var blocks = new BlockTable();
@@ -135,6 +168,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 linetypes.Add(new LinetypeTableRecord { Name = name });
             Clayer = layers.Add(new LayerTableRecord { Name = "0" });
             Textstyle = styles.Add(new TextStyleTableRecord { Name = "Standard", FileName = "txt.shx" });
+            var viewports = new ViewportTable();
+            ViewportTableId = AddObject(viewports, ObjectId.Null);
+            viewports.Add(new ViewportTableRecord { Name = "*Active" });
 
             var named = new DBDictionary();
             NamedObjectsDictionaryId = AddObject(named, ObjectId.Null);
@@ -175,40 +211,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>The objects the database itself owns: the tables and the named objects dictionary.</summary>
         internal IEnumerable<ObjectId> TopLevelIds =>
-            new[] { BlockTableId, LayerTableId, TextStyleTableId, LinetypeTableId, NamedObjectsDictionaryId };
+            new[] { BlockTableId, LayerTableId, TextStyleTableId, LinetypeTableId, ViewportTableId, NamedObjectsDictionaryId };
 
-        internal JObject WriteHeader() => new JObject
+        internal JObject WriteHeader()
         {
-            ["nextHandle"] = nextHandle,
-            ["blockTable"] = DrawingFile.Json(BlockTableId),
-            ["layerTable"] = DrawingFile.Json(LayerTableId),
-            ["textStyleTable"] = DrawingFile.Json(TextStyleTableId),
-            ["linetypeTable"] = DrawingFile.Json(LinetypeTableId),
-            ["namedObjects"] = DrawingFile.Json(NamedObjectsDictionaryId),
-            ["layouts"] = DrawingFile.Json(LayoutDictionaryId),
-            ["plotStyleNames"] = DrawingFile.Json(PlotStyleNameDictionaryId),
-            ["clayer"] = DrawingFile.Json(Clayer),
-            ["textstyle"] = DrawingFile.Json(Textstyle),
-            ["insunits"] = (int)Insunits,
-            ["tileMode"] = TileMode,
-            ["plotStyleMode"] = PlotStyleMode,
-        };
+            var header = new JObject { ["NextHandle"] = nextHandle };
+            DrawingFile.WriteProperties(this, header);
+            return header;
+        }
 
-        internal void ReadHeader(JObject h)
+        internal void ReadHeader(JObject header)
         {
-            nextHandle = Math.Max(nextHandle, (long)h["nextHandle"]);
-            BlockTableId = DrawingFile.Id(this, h["blockTable"]);
-            LayerTableId = DrawingFile.Id(this, h["layerTable"]);
-            TextStyleTableId = DrawingFile.Id(this, h["textStyleTable"]);
-            LinetypeTableId = DrawingFile.Id(this, h["linetypeTable"]);
-            NamedObjectsDictionaryId = DrawingFile.Id(this, h["namedObjects"]);
-            LayoutDictionaryId = DrawingFile.Id(this, h["layouts"]);
-            PlotStyleNameDictionaryId = DrawingFile.Id(this, h["plotStyleNames"]);
-            Clayer = DrawingFile.Id(this, h["clayer"]);
-            Textstyle = DrawingFile.Id(this, h["textstyle"]);
-            Insunits = (UnitsValue)(int)h["insunits"];
-            TileMode = (bool)h["tileMode"];
-            PlotStyleMode = (bool)h["plotStyleMode"];
+            nextHandle = Math.Max(nextHandle, (long)header["NextHandle"]);
+            DrawingFile.ReadProperties(this, header);
         }
 
         public void Dispose()
@@ -228,6 +243,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Centimeters = 5,
         Meters = 6,
         Kilometers = 7,
+        MicroInches = 8,
+        Mils = 9,
+        Yards = 10,
+        Angstroms = 11,
+        Nanometers = 12,
+        Microns = 13,
+        Decimeters = 14,
     }
 
     public partial class HostApplicationServices

@@ -24,6 +24,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public static Point2d Origin => new Point2d(0, 0);
         public double DistanceTo(Point2d other) => Math.Sqrt((X - other.X) * (X - other.X) + (Y - other.Y) * (Y - other.Y));
+        public double GetDistanceTo(Point2d other) => DistanceTo(other);
         public Vector2d GetVectorTo(Point2d other) => new Vector2d(other.X - X, other.Y - Y);
         public bool IsEqualTo(Point2d other) => IsEqualTo(other, Tolerance.Global);
         public bool IsEqualTo(Point2d other, Tolerance tolerance) => DistanceTo(other) <= tolerance.EqualPoint;
@@ -107,6 +108,7 @@ namespace Autodesk.AutoCAD.Geometry
             return CrossProduct(v).DotProduct(reference) < 0 ? 2 * Math.PI - angle : angle;
         }
         public Vector3d TransformBy(Matrix3d m) => m.Apply(Point3d.Origin + this) - m.Apply(Point3d.Origin);
+        public Vector3d RotateBy(double angle, Vector3d axis) => TransformBy(Matrix3d.Rotation(angle, axis, Point3d.Origin));
         public Vector3d Negate() => this * -1;
         public bool IsParallelTo(Vector3d v) => CrossProduct(v).Length <= 1e-9 * Math.Max(1, Length * v.Length);
         public bool IsEqualTo(Vector3d v) => (this - v).Length <= Tolerance.Global.EqualVector;
@@ -263,5 +265,28 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d Xaxis { get; }
         public Vector3d Yaxis { get; }
         public Vector3d Zaxis => Xaxis.CrossProduct(Yaxis);
+    }
+
+    /// <summary>Scale factors along X, Y and Z (a block reference's ScaleFactors).</summary>
+    public struct Scale3d
+    {
+        public Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public Scale3d(double factor) : this(factor, factor, factor) { }
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+        public override string ToString() => "(" + X + "," + Y + "," + Z + ")";
+    }
+
+    public class IntegerCollection : System.Collections.ObjectModel.Collection<int>
+    {
+        public IntegerCollection() { }
+        public IntegerCollection(int[] values) : base(new System.Collections.Generic.List<int>(values)) { }
+    }
+
+    public class Point3dCollection : System.Collections.ObjectModel.Collection<Point3d>
+    {
+        public Point3dCollection() { }
+        public Point3dCollection(Point3d[] points) : base(new System.Collections.Generic.List<Point3d>(points)) { }
     }
 }

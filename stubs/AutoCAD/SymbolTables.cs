@@ -4,7 +4,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.GraphicsInterface;
 using Newtonsoft.Json.Linq;
 
 namespace Autodesk.AutoCAD.DatabaseServices
@@ -51,9 +53,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual string Name { get; set; }
         public bool IsDependent => Name != null && Name.IndexOf('|') > 0;
         public bool IsResolved => true;
-
-        internal override void Write(JObject o) => o["name"] = Name;
-        internal override void Read(JObject o) => Name = (string)o["name"];
     }
 
     public partial class BlockTable : SymbolTable { }
@@ -74,6 +73,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d Origin { get; set; }
         public ObjectId LayoutId { get; set; }
+
+        /// <summary>The drawing an external reference shows; empty for any other block.</summary>
+        public string PathName { get; set; } = "";
+        public bool IsFromExternalReference => !string.IsNullOrEmpty(PathName);
+        /// <summary>An overlaid (not attached) external reference.</summary>
+        public bool IsFromOverlayReference { get; set; }
+        /// <summary>A block whose references can show variants with their own properties.</summary>
+        public bool IsDynamicBlock { get; set; }
         public bool IsLayout => Name != null && Name.StartsWith(PaperSpace, StringComparison.OrdinalIgnoreCase) ||
             string.Equals(Name, ModelSpace, StringComparison.OrdinalIgnoreCase);
         public bool IsAnonymous => Name != null && Name.StartsWith("*") && !IsLayout;
@@ -84,6 +91,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (Database == null) throw new Runtime.Exception(Runtime.ErrorStatus.NoDatabase);
             ObjectId id = Database.AddObject(entity, ObjectId);
             Entities.Add(id);
+            entity.Appended(Database);
             return id;
         }
 
@@ -93,42 +101,45 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override IEnumerable<ObjectId> Owned => Entities;
         internal override void AddOwned(ObjectId id, JObject data) => Entities.Add(id);
 
-        internal override void Write(JObject o)
-        {
-            base.Write(o);
-            o["origin"] = DrawingFile.Json(Origin);
-            o["layout"] = DrawingFile.Json(LayoutId);
-        }
-
-        internal override void Read(JObject o)
-        {
-            base.Read(o);
-            Origin = DrawingFile.Point(o["origin"]);
-            LayoutId = DrawingFile.Id(Database, o["layout"]);
-        }
-
         public IEnumerator<ObjectId> GetEnumerator() => Live.Select(e => e.ObjectId).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public partial class LayerTableRecord : SymbolTableRecord { }
+    public partial class LayerTableRecord : SymbolTableRecord
+    {
+        public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
+        public bool IsOff { get; set; }
+        public bool IsFrozen { get; set; }
+        public bool IsLocked { get; set; }
+        public bool IsPlottable { get; set; } = true;
+    }
 
     public partial class TextStyleTableRecord : SymbolTableRecord
     {
+        /// <summary>The shape (SHX) or TrueType file of the style; empty when the face is given by Font.</summary>
         public string FileName { get; set; } = "";
-
-        internal override void Write(JObject o)
-        {
-            base.Write(o);
-            o["fileName"] = FileName;
-        }
-
-        internal override void Read(JObject o)
-        {
-            base.Read(o);
-            FileName = (string)o["fileName"];
-        }
+        public string BigFontFileName { get; set; } = "";
+        public FontDescriptor Font { get; set; } = new FontDescriptor("", false, false, 0, 0);
+        public double TextSize { get; set; }
     }
 
     public partial class LinetypeTableRecord : SymbolTableRecord { }
+
+    public partial class ViewportTable : SymbolTable { }
+
+    /// <summary>What a view looks at: the view's centre and size in display coordinates, and its target, direction
+    /// and twist.</summary>
+    public abstract partial class AbstractViewTableRecord : SymbolTableRecord
+    {
+        public Point2d CenterPoint { get; set; }
+        public double Height { get; set; } = 297;
+        public double Width { get; set; } = 420;
+        public Point3d Target { get; set; }
+        public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
+        public double ViewTwist { get; set; }
+    }
+
+    public partial class ViewportTableRecord : AbstractViewTableRecord { }
+
+    public partial class ViewTableRecord : AbstractViewTableRecord { }
 }

@@ -26,7 +26,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return t;
         }
 
-        public Transaction StartOpenCloseTransaction()
+        public OpenCloseTransaction StartOpenCloseTransaction()
         {
             var t = new OpenCloseTransaction(this);
             stack.Add(t);

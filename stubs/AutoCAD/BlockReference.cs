@@ -32,6 +32,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId BlockTableRecord { get; set; }
 
         /// <summary>The dynamic block this reference shows a variant of; the block itself unless set.</summary>
+        [NotSaved]
         public ObjectId DynamicBlockTableRecord
         {
             get => dynamicBlock.IsNull ? BlockTableRecord : dynamicBlock;

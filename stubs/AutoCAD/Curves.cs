@@ -67,12 +67,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         // A width set before any vertex is added applies to the vertices added later with zero widths.
         private double pendingWidth;
 
+        [NotSaved]
         public override Point3d StartPoint
         {
             get => GetPoint3dAt(0);
             set => SetPointAt(0, ToPlane(value));
         }
 
+        [NotSaved]
         public override Point3d EndPoint
         {
             get => GetPoint3dAt(Closed ? 0 : vertices.Count - 1);
@@ -276,12 +278,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public int Degree { get; set; } = 3;
 
+        [NotSaved]
         public override Point3d StartPoint
         {
             get => controlPoints.Count == 0 ? Point3d.Origin : controlPoints[0];
             set => controlPoints[0] = value;
         }
 
+        [NotSaved]
         public override Point3d EndPoint
         {
             get => controlPoints.Count == 0 ? Point3d.Origin : controlPoints[controlPoints.Count - 1];

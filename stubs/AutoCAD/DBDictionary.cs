@@ -60,13 +60,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var map = new JArray();
             foreach (DBDictionaryEntry e in entries) map.Add(new JArray(e.Key, e.Value.HandleValue));
-            o["entries"] = map;
+            o["Entries"] = map;
         }
 
         internal override void Read(JObject o)
         {
             entries.Clear();
-            foreach (JArray e in (JArray)o["entries"])
+            foreach (JArray e in (JArray)o["Entries"])
                 entries.Add(new DBDictionaryEntry((string)e[0], new ObjectId(Database, (long)e[1])));
         }
 

@@ -90,7 +90,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (mode == OpenMode.ForWrite) writeEnabled = true;
         }
 
-        internal void Closed()
+        internal void EndOpen()
         {
             writeEnabled = false;
         }
@@ -102,7 +102,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void DowngradeOpen() => writeEnabled = false;
-        public void Close() => Closed();
+        public void Close() => EndOpen();
 
         public void Erase() => Erase(true);
 
@@ -127,7 +127,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Dispose()
         {
-            if (!ObjectId.IsNull) Closed();
+            if (!ObjectId.IsNull) EndOpen();
             else IsDisposed = true;
         }
 

@@ -184,7 +184,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var paper = new BlockTableRecord { Name = BlockTableRecord.PaperSpace };
             blocks.Add(paper);
             CreateDefaultLayouts(layouts, model, paper);
-            foreach (DBObject obj in objects.Values) obj.Closed();
+            foreach (DBObject obj in objects.Values) obj.EndOpen();
         }
 
         /// <summary>Hangs the layouts "Model" and "Layout1" off the two spaces (written with the plot classes).</summary>

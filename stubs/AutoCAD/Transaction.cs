@@ -148,7 +148,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ended = true;
             TransactionManager.End(this, commit);
             if (TransactionManager.TopTransaction == null)
-                foreach (DBObject obj in opened) obj.Closed();
+                foreach (DBObject obj in opened) obj.EndOpen();
         }
 
         public void Dispose()

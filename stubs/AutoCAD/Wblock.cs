@@ -25,7 +25,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 copy.Transform(move);
                 target.ModelSpaceRecord.AppendEntity(copy);
             }
-            foreach (DBObject obj in target.objects.Values) obj.Closed();
+            foreach (DBObject obj in target.objects.Values) obj.EndOpen();
             return target;
         }
 

@@ -90,7 +90,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (mode == OpenMode.ForWrite) writeEnabled = true;
         }
 
-        internal void Closed()
+        internal void EndOpen()
         {
             writeEnabled = false;
         }
@@ -102,7 +102,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void DowngradeOpen() => writeEnabled = false;
-        public void Close() => Closed();
+        public void Close() => EndOpen();
 
         public void Erase() => Erase(true);
 
@@ -127,15 +127,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Dispose()
         {
-            if (!ObjectId.IsNull) Closed();
+            if (!ObjectId.IsNull) EndOpen();
             else IsDisposed = true;
         }
 
-        /// <summary>Writes the object's own properties, for the drawing file and for undo on abort.</summary>
-        internal virtual void Write(JObject o) { }
+        /// <summary>For an object outside any database (a copy, an exploded part): the database its ids point into.</summary>
+        internal Database Source { get; set; }
+
+        internal Database IdBase => Database ?? Source;
+
+        /// <summary>Writes the object's own state, for the drawing file and for undo on abort: every public
+        /// property that can be read and set, and what a kind adds in its override.</summary>
+        internal virtual void Write(JObject o) => DrawingFile.WriteProperties(this, o);
 
         /// <summary>Reads back what <see cref="Write"/> wrote.</summary>
-        internal virtual void Read(JObject o) { }
+        internal virtual void Read(JObject o) => DrawingFile.ReadProperties(this, o);
 
         /// <summary>The objects this one owns and writes nested inside it in the drawing file.</summary>
         internal virtual IEnumerable<ObjectId> Owned => Enumerable.Empty<ObjectId>();

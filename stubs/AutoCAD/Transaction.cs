@@ -26,7 +26,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return t;
         }
 
-        public Transaction StartOpenCloseTransaction()
+        public OpenCloseTransaction StartOpenCloseTransaction()
         {
             var t = new OpenCloseTransaction(this);
             stack.Add(t);
@@ -148,7 +148,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ended = true;
             TransactionManager.End(this, commit);
             if (TransactionManager.TopTransaction == null)
-                foreach (DBObject obj in opened) obj.Closed();
+                foreach (DBObject obj in opened) obj.EndOpen();
         }
 
         public void Dispose()

@@ -40,6 +40,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
         public static Windows.Window MainWindow => Core.Application.MainWindow;
 
+        public static event EventHandler Idle
+        {
+            add => Core.Application.Idle += value;
+            remove => Core.Application.Idle -= value;
+        }
+
         public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
         public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
 
@@ -53,11 +59,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
     /// <summary>The host's system variables: a fixed table of names, some of them read-only or worked out on each read.</summary>
     internal static class SystemVariables
     {
-        private static readonly System.Collections.Generic.Dictionary<string, object> Settable =
-            new System.Collections.Generic.Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+        // The settable ones: current value and the allowed range.
+        private static readonly System.Collections.Generic.Dictionary<string, (short Value, short Min, short Max)> Settable =
+            new System.Collections.Generic.Dictionary<string, (short, short, short)>(StringComparer.OrdinalIgnoreCase)
             {
-                ["FILEDIA"] = (short)1,
-                ["CMDDIA"] = (short)1,
+                ["FILEDIA"] = (1, 0, 1),
+                ["CMDDIA"] = (1, 0, 1),
+                ["BACKGROUNDPLOT"] = (2, 0, 3),
             };
 
         /// <summary>The profile's roaming folder: Plotters (devices), Plotters/Plot Styles and Support live under it.</summary>
@@ -78,7 +86,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 case "ACADPREFIX": return Path.Combine(RoamingRoot, "Support") + Path.DirectorySeparatorChar;
                 case "DBMOD": return (short)(Core.Application.DocumentManager.MdiActiveDocument?.IsModified == true ? 1 : 0);
             }
-            if (name != null && Settable.TryGetValue(name, out object value)) return value;
+            if (name != null && Settable.TryGetValue(name, out var setting)) return setting.Value;
             throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "Unknown system variable: " + name);
         }
 
@@ -89,7 +97,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 Get(name);
                 throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "System variable is read-only: " + name);
             }
-            Settable[name] = Convert.ToInt16(value);
+            var setting = Settable[name];
+            short number = Convert.ToInt16(value);
+            if (number < setting.Min || number > setting.Max)
+                throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, name + " takes " + setting.Min + " to " + setting.Max);
+            Settable[name] = (number, setting.Min, setting.Max);
         }
     }
 }

@@ -164,6 +164,46 @@ namespace Autodesk.AutoCAD.EditorInput
         public void WriteMessage(string message, params object[] parameter) =>
             Console.Out.Write(string.Format(CultureInfo.CurrentCulture, message, parameter));
 
+        /// <summary>
+        /// Model space is current on the Model tab; the stand-in has no model space inside layout viewports, so on a
+        /// layout there is none to enter.
+        /// </summary>
+        public void SwitchToModelSpace()
+        {
+            if (!Document.Database.TileMode)
+                throw new Runtime.Exception(Runtime.ErrorStatus.NotApplicable, "There is no active model space viewport.");
+        }
+
+        /// <summary>Paper space is current on every layout; the Model tab has none.</summary>
+        public void SwitchToPaperSpace()
+        {
+            if (Document.Database.TileMode)
+                throw new Runtime.Exception(Runtime.ErrorStatus.NotApplicable, "Not allowed on the Model tab.");
+        }
+
+        /// <summary>A copy of what the active model-space viewport shows.</summary>
+        public ViewTableRecord GetCurrentView()
+        {
+            var viewport = (ViewportTableRecord)Document.Database.CurrentViewportTableRecordId.GetObject(OpenMode.ForRead);
+            return new ViewTableRecord
+            {
+                CenterPoint = viewport.CenterPoint, Height = viewport.Height, Width = viewport.Width,
+                Target = viewport.Target, ViewDirection = viewport.ViewDirection, ViewTwist = viewport.ViewTwist,
+            };
+        }
+
+        /// <summary>Makes the active model-space viewport show the view.</summary>
+        public void SetCurrentView(ViewTableRecord value)
+        {
+            var viewport = (ViewportTableRecord)Document.Database.CurrentViewportTableRecordId.GetObject(OpenMode.ForWrite);
+            viewport.CenterPoint = value.CenterPoint;
+            viewport.Height = value.Height;
+            viewport.Width = value.Width;
+            viewport.Target = value.Target;
+            viewport.ViewDirection = value.ViewDirection;
+            viewport.ViewTwist = value.ViewTwist;
+        }
+
         /// <summary>Nothing is drawn: regenerating and updating the screen have nothing to do.</summary>
         public void Regen() { }
 

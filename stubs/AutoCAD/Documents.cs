@@ -109,7 +109,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// <summary>True when the database differs from the file as it was opened (the DBMOD system variable).</summary>
         internal bool IsModified => DrawingState.Of(Database) != savedState;
 
-        public DocumentLock LockDocument() => new DocumentLock(this);
+        public DocumentLock LockDocument() => new DocumentLock();
 
         /// <summary>
         /// Queues text as if typed at the command line: a space or a new line ends each entry (a command name or a
@@ -122,12 +122,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
     }
 
-    /// <summary>A lock on a document's database, taken by code that runs outside a command; Dispose releases it.</summary>
+    /// <summary>
+    /// A lock on a document's database, taken by code that runs outside a command; Dispose releases it. The stand-in
+    /// host runs everything on one thread, so no other code waits on it.
+    /// </summary>
     public sealed class DocumentLock : IDisposable
     {
-        internal DocumentLock(Document document) { Document = document; }
-
-        internal Document Document { get; }
+        internal DocumentLock() { }
 
         public void Dispose() { }
     }

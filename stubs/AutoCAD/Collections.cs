@@ -29,15 +29,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum DxfCode
     {
         Start = 0,
-        Text = 1,
-        XCoordinate = 10,
-        Real = 40,
-        Int16 = 70,
-        Int32 = 90,
-        ExtendedDataAsciiString = 1000,
         Operator = -4,
-        SoftPointerId = 330,
-        HardPointerId = 340,
     }
 
     public partial struct TypedValue
@@ -47,8 +39,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             TypeCode = (short)typeCode;
             Value = value;
         }
-
-        public TypedValue(int typeCode) : this(typeCode, null) { }
 
         public short TypeCode { get; }
         public object Value { get; }

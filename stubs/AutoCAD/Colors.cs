@@ -35,10 +35,6 @@ namespace Autodesk.AutoCAD.Colors
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-        public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-        public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(Red, Green, Blue);
 
         public static Color FromColorIndex(ColorMethod method, short index)
         {
@@ -48,7 +44,7 @@ namespace Autodesk.AutoCAD.Colors
             return new Color(method, index, (byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
         }
 
-        public static Color FromRgb(byte red, byte green, byte blue) =>
+        private static Color FromRgb(byte red, byte green, byte blue) =>
             new Color(ColorMethod.ByColor, EntityColor.LookUpAci(red, green, blue), red, green, blue);
 
         public static Color FromColor(System.Drawing.Color color) => FromRgb(color.R, color.G, color.B);

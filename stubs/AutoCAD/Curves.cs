@@ -68,18 +68,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private double pendingWidth;
 
         [NotSaved]
-        public override Point3d StartPoint
-        {
-            get => GetPoint3dAt(0);
-            set => SetPointAt(0, ToPlane(value));
-        }
+        public override Point3d StartPoint => GetPoint3dAt(0);
 
         [NotSaved]
-        public override Point3d EndPoint
-        {
-            get => GetPoint3dAt(Closed ? 0 : vertices.Count - 1);
-            set => SetPointAt(vertices.Count - 1, ToPlane(value));
-        }
+        public override Point3d EndPoint => GetPoint3dAt(Closed ? 0 : vertices.Count - 1);
 
         public void AddVertexAt(int index, Point2d point, double bulge, double startWidth, double endWidth)
         {
@@ -88,22 +80,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             vertices.Insert(index, new Vertex { Point = point, Bulge = bulge, StartWidth = startWidth, EndWidth = endWidth });
         }
 
-        public void RemoveVertexAt(int index) => vertices.RemoveAt(index);
-
-        public void SetPointAt(int index, Point2d point)
-        {
-            Vertex v = vertices[index];
-            v.Point = point;
-            vertices[index] = v;
-        }
-
         public Point2d GetPoint2dAt(int index) => vertices[index].Point;
         public double GetBulgeAt(int index) => vertices[index].Bulge;
         public Point3d GetPoint3dAt(int index) => ToWorld(vertices[index].Point);
 
         private Matrix3d PlaneToWorld => Matrix3d.PlaneToWorld(Normal);
         private Point3d ToWorld(Point2d p) => new Point3d(p.X, p.Y, Elevation).TransformBy(PlaneToWorld);
-        private Point2d ToPlane(Point3d p) => p.TransformBy(PlaneToWorld.Inverse()).Convert2d();
 
         internal override IEnumerable<Point3d> Outline()
         {
@@ -279,18 +261,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Degree { get; set; } = 3;
 
         [NotSaved]
-        public override Point3d StartPoint
-        {
-            get => controlPoints.Count == 0 ? Point3d.Origin : controlPoints[0];
-            set => controlPoints[0] = value;
-        }
+        public override Point3d StartPoint => controlPoints.Count == 0 ? Point3d.Origin : controlPoints[0];
 
         [NotSaved]
-        public override Point3d EndPoint
-        {
-            get => controlPoints.Count == 0 ? Point3d.Origin : controlPoints[controlPoints.Count - 1];
-            set => controlPoints[controlPoints.Count - 1] = value;
-        }
+        public override Point3d EndPoint => controlPoints.Count == 0 ? Point3d.Origin : controlPoints[controlPoints.Count - 1];
 
         internal override IEnumerable<Point3d> Outline()
         {

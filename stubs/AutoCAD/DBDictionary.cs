@@ -51,8 +51,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             entries.RemoveAll(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
         }
 
-        public string NameAt(ObjectId id) => Live.FirstOrDefault(e => e.Value == id).Key;
-
         internal override IEnumerable<ObjectId> Owned =>
             entries.Select(e => e.Value).Where(id => id.Target != null && id.Target.OwnerId == ObjectId);
 

@@ -57,9 +57,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return obj;
         }
 
-        public DBObject Open(OpenMode mode) => GetObject(mode, false);
-        public DBObject Open(OpenMode mode, bool openErased) => GetObject(mode, openErased);
-
         public int CompareTo(ObjectId other) => HandleValue.CompareTo(other.HandleValue);
         public override bool Equals(object obj) => obj is ObjectId id && id == this;
         public override int GetHashCode() => HandleValue.GetHashCode();
@@ -79,11 +76,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => ObjectId.Handle;
         public ObjectId OwnerId { get; internal set; }
         public bool IsErased { get; internal set; }
-        public bool IsNewObject => ObjectId.IsNull;
         public bool IsWriteEnabled => writeEnabled || ObjectId.IsNull;
-        public bool IsReadEnabled => true;
         public bool IsDisposed { get; private set; }
-        public ObjectId ExtensionDictionary { get; internal set; }
 
         internal void OpenedFor(OpenMode mode)
         {
@@ -101,7 +95,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             writeEnabled = true;
         }
 
-        public void DowngradeOpen() => writeEnabled = false;
         public void Close() => EndOpen();
 
         public void Erase() => Erase(true);
@@ -110,14 +103,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             CheckWrite();
             IsErased = erasing;
-        }
-
-        public void CreateExtensionDictionary()
-        {
-            if (!ExtensionDictionary.IsNull) return;
-            if (Database == null) throw new Runtime.Exception(Runtime.ErrorStatus.NoDatabase);
-            var dictionary = new DBDictionary();
-            ExtensionDictionary = Database.AddObject(dictionary, ObjectId);
         }
 
         protected internal void CheckWrite()

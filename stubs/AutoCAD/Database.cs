@@ -13,23 +13,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum FileOpenMode
     {
         OpenForReadAndReadShare = 1,
-        OpenForReadAndWriteNoShare = 2,
         OpenForReadAndAllShare = 3,
-        OpenTryForReadShare = 4,
     }
 
     public enum DwgVersion
     {
         Current = 0,
-        Newest = 0,
     }
 
     public partial class Database : IDisposable
     {
         private readonly Dictionary<long, DBObject> objects = new Dictionary<long, DBObject>();
         private long nextHandle = 1;
-
-        public Database() : this(true, false) { }
 
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
@@ -106,12 +101,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (objects.ContainsKey(objHandle.Value)) return new ObjectId(this, objHandle.Value);
             throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound, objHandle.ToString());
-        }
-
-        public bool TryGetObjectId(Handle objHandle, out ObjectId id)
-        {
-            id = objects.ContainsKey(objHandle.Value) ? new ObjectId(this, objHandle.Value) : ObjectId.Null;
-            return !id.IsNull;
         }
 
         internal T Get<T>(ObjectId id) where T : DBObject => id.Target as T;
@@ -246,8 +235,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         MicroInches = 8,
         Mils = 9,
         Yards = 10,
-        Angstroms = 11,
-        Nanometers = 12,
         Microns = 13,
         Decimeters = 14,
     }

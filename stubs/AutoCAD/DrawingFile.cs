@@ -6,7 +6,7 @@
 //     "header": { "NextHandle": 42, "Insunits": "Millimeters", "TileMode": true, "BlockTableId": 1, ... },
 //     "objects": [ <object>, ... ] }          the objects the database owns: the tables and the named dictionary
 // and each object is
-//   { "type": "Line", "handle": 17, <its properties by their API names>, "xdict": <object>, "items": [ <object>, ... ] }
+//   { "type": "Line", "handle": 17, <its properties by their API names>, "items": [ <object>, ... ] }
 // where "items" holds the objects it owns: a table its records, a block its entities in drawing order, a
 // dictionary the objects of its entries (the entries themselves are [key, handle] pairs), a block reference its
 // attributes, an old-style polyline its vertices. Points, vectors and scales are [x, y, z] arrays, ids are handles
@@ -70,7 +70,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (ObjectId id in obj.Owned)
                 if (id.Target != null && !id.Target.IsErased) items.Add(WriteTree(id.Target));
             if (items.Count > 0) o["items"] = items;
-            if (obj.ExtensionDictionary.Target is DBObject x && !x.IsErased) o["xdict"] = WriteTree(x);
             return o;
         }
 
@@ -83,7 +82,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var obj = (DBObject)Activator.CreateInstance(type, true);
             db.Register(obj, (long)o["handle"], owner);
             obj.Read(o);
-            if (o["xdict"] is JObject x) obj.ExtensionDictionary = ReadTree(db, x, obj.ObjectId).ObjectId;
             if (o["items"] is JArray items)
                 foreach (JObject item in items) obj.AddOwned(ReadTree(db, item, obj.ObjectId).ObjectId, item);
             return obj;

@@ -11,14 +11,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum FindFileHint
     {
         Default = 0,
-        FontFile = 1,
-        CompiledShapeFile = 2,
-        TrueTypeFontFile = 3,
         EmbeddedImageFile = 4,
-        XRefDrawing = 5,
-        PatternFile = 6,
-        ArxApplication = 7,
-        FontMapFile = 8,
     }
 
     public partial class HostApplicationServices
@@ -67,7 +60,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public int NumNodes => Nodes.Count;
         public XrefGraphNode GetXrefNode(int index) => Nodes[index];
-        public XrefGraphNode HostDrawing => Nodes[0];
         public void Dispose() { }
     }
 
@@ -119,6 +111,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class UnderlayDefinition : DBObject
     {
         public string SourceFileName { get; set; } = "";
-        public string ItemName { get; set; } = "";
     }
 }

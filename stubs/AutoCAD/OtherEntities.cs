@@ -10,17 +10,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum HatchLoopTypes
     {
-        Default = 0,
         External = 1,
         Polyline = 2,
-        Outermost = 16,
-    }
-
-    public enum HatchPatternType
-    {
-        UserDefined = 0,
-        PreDefined = 1,
-        CustomDefined = 2,
     }
 
     public partial class BulgeVertex
@@ -56,17 +47,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<HatchLoop> loops = new List<HatchLoop>();
 
         public string PatternName { get; set; } = "SOLID";
-        public HatchPatternType PatternType { get; set; } = HatchPatternType.PreDefined;
         public double Elevation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public bool IsSolidFill => string.Equals(PatternName, "SOLID", StringComparison.OrdinalIgnoreCase);
         public int NumberOfLoops => loops.Count;
-
-        public void SetHatchPattern(HatchPatternType patternType, string patternName)
-        {
-            PatternType = patternType;
-            PatternName = patternName;
-        }
 
         public void AppendLoop(HatchLoop loop) => loops.Add(loop);
         public HatchLoop GetLoopAt(int loopIndex) => loops[loopIndex];
@@ -142,9 +126,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             corners = new[] { pointer1, pointer2, pointer3, pointer4 };
         }
-
-        public Point3d GetPointAt(short index) => corners[index];
-        public void SetPointAt(short index, Point3d value) => corners[index] = value;
 
         internal override IEnumerable<Point3d> Outline() => corners.ToArray();
         internal override void Transform(Matrix3d m) => corners = corners.Select(c => c.TransformBy(m)).ToArray();

@@ -25,8 +25,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId this[string name] =>
             Find(name)?.ObjectId ?? throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound, name);
 
-        public SymbolTable IncludingErased => this;
-
         internal SymbolTableRecord Find(string name) =>
             Records.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
 
@@ -52,7 +50,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public virtual string Name { get; set; }
         public bool IsDependent => Name != null && Name.IndexOf('|') > 0;
-        public bool IsResolved => true;
     }
 
     public partial class BlockTable : SymbolTable { }
@@ -83,7 +80,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsDynamicBlock { get; set; }
         public bool IsLayout => Name != null && Name.StartsWith(PaperSpace, StringComparison.OrdinalIgnoreCase) ||
             string.Equals(Name, ModelSpace, StringComparison.OrdinalIgnoreCase);
-        public bool IsAnonymous => Name != null && Name.StartsWith("*") && !IsLayout;
 
         public ObjectId AppendEntity(Entity entity)
         {
@@ -120,7 +116,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string FileName { get; set; } = "";
         public string BigFontFileName { get; set; } = "";
         public FontDescriptor Font { get; set; } = new FontDescriptor("", false, false, 0, 0);
-        public double TextSize { get; set; }
     }
 
     public partial class LinetypeTableRecord : SymbolTableRecord { }

@@ -117,7 +117,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class AttributeDefinition : DBText
     {
         public string Tag { get; set; } = "";
-        public string Prompt { get; set; } = "";
         public bool Invisible { get; set; }
         /// <summary>A constant attribute shows its text in every reference and gets no attribute there.</summary>
         public bool Constant { get; set; }

@@ -17,7 +17,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal Database Database { get; }
         public Transaction TopTransaction => stack.Count == 0 ? null : stack[stack.Count - 1];
-        public int NumberOfActiveTransactions => stack.Count;
 
         public Transaction StartTransaction()
         {
@@ -32,17 +31,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             stack.Add(t);
             return t;
         }
-
-        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
-
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
-        {
-            Transaction top = TopTransaction ?? throw new Runtime.Exception(Runtime.ErrorStatus.NoActiveTransactions);
-            return top.GetObject(id, mode, openErased);
-        }
-
-        public void AddNewlyCreatedDBObject(DBObject obj, bool add) =>
-            (TopTransaction ?? throw new Runtime.Exception(Runtime.ErrorStatus.NoActiveTransactions)).AddNewlyCreatedDBObject(obj, add);
 
         internal void End(Transaction t, bool commit)
         {

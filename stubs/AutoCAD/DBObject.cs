@@ -77,7 +77,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId OwnerId { get; internal set; }
         public bool IsErased { get; internal set; }
         public bool IsWriteEnabled => writeEnabled || ObjectId.IsNull;
-        public bool IsDisposed { get; private set; }
 
         internal void OpenedFor(OpenMode mode)
         {
@@ -97,12 +96,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Close() => EndOpen();
 
-        public void Erase() => Erase(true);
-
-        public virtual void Erase(bool erasing)
+        public void Erase()
         {
             CheckWrite();
-            IsErased = erasing;
+            IsErased = true;
         }
 
         protected internal void CheckWrite()
@@ -110,10 +107,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!IsWriteEnabled) throw new Runtime.Exception(Runtime.ErrorStatus.NotOpenForWrite);
         }
 
+        /// <summary>Closes an object opened outside a transaction; one opened in a transaction stays open until
+        /// the transaction ends.</summary>
         public void Dispose()
         {
-            if (!ObjectId.IsNull) EndOpen();
-            else IsDisposed = true;
+            if (Database != null && Database.TransactionManager.TopTransaction == null) EndOpen();
         }
 
         /// <summary>For an object outside any database (a copy, an exploded part): the database its ids point into.</summary>

@@ -5,7 +5,6 @@ namespace Autodesk.AutoCAD.Runtime
     public enum ErrorStatus
     {
         OK = 0,
-        NotImplementedYet,
         InvalidInput,
         KeyNotFound,
         DuplicateKey,
@@ -14,14 +13,11 @@ namespace Autodesk.AutoCAD.Runtime
         NotOpenForWrite,
         NoDatabase,
         FileNotFound,
-        FilerError,
         InvalidDwgVersion,
         DwgNeedsRecovery,
-        FileAccessErr,
         WrongObjectType,
         InvalidExtents,
         NotApplicable,
-        NoActiveTransactions,
     }
 
     public partial class Exception : System.Exception

@@ -57,9 +57,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return obj;
         }
 
-        public DBObject Open(OpenMode mode) => GetObject(mode, false);
-        public DBObject Open(OpenMode mode, bool openErased) => GetObject(mode, openErased);
-
         public int CompareTo(ObjectId other) => HandleValue.CompareTo(other.HandleValue);
         public override bool Equals(object obj) => obj is ObjectId id && id == this;
         public override int GetHashCode() => HandleValue.GetHashCode();
@@ -79,11 +76,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => ObjectId.Handle;
         public ObjectId OwnerId { get; internal set; }
         public bool IsErased { get; internal set; }
-        public bool IsNewObject => ObjectId.IsNull;
         public bool IsWriteEnabled => writeEnabled || ObjectId.IsNull;
-        public bool IsReadEnabled => true;
-        public bool IsDisposed { get; private set; }
-        public ObjectId ExtensionDictionary { get; internal set; }
 
         internal void OpenedFor(OpenMode mode)
         {
@@ -101,23 +94,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             writeEnabled = true;
         }
 
-        public void DowngradeOpen() => writeEnabled = false;
         public void Close() => EndOpen();
 
-        public void Erase() => Erase(true);
-
-        public virtual void Erase(bool erasing)
+        public void Erase()
         {
             CheckWrite();
-            IsErased = erasing;
-        }
-
-        public void CreateExtensionDictionary()
-        {
-            if (!ExtensionDictionary.IsNull) return;
-            if (Database == null) throw new Runtime.Exception(Runtime.ErrorStatus.NoDatabase);
-            var dictionary = new DBDictionary();
-            ExtensionDictionary = Database.AddObject(dictionary, ObjectId);
+            IsErased = true;
         }
 
         protected internal void CheckWrite()
@@ -125,10 +107,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!IsWriteEnabled) throw new Runtime.Exception(Runtime.ErrorStatus.NotOpenForWrite);
         }
 
+        /// <summary>Closes an object opened outside a transaction; one opened in a transaction stays open until
+        /// the transaction ends.</summary>
         public void Dispose()
         {
-            if (!ObjectId.IsNull) EndOpen();
-            else IsDisposed = true;
+            if (Database != null && Database.TransactionManager.TopTransaction == null) EndOpen();
         }
 
         /// <summary>For an object outside any database (a copy, an exploded part): the database its ids point into.</summary>

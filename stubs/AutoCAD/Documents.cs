@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -50,7 +49,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             string path = Path.GetFullPath(fileName);
             if (documents.Any(d => string.Equals(d.Name, path, StringComparison.OrdinalIgnoreCase)))
-                throw new Runtime.Exception(Runtime.ErrorStatus.FileAccessErr, "The drawing is already open: " + path);
+                throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "The drawing is already open: " + path);
             var database = new Database(false, true);
             database.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, true, null);
             var document = new Document(database, path, forReadOnly);
@@ -133,22 +132,18 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public void Dispose() { }
     }
 
-    /// <summary>The whole content of a database as text, to tell whether it changed since it was read or saved.</summary>
+    /// <summary>The whole content of a database as its drawing file would hold it, to tell whether it changed.</summary>
     internal static class DrawingState
     {
         public static string Of(Database database)
         {
-            var text = new StringBuilder(database.WriteHeader().ToString());
-            foreach (ObjectId id in database.TopLevelIds) Append(text, id.Target);
-            return text.ToString();
-        }
-
-        private static void Append(StringBuilder text, DBObject obj)
-        {
-            if (obj == null) return;
-            text.Append(DrawingFile.Snapshot(obj).ToString(Newtonsoft.Json.Formatting.None));
-            foreach (ObjectId id in obj.Owned) Append(text, id.Target);
-            Append(text, obj.ExtensionDictionary.Target);
+            string path = Path.Combine(Path.GetTempPath(), "standin-state-" + Guid.NewGuid().ToString("N") + ".dwg");
+            try
+            {
+                DrawingFile.Save(database, path);
+                return File.ReadAllText(path);
+            }
+            finally { File.Delete(path); }
         }
     }
 }

@@ -256,7 +256,8 @@ namespace Autodesk.AutoCAD.EditorInput
         private List<Entity> Pick(string answer)
         {
             var space = Document.Database.CurrentSpaceId.GetObject(OpenMode.ForRead) as BlockTableRecord;
-            List<Entity> entities = space == null ? new List<Entity>() : space.Live.ToList();
+            List<Entity> entities = space == null ? new List<Entity>()
+                : space.Cast<ObjectId>().Select(id => (Entity)id.GetObject(OpenMode.ForRead)).ToList();
             if (string.Equals(answer, "ALL", StringComparison.OrdinalIgnoreCase)) return entities;
             string[] parts = answer.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 2 && TryParsePoint(parts[0], out Point3d a) && TryParsePoint(parts[1], out Point3d b))

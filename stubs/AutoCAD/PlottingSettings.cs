@@ -205,8 +205,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     db.TileMode = true;
                     return;
                 }
-                var block = (BlockTableRecord)layout.BlockTableRecordId.GetObject(OpenMode.ForRead);
-                var current = db.Blocks.Find(BlockTableRecord.PaperSpace) as BlockTableRecord;
+                var block = (BlockTableRecord)layout.BlockTableRecordId.GetObject(OpenMode.ForWrite);
+                var blocks = (BlockTable)db.BlockTableId.GetObject(OpenMode.ForRead);
+                var current = blocks.Has(BlockTableRecord.PaperSpace)
+                    ? (BlockTableRecord)blocks[BlockTableRecord.PaperSpace].GetObject(OpenMode.ForWrite) : null;
                 if (current != null && current != block)
                 {
                     current.Name = block.Name;

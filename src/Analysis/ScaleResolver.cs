@@ -561,6 +561,10 @@ namespace Analysis
         /// Fläche aus Breite und Höhe.
         /// </summary>
         public double Area() => Width * Height;
+        /// <summary>
+        /// Länge der Diagonale der Ausdehnung.
+        /// </summary>
+        public double GetDiagonalLength() => Extents.MinPoint.DistanceTo(Extents.MaxPoint);
 
         public List<string> Warnings = new List<string>();
     }

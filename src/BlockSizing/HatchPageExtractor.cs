@@ -112,8 +112,8 @@ namespace BlockSizing
                     if (candidate.VertexCount >= 32 && candidate.CornerMask == 15
                         && candidate.MaxX - candidate.MinX > (candidate.Bounds.MaxPoint.X - candidate.Bounds.MinPoint.X) * 0.4
                         && candidate.MaxY - candidate.MinY > (candidate.Bounds.MaxPoint.Y - candidate.Bounds.MinPoint.Y) * 0.4) continue;
-                    // Corners count only when they share the candidate's a and dkk values. When
-                    // dkl is positive, dkj must match as well.
+                    // Corners count only when they share the candidate's EntityId and LayoutName. When
+                    // Depth is positive, BlockId must match as well.
                     if (other.EntityId != candidate.Entity.EntityId || other.LayoutName != candidate.Entity.LayoutName) continue;
                     if (candidate.Entity.Depth > 0 && other.BlockId != candidate.Entity.BlockId) continue;
                     Point3d min = candidate.Bounds.MinPoint, max = candidate.Bounds.MaxPoint;
@@ -146,7 +146,7 @@ namespace BlockSizing
                 // and rotation 0.
                 SheetSize? size = ScaleResolver.MatchSheetSize(boxWidth * unitScale, boxHeight * unitScale, options);
                 // Only paper-kind sheets that are unprinted, error-free, not excluded and matching
-                // on a and dkk are removed, and only when they lie strictly inside the box. Edges
+                // on EntityId and LayoutName are removed, and only when they lie strictly inside the box. Edges
                 // that touch are kept.
                 removed += sheets.RemoveAll(sheet => sheet.Layout == EntityKind.Paper && !sheet.IsPrinted && !sheet.HasError && !sheet.IsExcluded
                     && sheet.SheetId == candidate.Entity.EntityId && sheet.LayoutName == candidate.Entity.LayoutName

@@ -51,8 +51,8 @@ namespace BlockSizing
                         {
                             continue;
                         }
-                        // When dkm is false, the extents are moved by dki here. MeasureCorners
-                        // always applies dki, whatever the value of dkm.
+                        // When IsIdentityTransform is false, the extents are moved by Transform here. MeasureCorners
+                        // always applies Transform, whatever the value of IsIdentityTransform.
                         if (!entry.IsIdentityTransform)
                         {
                             sheetExtents.TransformBy(entry.Transform);

@@ -88,7 +88,7 @@ namespace BlockSizing
                     if (!hasExtents && isFrame && allowChildExtents && TryGetChildExtents(tr, blockRef, occurrence.Transform, out var childExtents, out var childCount)) { extents = childExtents; hasExtents = childCount >= 2; usedChildExtents = hasExtents; }
                     if (hasExtents)
                     {
-                        // occurrence.dki is applied only when dkm is false. This assumes that in
+                        // occurrence.Transform is applied only when IsIdentityTransform is false. This assumes that in
                         // the other case the extents are already in the target space, so applying
                         // it twice would shift the sheet.
                         if (!occurrence.IsIdentityTransform) extents.TransformBy(occurrence.Transform);
@@ -178,7 +178,7 @@ namespace BlockSizing
                     // Names matching the allowed-sheet list are dropped unless they carry a sheet
                     // keyword, are large sheets or are layer frames.
                     if (ScaleResolver.AnyPatternMatches(blockName, options.AllowedSheetNames) && !keywordName && !isLargeSheet && !layerFrame) continue;
-                    // The reported ScaleFactor is the paper short side (dgq), not the scale (dgr),
+                    // The reported ScaleFactor is the paper short side (Width), not the scale (Multiplier),
                     // and Rotation takes the paper long side. When nothing matched, both are 0 and
                     // the paper size is the empty-name fallback.
                     results.Add(new SheetInfo { Title = blockRef.Layer, Width = width, Height = height, Extents = extents, PaperSize = size?.Name ?? LazyStrings.GetString42(), ScaleFactor = size?.Width ?? 0d, Rotation = size?.Length ?? 0d, ViewportId = occurrence.BlockId, SheetId = occurrence.EntityId, LayoutName = occurrence.LayoutName, Layout = EntityKind.A, Weight = blockRef.Rotation, Label = blockName, IsSelected = usedFrame, IsPrinted = hasTitleBlock, IsDuplicate = usedChildExtents });

@@ -366,9 +366,9 @@ namespace App.BatchPrint
                     };
                     progressForm.ApplyProgress(names);
                     progressAction?.Invoke(names);
-                    // AssignGroupNames returns a new list, and refined labels are then assigned to
+                    // FilterCandidates returns a new list, and refined labels are then assigned to
                     // that list, not to the one labelled earlier.
-                    sheets = EntityGrouper.AssignGroupNames(sheets);
+                    sheets = EntityGrouper.FilterCandidates(sheets);
                     LabelAssigner.AssignRefinedLabels(database, sheets, options.PreferLandscape);
 
                     // ExcludedNames is replaced at the start of every run, so messages from an

@@ -579,9 +579,9 @@ namespace App.BatchPrint
                         loaded.taskSheet = previous.taskSheet;
                         loaded.taskSheet.Selected = previous.taskSheet.Selected;
                         loaded.taskSheet.Printer = previous.taskSheet.Printer;
-                        loaded.layout.dhh = previous.layout.dhh;
-                        loaded.taskSheet.OutputOverride = previous.layout.dhh;
-                        loaded.layout.E = previous.layout.E;
+                        loaded.layout.SizingOverride = previous.layout.SizingOverride;
+                        loaded.taskSheet.OutputOverride = previous.layout.SizingOverride;
+                        loaded.layout.Category = previous.layout.Category;
                     }
 
                     // The old sheets for this path are removed before the new ones are added, so

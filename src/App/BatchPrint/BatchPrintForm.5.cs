@@ -312,7 +312,7 @@ namespace App.BatchPrint
 
 					foreach (SheetEntry sheet in FramesFor(path))
 					{
-						var extents = sheet.layout.dhb;
+						var extents = sheet.layout.Extents;
 						Matrix3d transform;
 						TryGetOrientedExtents(sheet.layout, out extents, out transform);
 						// The stroke scales with the shorter side of the frame. For example, a 420

@@ -171,14 +171,14 @@ namespace App.BatchPrint
             foreach (var entry in entries)
             {
                 if (!devices.Contains(ResolvePrinterName(entry, printer), StringComparer.OrdinalIgnoreCase))
-                    throw new InvalidOperationException(LazyStrings.LookupString913() + entry.layout.f + LazyStrings.LookupString914() + ResolvePrinterName(entry, printer));
+                    throw new InvalidOperationException(LazyStrings.LookupString913() + entry.layout.Status + LazyStrings.LookupString914() + ResolvePrinterName(entry, printer));
             }
             // A layout's plot style is checked only when it contains the filter text. Layouts with
             // an empty or non-matching style pass without a check.
-            foreach (var entry in entries.Where(entry => ContainsFilterText(entry.layout.E)))
+            foreach (var entry in entries.Where(entry => ContainsFilterText(entry.layout.Category)))
             {
-                if (!styles.Contains(entry.layout.E, StringComparer.OrdinalIgnoreCase))
-                    throw new InvalidOperationException(LazyStrings.LookupString913() + entry.layout.f + LazyStrings.LookupString915() + entry.layout.E);
+                if (!styles.Contains(entry.layout.Category, StringComparer.OrdinalIgnoreCase))
+                    throw new InvalidOperationException(LazyStrings.LookupString913() + entry.layout.Status + LazyStrings.LookupString915() + entry.layout.Category);
             }
             // All scheme issues are joined into one exception message, so the user sees every
             // problem at once rather than only the first.
@@ -414,7 +414,7 @@ namespace App.BatchPrint
             // layout.
             if (MessageBox.Show(
                     this,
-                    LazyStrings.LookupString927() + statusText + LazyStrings.LookupString928() + string.Join(LazyStrings.GetString27(), selected.Select(entry => entry.layout.f)),
+                    LazyStrings.LookupString927() + statusText + LazyStrings.LookupString928() + string.Join(LazyStrings.GetString27(), selected.Select(entry => entry.layout.Status)),
                     LazyStrings.LookupString929() + selected.Count.ToString() + LazyStrings.LookupString930(),
                     MessageBoxButtons.OKCancel,
                     MessageBoxIcon.Asterisk) != DialogResult.OK)
@@ -496,8 +496,8 @@ namespace App.BatchPrint
                         {
                             index.ToString(),
                             entry.drawing.taskSource.DisplayName,
-                            entry.layout.f,
-                            entry.layout.G,
+                            entry.layout.Status,
+                            entry.layout.StatusText,
                             resolved.FormatSize(),
                             resolved.ScaleLabel(),
                             entry.taskSheet.Reviewed ? LazyStrings.LookupString940() : LazyStrings.LookupString939(),

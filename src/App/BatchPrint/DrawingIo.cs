@@ -63,7 +63,7 @@ namespace App.BatchPrint
                         db.ReadDwgFile(file,FileOpenMode.OpenForReadAndAllShare,true,null);
                         var options=new SizingOptions{RotationMode=Analysis.FilterMode.Model,UseScaleCache=true,EnableLogging=false};
                         List<SheetInfo> sheets=EntityGrouper.AnalyzeDatabase(db,options);
-                        sheets=EntityGrouper.MergeOverlapping(sheets);
+                        sheets=EntityGrouper.FilterCandidates(sheets);
                         summary.ProcessedCount++;
                         // A file that opens but has no sheets counts as processed and also as
                         // empty.

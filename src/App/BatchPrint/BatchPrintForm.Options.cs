@@ -627,7 +627,7 @@ namespace App.BatchPrint
                 ForceOrientation = CenterPlotCheck.Checked,
                 SkipHidden = BottomToTopCheck.Checked,
                 EnableLogging = ExcludeEmptyCheck is not null && ExcludeEmptyCheck.Checked,
-                IncludeInnerBlocks = arr is null || arr.Checked,
+                EnableSheetMatching = arr is null || arr.Checked,
                 UseLayerFilter = DropInnerCheck is null || DropInnerCheck.Checked,
                 ScaleToFit = DeepSearchCheck is null || DeepSearchCheck.Checked,
                 ValidateNames = BackupAlgorithmCheck is null || BackupAlgorithmCheck.Checked,

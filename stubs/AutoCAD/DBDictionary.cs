@@ -51,8 +51,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             entries.RemoveAll(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
         }
 
-        public string NameAt(ObjectId id) => Live.FirstOrDefault(e => e.Value == id).Key;
-
         internal override IEnumerable<ObjectId> Owned =>
             entries.Select(e => e.Value).Where(id => id.Target != null && id.Target.OwnerId == ObjectId);
 
@@ -60,13 +58,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var map = new JArray();
             foreach (DBDictionaryEntry e in entries) map.Add(new JArray(e.Key, e.Value.HandleValue));
-            o["entries"] = map;
+            o["Entries"] = map;
         }
 
         internal override void Read(JObject o)
         {
             entries.Clear();
-            foreach (JArray e in (JArray)o["entries"])
+            foreach (JArray e in (JArray)o["Entries"])
                 entries.Add(new DBDictionaryEntry((string)e[0], new ObjectId(Database, (long)e[1])));
         }
 

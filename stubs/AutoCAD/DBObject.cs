@@ -57,9 +57,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return obj;
         }
 
-        public DBObject Open(OpenMode mode) => GetObject(mode, false);
-        public DBObject Open(OpenMode mode, bool openErased) => GetObject(mode, openErased);
-
         public int CompareTo(ObjectId other) => HandleValue.CompareTo(other.HandleValue);
         public override bool Equals(object obj) => obj is ObjectId id && id == this;
         public override int GetHashCode() => HandleValue.GetHashCode();
@@ -79,18 +76,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => ObjectId.Handle;
         public ObjectId OwnerId { get; internal set; }
         public bool IsErased { get; internal set; }
-        public bool IsNewObject => ObjectId.IsNull;
         public bool IsWriteEnabled => writeEnabled || ObjectId.IsNull;
-        public bool IsReadEnabled => true;
-        public bool IsDisposed { get; private set; }
-        public ObjectId ExtensionDictionary { get; internal set; }
 
         internal void OpenedFor(OpenMode mode)
         {
             if (mode == OpenMode.ForWrite) writeEnabled = true;
         }
 
-        internal void Closed()
+        internal void EndOpen()
         {
             writeEnabled = false;
         }
@@ -101,23 +94,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             writeEnabled = true;
         }
 
-        public void DowngradeOpen() => writeEnabled = false;
-        public void Close() => Closed();
+        public void Close() => EndOpen();
 
-        public void Erase() => Erase(true);
-
-        public virtual void Erase(bool erasing)
+        public void Erase()
         {
             CheckWrite();
-            IsErased = erasing;
-        }
-
-        public void CreateExtensionDictionary()
-        {
-            if (!ExtensionDictionary.IsNull) return;
-            if (Database == null) throw new Runtime.Exception(Runtime.ErrorStatus.NoDatabase);
-            var dictionary = new DBDictionary();
-            ExtensionDictionary = Database.AddObject(dictionary, ObjectId);
+            IsErased = true;
         }
 
         protected internal void CheckWrite()
@@ -125,17 +107,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!IsWriteEnabled) throw new Runtime.Exception(Runtime.ErrorStatus.NotOpenForWrite);
         }
 
+        /// <summary>Closes an object opened outside a transaction; one opened in a transaction stays open until
+        /// the transaction ends.</summary>
         public void Dispose()
         {
-            if (!ObjectId.IsNull) Closed();
-            else IsDisposed = true;
+            if (Database != null && Database.TransactionManager.TopTransaction == null) EndOpen();
         }
 
-        /// <summary>Writes the object's own properties, for the drawing file and for undo on abort.</summary>
-        internal virtual void Write(JObject o) { }
+        /// <summary>For an object outside any database (a copy, an exploded part): the database its ids point into.</summary>
+        internal Database Source { get; set; }
+
+        internal Database IdBase => Database ?? Source;
+
+        /// <summary>Writes the object's own state, for the drawing file and for undo on abort: every public
+        /// property that can be read and set, and what a kind adds in its override.</summary>
+        internal virtual void Write(JObject o) => DrawingFile.WriteProperties(this, o);
 
         /// <summary>Reads back what <see cref="Write"/> wrote.</summary>
-        internal virtual void Read(JObject o) { }
+        internal virtual void Read(JObject o) => DrawingFile.ReadProperties(this, o);
 
         /// <summary>The objects this one owns and writes nested inside it in the drawing file.</summary>
         internal virtual IEnumerable<ObjectId> Owned => Enumerable.Empty<ObjectId>();

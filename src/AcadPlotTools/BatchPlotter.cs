@@ -131,7 +131,7 @@ namespace AcadPlotTools {
                     // nor rotated.
                     validator.SetPlotOrigin(settings, new Point2d(0, 0));
                     validator.SetPlotCentered(settings, false);
-                    validator.SetPlotRotation(settings, PlotRotation.Degrees000);
+                    validator.SetPlotRotation(settings, Autodesk.AutoCAD.DatabaseServices.PlotRotation.Degrees000);
                     ApplyOutputOptions(settings, validator);
                     string sheetStyle = string.IsNullOrEmpty(styleSheet) ? _plotStyleFile : styleSheet;
                     if (!string.IsNullOrEmpty(sheetStyle)) {
@@ -335,7 +335,7 @@ namespace AcadPlotTools {
                     // not. A square counts as landscape on both sides.
                     bool windowLandscape = extents.MaxPoint.X - extents.MinPoint.X >= extents.MaxPoint.Y - extents.MinPoint.Y;
                     validator.SetPlotRotation(settings,
-                        paperLandscape == windowLandscape ? PlotRotation.Degrees000 : PlotRotation.Degrees090);
+                        paperLandscape == windowLandscape ? Autodesk.AutoCAD.DatabaseServices.PlotRotation.Degrees000 : Autodesk.AutoCAD.DatabaseServices.PlotRotation.Degrees090);
                 }
                 catch { }
             }
@@ -352,8 +352,8 @@ namespace AcadPlotTools {
                 if (fitToPaper && paperMatched && _outputOptions.PdfPageSize == PdfPageSizeMode.Auto &&
                     paperWidth > 0 && paperHeight > 0) {
                     Point2d paper = settings.PlotPaperSize;
-                    bool rotated = settings.PlotRotation == PlotRotation.Degrees090 ||
-                                   settings.PlotRotation == PlotRotation.Degrees270;
+                    bool rotated = settings.PlotRotation == Autodesk.AutoCAD.DatabaseServices.PlotRotation.Degrees090 ||
+                                   settings.PlotRotation == Autodesk.AutoCAD.DatabaseServices.PlotRotation.Degrees270;
                     // On a 90 or 270 degree rotation the printable width and height of the paper
                     // trade places.
                     double sheetWidth = rotated ? paper.Y : paper.X;
@@ -505,7 +505,7 @@ namespace AcadPlotTools {
                 bool paperLandscape = paper.X >= paper.Y;
                 bool landscape = _outputOptions.LandscapeOrientation;
                 validator.SetPlotRotation(settings,
-                    paperLandscape == landscape ? PlotRotation.Degrees000 : PlotRotation.Degrees090);
+                    paperLandscape == landscape ? Autodesk.AutoCAD.DatabaseServices.PlotRotation.Degrees000 : Autodesk.AutoCAD.DatabaseServices.PlotRotation.Degrees090);
             }
             catch { }
         }

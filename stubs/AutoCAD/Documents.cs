@@ -45,14 +45,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// <summary>Runs the callback at once: commands of the stand-in host already run in the command context.</summary>
         public Task ExecuteInCommandContextAsync(Func<object, Task> callback, object data) => callback(data);
 
-        internal Document OpenFile(string fileName, bool forReadOnly)
+        internal Document OpenFile(string fileName)
         {
             string path = Path.GetFullPath(fileName);
             if (documents.Any(d => string.Equals(d.Name, path, StringComparison.OrdinalIgnoreCase)))
                 throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "The drawing is already open: " + path);
             var database = new Database(false, true);
             database.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, true, null);
-            var document = new Document(database, path, forReadOnly);
+            var document = new Document(database, path);
             documents.Add(document);
             MdiActiveDocument = document;
             return document;
@@ -72,9 +72,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public static class DocumentCollectionExtension
     {
-        /// <summary>Opens a drawing file and makes it the active document.</summary>
+        /// <summary>
+        /// Opens a drawing file and makes it the active document. Read-only changes nothing here: the stand-in saves
+        /// no document (only databases, through SaveAs).
+        /// </summary>
         public static Document Open(this DocumentCollection documents, string fileName, bool forReadOnly) =>
-            documents.OpenFile(fileName, forReadOnly);
+            documents.OpenFile(fileName);
     }
 
     public static class DocumentExtension
@@ -88,11 +91,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         private readonly string savedState;
 
-        internal Document(Database database, string name, bool readOnly)
+        internal Document(Database database, string name)
         {
             Database = database;
             Name = name;
-            IsReadOnly = readOnly;
             Editor = new Editor(this);
             savedState = DrawingState.Of(database);
         }
@@ -102,8 +104,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         /// <summary>The full path of the drawing file.</summary>
         public string Name { get; }
-
-        public bool IsReadOnly { get; }
 
         /// <summary>True when the database differs from the file as it was opened (the DBMOD system variable).</summary>
         internal bool IsModified => DrawingState.Of(Database) != savedState;

@@ -2,7 +2,6 @@
 // messages go to standard output, and each prompt is answered by the next typed input line (an empty line or the
 // end of input cancels). Selections are computed from the document's database. It is not the host's code.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -45,8 +44,8 @@ namespace Autodesk.AutoCAD.EditorInput
             BasePoint = basePoint;
         }
 
-        public string Message { get; set; }
-        public Point3d BasePoint { get; set; }
+        public string Message { get; }
+        public Point3d BasePoint { get; }
     }
 
     public sealed class PromptSelectionOptions
@@ -109,22 +108,14 @@ namespace Autodesk.AutoCAD.EditorInput
             DxfNames.TryGetValue(entity.GetType().Name, out string name) ? name : entity.GetType().Name.ToUpperInvariant();
     }
 
-    public sealed class SelectedObject
-    {
-        internal SelectedObject(ObjectId id) { ObjectId = id; }
-        public ObjectId ObjectId { get; }
-    }
-
     /// <summary>The entities a selection prompt picked, in the order picked.</summary>
-    public sealed class SelectionSet : IEnumerable
+    public sealed class SelectionSet
     {
         private readonly ObjectId[] ids;
 
         internal SelectionSet(ObjectId[] ids) { this.ids = ids; }
 
-        public int Count => ids.Length;
         public ObjectId[] GetObjectIds() => (ObjectId[])ids.Clone();
-        public IEnumerator GetEnumerator() => ids.Select(id => new SelectedObject(id)).GetEnumerator();
     }
 
     /// <summary>A document's command line.</summary>
@@ -154,15 +145,12 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        public Document Document { get; }
+        internal Document Document { get; }
 
         /// <summary>The user coordinate system: prompts return points in it.</summary>
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
 
         public void WriteMessage(string message) => Console.Out.Write(message);
-
-        public void WriteMessage(string message, params object[] parameter) =>
-            Console.Out.Write(string.Format(CultureInfo.CurrentCulture, message, parameter));
 
         /// <summary>
         /// Model space is current on the Model tab; the stand-in has no model space inside layout viewports, so on a
@@ -246,7 +234,7 @@ namespace Autodesk.AutoCAD.EditorInput
                     continue;
                 }
                 ObjectId[] ids = picked.Where(e => filter == null || filter.Accepts(e)).Select(e => e.ObjectId).Distinct().ToArray();
-                WriteMessage("\n{0} found", ids.Length);
+                WriteMessage("\n" + ids.Length + " found\n");
                 if (ids.Length == 0) return new PromptSelectionResult(PromptStatus.Cancel, null);
                 return new PromptSelectionResult(PromptStatus.OK, new SelectionSet(ids));
             }

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using AcadPlotTools;
 using CadBatchPrint.Core;
 using Xunit;
 using LicenseService = AcadPlotTools.LicenseService;

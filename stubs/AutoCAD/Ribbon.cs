@@ -62,13 +62,19 @@ namespace Autodesk.Windows
         public bool ShowText { get; set; }
         public bool ShowImage { get; set; }
         public RibbonItemSize Size { get; set; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+
+        // WPF values are kept in fields of type object, so that loading the class does not need WPF (Mono has none).
+        private object image, largeImage;
+
+        public ImageSource Image { get => (ImageSource)image; set => image = value; }
+        public ImageSource LargeImage { get => (ImageSource)largeImage; set => largeImage = value; }
     }
 
     public class RibbonButton : RibbonItem
     {
-        public Orientation Orientation { get; set; }
+        private object orientation;
+
+        public Orientation Orientation { get => (Orientation)(orientation ?? default(Orientation)); set => orientation = value; }
         public ICommand CommandHandler { get; set; }
         public object CommandParameter { get; set; }
     }

@@ -54,9 +54,15 @@ namespace StandInHost
                 catch (System.Exception ex) { Report("Initialize of " + type.FullName + " failed", ex); }
             }
             var commands = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
-            foreach (MethodInfo method in types.SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)))
-                foreach (CommandMethodAttribute command in method.GetCustomAttributes<CommandMethodAttribute>())
-                    commands[command.GlobalName] = method;
+            foreach (Type type in types)
+                foreach (MethodInfo method in type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static))
+                {
+                    CommandMethodAttribute[] names;
+                    // A method whose signature names an assembly missing here (WPF) cannot be inspected, nor run.
+                    try { names = method.GetCustomAttributes<CommandMethodAttribute>().ToArray(); }
+                    catch (FileNotFoundException) { continue; }
+                    foreach (CommandMethodAttribute command in names) commands[command.GlobalName] = method;
+                }
 
             Document first = null;
             foreach (string drawing in drawings)

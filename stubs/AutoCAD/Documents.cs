@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -46,14 +45,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// <summary>Runs the callback at once: commands of the stand-in host already run in the command context.</summary>
         public Task ExecuteInCommandContextAsync(Func<object, Task> callback, object data) => callback(data);
 
-        internal Document OpenFile(string fileName, bool forReadOnly)
+        internal Document OpenFile(string fileName)
         {
             string path = Path.GetFullPath(fileName);
             if (documents.Any(d => string.Equals(d.Name, path, StringComparison.OrdinalIgnoreCase)))
-                throw new Runtime.Exception(Runtime.ErrorStatus.FileAccessErr, "The drawing is already open: " + path);
+                throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "The drawing is already open: " + path);
             var database = new Database(false, true);
             database.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, true, null);
-            var document = new Document(database, path, forReadOnly);
+            var document = new Document(database, path);
             documents.Add(document);
             MdiActiveDocument = document;
             return document;
@@ -73,9 +72,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public static class DocumentCollectionExtension
     {
-        /// <summary>Opens a drawing file and makes it the active document.</summary>
+        /// <summary>
+        /// Opens a drawing file and makes it the active document. Read-only changes nothing here: the stand-in saves
+        /// no document (only databases, through SaveAs).
+        /// </summary>
         public static Document Open(this DocumentCollection documents, string fileName, bool forReadOnly) =>
-            documents.OpenFile(fileName, forReadOnly);
+            documents.OpenFile(fileName);
     }
 
     public static class DocumentExtension
@@ -89,11 +91,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         private readonly string savedState;
 
-        internal Document(Database database, string name, bool readOnly)
+        internal Document(Database database, string name)
         {
             Database = database;
             Name = name;
-            IsReadOnly = readOnly;
             Editor = new Editor(this);
             savedState = DrawingState.Of(database);
         }
@@ -104,12 +105,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// <summary>The full path of the drawing file.</summary>
         public string Name { get; }
 
-        public bool IsReadOnly { get; }
-
         /// <summary>True when the database differs from the file as it was opened (the DBMOD system variable).</summary>
         internal bool IsModified => DrawingState.Of(Database) != savedState;
 
-        public DocumentLock LockDocument() => new DocumentLock(this);
+        public DocumentLock LockDocument() => new DocumentLock();
 
         /// <summary>
         /// Queues text as if typed at the command line: a space or a new line ends each entry (a command name or a
@@ -122,32 +121,29 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
     }
 
-    /// <summary>A lock on a document's database, taken by code that runs outside a command; Dispose releases it.</summary>
+    /// <summary>
+    /// A lock on a document's database, taken by code that runs outside a command; Dispose releases it. The stand-in
+    /// host runs everything on one thread, so no other code waits on it.
+    /// </summary>
     public sealed class DocumentLock : IDisposable
     {
-        internal DocumentLock(Document document) { Document = document; }
-
-        internal Document Document { get; }
+        internal DocumentLock() { }
 
         public void Dispose() { }
     }
 
-    /// <summary>The whole content of a database as text, to tell whether it changed since it was read or saved.</summary>
+    /// <summary>The whole content of a database as its drawing file would hold it, to tell whether it changed.</summary>
     internal static class DrawingState
     {
         public static string Of(Database database)
         {
-            var text = new StringBuilder(database.WriteHeader().ToString());
-            foreach (ObjectId id in database.TopLevelIds) Append(text, id.Target);
-            return text.ToString();
-        }
-
-        private static void Append(StringBuilder text, DBObject obj)
-        {
-            if (obj == null) return;
-            text.Append(DrawingFile.Snapshot(obj).ToString(Newtonsoft.Json.Formatting.None));
-            foreach (ObjectId id in obj.Owned) Append(text, id.Target);
-            Append(text, obj.ExtensionDictionary.Target);
+            string path = Path.Combine(Path.GetTempPath(), "standin-state-" + Guid.NewGuid().ToString("N") + ".dwg");
+            try
+            {
+                DrawingFile.Save(database, path);
+                return File.ReadAllText(path);
+            }
+            finally { File.Delete(path); }
         }
     }
 }

@@ -324,7 +324,7 @@ namespace Analysis
 
             ReportProgress(options, 82, LazyStrings.wO(), sheets.Count, sheets.Count);
             // From here on reporter.Blocked holds the working list. Each pass replaces it with a
-            // new list, except the second exclusion call, whose result is dropped.
+            // new list, except the exclusion call with the snapshots, which works in place.
             reporter.Blocked = DistinctByKey(sheets);
             ReportLines.Add(string.Format(LazyStrings.wo(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsKindB)));
             LabelAssigner.AssignRefinedLabels(database, reporter.Blocked, false);

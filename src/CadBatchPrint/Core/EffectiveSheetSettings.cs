@@ -159,8 +159,8 @@ namespace CadBatchPrint.Core
             double shortMm = request.TaskPaperShortMm;
             double scale = request.TaskScaleDenominator;
             SheetSizingOverride ov = request.Override;
-            // A null override, or UseTask, leaves the task defaults in place.
-            if (ov != null && ov.Mode != SheetSizingOverrideMode.UseTask)
+            // A null override, or Inherit, leaves the task defaults in place.
+            if (ov != null && ov.Mode != SheetSizingOverrideMode.Inherit)
             {
                 source = SheetSettingSource.Sheet;
                 if (ov.Mode == SheetSizingOverrideMode.FixedScale)

@@ -205,7 +205,7 @@ namespace CadBatchPrint.Core
                             failures.Add("[" + mapping.StyleName + "] Windows 字体 " + requested + " 未安装");
                         }
                     }
-                    catch (Exception ex)
+                    catch (System.Exception ex)
                     {
                         failures.Add("[" + mapping.StyleName + "] " + ex.Message);
                     }

@@ -23,7 +23,7 @@ namespace CadBatchPrint.Core
         {
             if (task == null) throw new ArgumentNullException("task");
             if (task.Settings == null) throw new ArgumentException("任务缺少输出设置。", "task");
-            if (task.OutputKind != WorkbenchOutputKind.Pdf) throw new ArgumentException("PDF 输出规划器仅适用于 PDF 任务。", "task");
+            if (task.OutputKind != PrintTaskOutputKind.Pdf) throw new ArgumentException("PDF 输出规划器仅适用于 PDF 任务。", "task");
             int mode = task.Settings.PdfSplitMode;
             if (mode < 0 || mode > 5) throw new ArgumentOutOfRangeException("mode", "无法识别 PDF 分组方式。");
             var plan = new WorkbenchOutputPlan();

@@ -218,7 +218,7 @@ namespace CadBatchPrint.Core.Frames
                                      ?? FrameGeometry.MatchExplicitPlusPaper(name, wMm, hMm, opt)
                                      ?? MatchNamedLongOrStandardPaper(name, wMm, hMm, opt)
                                      ?? (nameLooksFrameStrongerThanLayer
-                                         && !FrameNameHeuristics.HasExplicitPlusName(name)
+                                         && !Analysis.NameValidator.MatchesNamePattern(name)
                                             ? default(PaperMatch?)
                                             : FrameGeometry.MatchNamedPaper(name, wMm, hMm, opt))
                                      ?? FrameGeometry.MatchStandard(wMm, hMm, opt);
@@ -241,7 +241,7 @@ namespace CadBatchPrint.Core.Frames
                            Math.Max(1.0, Math.Min(cleanWMm, cleanHMm)) <=
                            opt.NamedFrameMaxAspectRatio;
                     bool preferRefinedPlusBounds = !nameLooksFrameStrongerThanLayer
-                        || FrameNameHeuristics.HasExplicitPlusName(name);
+                        || Analysis.NameValidator.MatchesNamePattern(name);
                     // A dynamic paper representation always prefers the refined rectangle, and an
                     // opaque exact sheet never does. Both overrides must follow the general rule
                     // above.
@@ -297,7 +297,7 @@ namespace CadBatchPrint.Core.Frames
                     // For names like A0–A4, a trimmed named paper overrides whatever the chain
                     // chose, unless the current extents matched directly.
                     if (!canReadCurrentFrameExtents && nameLooksFrameStrongerThanLayer
-                        && !FrameNameHeuristics.HasExplicitPlusName(name) && dynamicTrimmedPaper.HasValue)
+                        && !Analysis.NameValidator.MatchesNamePattern(name) && dynamicTrimmedPaper.HasValue)
                     {
                         pm = dynamicTrimmedPaper;
                     }
@@ -1175,7 +1175,7 @@ namespace CadBatchPrint.Core.Frames
             // A1+1/2 的短边仍应等于标准 A1，只有长边使用真实加长长度。
             // 若把长边再按整数比例推断，像 1051mm 这类显式加长尺寸会被误缩成
             // 526 × 743 之类错误的普通 A1。
-            bool explicitLong = FrameNameHeuristics.HasExplicitPlusName(name);
+            bool explicitLong = Analysis.NameValidator.MatchesNamePattern(name);
             double explicitLongMm = 0;
             if (explicitLong)
             {

@@ -7,6 +7,9 @@ namespace CadBatchPrint.Core.Frames
     /// <summary>The rule that found a frame.</summary>
     public enum FrameSource
     {
+        BlockName,
+        LayerRect,
+        StandardSize
     }
 
     /// <summary>The kind of object a frame was taken from.</summary>

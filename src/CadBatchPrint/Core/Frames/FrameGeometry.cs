@@ -413,17 +413,17 @@ namespace CadBatchPrint.Core.Frames
             // Fewer than 4 vertices cannot form a rectangle; more than 64 are skipped to bound the
             // work.
             if (n < 4 || n > 64) return false;
-            var raw = new List<RectangleVertex>(n);
+            var raw = new List<Analysis.IndexedPoint>(n);
             var rawBulges = new List<double>(n);
             for (int i = 0; i < n; i++)
             {
                 var p = pl.GetPoint2dAt(i);
-                raw.Add(new RectangleVertex(i, p.X, p.Y));
+                raw.Add(new Analysis.IndexedPoint(i, p.X, p.Y));
                 rawBulges.Add(pl.GetBulgeAt(i));
             }
-            RectangleVertex[] clean;
-            if (!RectangleVertexNormalizer.TryNormalize(raw, rawBulges, pl.Closed, out clean)) return false;
-            indices = clean.Select(x => x.SourceIndex).ToArray();
+            Analysis.IndexedPoint[] clean;
+            if (!Analysis.QuadDetector.TryFindQuad(raw, rawBulges, pl.Closed, out clean)) return false;
+            indices = clean.Select(x => x.Index).ToArray();
             return true;
         }
 

@@ -140,7 +140,7 @@ namespace CadBatchPrint.Core.Frames
             double curW = wMm, curH = hMm;
             if (curW <= 0 || curH <= 0 || mmPerUnit <= 0) return false;
 
-            bool explicitLong = FrameNameHeuristics.HasExplicitPlusName(name);
+            bool explicitLong = Analysis.NameValidator.MatchesNamePattern(name);
             double explicitLongMm = 0;
             if (explicitLong)
             {

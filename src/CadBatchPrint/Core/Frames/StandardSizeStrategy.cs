@@ -911,7 +911,7 @@ namespace CadBatchPrint.Core.Frames {
             double curW = wMm, curH = hMm;
             if (curW <= 0 || curH <= 0 || mmPerUnit <= 0) return false;
             // Use the name only for an explicit lengthening/step (“加长”, “+40”).
-            bool explicitLong = FrameNameHeuristics.HasExplicitPlusName(name);
+            bool explicitLong = Analysis.NameValidator.MatchesNamePattern(name);
             double explicitLongMm = 0;
             // A lengthened name can state its long edge directly. The first number above 1.05
             // times the base long edge and below the named aspect limit is taken. A "+step" after

@@ -9,6 +9,9 @@ using ImageSource = System.Windows.Media.ImageSource;
 
 namespace App.BatchPrint
 {
+    /// <summary>The ribbon and menu icons, in the order RibbonIcons draws them; k.A is the embedded print icon.</summary>
+    internal enum k { A, a, B, b, C, c }
+
     /// <summary>按需绘制并缓存 16/32 图标；主图标优先取嵌入资源。</summary>
     internal static class RibbonIcons
     {

@@ -43,11 +43,11 @@ namespace App.BatchPrint
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 
             PageBounds bounds = currentLayout.CreateLayout();
-            double pageWidth = bounds.Width();
-            double pageHeight = bounds.Height();
+            double pageWidth = bounds.Width;
+            double pageHeight = bounds.Height;
             // A zero, NaN or infinite size or scale draws nothing, which avoids dividing by zero
             // and drawing shapes that are not finite.
-            if (!IsPositive(pageWidth) || !IsPositive(pageHeight) || !IsPositive(bounds.Scale()))
+            if (!IsPositive(pageWidth) || !IsPositive(pageHeight) || !IsPositive(bounds.Scale))
                 return;
 
             // The page is fitted within a 12 px side margin and an 11 px top and bottom margin.
@@ -64,8 +64,8 @@ namespace App.BatchPrint
             using (var pageBrush = new SolidBrush(ControlFactory.CardBack))
                 e.Graphics.FillRectangle(pageBrush, page);
 
-            var viewport = ToRectangle(bounds.Viewport(), page, zoom);
-            var clip = ToRectangle(bounds.Clip(), page, zoom);
+            var viewport = ToRectangle(bounds.Viewport, page, zoom);
+            var clip = ToRectangle(bounds.Clip, page, zoom);
 
             var state = e.Graphics.Save();
             try
@@ -94,10 +94,10 @@ namespace App.BatchPrint
                 // not cramped.
                 if (visible.Width >= 45f && visible.Height >= 18f)
                 {
-                    var label = bounds.IsViewportOutside()
+                    var label = bounds.IsViewportOutside
                         ? LazyStrings.LookupString1224()
                         : LazyStrings.LookupString1223();
-                    if (bounds.AutoFit()) label += LazyStrings.LookupString1225();
+                    if (bounds.AutoFit) label += LazyStrings.LookupString1225();
                     using (var font = ControlFactory.CreateFont(8f, FontStyle.Regular))
                         TextRenderer.DrawText(
                             e.Graphics,
@@ -130,7 +130,7 @@ namespace App.BatchPrint
             // Y is flipped: a box's top edge is placed at page.Bottom minus MaxY times zoom.
             return new RectangleF(
                 page.X + (float)(box.MinX * zoom),
-                page.Bottom - (float)(box.MaxY() * zoom),
+                page.Bottom - (float)(box.MaxY * zoom),
                 (float)(box.Width * zoom),
                 (float)(box.Height * zoom));
         }

@@ -904,4 +904,17 @@ namespace App.BatchPrint
             }
         }
     }
+
+    /// <summary>A frame paired with its position in the list it came from.</summary>
+    internal sealed class IndexedFrame<TFrame, TIndex>
+    {
+        public readonly TFrame frame;
+        public readonly TIndex index;
+
+        public IndexedFrame(TFrame frame, TIndex index)
+        {
+            this.frame = frame;
+            this.index = index;
+        }
+    }
 }

@@ -353,7 +353,7 @@ namespace App.BatchPrint
                     using (EntityHider.Hide(db, sheet, outputOptions.DoNotPrintOuterFrame))
                     {
                         plotter.PlotExtents(db, window, size.Width, size.Height,
-                            outputOptions.ResolveFor(sheet, plotStyle, true).PaperName(), sheet.SheetId, size.Scale);
+                            outputOptions.ResolveFor(sheet, plotStyle, true).PaperName, sheet.SheetId, size.Scale);
                     }
                     log(string.Format(LazyStrings.ox(), index, device));
                 }
@@ -470,7 +470,7 @@ namespace App.BatchPrint
                     // their layout, not from a window. They get no page resize later.
                     if (sheet.IsLandscape && outputOptions.ResolveFor(sheet, plotStyle, true).GetPlotArea() == PlotAreaMode.Auto && outputOptions.WhiteMarginMm <= 0d)
                     {
-                        plotter.PlotLayout(db, sheet.SheetId, pagePath, outputOptions.ResolveFor(sheet, plotStyle, true).PaperName());
+                        plotter.PlotLayout(db, sheet.SheetId, pagePath, outputOptions.ResolveFor(sheet, plotStyle, true).PaperName);
                         pending.Add((pagePath, index, sheet, false, 0d, 0d));
                         Progress?.Invoke(index, sheets.Count);
                         continue;
@@ -479,10 +479,10 @@ namespace App.BatchPrint
                     using (EntityHider.Hide(db, sheet, outputOptions.DoNotPrintOuterFrame))
                     {
                         plotter.PlotView(db, window, pagePath, size.Width, size.Height,
-                            outputOptions.ResolveFor(sheet, plotStyle, true).PaperName(), sheet.SheetId, size.Scale);
+                            outputOptions.ResolveFor(sheet, plotStyle, true).PaperName, sheet.SheetId, size.Scale);
                     }
                     bool resize = outputOptions.PdfPageSize == PdfPageSizeMode.Frame && size.Width > 0d && size.Height > 0d;
-                    bool landscape = outputOptions.ResolveFor(sheet, plotStyle, true).IsLandscape();
+                    bool landscape = outputOptions.ResolveFor(sheet, plotStyle, true).IsLandscape;
                     // Sizes are in mm with width as the long side. Portrait output swaps them so
                     // the PDF page keeps the layout's orientation.
                     double pageWidth = (landscape ? size.Width : size.Height) * PointsPerMm;
@@ -664,7 +664,7 @@ namespace App.BatchPrint
                             // last-page flag, so the plotter can open the group file on the first
                             // page and close it on the last.
                             plotter.PlotPages(db, window, groupPath, items.Count, p + 1, p == items.Count - 1,
-                                size.Width, size.Height, outputOptions.ResolveFor(sheet, plotStyle, true).PaperName(),
+                                size.Width, size.Height, outputOptions.ResolveFor(sheet, plotStyle, true).PaperName,
                                 sheet.SheetId, size.Scale);
                         }
                         Progress?.Invoke(items[p].index + 1, sheets.Count);
@@ -713,8 +713,8 @@ namespace App.BatchPrint
                 size.Width.ToString(LazyStrings.PL(), CultureInfo.InvariantCulture),
                 size.Height.ToString(LazyStrings.PL(), CultureInfo.InvariantCulture),
                 size.Scale.ToString(LazyStrings.PL(), CultureInfo.InvariantCulture),
-                layout.PaperName() ?? LazyStrings.GetString42(),
-                layout.IsLandscape() ? LazyStrings.PM() : LazyStrings.Pl()
+                layout.PaperName ?? LazyStrings.GetString42(),
+                layout.IsLandscape ? LazyStrings.PM() : LazyStrings.Pl()
             });
         }
 
@@ -726,9 +726,9 @@ namespace App.BatchPrint
             // layout's content rectangle, measured from the frame's lower-left corner.
             if (width <= 0d || height <= 0d) return window;
             SheetLayout layout = outputOptions.ResolveFor(sheet, plotStyle, true);
-            double left = window.MinPoint.X + layout.ContentLeft();
-            double bottom = window.MinPoint.Y + layout.ContentTop();
-            return new Extents2d(left, bottom, left + layout.ContentWidth(), bottom + layout.ContentHeight());
+            double left = window.MinPoint.X + layout.ContentLeft;
+            double bottom = window.MinPoint.Y + layout.ContentTop;
+            return new Extents2d(left, bottom, left + layout.ContentWidth, bottom + layout.ContentHeight);
         }
 
         // ============================================================
@@ -827,7 +827,7 @@ namespace App.BatchPrint
         private string SizeLabel(SheetInfo sheet)
         {
             if (sheet == null) return LazyStrings.Pp();
-            return outputOptions.ResolveFor(sheet, plotStyle, true).FormatSize();
+            return outputOptions.ResolveFor(sheet, plotStyle, true).FormatSize;
         }
 
         private string HeightLabel(SheetInfo sheet)

@@ -17,9 +17,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, StringBuilder buffer, nuint bufferLength);
-
         private void OnSelectEntitiesClick(object sender, EventArgs e)
         {
             if (!ValidateAccess(LazyStrings.GetString29(), LazyStrings.GetString378())) return;

@@ -15,13 +15,6 @@ namespace App.BatchPrint
     public partial class BatchPrintForm : Form
     {
         /// <summary>
-        /// P/Invoke into the host's core module; Cdecl and Unicode must match the native export.
-        /// The caller supplies the buffer and passes its capacity as valueSize.
-        /// </summary>
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, StringBuilder value, nuint valueSize);
-
-        /// <summary>
         /// Builds the tools tab. The left card holds the preparation buttons and the right card
         /// holds a two-column grid of utility buttons. Every handler checks access and needs an
         /// active drawing.

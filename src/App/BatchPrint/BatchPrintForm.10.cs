@@ -19,9 +19,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : System.Windows.Forms.Form
     {
-        [DllImport("accore.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "acedGetEnv", CharSet = CharSet.Unicode)]
-        private static extern int acedGetEnv(string p0, StringBuilder p1, UIntPtr p2);
-
         private void OnBrowseFolderClick(object sender, System.EventArgs args)
         {
             if (isBusy || !ValidateAccess(LazyStrings.GetString17(), LazyStrings.LookupString1087()))

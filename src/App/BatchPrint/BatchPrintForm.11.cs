@@ -15,12 +15,6 @@ using Autodesk.AutoCAD.PlottingServices;
 namespace App.BatchPrint {
     public partial class BatchPrintForm : System.Windows.Forms.Form {
 
-        [System.Runtime.InteropServices.DllImport("accore.dll",
-            CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl,
-            CharSet = System.Runtime.InteropServices.CharSet.Unicode,
-            EntryPoint = "acedGetEnv")]
-        static extern int acedGetEnv(string name, StringBuilder value, UIntPtr size);
-
         /// <summary>
         /// Priority is the previewed layout, then a pending layout still in the list, then the last
         /// entry that contains a page. The result may be null.

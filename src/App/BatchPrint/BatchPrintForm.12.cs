@@ -19,7 +19,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)] private static extern int acedGetEnv(string name, System.Text.StringBuilder value, nuint size);
         private sealed class ControlPair
         {
             public Control Primary, Secondary;  public bool isLinked;

@@ -15,13 +15,6 @@ namespace App.BatchPrint
     public partial class BatchPrintForm : Form
     {
         /// <summary>
-        /// Native entry point used to read an AutoCAD environment value into a caller-sized buffer;
-        /// CharSet.Unicode and Cdecl must match the export, and the buffer size is passed as
-        /// UIntPtr.
-        /// </summary>
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)] static extern int acedGetEnv(string name, StringBuilder value, UIntPtr size);
-
-        /// <summary>
         /// Builds the ordering group: two radios for row or column order, two mirror checkboxes,
         /// and the numbered preview grid they drive.
         /// </summary>

@@ -22,9 +22,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = System.Runtime.InteropServices.CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, StringBuilder buffer, nuint size);
-
         /// <summary>
         /// Adds the layer and block names of the picked entities to the frame name lists. The lists
         /// grow across calls and are emptied only by ResetScan. Duplicates are never added.

@@ -16,9 +16,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, StringBuilder value, nuint size);
-
         private static void AddLabeledTextBox(TableLayoutPanel table, string caption, TextBox textBox)
         {
             var label = ControlFactory.CreateLabel(caption, 9f, true, null);

@@ -18,9 +18,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", CharSet = CharSet.Unicode, EntryPoint = "acedGetEnv", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, System.Text.StringBuilder value, nuint size);
-
 		#region Однооконная модель рассмотрения
 
 		private void ShowReview(Document document, DrawingEntry drawing, bool showDialog = true)

@@ -22,9 +22,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string envName, StringBuilder returnBuff, nuint buffSize);
-
         /// <summary>
         /// Stages every merged PDF in a fresh per-call folder first, then moves each into place, so
         /// a failure partway through the merge loop leaves no final output written.

@@ -20,9 +20,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
-        private static extern int acedGetEnv(string name, StringBuilder value, nuint size);
-
         private bool ReplaceSheets(IList<WorkbenchDwgExportItem> items)
         {
             using var form = new Form

@@ -20,8 +20,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, StringBuilder value, nuint len);
         private string BuildFontMapJson(
             SheetEntry item,
             BatchOutputOptions options,

@@ -20,13 +20,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        /// <summary>
-        /// Imports the CAD core routine that reads a named environment setting into a
-        /// caller-supplied buffer. The size argument is the capacity of that buffer.
-        /// </summary>
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, StringBuilder buffer, nuint size);
-
         /// <summary>把对话框上的参数写入打印选项（方案配置 + 本次任务）。</summary>
         private void CopyOptionsFromForm(BatchOutputOptions options)
         {

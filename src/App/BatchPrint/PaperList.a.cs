@@ -8,14 +8,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        /// <summary>
-        /// Cdecl has to match how accore.dll exports this C function. CharSet.Unicode marshals the
-        /// StringBuilder as a wide-character buffer. The size argument is a UIntPtr so that it is
-        /// pointer-sized in both 32- and 64-bit processes.
-        /// </summary>
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, StringBuilder value, UIntPtr size);
-
         private void BuildAboutPage(TabPage page)
         {
             var root = new TableLayoutPanel

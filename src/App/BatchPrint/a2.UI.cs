@@ -619,10 +619,6 @@ namespace App.BatchPrint
             Application.DoEvents();
         }
 
-        [DllImport("accore.dll", CallingConvention = CallingConvention.Cdecl,
-            CharSet = CharSet.Unicode, EntryPoint = "acedGetEnv")]
-        private static extern int acedGetEnv(string name, System.Text.StringBuilder value,
-            nuint size);
         private void OnCountLayoutsClicked(object sender, EventArgs args)
         {
             RunDatabaseOperation(Resources.LazyStrings.GetString231(), Resources.LazyStrings.LookupString1210(), LayerCleaner.ShowLayersForPlotting);

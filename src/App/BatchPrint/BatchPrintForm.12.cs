@@ -135,7 +135,7 @@ namespace App.BatchPrint
             menu.Items.Add(LazyStrings.LookupString1221(), null, OnProcessClick);
             menu.Items.Add(LazyStrings.LookupString1222(), null, ShowFilterDialog);
             menu.Items.Add(LazyStrings.LoadString716(), null, OnReviewClick);
-            menu.Items.Add(LazyStrings.LoadString717(), null, HandleClickAsync);
+            menu.Items.Add(LazyStrings.LoadString717(), null, OnExportDwgClick);
         }
 
         private void OnSelectAll(object sender, EventArgs e) => SetSelectAll(true);

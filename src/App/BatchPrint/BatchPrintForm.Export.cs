@@ -18,7 +18,7 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : System.Windows.Forms.Form
     {
-        private async void RunBatchAsync()
+        private async void OnExportDwgClick(object sender, EventArgs e)
         {
             if (this.isBusy || this.ValidateAccess(LazyStrings.GetString14(), LazyStrings.aBZ()) == false)
             {
@@ -233,7 +233,7 @@ namespace App.BatchPrint
             }
         }
 
-        private async void HandleClickAsync(object sender, EventArgs e)
+        private async void OnPreviewSheetClick(object sender, EventArgs e)
         {
             if (this.isBusy || this.GetSelectedSheet() == null || this.ValidateAccess(LazyStrings.GetString14(), LazyStrings.abI()) == false)
             {

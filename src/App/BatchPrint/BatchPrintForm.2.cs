@@ -173,7 +173,7 @@ namespace App.BatchPrint
             handlers.ResetButton.Dock = DockStyle.None; handlers.ResetButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             // Anchoring Top|Right with a resize handler keeps the button right-aligned inside its
             // 170-pixel cell.
-            handlers.ResetButton.Location = new Point(4, 8); handlers.ButtonPanel.Resize += handlers.OnButtonPanelResize; handlers.ButtonPanel.Controls.Add(handlers.ResetButton);
+            handlers.ResetButton.Location = new Point(4, 8); handlers.ButtonPanel.Resize += handlers.OnPanelResize; handlers.ButtonPanel.Controls.Add(handlers.ResetButton);
             toolbar.Controls.Add(toolButtons, 0, 0); toolbar.Controls.Add(handlers.ButtonPanel, 1, 0); layout.Controls.Add(toolbar, 0, 1);
             var gridCard = new BorderedPanel { Dock = DockStyle.Fill, BackColor = ControlFactory.CardBack, Padding = new Padding(1), Margin = new Padding(0, 8, 0, 0) };
             JobGrid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, ReadOnly = true };
@@ -188,9 +188,9 @@ namespace App.BatchPrint
             JobGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = Resources.LazyStrings.GetString191(), HeaderText = Resources.LazyStrings.GetString192(), Visible = false });
             JobGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = Resources.LazyStrings.GetString193(), HeaderText = Resources.LazyStrings.GetString194(), Visible = false });
             ControlFactory.StyleGrid(JobGrid);
-            JobGrid.CellDoubleClick += this.OnCellClick; JobGrid.CellMouseDown += handlers.OnGridCellMouseDown;
+            JobGrid.CellDoubleClick += this.OnCellClick; JobGrid.CellMouseDown += handlers.OnGridMouseDown;
             var menu = new ContextMenuStrip(); var menuItem1 = new ToolStripMenuItem(Resources.LazyStrings.GetString195()); var menuItem2 = new ToolStripMenuItem(Resources.LazyStrings.GetString196());
-            menuItem1.Click += handlers.OnMenuItem1Click; menuItem2.Click += handlers.OnMenuItem2Click; menu.Items.Add(menuItem1); menu.Items.Add(menuItem2); JobGrid.ContextMenuStrip = menu; gridCard.Controls.Add(JobGrid); layout.Controls.Add(gridCard, 0, 2);
+            menuItem1.Click += handlers.OnOpenClick; menuItem2.Click += handlers.OnResetStatusClick; menu.Items.Add(menuItem1); menu.Items.Add(menuItem2); JobGrid.ContextMenuStrip = menu; gridCard.Controls.Add(JobGrid); layout.Controls.Add(gridCard, 0, 2);
             var statusCard = new BorderedPanel { Dock = DockStyle.Fill, BackColor = ControlFactory.CardBack, Padding = new Padding(16, 8, 16, 8), Margin = new Padding(0, 10, 0, 0) };
             var statusLayout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3 };
             statusLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 42)); statusLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 30)); statusLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
@@ -204,7 +204,7 @@ namespace App.BatchPrint
             FilterCheck = CreateCheckBox(Resources.LazyStrings.GetString197()); FilterCheck.Checked = true; FilterCheck.Margin = new Padding(0, 10, 8, 0);
             PlotOption01 = CreateCheckBox(Resources.LazyStrings.GetString198()); PlotOption01.Checked = true; PlotOption01.Enabled = false; PlotOption01.Margin = new Padding(0, 10, 8, 0);
             var filterButton = ControlFactory.CreateButton(Resources.LazyStrings.GetString199(), false, 90); filterButton.Height = 32; filterButton.Margin = new Padding(0, 4, 0, 0);
-            FilterCheck.CheckedChanged += handlers.OnFilterCheckChanged; FilterTextBox.TextChanged += handlers.OnFilterTextChanged; filterButton.Click += handlers.OnFilterButtonClick;
+            FilterCheck.CheckedChanged += handlers.OnFilterCheckChanged; FilterTextBox.TextChanged += handlers.OnOutputOptionChanged; filterButton.Click += handlers.OnBrowseFolderClick;
             filterRow.Controls.Add(filterLabel, 0, 0); filterRow.Controls.Add(FilterTextBox, 1, 0); filterRow.Controls.Add(FilterCheck, 2, 0); filterRow.Controls.Add(PlotOption01, 3, 0); filterRow.Controls.Add(filterButton, 4, 0); statusLayout.Controls.Add(filterRow, 0, 0);
             var checkRow = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = new Padding(0) };
             BatchReviewCheck = CreateCheckBox(Resources.LazyStrings.GetString200()); BatchReviewCheck.Checked = true; BatchReviewCheck.Margin = new Padding(0, 4, 22, 0);
@@ -212,7 +212,7 @@ namespace App.BatchPrint
             // The initial state comes from the stored setting, so the choice persists between
             // sessions.
             OpenOutputFolderCheck = CreateCheckBox(Resources.LazyStrings.GetString202()); OpenOutputFolderCheck.Checked = AcadPlotTools.SettingsFlag.IsFlagSet(); OpenOutputFolderCheck.Margin = new Padding(0, 4, 0, 0);
-            OpenOutputFolderCheck.CheckedChanged += handlers.OnOpenOutputFolderChanged;
+            OpenOutputFolderCheck.CheckedChanged += handlers.OnOpenFolderCheckChanged;
             this.toolTip.SetToolTip(this.BatchReviewCheck, Resources.LazyStrings.GetString203()); this.toolTip.SetToolTip(this.CloseBatchDocumentsCheck, Resources.LazyStrings.GetString204()); this.toolTip.SetToolTip(this.OpenOutputFolderCheck, Resources.LazyStrings.GetString205());
             checkRow.Controls.AddRange(new Control[] { BatchReviewCheck, CloseBatchDocumentsCheck, OpenOutputFolderCheck }); statusLayout.Controls.Add(checkRow, 0, 1);
             var progressRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Padding = new Padding(0, 4, 0, 0) };
@@ -224,7 +224,7 @@ namespace App.BatchPrint
             // Runs after every output control exists, since the sync may touch any of them.
             this.SyncOutputControls(true);
             // The click handlers are attached last, so no click can reach a half-built tab.
-            toolButton1.Click += handlers.OnToolButton1Click; toolButton2.Click += handlers.OnToolButton2Click; scanButton.Click += this.OnBrowseClick; toolButton4.Click += handlers.OnToolButton4Click; toolButton5.Click += handlers.OnToolButton5Click; handlers.ResetButton.Click += this.OnRunBatchClick;
+            toolButton1.Click += handlers.OnAddFilesClick; toolButton2.Click += handlers.OnAddFolderClick; scanButton.Click += this.OnBrowseClick; toolButton4.Click += handlers.OnRemoveClick; toolButton5.Click += handlers.OnClearClick; handlers.ResetButton.Click += this.OnRunBatchClick;
         }
 
         /// <summary>
@@ -297,8 +297,8 @@ namespace App.BatchPrint
                 var pathLabel = new Label { Dock = DockStyle.Fill, Text = Resources.LazyStrings.GetString219() + source.Source.ReportPath, Font = ControlFactory.CreateFont(8.5f, FontStyle.Regular), ForeColor = ControlFactory.MutedText, AutoEllipsis = true };
                 layout.Controls.Add(pathLabel, 0, 2);
                 var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false };
-                var closeButton = ControlFactory.CreateButton(Resources.LazyStrings.GetString220(), true, 96); closeButton.Click += closer.OnCloseClick;
-                var openButton = ControlFactory.CreateButton(Resources.LazyStrings.GetString221(), false, 110); openButton.Click += source.OnOpenReportClick;
+                var closeButton = ControlFactory.CreateButton(Resources.LazyStrings.GetString220(), true, 96); closeButton.Click += closer.OnClose;
+                var openButton = ControlFactory.CreateButton(Resources.LazyStrings.GetString221(), false, 110); openButton.Click += source.OpenReport;
                 buttons.Controls.Add(closeButton); buttons.Controls.Add(openButton); layout.Controls.Add(buttons, 0, 3);
                 // ShowDialog with this form as owner blocks here until the window closes, then
                 // finally disposes it.

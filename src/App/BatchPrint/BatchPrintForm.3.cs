@@ -148,10 +148,10 @@ namespace App.BatchPrint
 
         private void RefreshOutputList()
         {
-            if (arg == null) return;
-            arg.Items.Clear();
-            foreach (string value in FrameLayerNames) arg.Items.Add(LazyStrings.LoadString520() + value);
-            foreach (string value in FrameBlockNames) arg.Items.Add(LazyStrings.LoadString521() + value);
+            if (SavedRangeList == null) return;
+            SavedRangeList.Items.Clear();
+            foreach (string value in FrameLayerNames) SavedRangeList.Items.Add(LazyStrings.LoadString520() + value);
+            foreach (string value in FrameBlockNames) SavedRangeList.Items.Add(LazyStrings.LoadString521() + value);
         }
 
         private void ResetScan()

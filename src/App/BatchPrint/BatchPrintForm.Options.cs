@@ -117,7 +117,7 @@ namespace App.BatchPrint
                 RightToLeft = CenterPlotCheck.Checked,
                 BottomToTop = BottomToTopCheck.Checked,
                 ExcludeEmpty = ExcludeEmptyCheck.Checked,
-                LayoutFallback = arr.Checked,
+                LayoutFallback = PlotOption03.Checked,
                 DropInner = DropInnerCheck.Checked,
                 DeepSearch = DeepSearchCheck.Checked,
                 BackupAlgorithm = BackupAlgorithmCheck.Checked,
@@ -289,7 +289,7 @@ namespace App.BatchPrint
             CenterPlotCheck.Checked = scheme.RightToLeft;
             BottomToTopCheck.Checked = scheme.BottomToTop;
             ExcludeEmptyCheck.Checked = scheme.ExcludeEmpty;
-            arr.Checked = scheme.LayoutFallback;
+            PlotOption03.Checked = scheme.LayoutFallback;
             DropInnerCheck.Checked = scheme.DropInner;
             DeepSearchCheck.Checked = scheme.DeepSearch;
             BackupAlgorithmCheck.Checked = scheme.BackupAlgorithm;
@@ -620,7 +620,7 @@ namespace App.BatchPrint
                 ForceOrientation = CenterPlotCheck.Checked,
                 SkipHidden = BottomToTopCheck.Checked,
                 EnableLogging = ExcludeEmptyCheck is not null && ExcludeEmptyCheck.Checked,
-                IncludeInnerBlocks = arr is null || arr.Checked,
+                IncludeInnerBlocks = PlotOption03 is null || PlotOption03.Checked,
                 UseLayerFilter = DropInnerCheck is null || DropInnerCheck.Checked,
                 ScaleToFit = DeepSearchCheck is null || DeepSearchCheck.Checked,
                 ValidateNames = BackupAlgorithmCheck is null || BackupAlgorithmCheck.Checked,

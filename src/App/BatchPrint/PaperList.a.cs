@@ -207,15 +207,15 @@ namespace App.BatchPrint
             };
 
             ExcludeEmptyCheck = CreateIndentedCheckBox(Resources.LazyStrings.GetString307());
-            arr = CreateIndentedCheckBox(Resources.LazyStrings.GetString308());
-            arr.Checked = true;
+            PlotOption03 = CreateIndentedCheckBox(Resources.LazyStrings.GetString308());
+            PlotOption03.Checked = true;
             DropInnerCheck = CreateIndentedCheckBox(Resources.LazyStrings.GetString309());
             DropInnerCheck.Checked = true;
             DeepSearchCheck = CreateIndentedCheckBox(Resources.LazyStrings.GetString310());
             DeepSearchCheck.Checked = true;
             BackupAlgorithmCheck = CreateIndentedCheckBox(Resources.LazyStrings.GetString311());
             BackupAlgorithmCheck.Checked = true;
-            TableLayoutPanel outputChecks = CreateCheckBoxGrid(new CheckBox[] { ExcludeEmptyCheck, arr, DropInnerCheck, DeepSearchCheck, BackupAlgorithmCheck });
+            TableLayoutPanel outputChecks = CreateCheckBoxGrid(new CheckBox[] { ExcludeEmptyCheck, PlotOption03, DropInnerCheck, DeepSearchCheck, BackupAlgorithmCheck });
 
             FlowLayoutPanel metadataRow = new FlowLayoutPanel
             {

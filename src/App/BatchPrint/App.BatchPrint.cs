@@ -266,7 +266,7 @@ namespace App.BatchPrint
             CloseButton = ControlFactory.CreateButton(LazyStrings.GetString275(), false, 180);
             CloseButton.Dock = DockStyle.Fill;
             CloseButton.Height = 32;
-            CloseButton.Click += OnCloseClick;
+            CloseButton.Click += OnRefreshLicenseClick;
             activationContent.Controls.Add(CloseButton, 0, 6);
             activation.Controls.Add(activationContent);
             activationContent.BringToFront();
@@ -275,7 +275,7 @@ namespace App.BatchPrint
             actions.Margin = new Padding(6);
             var actionFlow = new FlowLayoutPanel() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, Padding = new Padding(8, 12, 8, 8), WrapContents = true };
             RemoveButton = ControlFactory.CreateButton(LazyStrings.GetString277(), true, 130); RemoveButton.Height = 34; RemoveButton.Click += OnSaveClick;
-            MoveUpButton = ControlFactory.CreateButton(LazyStrings.GetString278(), false, 130); MoveUpButton.Height = 34; MoveUpButton.Click += OnRefreshClick;
+            MoveUpButton = ControlFactory.CreateButton(LazyStrings.GetString278(), false, 130); MoveUpButton.Height = 34; MoveUpButton.Click += OnValidateLicenseClick;
             Button diagnosticsButton = ControlFactory.CreateButton(LazyStrings.GetString279(), false, 130); diagnosticsButton.Height = 34; diagnosticsButton.Click += CachedDelegates.Instance.OnCopyDiagnostics;
             Button helpButton = ControlFactory.CreateButton(LazyStrings.GetString280(), false, 130); helpButton.Height = 34; helpButton.Click += CachedDelegates.Instance.OnOpenHelp;
             Button logButton = ControlFactory.CreateButton(LazyStrings.GetString281(), true, 160); logButton.Height = 34; logButton.Click += CachedDelegates.Instance.OnOpenLog;
@@ -292,6 +292,32 @@ namespace App.BatchPrint
             // SetColumnSpan lets the action panel cover both columns of the bottom row.
             root.Controls.Add(status, 0, 0); root.Controls.Add(activation, 1, 0); root.Controls.Add(actions, 0, 1); root.SetColumnSpan(actions, 2);
             page.Controls.Add(root);
+        }
+
+        /// <summary>
+        /// Activation and licence refresh run as the state machines CreateJobStateMachine and
+        /// LoadDefaultStateMachine, started here the way the compiler starts an async void method.
+        /// </summary>
+        private void OnLoginClick(object sender, EventArgs e)
+        {
+            CreateJobStateMachine stateMachine = new CreateJobStateMachine();
+            stateMachine.Builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            stateMachine.Owner = this;
+            stateMachine.Sender = sender;
+            stateMachine.Args = e;
+            stateMachine.State = -1;
+            stateMachine.Builder.Start(ref stateMachine);
+        }
+
+        private void OnSaveClick(object sender, EventArgs e)
+        {
+            LoadDefaultStateMachine stateMachine = new LoadDefaultStateMachine();
+            stateMachine.Builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            stateMachine.Owner = this;
+            stateMachine.Sender = sender;
+            stateMachine.Args = e;
+            stateMachine.State = -1;
+            stateMachine.Builder.Start(ref stateMachine);
         }
 
         /// <summary>

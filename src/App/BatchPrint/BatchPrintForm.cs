@@ -273,7 +273,7 @@ namespace App.BatchPrint
             DeferredLog.Add(Resources.LazyStrings.GetString106() + watch.ElapsedMilliseconds.ToString() + Resources.LazyStrings.GetString107());
             // Shown is used because the form has been created and displayed by then. Work started
             // there does not hold up construction.
-            Shown += new System.EventHandler(this.OnRenderAsync);
+            Shown += new System.EventHandler(this.OnFormShown);
         }
 
         /// <summary>

@@ -776,7 +776,7 @@ namespace App.BatchPrint
 			}
 		}
 
-		private sealed partial class BatchPrintStateMachine : IAsyncStateMachine
+		private sealed partial class BatchPrintStateMachine
 		{
 			public int State;
 

@@ -313,7 +313,7 @@ namespace App.BatchPrint {
                 RefreshViews();
                 SaveQuietly();
                 // Glyphs are set after the rebuild so they reflect the order just applied.
-                foreach (DataGridViewColumn col in sheetGrid.Columns) col.HeaderCell.SortGlyphDirection = col.Name == columnName ? (IsPending ? SortOrder.Descending : SortOrder.Ascending) : SortOrder.None;
+                foreach (DataGridViewColumn col in sheetGrid.Columns) col.HeaderCell.SortGlyphDirection = col.Name == columnName ? (IsPending ? System.Windows.Forms.SortOrder.Descending : System.Windows.Forms.SortOrder.Ascending) : System.Windows.Forms.SortOrder.None;
             }
             catch (Exception ex) { ShowError(Resources.LazyStrings.LookupString1171(), ex); }
         }

@@ -958,7 +958,7 @@ namespace App.BatchPrint
                     LazyStrings.GetString17(),
                     LazyStrings.LookupString1084()))
                 return;
-            using (var dialog = new OpenFileDialog())
+            using (var dialog = new System.Windows.Forms.OpenFileDialog())
             {
                 dialog.Title = LazyStrings.LookupString1085();
                 dialog.Filter = LazyStrings.LookupString1086();

@@ -84,7 +84,7 @@ namespace App.BatchPrint
             invoker.Owner = this;
             invoker.Sender = sender;
             invoker.Args = e;
-            RunPreservingSelection(invoker.Dispatch);
+            RunPreservingSelection(invoker.Run);
         }
 
         private void OnRefreshInBackground(object sender, EventArgs e)
@@ -93,7 +93,7 @@ namespace App.BatchPrint
             invoker.Owner = this;
             invoker.Sender = sender;
             invoker.Args = e;
-            RunPreservingSelection(invoker.Dispatch);
+            RunPreservingSelection(invoker.Run);
         }
 
         private void OnSourceComboChanged(object sender, EventArgs e)

@@ -662,9 +662,9 @@ namespace App.BatchPrint
                 {
                     recordFolder = JobGrid.Rows.Cast<DataGridViewRow>()
                         .Select(CachedDelegates.Instance.RowPathText)
-                        .Where(CachedDelegates.Instance.IsTextPresent)
+                        .Where(CachedDelegates.Instance.IsNotBlank)
                         .Select(CachedDelegates.Instance.GetFolder)
-                        .Where(CachedDelegates.Instance.IsTextNotBlank)
+                        .Where(CachedDelegates.Instance.IsNotBlank2)
                         .FirstOrDefault()
                         ?? (!string.IsNullOrWhiteSpace(sourcePath) ? Path.GetDirectoryName(sourcePath) : null);
                 }

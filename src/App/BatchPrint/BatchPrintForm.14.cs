@@ -232,7 +232,7 @@ namespace App.BatchPrint
 				{
 					// A null Status is treated as GetString42 before the replacement, so
 					// Regex.Replace is never given null.
-					obj = Regex.Replace(sheet.layout.Status ?? LazyStrings.GetString42(), LazyStrings.aaY(), CachedDelegates.CellReplacer ?? (CachedDelegates.CellReplacer = CachedDelegates.Instance.A));
+					obj = Regex.Replace(sheet.layout.Status ?? LazyStrings.GetString42(), LazyStrings.aaY(), CachedDelegates.CellReplacer ?? (CachedDelegates.CellReplacer = CachedDelegates.Instance.PadNumber));
 				}
 				return obj;
 			}
@@ -548,7 +548,7 @@ namespace App.BatchPrint
 						{
 							Owner.ProcessNextEntry();
 						}
-						else if (!Enumerable.Any(Owner.entries, CachedDelegates.EntryIsVisible ?? (CachedDelegates.EntryIsVisible = CachedDelegates.Instance.c)))
+						else if (!Enumerable.Any(Owner.entries, CachedDelegates.EntryIsVisible ?? (CachedDelegates.EntryIsVisible = CachedDelegates.Instance.IsEntryPending)))
 						{
 							Owner.LogMessage(LazyStrings.aay());
 						}

@@ -184,7 +184,7 @@ namespace App.BatchPrint
                                 // Skip moves on to the next file. Any result other than Skip or
                                 // Print ends the whole batch, and the remaining count is
                                 // selectedCount - serial.
-                                if (pdfResult == PrintJobResult.Skip)
+                                if (pdfResult == J.Skip)
                                 {
                                     row.Cells[LazyStrings.GetString183()].Value = LazyStrings.LoadString440();
                                     this.LogMessage(LazyStrings.ReviewSkippedPrefix() + Path.GetFileName(dwgPath) + LazyStrings.ReviewSkippedSuffix());
@@ -192,7 +192,7 @@ namespace App.BatchPrint
                                     this.ReportProgress(serial, selectedCount, 0, 0, string.Format(LazyStrings.SkippedProgressFormat(), serial, selectedCount));
                                     continue;
                                 }
-                                if (pdfResult != PrintJobResult.Print)
+                                if (pdfResult != J.Print)
                                 {
                                     row.Cells[LazyStrings.GetString183()].Value = LazyStrings.GetString423();
                                     this.LogMessage(LazyStrings.ReviewCancelledPrefix() + Path.GetFileName(dwgPath) + LazyStrings.ReviewCancelledSuffix());

@@ -68,13 +68,14 @@ namespace App.BatchPrint
 			pdfJobRunner.CancelRequested = () => this.IsLocked;
 			using (var console = this.OpenDrawing(list[0].drawing))
 			{
-				// Run needs the drawing open and runs on the UI or command context; only the
+				// Plotting needs the drawing open and runs on the UI or command context; only the
 				// pending result below is moved to a pool thread.
 				await this.RunOnUiThreadAsync(delegate
 				{
-					pdfJobRunner.Run(console);
+					using (console.createScope())
+						pdfJobRunner.PlotToPdf(console.database, list.Select((SheetEntry s) => BatchPrintForm.ApplySheetSettings(console.database, s)).ToList(), list[0].drawing.taskSource.OriginalPath, mergedSourcePdfPath, true);
 				});
-				// A null result means Run left nothing to finish, and the call fails instead of
+				// A null result means plotting left nothing to finish, and the call fails instead of
 				// returning paths.
 				Func<string> task = pdfJobRunner.TakePendingResult();
 				if (task == null)

@@ -26,7 +26,7 @@ namespace App.BatchPrint
             filter.AllTasks = sheets.Where(filter.IsSelectedTask).ToList();
             // A prompt that names more than one page entry gets different wording; declining it
             // ends the call before any option or folder is touched.
-            if (!background && !ValidateAccess(filter.AllTasks.Select(CachedDelegates.Instance.PageEntryAlt).Distinct().Count() > 1 ? LazyStrings.GetString17() : LazyStrings.GetString14(), LazyStrings.aCL()))
+            if (!background && !ValidateAccess(filter.AllTasks.Select(CachedDelegates.Instance.DrawingOf2).Distinct().Count() > 1 ? LazyStrings.GetString17() : LazyStrings.GetString14(), LazyStrings.aCL()))
                 return false;
             if (filter.AllTasks.Count == 0) return false;
 

@@ -295,15 +295,15 @@ namespace App.BatchPrint
             PrintTaskDocument document = CloneViaJson<PrintTaskDocument>(BuildDocument());
             document.OutputKind = PrintTaskOutputKind.Pdf;
             if (IsTrackingChanges) document.Settings.PdfSplitMode = PdfSplitMode.PerSheet;
-            HashSet<string> selectedIds = new HashSet<string>(entries.Select(BatchPrintForm.CachedDelegates.PageSheetId ?? (BatchPrintForm.CachedDelegates.PageSheetId = new Func<SheetEntry, string>(BatchPrintForm.CachedDelegates.Instance.PageSheetIdOf))));
+            HashSet<string> selectedIds = new HashSet<string>(entries.Select(BatchPrintForm.CachedDelegates.PageSheetId ?? (BatchPrintForm.CachedDelegates.PageSheetId = new Func<SheetEntry, string>(BatchPrintForm.CachedDelegates.Instance.SheetIdOf))));
             // A sheet is selected only if its id is among the given entries; every other sheet in
             // the copy is deselected.
             foreach (PrintTaskSheet sheet in document.Sheets) sheet.Selected = selectedIds.Contains(sheet.SheetId);
             // ToDictionary throws if two entries produce the same key, so the entries must have
             // distinct keys.
-            Dictionary<string, SheetLayout> layouts = entries.ToDictionary(BatchPrintForm.CachedDelegates.PageSourceName ?? (BatchPrintForm.CachedDelegates.PageSourceName = new Func<SheetEntry, string>(BatchPrintForm.CachedDelegates.Instance.PageSheetKey)), factory.ResolveOptions);
+            Dictionary<string, SheetLayout> layouts = entries.ToDictionary(BatchPrintForm.CachedDelegates.PageSourceName ?? (BatchPrintForm.CachedDelegates.PageSourceName = new Func<SheetEntry, string>(BatchPrintForm.CachedDelegates.Instance.SheetIdOf)), factory.ResolveOptions);
             PrintPlan plan = PrintPlan.Create(document, layouts, null);
-            return plan.Requests.Select(factory.CreateTaskOptions).ToList();
+            return plan.Entries.Select(factory.CreateTaskOptions).ToList();
         }
 
         private bool ShowConfirmDialog(IList<OutputFile> files, IList<SheetEntry> entries, bool showFiles, string outputFolder)
@@ -350,7 +350,7 @@ namespace App.BatchPrint
                 browse.Grid.Columns.Add(LazyStrings.LoadString844(), LazyStrings.LoadString845());
                 // File rows show the file name, its sheet count and its folder; they appear only
                 // when showFiles is true.
-                if (showFiles) foreach (OutputFile file in dialogContext.Context.Tasks) browse.Grid.Rows.Add(Path.GetFileName(file.FilePath), file.Sheets.Count, Path.GetDirectoryName(file.FilePath));
+                if (showFiles) foreach (OutputFile file in dialogContext.Context.Tasks) browse.Grid.Rows.Add(Path.GetFileName(file.FilePath), file.sourceFiles.Count, Path.GetDirectoryName(file.FilePath));
                 if (pending.Count > 0) {
                     BatchOutputOptions batchOptions = BuildBatchOptions();
                     // Each pending sheet gets one row with a count of 1. Its third column combines

@@ -41,7 +41,7 @@ namespace App.BatchPrint
             }
             // ToDictionary throws on a repeated key, so two rows with the same sheet name stop the
             // batch here.
-            lookup.OutputPathsBySource = rows.ToDictionary(CachedDelegates.Instance.PageSheetName);
+            lookup.OutputPathsBySource = rows.ToDictionary(CachedDelegates.Instance.SheetIdOf);
             // A new GUID folder per call keeps staged files from separate runs apart;
             // RestoreOutputPaths scans this same root for manifests.
             string staging = Path.Combine(GetSessionFolder(), "alrevan", Guid.NewGuid().ToString("N"));
@@ -50,23 +50,23 @@ namespace App.BatchPrint
             var manifest = new JArray();
             for (int i = 0; i < tasks.Count; i++)
             {
-                var task = tasks[i]; var sources = task.SourceKeys.Select(lookup.GetOutputPath).ToList();
+                var task = tasks[i]; var sources = task.sourceFiles.Select(lookup.GetOutputPath).ToList();
                 // Staged names follow the task index, e.g. task 7 becomes "007.pdf", so
                 // tempPaths[i] lines up with tasks[i] in the move loop.
                 string temp = Path.Combine(staging, i.ToString("000") + ".pdf");
                 // A cached combined PDF is only offered for two or more sheets whose outputs share
                 // one folder.
-                string cached = FindMatchingPdf(sources, task.SourceKeys.Count);
+                string cached = FindMatchingPdf(sources, task.sourceFiles.Count);
                 int pages;
                 // The reuse path takes the page count as the sheet count, since FindMatchingPdf
                 // has already checked it, so the check below passes for a reused file.
-                if (!string.IsNullOrWhiteSpace(cached)) { File.Copy(cached, temp, false); pages = task.SourceKeys.Count; LogMessage("reused cached output " + Path.GetFileName(cached)); }
+                if (!string.IsNullOrWhiteSpace(cached)) { File.Copy(cached, temp, false); pages = task.sourceFiles.Count; LogMessage("reused cached output " + Path.GetFileName(cached)); }
                 else pages = PdfMerger.MergeWithBookmarks(sources, temp, task.isCombined ? task.outputFiles : null);
                 // A merge that yields a different page count from the sheet count aborts the whole
                 // batch before any output is moved.
-                if (pages != task.SourceKeys.Count) throw new InvalidDataException("Merged PDF page count did not match the selected drawing sheets.");
+                if (pages != task.sourceFiles.Count) throw new InvalidDataException("Merged PDF page count did not match the selected drawing sheets.");
                 tempPaths.Add(temp);
-                var entry = new JObject { ["finalOutput"] = task.FilePath, ["temporaryOutput"] = temp, ["sources"] = JArray.FromObject(task.SourceKeys), ["verified"] = false };
+                var entry = new JObject { ["finalOutput"] = task.FilePath, ["temporaryOutput"] = temp, ["sources"] = JArray.FromObject(task.sourceFiles), ["verified"] = false };
                 // The hash of the staged file becomes the reference RestoreOutputPaths checks the
                 // final file against; a dry run writes neither hash nor manifest.
                 if (!dryRun) entry["sha256"] = FileFingerprint.FromContent(temp).Sha256;
@@ -181,14 +181,14 @@ namespace App.BatchPrint
         private void CreateCheckBoxGroup(IEnumerable<SheetEntry> selection)
         {
             var filter = new SourceGuidFilter();
-            foreach (DrawingEntry drawing in selection.Select(CachedDelegates.Instance.PageEntryOf).Distinct().Where(CachedDelegates.Instance.EntryIsReadCurrent)) FindOpenDocument(drawing);
+            foreach (DrawingEntry drawing in selection.Select(CachedDelegates.Instance.DrawingOf).Distinct().Where(CachedDelegates.Instance.EntryIsReadCurrent)) FindOpenDocument(drawing);
             filter.SourceGuids = new HashSet<string>(selection.Select(CachedDelegates.Instance.PageSourceGuid));
             PrintTaskDocument document = CloneViaJson(BuildDocument());
             document.Sources = document.Sources.Where(filter.IsSourceIncluded).ToList();
             document.Sheets = document.Sheets.Where(filter.IsSourceIncluded).ToList();
             document.SelectedAreas = document.SelectedAreas.Where(filter.IsSourceIncluded).ToList();
-            var edited = PrintTaskFiles.CollectTaskIssues(document, sessionId).Where(CachedDelegates.Instance.ResultIsFlagged).ToList();
-            if (edited.Count > 0) throw new InvalidDataException(string.Join(Environment.NewLine, edited.Select(CachedDelegates.Instance.ResultPathValue).Distinct()));
+            var edited = PrintTaskFiles.CollectTaskIssues(document, sessionId).Where(CachedDelegates.Instance.IsProblem2).ToList();
+            if (edited.Count > 0) throw new InvalidDataException(string.Join(Environment.NewLine, edited.Select(CachedDelegates.Instance.IssueText2).Distinct()));
         }
 
         private void OnReviewClick(object sender, EventArgs e)
@@ -424,7 +424,7 @@ namespace App.BatchPrint
                 }
                 IsRunning = false;
                 RefreshViews();
-                var selectedIds = new HashSet<string>(panel.MatchedTasks.Select(CachedDelegates.Instance.PageSheetCode));
+                var selectedIds = new HashSet<string>(panel.MatchedTasks.Select(CachedDelegates.Instance.SheetIdOf));
                 sheetGrid.ClearSelection();
                 // Grid rows are matched by sheet id, so rows created again by RefreshViews still
                 // get highlighted.

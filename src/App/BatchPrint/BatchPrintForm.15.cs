@@ -141,7 +141,7 @@ namespace App.BatchPrint
                                 if (fontStats.WarningCount > 0) this.LogMessage(string.Format(LazyStrings.WarningCountFormat(), Path.GetFileName(dwgPath), fontStats.WarningCount));
                                 if (fontStats.SkipCount > 0) this.LogMessage(string.Format(LazyStrings.SkipCountFormat(), Path.GetFileName(dwgPath), fontStats.SkipCount));
                             }
-                            items = this.ExecuteBatch(document.Database, queryOptions, Path.GetFileName(dwgPath), record => this.ReportProgress(serial, selectedCount, record.Index, record.Length, string.Empty));
+                            items = this.ExecuteBatch(document.Database, queryOptions, Path.GetFileName(dwgPath), record => this.ReportProgress(serial, selectedCount, record.Index, (int)record.Length, string.Empty));
                             row.Cells[LazyStrings.GetString189()].Value = items.Count;
                         }
 

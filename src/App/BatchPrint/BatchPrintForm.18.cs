@@ -177,6 +177,11 @@ namespace App.BatchPrint
             {
                 return string.Equals(entry.taskSource.OriginalPath, Path, StringComparison.OrdinalIgnoreCase);
             }
+
+            internal bool IsSourceTask(SheetEntry sheet)
+            {
+                return sheet.drawing == Source;
+            }
         }
 
         private sealed class DeferredKHandler

@@ -24,6 +24,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public static Point2d Origin => new Point2d(0, 0);
         public double DistanceTo(Point2d other) => Math.Sqrt((X - other.X) * (X - other.X) + (Y - other.Y) * (Y - other.Y));
+        public double GetDistanceTo(Point2d other) => DistanceTo(other);
         public Vector2d GetVectorTo(Point2d other) => new Vector2d(other.X - X, other.Y - Y);
         public bool IsEqualTo(Point2d other) => IsEqualTo(other, Tolerance.Global);
         public bool IsEqualTo(Point2d other, Tolerance tolerance) => DistanceTo(other) <= tolerance.EqualPoint;
@@ -107,6 +108,7 @@ namespace Autodesk.AutoCAD.Geometry
             return CrossProduct(v).DotProduct(reference) < 0 ? 2 * Math.PI - angle : angle;
         }
         public Vector3d TransformBy(Matrix3d m) => m.Apply(Point3d.Origin + this) - m.Apply(Point3d.Origin);
+        public Vector3d RotateBy(double angle, Vector3d axis) => TransformBy(Matrix3d.Rotation(angle, axis, Point3d.Origin));
         public Vector3d Negate() => this * -1;
         public bool IsParallelTo(Vector3d v) => CrossProduct(v).Length <= 1e-9 * Math.Max(1, Length * v.Length);
         public bool IsEqualTo(Vector3d v) => (this - v).Length <= Tolerance.Global.EqualVector;
@@ -265,60 +267,26 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d Zaxis => Xaxis.CrossProduct(Yaxis);
     }
 
-    public struct Extents3d
+    /// <summary>Scale factors along X, Y and Z (a block reference's ScaleFactors).</summary>
+    public struct Scale3d
     {
-        public Extents3d(Point3d min, Point3d max) { MinPoint = min; MaxPoint = max; }
-        public Point3d MinPoint { get; private set; }
-        public Point3d MaxPoint { get; private set; }
-
-        public void AddPoint(Point3d p)
-        {
-            if (MinPoint == default(Point3d) && MaxPoint == default(Point3d)) { MinPoint = p; MaxPoint = p; return; }
-            MinPoint = new Point3d(Math.Min(MinPoint.X, p.X), Math.Min(MinPoint.Y, p.Y), Math.Min(MinPoint.Z, p.Z));
-            MaxPoint = new Point3d(Math.Max(MaxPoint.X, p.X), Math.Max(MaxPoint.Y, p.Y), Math.Max(MaxPoint.Z, p.Z));
-        }
-
-        public void AddExtents(Extents3d e)
-        {
-            AddPoint(e.MinPoint);
-            AddPoint(e.MaxPoint);
-        }
-
-        public void TransformBy(Matrix3d m)
-        {
-            Point3d a = MinPoint, b = MaxPoint;
-            var corners = new[]
-            {
-                new Point3d(a.X, a.Y, a.Z), new Point3d(b.X, a.Y, a.Z), new Point3d(a.X, b.Y, a.Z), new Point3d(b.X, b.Y, a.Z),
-                new Point3d(a.X, a.Y, b.Z), new Point3d(b.X, a.Y, b.Z), new Point3d(a.X, b.Y, b.Z), new Point3d(b.X, b.Y, b.Z),
-            };
-            Point3d first = corners[0].TransformBy(m);
-            Point3d min = first, max = first;
-            foreach (Point3d c in corners)
-            {
-                Point3d t = c.TransformBy(m);
-                min = new Point3d(Math.Min(min.X, t.X), Math.Min(min.Y, t.Y), Math.Min(min.Z, t.Z));
-                max = new Point3d(Math.Max(max.X, t.X), Math.Max(max.Y, t.Y), Math.Max(max.Z, t.Z));
-            }
-            MinPoint = min;
-            MaxPoint = max;
-        }
-
-        public bool IsEqualTo(Extents3d other) => MinPoint.IsEqualTo(other.MinPoint) && MaxPoint.IsEqualTo(other.MaxPoint);
-        public override string ToString() => "(" + MinPoint + "," + MaxPoint + ")";
+        public Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public Scale3d(double factor) : this(factor, factor, factor) { }
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+        public override string ToString() => "(" + X + "," + Y + "," + Z + ")";
     }
 
-    public struct Extents2d
+    public class IntegerCollection : System.Collections.ObjectModel.Collection<int>
     {
-        public Extents2d(Point2d min, Point2d max) { MinPoint = min; MaxPoint = max; }
-        public Extents2d(double minX, double minY, double maxX, double maxY) : this(new Point2d(minX, minY), new Point2d(maxX, maxY)) { }
-        public Point2d MinPoint { get; private set; }
-        public Point2d MaxPoint { get; private set; }
+        public IntegerCollection() { }
+        public IntegerCollection(int[] values) : base(new System.Collections.Generic.List<int>(values)) { }
+    }
 
-        public void AddPoint(Point2d p)
-        {
-            MinPoint = new Point2d(Math.Min(MinPoint.X, p.X), Math.Min(MinPoint.Y, p.Y));
-            MaxPoint = new Point2d(Math.Max(MaxPoint.X, p.X), Math.Max(MaxPoint.Y, p.Y));
-        }
+    public class Point3dCollection : System.Collections.ObjectModel.Collection<Point3d>
+    {
+        public Point3dCollection() { }
+        public Point3dCollection(Point3d[] points) : base(new System.Collections.Generic.List<Point3d>(points)) { }
     }
 }

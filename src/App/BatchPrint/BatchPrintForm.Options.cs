@@ -620,7 +620,7 @@ namespace App.BatchPrint
                 ForceOrientation = CenterPlotCheck.Checked,
                 SkipHidden = BottomToTopCheck.Checked,
                 EnableLogging = ExcludeEmptyCheck is not null && ExcludeEmptyCheck.Checked,
-                IncludeInnerBlocks = PlotOption03 is null || PlotOption03.Checked,
+                EnableSheetMatching = PlotOption03 is null || PlotOption03.Checked,
                 UseLayerFilter = DropInnerCheck is null || DropInnerCheck.Checked,
                 ScaleToFit = DeepSearchCheck is null || DeepSearchCheck.Checked,
                 ValidateNames = BackupAlgorithmCheck is null || BackupAlgorithmCheck.Checked,

@@ -17,9 +17,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, StringBuilder buffer, nuint bufferLength);
-
         private void OnSelectEntitiesClick(object sender, EventArgs e)
         {
             if (!ValidateAccess(LazyStrings.GetString29(), LazyStrings.GetString378())) return;
@@ -665,9 +662,9 @@ namespace App.BatchPrint
                 {
                     recordFolder = JobGrid.Rows.Cast<DataGridViewRow>()
                         .Select(CachedDelegates.Instance.RowPathText)
-                        .Where(CachedDelegates.Instance.IsTextPresent)
+                        .Where(CachedDelegates.Instance.IsNotBlank)
                         .Select(CachedDelegates.Instance.GetFolder)
-                        .Where(CachedDelegates.Instance.IsTextNotBlank)
+                        .Where(CachedDelegates.Instance.IsNotBlank2)
                         .FirstOrDefault()
                         ?? (!string.IsNullOrWhiteSpace(sourcePath) ? Path.GetDirectoryName(sourcePath) : null);
                 }

@@ -15,12 +15,6 @@ using Autodesk.AutoCAD.PlottingServices;
 namespace App.BatchPrint {
     public partial class BatchPrintForm : System.Windows.Forms.Form {
 
-        [System.Runtime.InteropServices.DllImport("accore.dll",
-            CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl,
-            CharSet = System.Runtime.InteropServices.CharSet.Unicode,
-            EntryPoint = "acedGetEnv")]
-        static extern int acedGetEnv(string name, StringBuilder value, UIntPtr size);
-
         /// <summary>
         /// Priority is the previewed layout, then a pending layout still in the list, then the last
         /// entry that contains a page. The result may be null.
@@ -319,7 +313,7 @@ namespace App.BatchPrint {
                 RefreshViews();
                 SaveQuietly();
                 // Glyphs are set after the rebuild so they reflect the order just applied.
-                foreach (DataGridViewColumn col in sheetGrid.Columns) col.HeaderCell.SortGlyphDirection = col.Name == columnName ? (IsPending ? SortOrder.Descending : SortOrder.Ascending) : SortOrder.None;
+                foreach (DataGridViewColumn col in sheetGrid.Columns) col.HeaderCell.SortGlyphDirection = col.Name == columnName ? (IsPending ? System.Windows.Forms.SortOrder.Descending : System.Windows.Forms.SortOrder.Ascending) : System.Windows.Forms.SortOrder.None;
             }
             catch (Exception ex) { ShowError(Resources.LazyStrings.LookupString1171(), ex); }
         }

@@ -22,9 +22,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = System.Runtime.InteropServices.CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, StringBuilder buffer, nuint size);
-
         /// <summary>
         /// Adds the layer and block names of the picked entities to the frame name lists. The lists
         /// grow across calls and are emptied only by ResetScan. Duplicates are never added.
@@ -151,10 +148,10 @@ namespace App.BatchPrint
 
         private void RefreshOutputList()
         {
-            if (arg == null) return;
-            arg.Items.Clear();
-            foreach (string value in FrameLayerNames) arg.Items.Add(LazyStrings.LoadString520() + value);
-            foreach (string value in FrameBlockNames) arg.Items.Add(LazyStrings.LoadString521() + value);
+            if (SavedRangeList == null) return;
+            SavedRangeList.Items.Clear();
+            foreach (string value in FrameLayerNames) SavedRangeList.Items.Add(LazyStrings.LoadString520() + value);
+            foreach (string value in FrameBlockNames) SavedRangeList.Items.Add(LazyStrings.LoadString521() + value);
         }
 
         private void ResetScan()

@@ -20,13 +20,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        /// <summary>
-        /// Imports the CAD core routine that reads a named environment setting into a
-        /// caller-supplied buffer. The size argument is the capacity of that buffer.
-        /// </summary>
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, StringBuilder buffer, nuint size);
-
         /// <summary>把对话框上的参数写入打印选项（方案配置 + 本次任务）。</summary>
         private void CopyOptionsFromForm(BatchOutputOptions options)
         {
@@ -124,7 +117,7 @@ namespace App.BatchPrint
                 RightToLeft = CenterPlotCheck.Checked,
                 BottomToTop = BottomToTopCheck.Checked,
                 ExcludeEmpty = ExcludeEmptyCheck.Checked,
-                LayoutFallback = arr.Checked,
+                LayoutFallback = PlotOption03.Checked,
                 DropInner = DropInnerCheck.Checked,
                 DeepSearch = DeepSearchCheck.Checked,
                 BackupAlgorithm = BackupAlgorithmCheck.Checked,
@@ -296,7 +289,7 @@ namespace App.BatchPrint
             CenterPlotCheck.Checked = scheme.RightToLeft;
             BottomToTopCheck.Checked = scheme.BottomToTop;
             ExcludeEmptyCheck.Checked = scheme.ExcludeEmpty;
-            arr.Checked = scheme.LayoutFallback;
+            PlotOption03.Checked = scheme.LayoutFallback;
             DropInnerCheck.Checked = scheme.DropInner;
             DeepSearchCheck.Checked = scheme.DeepSearch;
             BackupAlgorithmCheck.Checked = scheme.BackupAlgorithm;
@@ -627,7 +620,7 @@ namespace App.BatchPrint
                 ForceOrientation = CenterPlotCheck.Checked,
                 SkipHidden = BottomToTopCheck.Checked,
                 EnableLogging = ExcludeEmptyCheck is not null && ExcludeEmptyCheck.Checked,
-                EnableSheetMatching = arr is null || arr.Checked,
+                EnableSheetMatching = PlotOption03 is null || PlotOption03.Checked,
                 UseLayerFilter = DropInnerCheck is null || DropInnerCheck.Checked,
                 ScaleToFit = DeepSearchCheck is null || DeepSearchCheck.Checked,
                 ValidateNames = BackupAlgorithmCheck is null || BackupAlgorithmCheck.Checked,

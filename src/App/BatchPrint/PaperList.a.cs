@@ -8,14 +8,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        /// <summary>
-        /// Cdecl has to match how accore.dll exports this C function. CharSet.Unicode marshals the
-        /// StringBuilder as a wide-character buffer. The size argument is a UIntPtr so that it is
-        /// pointer-sized in both 32- and 64-bit processes.
-        /// </summary>
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, StringBuilder value, UIntPtr size);
-
         private void BuildAboutPage(TabPage page)
         {
             var root = new TableLayoutPanel
@@ -215,15 +207,15 @@ namespace App.BatchPrint
             };
 
             ExcludeEmptyCheck = CreateIndentedCheckBox(Resources.LazyStrings.GetString307());
-            arr = CreateIndentedCheckBox(Resources.LazyStrings.GetString308());
-            arr.Checked = true;
+            PlotOption03 = CreateIndentedCheckBox(Resources.LazyStrings.GetString308());
+            PlotOption03.Checked = true;
             DropInnerCheck = CreateIndentedCheckBox(Resources.LazyStrings.GetString309());
             DropInnerCheck.Checked = true;
             DeepSearchCheck = CreateIndentedCheckBox(Resources.LazyStrings.GetString310());
             DeepSearchCheck.Checked = true;
             BackupAlgorithmCheck = CreateIndentedCheckBox(Resources.LazyStrings.GetString311());
             BackupAlgorithmCheck.Checked = true;
-            TableLayoutPanel outputChecks = CreateCheckBoxGrid(new CheckBox[] { ExcludeEmptyCheck, arr, DropInnerCheck, DeepSearchCheck, BackupAlgorithmCheck });
+            TableLayoutPanel outputChecks = CreateCheckBoxGrid(new CheckBox[] { ExcludeEmptyCheck, PlotOption03, DropInnerCheck, DeepSearchCheck, BackupAlgorithmCheck });
 
             FlowLayoutPanel metadataRow = new FlowLayoutPanel
             {

@@ -154,11 +154,11 @@ namespace App.BatchPrint
             {
                 summary = TextStyleFixer.ReportTextStyles(document.Database);
                 // Fixing runs only when the report finds something that can be completed.
-                if (summary.CompleteCount() > 0) fixResult = TextStyleFixer.FixTextStyles(document.Database);
+                if (summary.CompleteCount > 0) fixResult = TextStyleFixer.FixTextStyles(document.Database);
             }
 
-            var fixedCount = fixResult?.CompleteCount() ?? 0;
-            bool hasIssues = summary.IncompleteCount() > 0 || summary.WarningCount > 0 || summary.SkipCount > 0;
+            var fixedCount = fixResult?.CompleteCount ?? 0;
+            bool hasIssues = summary.IncompleteCount > 0 || summary.WarningCount > 0 || summary.SkipCount > 0;
             // Stays silent when nothing was fixed and no issue was found.
             if (fixedCount <= 0 && !hasIssues) return;
 

@@ -11,6 +11,7 @@ using CadBatchPrint.Core;
 using AcadPlotTools;
 using Analysis;
 using Resources;
+using PaperLayout = AcadPlotTools.SheetRect;
 
 namespace App.BatchPrint
 {
@@ -379,7 +380,7 @@ namespace App.BatchPrint
         {
             // Width and height are put in order so that width is always the long side. For
             // example, 297 × 420 becomes 420 × 297.
-            PaperLayout paper = outputOptions.ResolveFor(sheet, plotStyle, true).GetPaper();
+            PaperLayout paper = outputOptions.ResolveFor(sheet, plotStyle, true).Paper;
             double width = paper.Width;
             double height = paper.Height;
             double scale = paper.Scale;
@@ -468,7 +469,7 @@ namespace App.BatchPrint
                     var size = this.GetPlotSize(sheet, device, true);
                     // Landscape sheets with an Auto plot area and no white margin are plotted from
                     // their layout, not from a window. They get no page resize later.
-                    if (sheet.IsLandscape && outputOptions.ResolveFor(sheet, plotStyle, true).GetPlotArea() == PlotAreaMode.Auto && outputOptions.WhiteMarginMm <= 0d)
+                    if (sheet.IsLandscape && outputOptions.ResolveFor(sheet, plotStyle, true).PlotKind == LayoutSource.Auto && outputOptions.WhiteMarginMm <= 0d)
                     {
                         plotter.PlotLayout(db, sheet.SheetId, pagePath, outputOptions.ResolveFor(sheet, plotStyle, true).PaperName);
                         pending.Add((pagePath, index, sheet, false, 0d, 0d));
@@ -833,7 +834,7 @@ namespace App.BatchPrint
         private string HeightLabel(SheetInfo sheet)
         {
             if (sheet == null) return LazyStrings.PQ();
-            double height = outputOptions.ResolveFor(sheet, plotStyle, true).GetPaper().Height;
+            double height = outputOptions.ResolveFor(sheet, plotStyle, true).Paper.Height;
             if (height <= 0d) return LazyStrings.PQ();
             return LazyStrings.Pq() + Math.Round(height, 3).ToString(CultureInfo.InvariantCulture) + LazyStrings.PR();
         }
@@ -841,7 +842,7 @@ namespace App.BatchPrint
         private string ScaleLabel(SheetInfo sheet)
         {
             if (sheet == null) return LazyStrings.Pr();
-            double ratio = outputOptions.ResolveFor(sheet, plotStyle, true).GetScaleRatio();
+            double ratio = outputOptions.ResolveFor(sheet, plotStyle, true).Scale;
             if (ratio <= 0d) return LazyStrings.Pr();
             double rounded = Math.Round(ratio);
             // Ratios close to a whole number snap to it. The tolerance is 0.02 or 1.5 % of the

@@ -28,7 +28,7 @@ namespace CadBatchPrint
                 Directory.CreateDirectory(logFolder);
                 // ModuleVersionId tells apart builds loaded from the same path.
                 File.AppendAllText(Path.Combine(logFolder, LazyStrings.GetString80()), string.Concat(
-                    DateTime.Now.ToString(LazyStrings.GetString81()),
+                    DateTime.Now.ToString(),
                     LazyStrings.GetString82(),
                     assembly.Location,
                     LazyStrings.GetString83(),

@@ -63,7 +63,7 @@ namespace App.BatchPrint
                             Quote(record?.PaperSize), Quote((record == null ? LazyStrings.GetString42() : record.Copies.ToString())),
                             Quote((record == null ? LazyStrings.GetString42() : record.Width.ToString())), Quote((record == null ? LazyStrings.GetString42() : record.Height.ToString())),
                             Quote((record == null ? LazyStrings.GetString42() : record.FileSize.ToString())),
-                            Quote((record == null ? LazyStrings.GetString42() : record.PlotTime.ToString(LazyStrings.GetString81())))));
+                            Quote((record == null ? LazyStrings.GetString42() : record.PlotTime.ToString()))));
                 }
 
                 if (File.Exists(path) == true)

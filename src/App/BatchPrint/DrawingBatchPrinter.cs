@@ -443,7 +443,7 @@ namespace App.BatchPrint
             // The temporary folder sits beside the output PDF and gets a new GUID name each run,
             // so runs into the same folder never clash.
             string tempFolder = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(pdfPath)),
-                LazyStrings.PF() + Guid.NewGuid().ToString(LazyStrings.GetString90()));
+                LazyStrings.PF() + Guid.NewGuid().ToString());
             Directory.CreateDirectory(tempFolder);
             List<string> pagePaths = new List<string>();
             List<SheetInfo> pageSheets = new List<SheetInfo>();
@@ -629,7 +629,7 @@ namespace App.BatchPrint
             // real output.
             string outputPath = FileNameHelper.GetUniqueFileName(pdfPath, null);
             string tempFolder = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(outputPath)),
-                LazyStrings.PK() + Guid.NewGuid().ToString(LazyStrings.GetString90()));
+                LazyStrings.PK() + Guid.NewGuid().ToString());
             Directory.CreateDirectory(tempFolder);
             // Sheets are grouped by the same key that picks the plot settings. Each group becomes
             // one multi-page PDF, and the original index is kept for progress and bookmarks.

@@ -536,7 +536,6 @@ namespace App.BatchPrint
                         }
                         else
                         {
-                            FileSafety.ValidatePdfHeader(page.Path);
                             try
                             {
                                 pagePaths.Add(page.Path);
@@ -675,9 +674,9 @@ namespace App.BatchPrint
                 // Every group file and the merged result must start with a PDF header before the
                 // temporary folder is deleted.
                 foreach (string path in groupPaths)
-                    FileSafety.ValidatePdfHeader(path);
+                    if (!HasPdfHeader(path)) throw new InvalidDataException(LazyStrings.InvalidPdfHeaderMessage() + path);
                 PdfMerger.MergeWithBookmarks(groupPaths, outputPath, outputOptions.CreatePdfBookmarks ? bookmarks : null);
-                FileSafety.ValidatePdfHeader(outputPath);
+                if (!HasPdfHeader(outputPath)) throw new InvalidDataException(LazyStrings.InvalidPdfHeaderMessage() + outputPath);
             }
             finally
             {

@@ -19,7 +19,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)] private static extern int acedGetEnv(string name, System.Text.StringBuilder value, nuint size);
         private sealed class ControlPair
         {
             public Control Primary, Secondary;  public bool isLinked;
@@ -85,7 +84,7 @@ namespace App.BatchPrint
             invoker.Owner = this;
             invoker.Sender = sender;
             invoker.Args = e;
-            RunPreservingSelection(invoker.Dispatch);
+            RunPreservingSelection(invoker.Run);
         }
 
         private void OnRefreshInBackground(object sender, EventArgs e)
@@ -94,7 +93,7 @@ namespace App.BatchPrint
             invoker.Owner = this;
             invoker.Sender = sender;
             invoker.Args = e;
-            RunPreservingSelection(invoker.Dispatch);
+            RunPreservingSelection(invoker.Run);
         }
 
         private void OnSourceComboChanged(object sender, EventArgs e)
@@ -136,7 +135,7 @@ namespace App.BatchPrint
             menu.Items.Add(LazyStrings.LookupString1221(), null, OnProcessClick);
             menu.Items.Add(LazyStrings.LookupString1222(), null, ShowFilterDialog);
             menu.Items.Add(LazyStrings.LoadString716(), null, OnReviewClick);
-            menu.Items.Add(LazyStrings.LoadString717(), null, HandleClickAsync);
+            menu.Items.Add(LazyStrings.LoadString717(), null, OnExportDwgClick);
         }
 
         private void OnSelectAll(object sender, EventArgs e) => SetSelectAll(true);

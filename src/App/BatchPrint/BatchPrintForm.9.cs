@@ -20,8 +20,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, StringBuilder value, nuint len);
         private string BuildFontMapJson(
             SheetEntry item,
             BatchOutputOptions options,
@@ -960,7 +958,7 @@ namespace App.BatchPrint
                     LazyStrings.GetString17(),
                     LazyStrings.LookupString1084()))
                 return;
-            using (var dialog = new OpenFileDialog())
+            using (var dialog = new System.Windows.Forms.OpenFileDialog())
             {
                 dialog.Title = LazyStrings.LookupString1085();
                 dialog.Filter = LazyStrings.LookupString1086();

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using CadBatchPrint.Core.Layouts;
+using ControlFactory = App.BatchPrint.ControlFactory;
 
 namespace CadBatchPrint.UI
 {
@@ -50,8 +51,8 @@ namespace CadBatchPrint.UI
                     }
             using (var border = new Pen(Color.FromArgb(100,116,139), 1))
             using (var fill = new SolidBrush(Color.FromArgb(248,250,252)))
-            using (var text = new SolidBrush(AppTheme.Text))
-            using (var bold = AppTheme.Font(10, FontStyle.Bold))
+            using (var text = new SolidBrush(ControlFactory.TextDark))
+            using (var bold = ControlFactory.CreateFont(10, FontStyle.Bold))
             using (var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
             for (int r=0;r<3;r++) for (int c=0;c<3;c++)
             { var rect = new Rectangle(originX+c*cell, originY+r*cell, cell-3, cell-3); e.Graphics.FillRectangle(fill,rect); e.Graphics.DrawRectangle(border,rect); e.Graphics.DrawString(expected[r*3+c].ToString(),bold,text,rect,format); }

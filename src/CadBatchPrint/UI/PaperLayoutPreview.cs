@@ -4,6 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using CadBatchPrint.Core;
 using CadBatchPrint.Core.Frames;
+using ControlFactory = App.BatchPrint.ControlFactory;
 
 namespace CadBatchPrint.UI
 {
@@ -18,7 +19,7 @@ namespace CadBatchPrint.UI
         internal PaperLayoutPreview()
         {
             DoubleBuffered = true;
-            BackColor = AppTheme.Background;
+            BackColor = ControlFactory.PageBackColor;
         }
 
         internal void SetSheet(FrameCandidate frame, EffectiveSheetSettings effective, BatchOutputOptions options)
@@ -57,7 +58,7 @@ namespace CadBatchPrint.UI
                 (float)((Height - pageHeightMm * scale) / 2d),
                 (float)(pageWidthMm * scale),
                 (float)(pageHeightMm * scale));
-            using (SolidBrush paperBrush = new SolidBrush(AppTheme.Surface))
+            using (SolidBrush paperBrush = new SolidBrush(ControlFactory.CardBack))
                 e.Graphics.FillRectangle(paperBrush, paper);
 
             RectangleF plotWindow = ToScreen(geometry.PlotWindowBounds, paper, scale);
@@ -70,14 +71,14 @@ namespace CadBatchPrint.UI
                 // Content that runs past the page is cut at the paper edge, so the overflow shows
                 // as a truncated frame.
                 e.Graphics.SetClip(paper, CombineMode.Intersect);
-                using (SolidBrush contentBrush = new SolidBrush(AppTheme.PrimarySoft))
+                using (SolidBrush contentBrush = new SolidBrush(ControlFactory.HoverSoft))
                     e.Graphics.FillRectangle(contentBrush, content);
-                using (Pen windowPen = new Pen(AppTheme.Muted))
+                using (Pen windowPen = new Pen(ControlFactory.MutedText))
                 {
                     windowPen.DashStyle = DashStyle.Dot;
                     e.Graphics.DrawRectangle(windowPen, plotWindow.X, plotWindow.Y, plotWindow.Width, plotWindow.Height);
                 }
-                using (Pen contentPen = new Pen(AppTheme.Primary))
+                using (Pen contentPen = new Pen(ControlFactory.PrimaryColor))
                     e.Graphics.DrawRectangle(contentPen, content.X, content.Y, content.Width, content.Height);
 
                 // The label sits only on the visible part of the frame and is dropped when that
@@ -87,8 +88,8 @@ namespace CadBatchPrint.UI
                 {
                     string text = geometry.ContentClipped ? "图框超出纸张" : "图框范围";
                     if (geometry.IsScaleEstimate) text += "（约）";
-                    TextRenderer.DrawText(e.Graphics, text, AppTheme.Font(8f), Rectangle.Round(label),
-                        AppTheme.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter
+                    TextRenderer.DrawText(e.Graphics, text, ControlFactory.CreateFont(8f), Rectangle.Round(label),
+                        ControlFactory.MutedText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter
                         | TextFormatFlags.WordBreak | TextFormatFlags.PreserveGraphicsClipping);
                 }
             }
@@ -97,7 +98,7 @@ namespace CadBatchPrint.UI
                 e.Graphics.Restore(state);
             }
 
-            using (Pen borderPen = new Pen(AppTheme.Border))
+            using (Pen borderPen = new Pen(ControlFactory.GridBorder))
                 e.Graphics.DrawRectangle(borderPen, paper.X, paper.Y, paper.Width, paper.Height);
         }
 

@@ -34,7 +34,7 @@ namespace CadBatchPrint.Core.Frames
     /// A standard paper matched to a frame: label, short and long edge in mm of paper, the drawing
     /// scale, and whether the frame's extents are cut down to the paper's ratio.
     /// </summary>
-    public struct PaperMatch
+    internal struct PaperMatch
     {
         public string Label;
         public double ShortMm;

@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using PrintJobResult = App.BatchPrint.J;
 
 namespace App.BatchPrint
 {
@@ -184,7 +185,7 @@ namespace App.BatchPrint
                                 // Skip moves on to the next file. Any result other than Skip or
                                 // Print ends the whole batch, and the remaining count is
                                 // selectedCount - serial.
-                                if (pdfResult == J.Skip)
+                                if (pdfResult == PrintJobResult.Skip)
                                 {
                                     row.Cells[LazyStrings.GetString183()].Value = LazyStrings.LoadString440();
                                     this.LogMessage(LazyStrings.ReviewSkippedPrefix() + Path.GetFileName(dwgPath) + LazyStrings.ReviewSkippedSuffix());
@@ -192,7 +193,7 @@ namespace App.BatchPrint
                                     this.ReportProgress(serial, selectedCount, 0, 0, string.Format(LazyStrings.SkippedProgressFormat(), serial, selectedCount));
                                     continue;
                                 }
-                                if (pdfResult != J.Print)
+                                if (pdfResult != PrintJobResult.Print)
                                 {
                                     row.Cells[LazyStrings.GetString183()].Value = LazyStrings.GetString423();
                                     this.LogMessage(LazyStrings.ReviewCancelledPrefix() + Path.GetFileName(dwgPath) + LazyStrings.ReviewCancelledSuffix());

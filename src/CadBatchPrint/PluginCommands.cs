@@ -539,13 +539,13 @@ namespace CadBatchPrint
         /// </summary>
         private static bool RequireFeature(string featureCode, string displayName)
         {
-            CacheRecord status;
+            Core.LicenseStatus status;
             if (LicenseService.TryValidateLicense(featureCode, out status))
                 return true;
 
-            string message = status.IsLocked()
+            string message = status.IsValid
                 ? string.Concat(LazyStrings.GetString74(), displayName, LazyStrings.GetString75())
-                : string.Concat(LazyStrings.GetString72(), displayName, LazyStrings.GetString73(), status.Version());
+                : string.Concat(LazyStrings.GetString72(), displayName, LazyStrings.GetString73(), status.Detail);
             Document doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc != null)
                 doc.Editor.WriteMessage(string.Concat(LazyStrings.GetString76(), message.Replace(LazyStrings.GetString77(), LazyStrings.GetString78()), LazyStrings.GetString27()));

@@ -330,8 +330,8 @@ namespace App.BatchPrint
             if (RemoveButton != null) RemoveButton.Enabled = enabled;
             // Even when enabled is true, these two buttons also depend on the stored licence
             // record, which is reloaded on every call. This keeps them in step with RefreshStatus.
-            if (MoveUpButton != null) MoveUpButton.Enabled = enabled && LicenseService.LoadLicense().IsDirty();
-            if (CloseButton != null) CloseButton.Enabled = enabled && !LicenseService.LoadLicense().IsLocked();
+            if (MoveUpButton != null) MoveUpButton.Enabled = enabled && LicenseService.LoadLicense().CanUnbind;
+            if (CloseButton != null) CloseButton.Enabled = enabled && !LicenseService.LoadLicense().IsValid;
             UseWaitCursor = !enabled;
         }
 
@@ -339,36 +339,36 @@ namespace App.BatchPrint
         /// Redraws the status tab from the given record or, when null, from a freshly loaded
         /// licence. It returns early before the tab exists.
         /// </summary>
-        private void RefreshStatus(CacheRecord status = null)
+        private void RefreshStatus(CadBatchPrint.Core.LicenseStatus status = null)
         {
             if (FieldLabel1 == null) return;
             status = status ?? LicenseService.LoadLicense();
-            FieldLabel1.Text = status.Key();
+            FieldLabel1.Text = status.StateText;
             // Green when IsLocked is true, red otherwise. The later lines show the content type
             // and label in that case, and the machine identity when it is false.
-            FieldLabel1.ForeColor = status.IsLocked() ? Color.FromArgb(5, 150, 105) : Color.FromArgb(220, 38, 38);
-            FieldLabel2.Text = status.IsLocked()
-                ? status.ContentType() + LazyStrings.GetString286() + status.Label()
+            FieldLabel1.ForeColor = status.IsValid ? Color.FromArgb(5, 150, 105) : Color.FromArgb(220, 38, 38);
+            FieldLabel2.Text = status.IsValid
+                ? status.Customer + LazyStrings.GetString286() + status.Edition
                 : LazyStrings.GetString285() + LicenseService.GetMachineIdentity();
-            string accessText = status.LastAccessUtc().HasValue
-                ? LazyStrings.GetString287() + status.LastAccessUtc().Value.ToLocalTime().ToString(LazyStrings.GetString288())
+            string accessText = status.NextBindUtc.HasValue
+                ? LazyStrings.GetString287() + status.NextBindUtc.Value.ToLocalTime().ToString(LazyStrings.GetString288())
                 : LazyStrings.GetString42();
             // Parts missing from the record fall back to the same GetString42 text used for the
             // labels' initial values.
-            DetailsLabel.Text = status.Version() + accessText + (string.IsNullOrWhiteSpace(status.ETag()) ? LazyStrings.GetString42() : LazyStrings.GetString289() + status.ETag());
+            DetailsLabel.Text = status.Detail + accessText + (string.IsNullOrWhiteSpace(status.LicenseId) ? LazyStrings.GetString42() : LazyStrings.GetString289() + status.LicenseId);
             if (PathTextBox2 != null) PathTextBox2.Text = LicenseService.GetMachineIdentity();
             // These button rules match SetControlsEnabled, so refreshing and toggling the busy
             // state leave the same buttons enabled.
-            if (MoveUpButton != null) MoveUpButton.Enabled = status.IsDirty();
-            if (CloseButton != null) CloseButton.Enabled = !status.IsLocked();
+            if (MoveUpButton != null) MoveUpButton.Enabled = status.CanUnbind;
+            if (CloseButton != null) CloseButton.Enabled = !status.IsValid;
             if (FieldLabel4 != null)
             {
-                FieldLabel4.Text = status.LastAccessUtc().HasValue
-                    ? LazyStrings.GetString290() + status.LastAccessUtc().Value.ToLocalTime().ToString(LazyStrings.GetString288())
+                FieldLabel4.Text = status.NextBindUtc.HasValue
+                    ? LazyStrings.GetString290() + status.NextBindUtc.Value.ToLocalTime().ToString(LazyStrings.GetString288())
                     : LazyStrings.GetString284();
                 // An amber colour is shown only when a last-access time exists. Otherwise the
                 // label keeps the muted default text and colour.
-                FieldLabel4.ForeColor = status.LastAccessUtc().HasValue ? Color.FromArgb(217, 119, 6) : ControlFactory.MutedText;
+                FieldLabel4.ForeColor = status.NextBindUtc.HasValue ? Color.FromArgb(217, 119, 6) : ControlFactory.MutedText;
             }
         }
     }

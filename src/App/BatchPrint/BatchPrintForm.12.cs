@@ -14,6 +14,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
+using LicenseService = AcadPlotTools.LicenseService;
 
 namespace App.BatchPrint
 {
@@ -312,11 +313,11 @@ namespace App.BatchPrint
             // The status is drawn once with no licence so the window shows something while the
             // asynchronous load is pending.
             RefreshStatus(null);
-            CacheRecord license = await LicenseService.LoadLicenseAsync();
+            LicenseStatus license = await LicenseService.LoadLicenseAsync();
             RefreshStatus(license);
             // When the licence record reports not locked, the form moves to the tab at index 4
             // unless a tab at or beyond that index is already selected.
-            if (!license.IsLocked() && tabs.SelectedIndex < 4) tabs.SelectedIndex = 4;
+            if (!license.IsValid && tabs.SelectedIndex < 4) tabs.SelectedIndex = 4;
         }
 
         private sealed class DisposableAction : IDisposable

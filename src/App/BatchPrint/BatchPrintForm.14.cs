@@ -12,6 +12,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using LicenseService = AcadPlotTools.LicenseService;
 
 namespace App.BatchPrint
 {
@@ -601,11 +602,11 @@ namespace App.BatchPrint
 
 			public BatchPrintForm Owner;
 
-			private CacheRecord status;
+			private LicenseStatus status;
 
-			private CacheRecord awaitedStatus;
+			private LicenseStatus awaitedStatus;
 
-			private TaskAwaiter<CacheRecord> pendingAwaiter;
+			private TaskAwaiter<LicenseStatus> pendingAwaiter;
 
 			void IAsyncStateMachine.MoveNext()
 			{
@@ -632,7 +633,7 @@ namespace App.BatchPrint
 					{
 						try
 						{
-							TaskAwaiter<CacheRecord> awaiter;
+							TaskAwaiter<LicenseStatus> awaiter;
 							if (num != 0)
 							{
 								awaiter = LicenseService.ActivateAsync(Owner.ExcludeBox.Text, Owner.PasswordBox.Text).GetAwaiter();
@@ -648,7 +649,7 @@ namespace App.BatchPrint
 							else
 							{
 								awaiter = pendingAwaiter;
-								pendingAwaiter = default(TaskAwaiter<CacheRecord>);
+								pendingAwaiter = default(TaskAwaiter<LicenseStatus>);
 								State = (num = -1);
 							}
 							awaitedStatus = awaiter.GetResult();
@@ -657,13 +658,13 @@ namespace App.BatchPrint
 							Owner.RefreshStatus(status);
 							// The password box is cleared only in the IsLocked case. Otherwise the
 							// typed value stays for another try.
-							if (status.IsLocked())
+							if (status.IsValid)
 							{
 								Owner.PasswordBox.Clear();
 							}
 							// In the IsLocked case a fixed message with an information icon is
 							// shown. Otherwise the Version text is shown with a warning icon.
-							MessageBox.Show(status.IsLocked() ? LazyStrings.aaz() : status.Version(), LazyStrings.GetString97(), MessageBoxButtons.OK, status.IsLocked() ? MessageBoxIcon.Asterisk : MessageBoxIcon.Warning);
+							MessageBox.Show(status.IsValid ? LazyStrings.aaz() : status.Detail, LazyStrings.GetString97(), MessageBoxButtons.OK, status.IsValid ? MessageBoxIcon.Asterisk : MessageBoxIcon.Warning);
 							status = null;
 						}
 						finally
@@ -705,11 +706,11 @@ namespace App.BatchPrint
 
 			public BatchPrintForm Owner;
 
-			private CacheRecord status;
+			private LicenseStatus status;
 
-			private CacheRecord awaitedStatus;
+			private LicenseStatus awaitedStatus;
 
-			private TaskAwaiter<CacheRecord> pendingAwaiter;
+			private TaskAwaiter<LicenseStatus> pendingAwaiter;
 
 			void IAsyncStateMachine.MoveNext()
 			{
@@ -724,7 +725,7 @@ namespace App.BatchPrint
 					}
 					try
 					{
-						TaskAwaiter<CacheRecord> awaiter;
+						TaskAwaiter<LicenseStatus> awaiter;
 						if (num != 0)
 						{
 							awaiter = LicenseService.LoadLicenseAsync().GetAwaiter();
@@ -740,14 +741,14 @@ namespace App.BatchPrint
 						else
 						{
 							awaiter = pendingAwaiter;
-							pendingAwaiter = default(TaskAwaiter<CacheRecord>);
+							pendingAwaiter = default(TaskAwaiter<LicenseStatus>);
 							State = (num = -1);
 						}
 						awaitedStatus = awaiter.GetResult();
 						status = awaitedStatus;
 						awaitedStatus = null;
 						Owner.RefreshStatus(status);
-						MessageBox.Show(status.Version(), LazyStrings.GetString277());
+						MessageBox.Show(status.Detail, LazyStrings.GetString277());
 						status = null;
 					}
 					finally

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using PrintJobResult = App.BatchPrint.J;
+using LicenseService = AcadPlotTools.LicenseService;
 
 namespace App.BatchPrint
 {
@@ -352,9 +353,9 @@ namespace App.BatchPrint
                 this.RefreshStatus(result);
                 // Success needs both the locked state and a signature equal to the expected value,
                 // ignoring case. Any other outcome shows the text returned by Version() instead.
-                var ok = result.IsLocked() && string.Equals(result.Signature(), LazyStrings.ExpectedLicenseState(), StringComparison.OrdinalIgnoreCase);
-                MessageBox.Show(ok ? LazyStrings.LicenseRefreshedText() : result.Version(), LazyStrings.LicenseRefreshTitle(),
-                    MessageBoxButtons.OK, result.IsLocked() ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+                var ok = result.IsValid && string.Equals(result.ServerStatus, LazyStrings.ExpectedLicenseState(), StringComparison.OrdinalIgnoreCase);
+                MessageBox.Show(ok ? LazyStrings.LicenseRefreshedText() : result.Detail, LazyStrings.LicenseRefreshTitle(),
+                    MessageBoxButtons.OK, result.IsValid ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
             }
             finally
             {
@@ -367,9 +368,9 @@ namespace App.BatchPrint
             var state = LicenseService.LoadLicense();
             // Validation only contacts the service when the loaded state is dirty. Otherwise it
             // just reports whether the licence is locked or missing.
-            if (!state.IsDirty())
+            if (!state.CanUnbind)
             {
-                MessageBox.Show(state.IsLocked() ? LazyStrings.LicenseLockedText() : LazyStrings.LicenseMissingText(), LazyStrings.GetString278());
+                MessageBox.Show(state.IsValid ? LazyStrings.LicenseLockedText() : LazyStrings.LicenseMissingText(), LazyStrings.GetString278());
                 return;
             }
             if (MessageBox.Show(LazyStrings.LicenseValidateConfirmText(), LazyStrings.GetString278(), MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) != DialogResult.Yes)
@@ -381,7 +382,7 @@ namespace App.BatchPrint
             {
                 var result = await LicenseService.ValidateLicenseAsync();
                 this.RefreshStatus(result);
-                MessageBox.Show(result.Version(), LazyStrings.GetString278());
+                MessageBox.Show(result.Detail, LazyStrings.GetString278());
             }
             finally
             {

@@ -11,6 +11,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using CadBatchPrint.Core;
 using Newtonsoft.Json;
 using Resources;
+using LicenseService = AcadPlotTools.LicenseService;
 
 namespace App.BatchPrint
 {

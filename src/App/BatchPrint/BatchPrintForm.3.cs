@@ -17,6 +17,7 @@ using Analysis;
 using CadBatchPrint.Core;
 using Resources;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
+using LicenseService = AcadPlotTools.LicenseService;
 
 namespace App.BatchPrint
 {
@@ -565,13 +566,13 @@ namespace App.BatchPrint
         /// </summary>
         private bool ValidateAccess(string licenseFilePath, string featureName)
         {
-            if (LicenseService.TryValidateLicense(licenseFilePath, out CacheRecord result)) return true;
+            if (LicenseService.TryValidateLicense(licenseFilePath, out LicenseStatus result)) return true;
 
             if (tabs != null && tabs.TabPages.Count > 4) tabs.SelectedIndex = 4;
             RefreshStatus(result);
-            string message = result.IsLocked()
+            string message = result.IsValid
                 ? LazyStrings.GetString74() + featureName + LazyStrings.LoadString556()
-                : LazyStrings.GetString72() + featureName + LazyStrings.LoadString555() + result.Version();
+                : LazyStrings.GetString72() + featureName + LazyStrings.LoadString555() + result.Detail;
             MessageBox.Show(message, LazyStrings.GetString114(), MessageBoxButtons.OK, MessageBoxIcon.Information);
             return false;
         }

@@ -15,6 +15,7 @@ using Autodesk.AutoCAD.PlottingServices;
 using CadBatchPrint.Core;
 using Newtonsoft.Json;
 using Resources;
+using PrintSchemeStore = AcadPlotTools.PrintSchemeStore;
 
 namespace App.BatchPrint
 {

@@ -15,6 +15,7 @@ using Newtonsoft.Json;
 using CadBatchPrint.Core;
 using AcadPlotTools;
 using Resources;
+using PrintSchemeStore = AcadPlotTools.PrintSchemeStore;
 
 namespace App.BatchPrint
 {

@@ -15,6 +15,7 @@ using Analysis;
 using Resources;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using AcDb = Autodesk.AutoCAD.DatabaseServices;
+using PrintSchemeStore = AcadPlotTools.PrintSchemeStore;
 
 namespace App.BatchPrint
 {

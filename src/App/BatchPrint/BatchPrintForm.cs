@@ -350,14 +350,14 @@ namespace App.BatchPrint
             // set while this handler moves the selection itself, so the reselect below does not
             // run the check again.
             if (IsSwitchingTab || !(tabs.SelectedIndex < 4)) return;
-            global::AcadPlotTools.CacheRecord record = global::AcadPlotTools.LicenseService.LoadLicense();
+            global::CadBatchPrint.Core.LicenseStatus record = global::AcadPlotTools.LicenseService.LoadLicense();
             // Tab 1 and tab 3 each have their own sheet name. Tabs 0 and 2 share the third name,
             // so a tag that opens one of them also opens the other.
             string sheetName = tabs.SelectedIndex == 1 ? Resources.LazyStrings.GetString17() : tabs.SelectedIndex == 3 ? Resources.LazyStrings.GetString29() : Resources.LazyStrings.GetString14();
             // A tab opens only when the record reports IsLocked() and its tag list holds the tab's
             // sheet name, compared without case. Tab 2 also opens on any tag that starts with the
             // literal prefix. A null tag list denies every gated tab.
-            bool allowed = record.IsLocked() && record.Tags() != null && (System.Linq.Enumerable.Any<string>((System.Collections.Generic.IEnumerable<string>)record.Tags(), (System.Func<string, bool>)((tag) => string.Equals(tag, sheetName, System.StringComparison.OrdinalIgnoreCase))) || tabs.SelectedIndex == 2 && System.Linq.Enumerable.Any<string>((System.Collections.Generic.IEnumerable<string>)record.Tags(), (System.Func<string, bool>)((tag) => tag.StartsWith(@"尺寸"))));
+            bool allowed = record.IsValid && record.Features != null && (System.Linq.Enumerable.Any<string>((System.Collections.Generic.IEnumerable<string>)record.Features, (System.Func<string, bool>)((tag) => string.Equals(tag, sheetName, System.StringComparison.OrdinalIgnoreCase))) || tabs.SelectedIndex == 2 && System.Linq.Enumerable.Any<string>((System.Collections.Generic.IEnumerable<string>)record.Features, (System.Func<string, bool>)((tag) => tag.StartsWith(@"尺寸"))));
             if (allowed) return;
             IsSwitchingTab = true;
             try
@@ -366,10 +366,10 @@ namespace App.BatchPrint
                 // cannot be rejected again.
                 tabs.SelectedIndex = 4;
                 // The status is refreshed with a null record here, not the record just loaded.
-                this.RefreshStatus((global::AcadPlotTools.CacheRecord)null);
+                this.RefreshStatus((global::CadBatchPrint.Core.LicenseStatus)null);
                 // The message text depends on IsLocked(). A record that is not locked gets one
                 // message, and a locked record that lacks the tag gets the other.
-                System.Windows.Forms.MessageBox.Show(record.IsLocked() ? Resources.LazyStrings.GetString113() : Resources.LazyStrings.GetString112(), Resources.LazyStrings.GetString114(), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
+                System.Windows.Forms.MessageBox.Show(record.IsValid ? Resources.LazyStrings.GetString113() : Resources.LazyStrings.GetString112(), Resources.LazyStrings.GetString114(), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
             }
             finally
             {

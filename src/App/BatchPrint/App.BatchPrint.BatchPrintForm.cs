@@ -115,7 +115,7 @@ namespace App.BatchPrint
 
                 // When entries exist but none can be completed, the method stops with a warning
                 // and never reaches the fix step.
-                if (result.CompleteCount() == 0)
+                if (result.CompleteCount == 0)
                 {
                     MessageBox.Show(
                         result.BuildSummary(30) + LazyStrings.GetString391(),
@@ -143,7 +143,7 @@ namespace App.BatchPrint
 
                 // A regen runs after the locked write so the changed fonts show in the drawing.
                 document.Editor.Regen();
-                LogMessage(string.Format(LazyStrings.GetString394(), successMessage, importResult.CompleteCount()));
+                LogMessage(string.Format(LazyStrings.GetString394(), successMessage, importResult.CompleteCount));
                 MessageBox.Show(importResult.BuildSummary(30) + LazyStrings.GetString395(), LazyStrings.GetString396(), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)

@@ -107,7 +107,7 @@ namespace App.BatchPrint
                 string details = result.Describe() + Environment.NewLine + Environment.NewLine
                     + diagnostics.BuildSummary(12) + Environment.NewLine
                     + LazyStrings.GetString241();
-                LogMessage(LazyStrings.GetString242() + result.get_ModeName() + string.Format(LazyStrings.GetString243(), result.Left, diagnostics.Entries.Count));
+                LogMessage(LazyStrings.GetString242() + result.ModeName + string.Format(LazyStrings.GetString243(), result.Left, diagnostics.Entries.Count));
                 MessageBox.Show(details, LazyStrings.GetString239(), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)

@@ -95,8 +95,8 @@ namespace App.BatchPrint {
                     try {
                         if (options != null) {
                             SheetLayout xPageTransform = options.ResolveFor(sheet.layout, GetSelectedPlotStyle(), true);
-                            display = xPageTransform.FindStandardSize() == Resources.LazyStrings.LookupString1135() ? Resources.LazyStrings.LookupString1136() + xPageTransform.FormatSize() : xPageTransform.FindStandardSize();
-                            text = Resources.LazyStrings.LoadString684() + xPageTransform.ScaleDenominator().ToString(Resources.LazyStrings.LookupString1137(), System.Globalization.CultureInfo.InvariantCulture);
+                            display = xPageTransform.FindStandardSize == Resources.LazyStrings.LookupString1135() ? Resources.LazyStrings.LookupString1136() + xPageTransform.FormatSize : xPageTransform.FindStandardSize;
+                            text = Resources.LazyStrings.LoadString684() + xPageTransform.Scale.ToString(Resources.LazyStrings.LookupString1137(), System.Globalization.CultureInfo.InvariantCulture);
                         }
                     }
                     catch (Exception ex) { display = Resources.LazyStrings.LookupString1138() + ex.Message; }
@@ -113,7 +113,7 @@ namespace App.BatchPrint {
                     FillComboCell(dataGridViewRow, Resources.LazyStrings.LoadString707(), string.IsNullOrWhiteSpace(sheet.taskSheet.Printer) ? Resources.LazyStrings.LoadString741() : sheet.taskSheet.Printer, new[]{Resources.LazyStrings.LoadString741()}.Concat(PaperSizeCombo.Items.Cast<object>().Select(Convert.ToString)).ToArray());
                     dataGridViewRow.Cells[Resources.LazyStrings.LoadString708()].Value = GetStatusText(sheet);
                     // options can be null here. Any failure just leaves the tooltip empty.
-                    try { dataGridViewRow.Cells[Resources.LazyStrings.LoadString704()].ToolTipText = options.ResolveFor(sheet.layout, GetSelectedPlotStyle(), true).FormatSize(); } catch { }
+                    try { dataGridViewRow.Cells[Resources.LazyStrings.LoadString704()].ToolTipText = options.ResolveFor(sheet.layout, GetSelectedPlotStyle(), true).FormatSize; } catch { }
                     dataGridViewRow.Cells[Resources.LazyStrings.LoadString699()].ToolTipText = sheet.layout.StatusText + Resources.LazyStrings.GetString27() + sheet.drawing.DisplayPath();
                     dataGridViewRow.Cells[Resources.LazyStrings.LoadString708()].ToolTipText = sheet.taskSheet.LastError + Resources.LazyStrings.GetString27() + sheet.taskSheet.ReviewIssue;
                     if (HasReviewIssue(sheet)) dataGridViewRow.Cells[Resources.LazyStrings.LoadString708()].Style.ForeColor = Color.FromArgb(140, 86, 8);
@@ -221,7 +221,7 @@ namespace App.BatchPrint {
                         // The preview page is kept only while it resolves. Any failure or missing
                         // sheet clears it.
                         Worker.SetPage(sheet.layout, layout, batchOutputOptions);
-                        InfoLabel4.Text = layout.FormatSize() + Resources.LazyStrings.GetString286() + layout.ScaleLabel() + Resources.LazyStrings.GetString27() + layout.ScaledWidth().ToString(Resources.LazyStrings.LookupString1162()) + Resources.LazyStrings.LookupString1163() + layout.ScaledHeight().ToString(Resources.LazyStrings.LookupString1162()) + Resources.LazyStrings.LookupString1166();
+                        InfoLabel4.Text = layout.FormatSize + Resources.LazyStrings.GetString286() + layout.ScaleLabel + Resources.LazyStrings.GetString27() + layout.ScaledWidth.ToString(Resources.LazyStrings.LookupString1162()) + Resources.LazyStrings.LookupString1163() + layout.ScaledHeight.ToString(Resources.LazyStrings.LookupString1162()) + Resources.LazyStrings.LookupString1166();
                     }
                     catch (Exception ex) { Worker.ClearPage(); InfoLabel4.Text = Resources.LazyStrings.LookupString1167() + ex.Message; }
                 }
@@ -302,7 +302,7 @@ namespace App.BatchPrint {
                 // instead.
                 Func<SheetEntry, object> keySelector = delegate(SheetEntry sheet) {
                     if (columnName == Resources.LazyStrings.LoadString704()) {
-                        try { return options.ResolveFor(sheet.layout, GetSelectedPlotStyle(), true).FormatSize(); } catch { return sheet.layout.Subtitle ?? string.Empty; }
+                        try { return options.ResolveFor(sheet.layout, GetSelectedPlotStyle(), true).FormatSize; } catch { return sheet.layout.Subtitle ?? string.Empty; }
                     }
                     if (columnName == Resources.LazyStrings.LoadString702()) return sheet.layout.SizingOverride == null ? 0.0 : sheet.layout.SizingOverride.ScaleDenominator;
                     if (columnName == Resources.LazyStrings.LoadString706()) return sheet.layout.Category ?? string.Empty;

@@ -210,14 +210,14 @@ namespace App.BatchPrint
 				object obj;
 				// Mode picks the sort or group value: a cleaned Status string, the Category, or
 				// values from the options resolved for this sheet. Any unrecognised Mode falls
-				// through to the product of i() and J().
+				// through to the product of ScaledWidth and ScaledHeight.
 				if (!(Mode == LazyStrings.LoadString699()))
 				{
 					if (!(Mode == LazyStrings.LoadString706()))
 					{
 						// ResolveFor is called once per use, so the product branch resolves the
 						// options twice for the same sheet.
-						obj = ((!(Mode == LazyStrings.LoadString702())) ? ((object)(Options.ResolveFor(sheet.layout, Owner.GetSelectedPlotStyle(), true).i() * Options.ResolveFor(sheet.layout, Owner.GetSelectedPlotStyle(), true).J())) : ((object)Options.ResolveFor(sheet.layout, Owner.GetSelectedPlotStyle(), true).D()));
+						obj = ((!(Mode == LazyStrings.LoadString702())) ? ((object)(Options.ResolveFor(sheet.layout, Owner.GetSelectedPlotStyle(), true).ScaledWidth * Options.ResolveFor(sheet.layout, Owner.GetSelectedPlotStyle(), true).ScaledHeight)) : ((object)Options.ResolveFor(sheet.layout, Owner.GetSelectedPlotStyle(), true).Scale));
 					}
 					else
 					{

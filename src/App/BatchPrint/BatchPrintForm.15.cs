@@ -136,10 +136,10 @@ namespace App.BatchPrint
                             if (normalizeFonts)
                             {
                                 fontStats = TextStyleFixer.PreviewTextStyleFix(document.Database, cmd.PreferredShxFont, cmd.PreferredBigFont);
-                                row.Cells[LazyStrings.GetString191()].Value = fontStats.CompleteCount();
-                                row.Cells[LazyStrings.GetString193()].Value = fontStats.IncompleteCount();
-                                if (fontStats.CompleteCount() > 0) this.LogMessage(string.Format(LazyStrings.CompleteCountFormat(), Path.GetFileName(dwgPath), fontStats.CompleteCount()));
-                                if (fontStats.IncompleteCount() > 0) this.LogMessage(string.Format(LazyStrings.IncompleteCountFormat(), Path.GetFileName(dwgPath), fontStats.IncompleteCount()));
+                                row.Cells[LazyStrings.GetString191()].Value = fontStats.CompleteCount;
+                                row.Cells[LazyStrings.GetString193()].Value = fontStats.IncompleteCount;
+                                if (fontStats.CompleteCount > 0) this.LogMessage(string.Format(LazyStrings.CompleteCountFormat(), Path.GetFileName(dwgPath), fontStats.CompleteCount));
+                                if (fontStats.IncompleteCount > 0) this.LogMessage(string.Format(LazyStrings.IncompleteCountFormat(), Path.GetFileName(dwgPath), fontStats.IncompleteCount));
                                 if (fontStats.WarningCount > 0) this.LogMessage(string.Format(LazyStrings.WarningCountFormat(), Path.GetFileName(dwgPath), fontStats.WarningCount));
                                 if (fontStats.SkipCount > 0) this.LogMessage(string.Format(LazyStrings.SkipCountFormat(), Path.GetFileName(dwgPath), fontStats.SkipCount));
                             }

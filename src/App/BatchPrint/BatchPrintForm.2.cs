@@ -284,7 +284,7 @@ namespace App.BatchPrint
                 layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 58)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
                 // Shows both the raw total area and the computed TotalArea(), along with empty and
                 // failed file counts.
-                var summary = new Label { Dock = DockStyle.Fill, Text = string.Format(Resources.LazyStrings.GetString213(), source.Source.FileCount, source.Source.DrawingCount, source.Source.rawTotalArea) + string.Format(Resources.LazyStrings.GetString214(), source.Source.TotalArea(), source.Source.EmptyFileCount, source.Source.FailedCount), Font = ControlFactory.CreateFont(12f, FontStyle.Bold), ForeColor = ControlFactory.TextDark, TextAlign = ContentAlignment.MiddleLeft };
+                var summary = new Label { Dock = DockStyle.Fill, Text = string.Format(Resources.LazyStrings.GetString213(), source.Source.FileCount, source.Source.DrawingCount, source.Source.rawTotalArea) + string.Format(Resources.LazyStrings.GetString214(), source.Source.TotalArea, source.Source.EmptyFileCount, source.Source.FailedCount), Font = ControlFactory.CreateFont(12f, FontStyle.Bold), ForeColor = ControlFactory.TextDark, TextAlign = ContentAlignment.MiddleLeft };
                 layout.Controls.Add(summary, 0, 0);
                 var grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, ReadOnly = true, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
                 grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = Resources.LazyStrings.GetString215(), FillWeight = 55f });

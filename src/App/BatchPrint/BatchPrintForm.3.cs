@@ -426,7 +426,7 @@ namespace App.BatchPrint
             List<string> entries = new List<string>(ExcludedNames ?? new List<string>());
             if (summary == null) return entries;
 
-            int incompleteCount = summary.IncompleteCount();
+            int incompleteCount = summary.IncompleteCount;
 
             if (incompleteCount > 0)
             {

@@ -342,7 +342,7 @@ namespace App.BatchPrint
 						numberText.BackgroundFill = false;
 
 						SheetLayout sheetLayout = BuildBatchOptions().ResolveFor(sheet.layout, GetSelectedPlotStyle(), true);
-						string info = Resources.LazyStrings.LoadString684() + sheetLayout.D().ToString(Resources.LazyStrings.LoadString685()) + Resources.LazyStrings.LoadString686() + sheetLayout.FindStandardSize();
+						string info = Resources.LazyStrings.LoadString684() + sheetLayout.Scale.ToString(Resources.LazyStrings.LoadString685()) + Resources.LazyStrings.LoadString686() + sheetLayout.FindStandardSize;
 						var infoText = new MText();
                         infoText.SetDatabaseDefaults(document.Database);
                         infoText.Contents = Resources.LazyStrings.LoadString682() + info + Resources.LazyStrings.LoadString683();

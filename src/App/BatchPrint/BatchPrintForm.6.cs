@@ -355,7 +355,7 @@ namespace App.BatchPrint
                     BatchOutputOptions batchOptions = BuildBatchOptions();
                     // Each pending sheet gets one row with a count of 1. Its third column combines
                     // the printer, the resolved paper format and the scale.
-                    foreach (SheetEntry entry in pending) { SheetLayout resolved = batchOptions.ResolveFor(entry.layout, GetSelectedPlotStyle(), true); browse.Grid.Rows.Add(entry.layout.Status + LazyStrings.GetString78() + entry.layout.StatusText, 1, ResolvePrinterName(entry, dialogContext.Context.OutputFolder) + LazyStrings.GetString286() + resolved.FormatSize() + LazyStrings.LoadString846() + resolved.ScaleLabel()); }
+                    foreach (SheetEntry entry in pending) { SheetLayout resolved = batchOptions.ResolveFor(entry.layout, GetSelectedPlotStyle(), true); browse.Grid.Rows.Add(entry.layout.Status + LazyStrings.GetString78() + entry.layout.StatusText, 1, ResolvePrinterName(entry, dialogContext.Context.OutputFolder) + LazyStrings.GetString286() + resolved.FormatSize + LazyStrings.LoadString846() + resolved.ScaleLabel); }
                 }
                 layout.Controls.Add(browse.Grid, 0, 1);
                 FlowLayoutPanel buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = true, Padding = new Padding(0, 12, 0, 0) };

@@ -237,7 +237,7 @@ namespace App.BatchPrint
                 {
                     entry.drawing.taskSource.SourceGuid,
                     printerName,
-                    options.ResolveFor(entry.layout, plotStyle, true).PaperName()
+                    options.ResolveFor(entry.layout, plotStyle, true).PaperName
                 });
                 if (!cache.TryGetValue(key, out var value))
                 {
@@ -390,7 +390,7 @@ namespace App.BatchPrint
                 entry.drawing.taskSource,
                 entry.taskSheet,
                 printer,
-                options.ResolveFor(entry.layout, plotStyle, true).PaperName(),
+                options.ResolveFor(entry.layout, plotStyle, true).PaperName,
                 BuildFontMapJson(entry, options, printer, plotStyle),
                 typeof(BatchPrintForm).Assembly.ManifestModule.ModuleVersionId.ToString());
         }
@@ -496,8 +496,8 @@ namespace App.BatchPrint
                             entry.drawing.taskSource.DisplayName,
                             entry.layout.Status,
                             entry.layout.StatusText,
-                            resolved.FormatSize(),
-                            resolved.ScaleLabel(),
+                            resolved.FormatSize,
+                            resolved.ScaleLabel,
                             entry.taskSheet.Reviewed ? LazyStrings.LookupString940() : LazyStrings.LookupString939(),
                             GetStatusText(entry),
                             entry.taskSheet.LastError,

@@ -354,7 +354,7 @@ namespace App.BatchPrint
             // The cache key includes the assembly's ModuleVersionId. Any rebuild of the plug-in
             // therefore invalidates every cached PDF, even when the sheet and options are
             // unchanged.
-            context.StatusMessage = PlanKeys.ComputeCacheKey(context.Options, context.Task.drawing.taskSource, context.Task.taskSheet, targetRoot, context.Options.ResolveFor(context.Task.layout, layout, true).PaperName(), expectedFingerprint, typeof(BatchPrintForm).Assembly.ManifestModule.ModuleVersionId.ToString());
+            context.StatusMessage = PlanKeys.ComputeCacheKey(context.Options, context.Task.drawing.taskSource, context.Task.taskSheet, targetRoot, context.Options.ResolveFor(context.Task.layout, layout, true).PaperName, expectedFingerprint, typeof(BatchPrintForm).Assembly.ManifestModule.ModuleVersionId.ToString());
             this.LogMessage(LazyStrings.abL() + context.Task.layout.Status + LazyStrings.GetString108() + sw.Elapsed.TotalSeconds.ToString(LazyStrings.LoadString868()) + LazyStrings.LookupString919());
             sw.Restart();
 
@@ -450,8 +450,8 @@ namespace App.BatchPrint
                             var roundtripOptions = context.Options.ResolveFor(context.Task.layout, layout, true);
                             // Paper sizes are in millimetres and PDF pages in points, at 72 points
                             // per 25.4 mm. For example, a 420 mm width expects about 1190.55 pt.
-                            double expectedWidthPt = roundtripOptions.ScaledWidth() * 72d / 25.4;
-                            double expectedHeightPt = roundtripOptions.ScaledHeight() * 72d / 25.4;
+                            double expectedWidthPt = roundtripOptions.ScaledWidth * 72d / 25.4;
+                            double expectedHeightPt = roundtripOptions.ScaledHeight * 72d / 25.4;
                             if (!PdfPageProcessor.IsPageSizeMatching(pdfDocCheck.Pages[0], expectedWidthPt, expectedHeightPt))
                                 throw new InvalidDataException(LazyStrings.abQ());
                         }

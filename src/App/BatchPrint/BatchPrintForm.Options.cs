@@ -554,14 +554,14 @@ namespace App.BatchPrint
 
         private string GetSelectedPrinter() => PaperSizeCombo.SelectedItem?.ToString();
 
-        private PaperSizeMode GetPaperSizingMode()
+        private PaperSizingMode GetPaperSizingMode()
         {
             // A missing FormatBox means the original size. Index 1 means fixed scale, index 2
             // fixed paper, and anything else the original size.
-            if (this.FormatBox is null) return PaperSizeMode.Original;
-            if (this.FormatBox.SelectedIndex == 1) return PaperSizeMode.FixedScale;
-            if (this.FormatBox.SelectedIndex == 2) return PaperSizeMode.FixedPaper;
-            return PaperSizeMode.Original;
+            if (this.FormatBox is null) return PaperSizingMode.Original;
+            if (this.FormatBox.SelectedIndex == 1) return PaperSizingMode.FixedScale;
+            if (this.FormatBox.SelectedIndex == 2) return PaperSizingMode.FixedPaper;
+            return PaperSizingMode.Original;
         }
 
         /// <summary>按图纸尺寸模式切换固定比值 / 纸张下拉框的启用状态。</summary>
@@ -600,14 +600,14 @@ namespace App.BatchPrint
         }
 
         /// <summary>按大图框处理下拉返回对应策略。</summary>
-        private OversizeAction GetOversizeMode()
+        private OversizeMode GetOversizeMode()
         {
             // A missing combo or any other index gives Off.
             return OversizeCombo?.SelectedIndex switch
             {
-                1 => OversizeAction.Fit,
-                2 => OversizeAction.Drop,
-                _ => OversizeAction.Off
+                1 => OversizeMode.Fit,
+                2 => OversizeMode.Drop,
+                _ => OversizeMode.Off
             };
         }
 

@@ -111,7 +111,7 @@ namespace CadBatchPrint
                 string summary = string.Concat(
                     string.Format(LazyStrings.GetString23(), result.FileCount),
                     string.Format(LazyStrings.GetString24(), result.DrawingCount, result.rawTotalArea),
-                    string.Format(LazyStrings.GetString25(), result.TotalArea(), result.ReportPath));
+                    string.Format(LazyStrings.GetString25(), result.TotalArea, result.ReportPath));
                 if (doc != null)
                     doc.Editor.WriteMessage(string.Concat(LazyStrings.GetString26(), summary, LazyStrings.GetString27()));
                 // The alert needs a document as well, which keeps runs without a document free of

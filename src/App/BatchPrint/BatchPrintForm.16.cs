@@ -129,7 +129,7 @@ namespace App.BatchPrint
 			foreach (SheetEntry selection4 in list)
 			{
 				selection4.taskSheet.OutputPath = splitOutputPaths[selection4.taskSheet.SheetId];
-				selection4.taskSheet.OutputSha256 = FileFingerprint.FromContent(selection4.taskSheet.OutputPath).Sha256;
+				selection4.taskSheet.OutputSha256 = PrintSourceIdentity.Capture(selection4.taskSheet.OutputPath).Sha256;
 			}
 			this.LogMessage(LazyStrings.abv() + list.Count.ToString() + LazyStrings.abW());
 			return splitOutputPaths;
@@ -200,7 +200,7 @@ namespace App.BatchPrint
 			{
 				this.OnBrowseFolderClick(this, EventArgs.Empty);
 			}
-			List<DrawingEntry> sheetsToPrint = this.entries.Where((DrawingEntry entry) => entry.taskSource.Include).ToList<DrawingEntry>();
+			List<DrawingEntry> sheetsToPrint = this.entries.Where(CachedDelegates.Instance.IsEntryPending).ToList<DrawingEntry>();
 			if (sheetsToPrint.Count == 0)
 			{
 				this.LogMessage(LazyStrings.abX());
@@ -286,7 +286,7 @@ namespace App.BatchPrint
 							List<SheetEntry> results = this.LoadSheets(sheet);
 							// Earlier sheets for this drawing are replaced, so a rescan leaves no
 							// duplicate entries.
-							this.sheets.RemoveAll((SheetEntry selection) => selection.taskSheet.SheetId == sheet.taskSource.SheetId);
+							this.sheets.RemoveAll((SheetEntry selection) => selection.taskSheet.SourceGuid == sheet.taskSource.SourceGuid);
 							this.sheets.AddRange(results);
 							sheet.taskSource.DeferredScan = false;
 							// The new empty list is already stored and saved state is left

@@ -38,7 +38,7 @@ namespace App.BatchPrint
             // into the active path, whatever the form currently shows.
             if (background && options != null)
             {
-                options.PdfSplit = PdfSplitMode.A;
+                options.PdfSplit = CadBatchPrint.Core.PdfSplitMode.A;
                 options.RepairFontsDuringPrint = true;
                 options.OpenOutputFolderAfterPrint = false;
                 filter.OutputFolder = ActivePath;

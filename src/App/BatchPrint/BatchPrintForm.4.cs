@@ -465,7 +465,7 @@ namespace App.BatchPrint
         {
             // The report starts with a header line, followed by one drawing name per line.
             List<string> lines = new List<string> { Resources.LazyStrings.LoadString645() };
-            lines.AddRange(drawings.Select(entry => entry.taskSource.Name));
+            lines.AddRange(drawings.Select(entry => entry.taskSource.DisplayName));
             AtomicFileWriter.WriteAllText(path, string.Join(Environment.NewLine, lines));
         }
 
@@ -493,8 +493,8 @@ namespace App.BatchPrint
             // With no target the run takes every entry. With a target it takes only entries whose
             // path matches, ignoring case.
             ExcludedLayouts = entries
-                .Where(entry => target == null || string.Equals(entry.taskSource.Path, target.taskSource.Path, StringComparison.OrdinalIgnoreCase))
-                .Select(entry => entry.taskSource.Path)
+                .Where(entry => target == null || string.Equals(entry.taskSource.OriginalPath, target.taskSource.OriginalPath, StringComparison.OrdinalIgnoreCase))
+                .Select(entry => entry.taskSource.OriginalPath)
                 .ToList();
             // An empty list shows a message and leaves the run state unchanged.
             if (ExcludedLayouts.Count == 0)
@@ -534,7 +534,7 @@ namespace App.BatchPrint
             try
             {
                 string path = ExcludedLayouts[SelectedPresetIndex];
-                DrawingEntry item = entries.FirstOrDefault(entry => string.Equals(entry.taskSource.Path, path, StringComparison.OrdinalIgnoreCase));
+                DrawingEntry item = entries.FirstOrDefault(entry => string.Equals(entry.taskSource.OriginalPath, path, StringComparison.OrdinalIgnoreCase));
                 if (item == null)
                     throw new InvalidOperationException(Resources.LazyStrings.LoadString652());
                 CurrentLayout = item;
@@ -562,7 +562,7 @@ namespace App.BatchPrint
                     // The old sheets are captured before reloading so their settings can be
                     // carried over.
                     List<SheetEntry> previousSheets = sheets
-                        .Where(sheet => string.Equals(sheet.drawing?.taskSource.Path, path, StringComparison.OrdinalIgnoreCase))
+                        .Where(sheet => string.Equals(sheet.drawing?.taskSource.OriginalPath, path, StringComparison.OrdinalIgnoreCase))
                         .ToList();
                     item.taskSource.Status = Resources.LazyStrings.LoadString653();
                     RefreshBatchGrid();
@@ -583,7 +583,7 @@ namespace App.BatchPrint
 
                     // The old sheets for this path are removed before the new ones are added, so
                     // each path appears only once in the list.
-                    sheets.RemoveAll(sheet => string.Equals(sheet.drawing?.taskSource.Path, path, StringComparison.OrdinalIgnoreCase));
+                    sheets.RemoveAll(sheet => string.Equals(sheet.drawing?.taskSource.OriginalPath, path, StringComparison.OrdinalIgnoreCase));
                     sheets.AddRange(loadedSheets);
                     item.taskSource.DeferredScan = false;
                 }
@@ -636,7 +636,7 @@ namespace App.BatchPrint
             if (entry == null) return;
 
             Document document = CadApplication.DocumentManager.Cast<Document>()
-                .FirstOrDefault(doc => string.Equals(doc.Name, entry.taskSource.Path, StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(doc => string.Equals(doc.Name, entry.taskSource.OriginalPath, StringComparison.OrdinalIgnoreCase));
             // Only a drawing that is already open can be reviewed from here.
             if (document == null)
             {

@@ -98,7 +98,7 @@ namespace App.BatchPrint
                 ListBox drawingList = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false };
                 foreach (string path in ExcludedLayouts)
                 {
-                    var entry = entries.FirstOrDefault(item => string.Equals(item.taskSource.XrefPath, path, StringComparison.OrdinalIgnoreCase));
+                    var entry = entries.FirstOrDefault(item => string.Equals(item.taskSource.OriginalPath, path, StringComparison.OrdinalIgnoreCase));
                     drawingList.Items.Add(Path.GetFileName(path) + Resources.LazyStrings.LoadString669() + (entry?.taskSource.Status ?? Resources.LazyStrings.LoadString670()));
                 }
                 drawingList.SelectedIndex = SelectedPresetIndex;
@@ -225,7 +225,7 @@ namespace App.BatchPrint
 
         private IEnumerable<SheetEntry> FramesFor(string path)
         {
-            return sheets.Where(sheet => string.Equals(sheet.drawing.taskSource.XrefPath, path, StringComparison.OrdinalIgnoreCase));
+            return sheets.Where(sheet => string.Equals(sheet.drawing.taskSource.OriginalPath, path, StringComparison.OrdinalIgnoreCase));
         }
 
 		private void OnIdle(object sender, EventArgs args)

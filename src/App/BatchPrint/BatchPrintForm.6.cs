@@ -274,7 +274,7 @@ namespace App.BatchPrint
             Preferences.FrameReviewLineOpacity = (int)OffsetYUpDown.Value;
             Preferences.FrameReviewTintOpacity = (int)RotationUpDown.Value;
             Preferences.OpenOutputFolderAfterPrint = OpenOutputFolderCheck.Checked;
-            Preferences.DefaultReviewMode = StyleSelect.SelectedIndex == 1 ? TaskReviewMode.Frame : TaskReviewMode.Full;
+            Preferences.DefaultReviewMode = StyleSelect.SelectedIndex == 1 ? TaskReviewMode.AllSheets : TaskReviewMode.IssuesFirst;
             Preferences.HasLastPrintSettings = true;
             Preferences.LastPrinter = GetSelectedPrinter() ?? LazyStrings.GetString42();
             Preferences.LastPlotStyle = GetSelectedPlotStyle() ?? LazyStrings.GetString42();
@@ -294,7 +294,7 @@ namespace App.BatchPrint
             // does not touch the document returned by BuildDocument.
             PrintTaskDocument document = CloneViaJson<PrintTaskDocument>(BuildDocument());
             document.OutputKind = PrintTaskOutputKind.Pdf;
-            if (IsTrackingChanges) document.Settings.PdfSplitMode = PdfSplitMode.PerSheet;
+            if (IsTrackingChanges) document.Settings.PdfSplitMode = (int)PdfSplitMode.PerSheet;
             HashSet<string> selectedIds = new HashSet<string>(entries.Select(BatchPrintForm.CachedDelegates.PageSheetId ?? (BatchPrintForm.CachedDelegates.PageSheetId = new Func<SheetEntry, string>(BatchPrintForm.CachedDelegates.Instance.SheetIdOf))));
             // A sheet is selected only if its id is among the given entries; every other sheet in
             // the copy is deselected.

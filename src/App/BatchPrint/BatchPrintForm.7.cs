@@ -69,7 +69,7 @@ namespace App.BatchPrint
                 var entry = new JObject { ["finalOutput"] = task.FilePath, ["temporaryOutput"] = temp, ["sources"] = JArray.FromObject(task.sourceFiles), ["verified"] = false };
                 // The hash of the staged file becomes the reference RestoreOutputPaths checks the
                 // final file against; a dry run writes neither hash nor manifest.
-                if (!dryRun) entry["sha256"] = FileFingerprint.FromContent(temp).Sha256;
+                if (!dryRun) entry["sha256"] = PrintSourceIdentity.Capture(temp).Sha256;
                 manifest.Add(entry);
             }
             JObject job = null; string manifestPath = null;
@@ -139,7 +139,7 @@ namespace App.BatchPrint
                         if (File.Exists(temp) || !File.Exists(finalOutput)) continue;
                         // A final file changed since it was written gives a different SHA-256 and
                         // is not reattached; an entry without a hash never matches either.
-                        if (!string.Equals(FileFingerprint.FromContent(finalOutput).Sha256, (string)output["sha256"], StringComparison.OrdinalIgnoreCase)) continue;
+                        if (!string.Equals(PrintSourceIdentity.Capture(finalOutput).Sha256, (string)output["sha256"], StringComparison.OrdinalIgnoreCase)) continue;
                         if (!LogLines.Contains(finalOutput)) LogLines.Add(finalOutput);
                         filter.SheetIds = output["sources"].ToObject<List<string>>();
                         foreach (var it in entries.Where(filter.HasMatchingSheet))

@@ -57,7 +57,7 @@ namespace App.BatchPrint
                         LazyStrings.LookupString951(),
                         device);
 
-                substitutions[LazyStrings.LoadString707()] = FileFingerprint.FromContent(configurationPath).Sha256;
+                substitutions[LazyStrings.LoadString707()] = PrintSourceIdentity.Capture(configurationPath).Sha256;
                 var searchPath = ReadAcadSetting(LazyStrings.LookupString952());
                 var referencedDirectories = searchPath.Split(';')
                     .Concat(new[] {
@@ -67,7 +67,7 @@ namespace App.BatchPrint
                     .Distinct(StringComparer.OrdinalIgnoreCase);
                 foreach (var directory in referencedDirectories)
                     foreach (var reference in Directory.GetFiles(directory, LazyStrings.LookupString954()))
-                        substitutions[LazyStrings.LookupString955() + reference] = FileFingerprint.FromContent(reference).Sha256;
+                        substitutions[LazyStrings.LookupString955() + reference] = PrintSourceIdentity.Capture(reference).Sha256;
             }
             else
                 substitutions[LazyStrings.LoadString707()] = device ?? LazyStrings.GetString42();
@@ -87,7 +87,7 @@ namespace App.BatchPrint
                     throw new FileNotFoundException(
                         LazyStrings.LookupString957(),
                         pageSetup);
-                substitutions[LazyStrings.LoadString706()] = FileFingerprint.FromContent(pageSetupPath).Sha256;
+                substitutions[LazyStrings.LoadString706()] = PrintSourceIdentity.Capture(pageSetupPath).Sha256;
             }
             FillFontMap(substitutions, item.drawing.taskSource, options);
             // The keys are sorted case-insensitively, so the JSON is the same whatever order the
@@ -385,7 +385,7 @@ namespace App.BatchPrint
                     return;
                 var fullPath = Path.GetFullPath(value);
                 if (!result.SortedNames.ContainsKey(fullPath))
-                    result.SortedNames[fullPath] = FileFingerprint.FromContent(fullPath).Sha256;
+                    result.SortedNames[fullPath] = PrintSourceIdentity.Capture(fullPath).Sha256;
             };
 
             foreach (var path in info.seenPaths)

@@ -371,7 +371,7 @@ namespace App.BatchPrint
             // exists. Its content hash must also match the stored one.
             if (!context.Task.drawing.taskSource.ReadCurrentDocument && context.UseAlternateStatus && context.Task.taskSheet.RenderFingerprint == context.StatusMessage && !string.IsNullOrWhiteSpace(context.Task.taskSheet.OutputPath) && File.Exists(context.Task.taskSheet.OutputPath))
             {
-                var cachedFile = FileFingerprint.FromContent(context.Task.taskSheet.OutputPath);
+                var cachedFile = PrintSourceIdentity.Capture(context.Task.taskSheet.OutputPath);
                 // The hash comparison ignores case, so an upper- or lower-case hex digest read
                 // back from storage still matches.
                 if (string.Equals(cachedFile.Sha256, context.Task.taskSheet.OutputSha256, StringComparison.OrdinalIgnoreCase))
@@ -457,7 +457,7 @@ namespace App.BatchPrint
                         }
                     }
 
-                    var outputInfo = FileFingerprint.FromContent(executor.ResultPath);
+                    var outputInfo = PrintSourceIdentity.Capture(executor.ResultPath);
 
                     // Path, hash and cache key are stored together only after every check has
                     // passed. A later call can reuse the file only if all three still agree.

@@ -23,7 +23,7 @@ namespace App.BatchPrint
                 CreatedUtc = StartedAtUtc,
                 Settings = BuildSchemeFromForm(LogFolder),
                 EngineVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(),
-                ReviewMode = (CenterSelect == null || CenterSelect.SelectedIndex != 1) ? CadBatchPrint.Core.TaskReviewMode.SheetReview : CadBatchPrint.Core.TaskReviewMode.AllSheets,
+                ReviewMode = (CenterSelect == null || CenterSelect.SelectedIndex != 1) ? CadBatchPrint.Core.TaskReviewMode.IssuesFirst : CadBatchPrint.Core.TaskReviewMode.AllSheets,
                 Sources = entries.Select(item => item.taskSource).ToList(),
                 OutputFiles = new List<string>(LogLines),
                 OutputKind = ContainsFilterText(GetSelectedPrinter()) ? CadBatchPrint.Core.PrintTaskOutputKind.Pdf : CadBatchPrint.Core.PrintTaskOutputKind.Printer
@@ -36,7 +36,7 @@ namespace App.BatchPrint
             if (selectedSource != null)
                 document.SelectedAreas = PlotItems.Select(area => new CadBatchPrint.Core.PrintTaskArea
                 {
-                    SourceId = selectedSource.taskSource.Id,
+                    SourceGuid = selectedSource.taskSource.SourceGuid,
                     SpaceName = area.Label,
                     Bounds = ToBounds(area.Bounds)
                 }).ToList();
@@ -103,9 +103,9 @@ namespace App.BatchPrint
                     CadBatchPrint.Core.PrintTaskDocument saved =
                         global::AcadPlotTools.BundleTools.Relocate(dialog.FileName, BuildDocument());
                     foreach (DrawingEntry source in entries)
-                        source.taskSource = saved.Sources.First(item => item.Id == source.taskSource.Id);
+                        source.taskSource = saved.Sources.First(item => item.SourceGuid == source.taskSource.SourceGuid);
                     foreach (SheetEntry state in sheets)
-                        state.taskSheet = saved.Sheets.First(item => item.Id == state.taskSheet.Id);
+                        state.taskSheet = saved.Sheets.First(item => item.SheetId == state.taskSheet.SheetId);
                     LogLines.Clear();
                     LogLines.AddRange(saved.OutputFiles);
                     // SavedPath is set only after the export succeeds, so a failed export keeps
@@ -150,7 +150,7 @@ namespace App.BatchPrint
             if (ContainsFilterText(document.Settings.Printer) !=
                 (document.OutputKind == CadBatchPrint.Core.PrintTaskOutputKind.Pdf))
                 throw new InvalidDataException(Resources.LazyStrings.LookupString1195());
-            List<global::AcadPlotTools.ValidationIssue> replay =
+            List<CadBatchPrint.Core.ValidationIssue> replay =
                 global::AcadPlotTools.PrintTaskFiles.CollectTaskIssues(document, null);
             // Issues whose Category is false are fatal and abort the load with all their messages
             // joined; issues whose Category is true are only notes shown after loading.
@@ -164,10 +164,10 @@ namespace App.BatchPrint
             // Statuses are reset before the replayed issues are applied, so only sheets named by
             // an issue's Location end up flagged with its message.
             global::AcadPlotTools.PrintTaskFiles.ResetStatuses(document);
-            foreach (global::AcadPlotTools.ValidationIssue issue in
+            foreach (CadBatchPrint.Core.ValidationIssue issue in
                 replay.Where(item => !string.IsNullOrEmpty(item.Location)))
             {
-                CadBatchPrint.Core.PrintTaskSheet sheet = document.Sheets.FirstOrDefault(item => item.Id == issue.Location);
+                CadBatchPrint.Core.PrintTaskSheet sheet = document.Sheets.FirstOrDefault(item => item.SheetId == issue.Location);
                 if (sheet == null) continue;
                 sheet.Status = Resources.LazyStrings.LookupString1107();
                 sheet.RenderFingerprint = Resources.LazyStrings.GetString42();
@@ -176,7 +176,7 @@ namespace App.BatchPrint
             List<SheetEntry> loadedSheets = document.Sheets.OrderBy(item => item.Order)
                 .Select(item => new SheetEntry
                 {
-                    drawing = loadedSources.FirstOrDefault(source => source.taskSource.Id == item.SourceId),
+                    drawing = loadedSources.FirstOrDefault(source => source.taskSource.SourceGuid == item.SourceGuid),
                     taskSheet = item,
                     layout = ToSheetData(item)
                 }).ToList();
@@ -212,12 +212,12 @@ namespace App.BatchPrint
                 sheets.AddRange(loadedSheets);
                 PlotItems.Clear();
                 ProfileName = Resources.LazyStrings.GetString42();
-                // Selected areas all belong to one source; the first area's SourceId picks the
+                // Selected areas all belong to one source; the first area's SourceGuid picks the
                 // drawing path. First throws if that source is missing from the file.
                 if (document.SelectedAreas.Count > 0)
                 {
                     ProfileName = document.Sources.First(item =>
-                        item.Id == document.SelectedAreas[0].SourceId).OriginalPath;
+                        item.SourceGuid == document.SelectedAreas[0].SourceGuid).OriginalPath;
                     foreach (CadBatchPrint.Core.PrintTaskArea area in document.SelectedAreas)
                         PlotItems.Add(new global::Analysis.BlockRef
                         {

@@ -152,11 +152,11 @@ namespace App.BatchPrint
                 throw new InvalidDataException(Resources.LazyStrings.LookupString1195());
             List<CadBatchPrint.Core.ValidationIssue> replay =
                 global::AcadPlotTools.PrintTaskFiles.CollectTaskIssues(document, null);
-            // Issues whose Category is false are fatal and abort the load with all their messages
-            // joined; issues whose Category is true are only notes shown after loading.
-            if (replay.Any(item => !item.Category))
+            // Problems are fatal and abort the load with all their messages joined; other issues
+            // are only notes shown after loading.
+            if (replay.Any(item => item.IsProblem))
                 throw new InvalidDataException(string.Join(Resources.LazyStrings.GetString27(),
-                    replay.Where(item => !item.Category).Select(item => item.Message)));
+                    replay.Where(item => item.IsProblem).Select(item => item.Message)));
             List<DrawingEntry> loadedSources = document.Sources.Select(item => new DrawingEntry
             {
                 taskSource = item

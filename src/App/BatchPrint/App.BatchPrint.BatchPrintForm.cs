@@ -171,7 +171,7 @@ namespace App.BatchPrint
 
                 try
                 {
-                    int addedCount = TextStyleFixer.ImportFontFiles(openFileDialog.FileNames);
+                    int addedCount = TextStyleFixer.RegisterLocalFonts(openFileDialog.FileNames);
                     MessageBox.Show(string.Format(LazyStrings.GetString401(), addedCount, TextStyleFixer.GetFontStoreFolder()), LazyStrings.GetString402(), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 catch (Exception ex)
@@ -216,7 +216,7 @@ namespace App.BatchPrint
                 {
                     if (picker.ShowDialog(this) != DialogResult.OK) return;
 
-                    if (MessageBox.Show(string.Format(LazyStrings.GetString406(), picker.GetSelectedEntries().Count), LazyStrings.GetString407(), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+                    if (MessageBox.Show(string.Format(LazyStrings.GetString406(), picker.Selections.Count), LazyStrings.GetString407(), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
 
                     List<string> failures;
                     int appliedCount;
@@ -224,7 +224,7 @@ namespace App.BatchPrint
                     {
                         // The style requests are applied under the document lock. The failures
                         // list is filled by the call and is used only after the lock is released.
-                        appliedCount = TextStyleFixer.ApplyStyleRequests(document.Database, picker.GetSelectedEntries(), out failures);
+                        appliedCount = TextStyleFixer.ApplyStyleRequests(document.Database, picker.Selections, out failures);
                     }
 
                     document.Editor.Regen();

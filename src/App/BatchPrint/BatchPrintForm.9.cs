@@ -76,7 +76,7 @@ namespace App.BatchPrint
                     item.layout,
                     sheet,
                     true)
-                .j();
+                .PaperName;
             if (!string.IsNullOrWhiteSpace(pageSetup))
             {
                 var pageSetupPath = ResolveFilePath(

@@ -97,11 +97,11 @@ namespace App.BatchPrint
             if (dialog.ShowDialog(this) == DialogResult.OK)
                 try
                 {
-                    // Relocate returns a new document for the chosen file; the form's sources and
+                    // SaveCopy returns a new document for the chosen file; the form's sources and
                     // sheets are swapped for the returned objects by Id so later saves use the
                     // relocated data. First throws if an Id is missing.
                     CadBatchPrint.Core.PrintTaskDocument saved =
-                        global::AcadPlotTools.BundleTools.Relocate(dialog.FileName, BuildDocument());
+                        CadBatchPrint.Core.PrintTaskPackage.SaveCopy(dialog.FileName, BuildDocument());
                     foreach (DrawingEntry source in entries)
                         source.taskSource = saved.Sources.First(item => item.SourceGuid == source.taskSource.SourceGuid);
                     foreach (SheetEntry state in sheets)

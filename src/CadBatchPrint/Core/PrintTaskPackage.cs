@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
+using AcadPlotTools;
 
 namespace CadBatchPrint.Core
 {
@@ -10,8 +11,8 @@ namespace CadBatchPrint.Core
     {
         public static PrintTaskDocument SaveCopy(string documentPath, PrintTaskDocument original)
         {
-            var originalIssues = PrintTaskStore.ValidateForResume(original, null);
-            if (originalIssues.Any(i => i.BlocksResume)) throw new InvalidDataException(string.Join("\n", originalIssues.Where(i => i.BlocksResume).Select(i => i.Message)));
+            var originalIssues = PrintTaskFiles.CollectTaskIssues(original, null);
+            if (originalIssues.Any(i => i.IsProblem)) throw new InvalidDataException(string.Join("\n", originalIssues.Where(i => i.IsProblem).Select(i => i.Message)));
             // A JSON round trip gives a deep copy, so rewriting paths never touches the caller's
             // task.
             PrintTaskDocument task = JsonConvert.DeserializeObject<PrintTaskDocument>(JsonConvert.SerializeObject(original));
@@ -34,8 +35,8 @@ namespace CadBatchPrint.Core
             task.OutputFiles=(task.OutputFiles??new List<string>()).Select(copyOutput).ToList();
             // The copy is validated again after relocation, so a package that could not be resumed
             // is never saved over documentPath.
-            var copyIssues=PrintTaskStore.ValidateForResume(task, null);if(copyIssues.Any(i=>i.BlocksResume))throw new InvalidDataException("任务复制后校验失败："+string.Join("\n",copyIssues.Where(i=>i.BlocksResume).Select(i=>i.Message)));
-            PrintTaskStore.Save(fullDocument,task); return task;
+            var copyIssues=PrintTaskFiles.CollectTaskIssues(task, null);if(copyIssues.Any(i=>i.IsProblem))throw new InvalidDataException("任务复制后校验失败："+string.Join("\n",copyIssues.Where(i=>i.IsProblem).Select(i=>i.Message)));
+            PrintTaskFiles.WriteTaskFile(fullDocument,task); return task;
         }
 
         private static void CopyDwgOutput(string source,string target)

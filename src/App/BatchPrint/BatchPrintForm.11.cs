@@ -466,7 +466,7 @@ namespace App.BatchPrint {
             IsRunning = false;
             // A fresh id and start time mark a new session. SavedPath is cleared so the next save
             // does not overwrite the old file.
-            sessionId = Guid.NewGuid().ToString(Resources.LazyStrings.GetString90());
+            sessionId = Guid.NewGuid().ToString();
             LogFolder = Resources.LazyStrings.GetString91();
             StartedAtUtc = DateTime.UtcNow;
             SavedPath = null;

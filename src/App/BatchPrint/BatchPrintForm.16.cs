@@ -48,7 +48,7 @@ namespace App.BatchPrint
 			}
 			// A new Guid folder per call keeps one run's merged and split files apart from earlier
 			// runs under the same output folder.
-			string pdfOutputDirectory = Path.Combine(this.ResolveOutputFolder(), LazyStrings.abS(), Guid.NewGuid().ToString(LazyStrings.GetString90()));
+			string pdfOutputDirectory = Path.Combine(this.ResolveOutputFolder(), LazyStrings.abS(), Guid.NewGuid().ToString());
 			Directory.CreateDirectory(pdfOutputDirectory);
 			string mergedSourcePdfPath = Path.Combine(pdfOutputDirectory, LazyStrings.LookupString872());
 			DrawingBatchPrinter pdfJobRunner = new DrawingBatchPrinter(new Action<string>(this.LogMessage), null, batchSessionDirectory, darkenedThicknessCache, phase7Options);

@@ -98,7 +98,7 @@ namespace App.BatchPrint
                 if (hasPdfOutput && filter.Items != null && filter.Items.Count > 0)
                 {
                     SearchText = System.IO.Path.Combine(GetSessionFolder(), LazyStrings.abS(),
-                        System.Guid.NewGuid().ToString(LazyStrings.GetString90()));
+                        System.Guid.NewGuid().ToString());
                     System.IO.Directory.CreateDirectory(SearchText);
                     FileSafety.EnsureDiskSpace(SearchText, 67108864L);
                 }
@@ -117,7 +117,7 @@ namespace App.BatchPrint
                 // Task folder name is a timestamp plus the first 6 characters of a GUID, so two
                 // runs within the same timestamp still get separate folders.
                 var taskFolder = System.IO.Path.Combine(GetSessionFolder(), LazyStrings.abA(),
-                    $"{System.DateTime.Now.ToString(LazyStrings.abB())}{LazyStrings.LookupString945()}{System.Guid.NewGuid().ToString(LazyStrings.GetString90()).Substring(0, 6)}");
+                    $"{System.DateTime.Now.ToString(LazyStrings.abB())}{LazyStrings.LookupString945()}{System.Guid.NewGuid().ToString().Substring(0, 6)}");
                 System.IO.Directory.CreateDirectory(taskFolder);
                 // The task file is written before printing starts, so it is saved even if the run
                 // fails part way.

@@ -517,7 +517,7 @@ namespace App.BatchPrint
             {
                 string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), LazyStrings.GetString79());
                 Directory.CreateDirectory(directory);
-                File.AppendAllText(Path.Combine(directory, LazyStrings.LoadString553()), DateTime.Now.ToString(LazyStrings.GetString81()) + LazyStrings.GetString78() + message + Environment.NewLine);
+                File.AppendAllText(Path.Combine(directory, LazyStrings.LoadString553()), DateTime.Now.ToString() + LazyStrings.GetString78() + message + Environment.NewLine);
             }
             catch
             {

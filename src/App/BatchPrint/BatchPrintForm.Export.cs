@@ -98,13 +98,13 @@ namespace App.BatchPrint
                     this.IsLocked = false;
                     // The session folder name is a prefix, a timestamp and the first 6 characters
                     // of a new GUID. This keeps two runs started in the same second apart.
-                    var sessionRoot = Path.Combine(this.GetSessionFolder(), LazyStrings.abA(), LazyStrings.aba() + DateTime.Now.ToString(LazyStrings.abB()) + LazyStrings.LookupString945() + Guid.NewGuid().ToString(LazyStrings.GetString90()).Substring(0, 6));
+                    var sessionRoot = Path.Combine(this.GetSessionFolder(), LazyStrings.abA(), LazyStrings.aba() + DateTime.Now.ToString(LazyStrings.abB()) + LazyStrings.LookupString945() + Guid.NewGuid().ToString().Substring(0, 6));
                     Directory.CreateDirectory(sessionRoot);
                     manifest.OutputFile = Path.Combine(sessionRoot, LazyStrings.abb());
                     // Each sheet is first written under a per-run staging folder inside the chosen
                     // folder, one subfolder per SheetId. A TargetPath only ever receives a file
                     // that has been fully exported.
-                    var stagingRoot = Path.Combine(folderDialog.SelectedPath, LazyStrings.abC() + Guid.NewGuid().ToString(LazyStrings.GetString90()));
+                    var stagingRoot = Path.Combine(folderDialog.SelectedPath, LazyStrings.abC() + Guid.NewGuid().ToString());
                     foreach (var exportItem in manifest.ExportItems)
                     {
                         exportItem.StagedPath = Path.Combine(stagingRoot, exportItem.SheetId, Path.GetFileName(exportItem.TargetPath));

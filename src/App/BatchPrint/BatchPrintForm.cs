@@ -168,7 +168,7 @@ namespace App.BatchPrint
         private System.Windows.Forms.ComboBox StyleSelect;
         private System.Windows.Forms.Label ScaleNoteLabel;
         private CadBatchPrint.Core.PrintScheme ActiveScheme;
-        private string sessionId = System.Guid.NewGuid().ToString(Resources.LazyStrings.GetString90());
+        private string sessionId = System.Guid.NewGuid().ToString();
         private string LogFolder = Resources.LazyStrings.GetString91();
         private CadBatchPrint.Core.AppPreferences Preferences;
         private System.Windows.Forms.ComboBox SchemeCombo;

@@ -263,7 +263,7 @@ namespace App.BatchPrint
             IsPreviewVisible = false;
             CurrentLayout = null;
             PendingLayout = null;
-            sessionId = Guid.NewGuid().ToString(Resources.LazyStrings.GetString90());
+            sessionId = Guid.NewGuid().ToString();
             LogFolder = Resources.LazyStrings.GetString91();
             StartedAtUtc = DateTime.UtcNow;
             SavedPath = null;

@@ -274,7 +274,7 @@ namespace App.BatchPrint
             Preferences.FrameReviewLineOpacity = (int)OffsetYUpDown.Value;
             Preferences.FrameReviewTintOpacity = (int)RotationUpDown.Value;
             Preferences.OpenOutputFolderAfterPrint = OpenOutputFolderCheck.Checked;
-            Preferences.DefaultReviewMode = StyleSelect.SelectedIndex == 1 ? TaskReviewMode.Frame : TaskReviewMode.Full;
+            Preferences.DefaultReviewMode = StyleSelect.SelectedIndex == 1 ? TaskReviewMode.AllSheets : TaskReviewMode.IssuesFirst;
             Preferences.HasLastPrintSettings = true;
             Preferences.LastPrinter = GetSelectedPrinter() ?? LazyStrings.GetString42();
             Preferences.LastPlotStyle = GetSelectedPlotStyle() ?? LazyStrings.GetString42();
@@ -294,7 +294,7 @@ namespace App.BatchPrint
             // does not touch the document returned by BuildDocument.
             PrintTaskDocument document = CloneViaJson<PrintTaskDocument>(BuildDocument());
             document.OutputKind = PrintTaskOutputKind.Pdf;
-            if (IsTrackingChanges) document.Settings.PdfSplitMode = PdfSplitMode.PerSheet;
+            if (IsTrackingChanges) document.Settings.PdfSplitMode = (int)PdfSplitMode.PerSheet;
             HashSet<string> selectedIds = new HashSet<string>(entries.Select(BatchPrintForm.CachedDelegates.PageSheetId ?? (BatchPrintForm.CachedDelegates.PageSheetId = new Func<SheetEntry, string>(BatchPrintForm.CachedDelegates.Instance.SheetIdOf))));
             // A sheet is selected only if its id is among the given entries; every other sheet in
             // the copy is deselected.
@@ -355,7 +355,7 @@ namespace App.BatchPrint
                     BatchOutputOptions batchOptions = BuildBatchOptions();
                     // Each pending sheet gets one row with a count of 1. Its third column combines
                     // the printer, the resolved paper format and the scale.
-                    foreach (SheetEntry entry in pending) { SheetLayout resolved = batchOptions.ResolveFor(entry.layout, GetSelectedPlotStyle(), true); browse.Grid.Rows.Add(entry.layout.Status + LazyStrings.GetString78() + entry.layout.StatusText, 1, ResolvePrinterName(entry, dialogContext.Context.OutputFolder) + LazyStrings.GetString286() + resolved.FormatSize() + LazyStrings.LoadString846() + resolved.ScaleLabel()); }
+                    foreach (SheetEntry entry in pending) { SheetLayout resolved = batchOptions.ResolveFor(entry.layout, GetSelectedPlotStyle(), true); browse.Grid.Rows.Add(entry.layout.Status + LazyStrings.GetString78() + entry.layout.StatusText, 1, ResolvePrinterName(entry, dialogContext.Context.OutputFolder) + LazyStrings.GetString286() + resolved.FormatSize + LazyStrings.LoadString846() + resolved.ScaleLabel); }
                 }
                 layout.Controls.Add(browse.Grid, 0, 1);
                 FlowLayoutPanel buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = true, Padding = new Padding(0, 12, 0, 0) };

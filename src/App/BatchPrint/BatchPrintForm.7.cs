@@ -17,6 +17,7 @@ using Analysis;
 using AcadPlotTools;
 using Resources;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using PdfMerger = AcadPlotTools.PdfMerger;
 
 namespace App.BatchPrint
 {

@@ -1,6 +1,6 @@
 namespace CadBatchPrint.Core.Frames
 {
-    // The enums FrameCandidate and FrameDetectOptions name. Each holds the members the code in the
+    // The enums the frame model and strategies name. Each holds the members the code in the
     // build uses; saved tasks keep Source, SourceKind and Grade as ints (PrintTaskStore checks
     // 0-5, 0-11 and 0-4).
 

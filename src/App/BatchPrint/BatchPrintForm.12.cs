@@ -14,12 +14,12 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
+using LicenseService = AcadPlotTools.LicenseService;
 
 namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)] private static extern int acedGetEnv(string name, System.Text.StringBuilder value, nuint size);
         private sealed class ControlPair
         {
             public Control Primary, Secondary;  public bool isLinked;
@@ -85,7 +85,7 @@ namespace App.BatchPrint
             invoker.Owner = this;
             invoker.Sender = sender;
             invoker.Args = e;
-            RunPreservingSelection(invoker.Dispatch);
+            RunPreservingSelection(invoker.Run);
         }
 
         private void OnRefreshInBackground(object sender, EventArgs e)
@@ -94,7 +94,7 @@ namespace App.BatchPrint
             invoker.Owner = this;
             invoker.Sender = sender;
             invoker.Args = e;
-            RunPreservingSelection(invoker.Dispatch);
+            RunPreservingSelection(invoker.Run);
         }
 
         private void OnSourceComboChanged(object sender, EventArgs e)
@@ -136,7 +136,7 @@ namespace App.BatchPrint
             menu.Items.Add(LazyStrings.LookupString1221(), null, OnProcessClick);
             menu.Items.Add(LazyStrings.LookupString1222(), null, ShowFilterDialog);
             menu.Items.Add(LazyStrings.LoadString716(), null, OnReviewClick);
-            menu.Items.Add(LazyStrings.LoadString717(), null, HandleClickAsync);
+            menu.Items.Add(LazyStrings.LoadString717(), null, OnExportDwgClick);
         }
 
         private void OnSelectAll(object sender, EventArgs e) => SetSelectAll(true);
@@ -313,11 +313,11 @@ namespace App.BatchPrint
             // The status is drawn once with no licence so the window shows something while the
             // asynchronous load is pending.
             RefreshStatus(null);
-            CacheRecord license = await LicenseService.LoadLicenseAsync();
+            LicenseStatus license = await LicenseService.LoadLicenseAsync();
             RefreshStatus(license);
             // When the licence record reports not locked, the form moves to the tab at index 4
             // unless a tab at or beyond that index is already selected.
-            if (!license.IsLocked() && tabs.SelectedIndex < 4) tabs.SelectedIndex = 4;
+            if (!license.IsValid && tabs.SelectedIndex < 4) tabs.SelectedIndex = 4;
         }
 
         private sealed class DisposableAction : IDisposable

@@ -9,6 +9,8 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using PrintJobResult = App.BatchPrint.J;
+using LicenseService = AcadPlotTools.LicenseService;
 
 namespace App.BatchPrint
 {
@@ -134,14 +136,14 @@ namespace App.BatchPrint
                             if (normalizeFonts)
                             {
                                 fontStats = TextStyleFixer.PreviewTextStyleFix(document.Database, cmd.PreferredShxFont, cmd.PreferredBigFont);
-                                row.Cells[LazyStrings.GetString191()].Value = fontStats.CompleteCount();
-                                row.Cells[LazyStrings.GetString193()].Value = fontStats.IncompleteCount();
-                                if (fontStats.CompleteCount() > 0) this.LogMessage(string.Format(LazyStrings.CompleteCountFormat(), Path.GetFileName(dwgPath), fontStats.CompleteCount()));
-                                if (fontStats.IncompleteCount() > 0) this.LogMessage(string.Format(LazyStrings.IncompleteCountFormat(), Path.GetFileName(dwgPath), fontStats.IncompleteCount()));
+                                row.Cells[LazyStrings.GetString191()].Value = fontStats.CompleteCount;
+                                row.Cells[LazyStrings.GetString193()].Value = fontStats.IncompleteCount;
+                                if (fontStats.CompleteCount > 0) this.LogMessage(string.Format(LazyStrings.CompleteCountFormat(), Path.GetFileName(dwgPath), fontStats.CompleteCount));
+                                if (fontStats.IncompleteCount > 0) this.LogMessage(string.Format(LazyStrings.IncompleteCountFormat(), Path.GetFileName(dwgPath), fontStats.IncompleteCount));
                                 if (fontStats.WarningCount > 0) this.LogMessage(string.Format(LazyStrings.WarningCountFormat(), Path.GetFileName(dwgPath), fontStats.WarningCount));
                                 if (fontStats.SkipCount > 0) this.LogMessage(string.Format(LazyStrings.SkipCountFormat(), Path.GetFileName(dwgPath), fontStats.SkipCount));
                             }
-                            items = this.ExecuteBatch(document.Database, queryOptions, Path.GetFileName(dwgPath), record => this.ReportProgress(serial, selectedCount, record.Index, record.Length, string.Empty));
+                            items = this.ExecuteBatch(document.Database, queryOptions, Path.GetFileName(dwgPath), record => this.ReportProgress(serial, selectedCount, record.Index, (int)record.Length, string.Empty));
                             row.Cells[LazyStrings.GetString189()].Value = items.Count;
                         }
 
@@ -351,9 +353,9 @@ namespace App.BatchPrint
                 this.RefreshStatus(result);
                 // Success needs both the locked state and a signature equal to the expected value,
                 // ignoring case. Any other outcome shows the text returned by Version() instead.
-                var ok = result.IsLocked() && string.Equals(result.Signature(), LazyStrings.ExpectedLicenseState(), StringComparison.OrdinalIgnoreCase);
-                MessageBox.Show(ok ? LazyStrings.LicenseRefreshedText() : result.Version(), LazyStrings.LicenseRefreshTitle(),
-                    MessageBoxButtons.OK, result.IsLocked() ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+                var ok = result.IsValid && string.Equals(result.ServerStatus, LazyStrings.ExpectedLicenseState(), StringComparison.OrdinalIgnoreCase);
+                MessageBox.Show(ok ? LazyStrings.LicenseRefreshedText() : result.Detail, LazyStrings.LicenseRefreshTitle(),
+                    MessageBoxButtons.OK, result.IsValid ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
             }
             finally
             {
@@ -366,9 +368,9 @@ namespace App.BatchPrint
             var state = LicenseService.LoadLicense();
             // Validation only contacts the service when the loaded state is dirty. Otherwise it
             // just reports whether the licence is locked or missing.
-            if (!state.IsDirty())
+            if (!state.CanUnbind)
             {
-                MessageBox.Show(state.IsLocked() ? LazyStrings.LicenseLockedText() : LazyStrings.LicenseMissingText(), LazyStrings.GetString278());
+                MessageBox.Show(state.IsValid ? LazyStrings.LicenseLockedText() : LazyStrings.LicenseMissingText(), LazyStrings.GetString278());
                 return;
             }
             if (MessageBox.Show(LazyStrings.LicenseValidateConfirmText(), LazyStrings.GetString278(), MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) != DialogResult.Yes)
@@ -380,7 +382,7 @@ namespace App.BatchPrint
             {
                 var result = await LicenseService.ValidateLicenseAsync();
                 this.RefreshStatus(result);
-                MessageBox.Show(result.Version(), LazyStrings.GetString278());
+                MessageBox.Show(result.Detail, LazyStrings.GetString278());
             }
             finally
             {

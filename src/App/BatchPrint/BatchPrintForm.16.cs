@@ -48,7 +48,7 @@ namespace App.BatchPrint
 			}
 			// A new Guid folder per call keeps one run's merged and split files apart from earlier
 			// runs under the same output folder.
-			string pdfOutputDirectory = Path.Combine(this.ResolveOutputFolder(), LazyStrings.abS(), Guid.NewGuid().ToString(LazyStrings.GetString90()));
+			string pdfOutputDirectory = Path.Combine(this.ResolveOutputFolder(), LazyStrings.abS(), Guid.NewGuid().ToString());
 			Directory.CreateDirectory(pdfOutputDirectory);
 			string mergedSourcePdfPath = Path.Combine(pdfOutputDirectory, LazyStrings.LookupString872());
 			DrawingBatchPrinter pdfJobRunner = new DrawingBatchPrinter(new Action<string>(this.LogMessage), null, batchSessionDirectory, darkenedThicknessCache, phase7Options);
@@ -68,13 +68,14 @@ namespace App.BatchPrint
 			pdfJobRunner.CancelRequested = () => this.IsLocked;
 			using (var console = this.OpenDrawing(list[0].drawing))
 			{
-				// Run needs the drawing open and runs on the UI or command context; only the
+				// Plotting needs the drawing open and runs on the UI or command context; only the
 				// pending result below is moved to a pool thread.
 				await this.RunOnUiThreadAsync(delegate
 				{
-					pdfJobRunner.Run(console);
+					using (console.createScope())
+						pdfJobRunner.PlotToPdf(console.database, list.Select((SheetEntry s) => BatchPrintForm.ApplySheetSettings(console.database, s)).ToList(), list[0].drawing.taskSource.OriginalPath, mergedSourcePdfPath, true);
 				});
-				// A null result means Run left nothing to finish, and the call fails instead of
+				// A null result means plotting left nothing to finish, and the call fails instead of
 				// returning paths.
 				Func<string> task = pdfJobRunner.TakePendingResult();
 				if (task == null)
@@ -128,7 +129,7 @@ namespace App.BatchPrint
 			foreach (SheetEntry selection4 in list)
 			{
 				selection4.taskSheet.OutputPath = splitOutputPaths[selection4.taskSheet.SheetId];
-				selection4.taskSheet.OutputSha256 = FileFingerprint.FromContent(selection4.taskSheet.OutputPath).Sha256;
+				selection4.taskSheet.OutputSha256 = PrintSourceIdentity.Capture(selection4.taskSheet.OutputPath).Sha256;
 			}
 			this.LogMessage(LazyStrings.abv() + list.Count.ToString() + LazyStrings.abW());
 			return splitOutputPaths;
@@ -199,7 +200,7 @@ namespace App.BatchPrint
 			{
 				this.OnBrowseFolderClick(this, EventArgs.Empty);
 			}
-			List<DrawingEntry> sheetsToPrint = this.entries.Where((DrawingEntry entry) => entry.taskSource.Include).ToList<DrawingEntry>();
+			List<DrawingEntry> sheetsToPrint = this.entries.Where(CachedDelegates.Instance.IsEntryPending).ToList<DrawingEntry>();
 			if (sheetsToPrint.Count == 0)
 			{
 				this.LogMessage(LazyStrings.abX());
@@ -285,7 +286,7 @@ namespace App.BatchPrint
 							List<SheetEntry> results = this.LoadSheets(sheet);
 							// Earlier sheets for this drawing are replaced, so a rescan leaves no
 							// duplicate entries.
-							this.sheets.RemoveAll((SheetEntry selection) => selection.taskSheet.SheetId == sheet.taskSource.SheetId);
+							this.sheets.RemoveAll((SheetEntry selection) => selection.taskSheet.SourceGuid == sheet.taskSource.SourceGuid);
 							this.sheets.AddRange(results);
 							sheet.taskSource.DeferredScan = false;
 							// The new empty list is already stored and saved state is left

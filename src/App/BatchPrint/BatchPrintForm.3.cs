@@ -17,14 +17,12 @@ using Analysis;
 using CadBatchPrint.Core;
 using Resources;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
+using LicenseService = AcadPlotTools.LicenseService;
 
 namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = System.Runtime.InteropServices.CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, StringBuilder buffer, nuint size);
-
         /// <summary>
         /// Adds the layer and block names of the picked entities to the frame name lists. The lists
         /// grow across calls and are emptied only by ResetScan. Duplicates are never added.
@@ -151,10 +149,10 @@ namespace App.BatchPrint
 
         private void RefreshOutputList()
         {
-            if (arg == null) return;
-            arg.Items.Clear();
-            foreach (string value in FrameLayerNames) arg.Items.Add(LazyStrings.LoadString520() + value);
-            foreach (string value in FrameBlockNames) arg.Items.Add(LazyStrings.LoadString521() + value);
+            if (SavedRangeList == null) return;
+            SavedRangeList.Items.Clear();
+            foreach (string value in FrameLayerNames) SavedRangeList.Items.Add(LazyStrings.LoadString520() + value);
+            foreach (string value in FrameBlockNames) SavedRangeList.Items.Add(LazyStrings.LoadString521() + value);
         }
 
         private void ResetScan()
@@ -428,7 +426,7 @@ namespace App.BatchPrint
             List<string> entries = new List<string>(ExcludedNames ?? new List<string>());
             if (summary == null) return entries;
 
-            int incompleteCount = summary.IncompleteCount();
+            int incompleteCount = summary.IncompleteCount;
 
             if (incompleteCount > 0)
             {
@@ -519,7 +517,7 @@ namespace App.BatchPrint
             {
                 string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), LazyStrings.GetString79());
                 Directory.CreateDirectory(directory);
-                File.AppendAllText(Path.Combine(directory, LazyStrings.LoadString553()), DateTime.Now.ToString(LazyStrings.GetString81()) + LazyStrings.GetString78() + message + Environment.NewLine);
+                File.AppendAllText(Path.Combine(directory, LazyStrings.LoadString553()), DateTime.Now.ToString() + LazyStrings.GetString78() + message + Environment.NewLine);
             }
             catch
             {
@@ -568,13 +566,13 @@ namespace App.BatchPrint
         /// </summary>
         private bool ValidateAccess(string licenseFilePath, string featureName)
         {
-            if (LicenseService.TryValidateLicense(licenseFilePath, out CacheRecord result)) return true;
+            if (LicenseService.TryValidateLicense(licenseFilePath, out LicenseStatus result)) return true;
 
             if (tabs != null && tabs.TabPages.Count > 4) tabs.SelectedIndex = 4;
             RefreshStatus(result);
-            string message = result.IsLocked()
+            string message = result.IsValid
                 ? LazyStrings.GetString74() + featureName + LazyStrings.LoadString556()
-                : LazyStrings.GetString72() + featureName + LazyStrings.LoadString555() + result.Version();
+                : LazyStrings.GetString72() + featureName + LazyStrings.LoadString555() + result.Detail;
             MessageBox.Show(message, LazyStrings.GetString114(), MessageBoxButtons.OK, MessageBoxIcon.Information);
             return false;
         }

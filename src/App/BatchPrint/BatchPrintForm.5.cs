@@ -18,9 +18,6 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        [DllImport("accore.dll", CharSet = CharSet.Unicode, EntryPoint = "acedGetEnv", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, System.Text.StringBuilder value, nuint size);
-
 		#region Однооконная модель рассмотрения
 
 		private void ShowReview(Document document, DrawingEntry drawing, bool showDialog = true)
@@ -101,7 +98,7 @@ namespace App.BatchPrint
                 ListBox drawingList = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false };
                 foreach (string path in ExcludedLayouts)
                 {
-                    var entry = entries.FirstOrDefault(item => string.Equals(item.taskSource.XrefPath, path, StringComparison.OrdinalIgnoreCase));
+                    var entry = entries.FirstOrDefault(item => string.Equals(item.taskSource.OriginalPath, path, StringComparison.OrdinalIgnoreCase));
                     drawingList.Items.Add(Path.GetFileName(path) + Resources.LazyStrings.LoadString669() + (entry?.taskSource.Status ?? Resources.LazyStrings.LoadString670()));
                 }
                 drawingList.SelectedIndex = SelectedPresetIndex;
@@ -228,7 +225,7 @@ namespace App.BatchPrint
 
         private IEnumerable<SheetEntry> FramesFor(string path)
         {
-            return sheets.Where(sheet => string.Equals(sheet.drawing.taskSource.XrefPath, path, StringComparison.OrdinalIgnoreCase));
+            return sheets.Where(sheet => string.Equals(sheet.drawing.taskSource.OriginalPath, path, StringComparison.OrdinalIgnoreCase));
         }
 
 		private void OnIdle(object sender, EventArgs args)
@@ -345,7 +342,7 @@ namespace App.BatchPrint
 						numberText.BackgroundFill = false;
 
 						SheetLayout sheetLayout = BuildBatchOptions().ResolveFor(sheet.layout, GetSelectedPlotStyle(), true);
-						string info = Resources.LazyStrings.LoadString684() + sheetLayout.D().ToString(Resources.LazyStrings.LoadString685()) + Resources.LazyStrings.LoadString686() + sheetLayout.FindStandardSize();
+						string info = Resources.LazyStrings.LoadString684() + sheetLayout.Scale.ToString(Resources.LazyStrings.LoadString685()) + Resources.LazyStrings.LoadString686() + sheetLayout.FindStandardSize;
 						var infoText = new MText();
                         infoText.SetDatabaseDefaults(document.Database);
                         infoText.Contents = Resources.LazyStrings.LoadString682() + info + Resources.LazyStrings.LoadString683();

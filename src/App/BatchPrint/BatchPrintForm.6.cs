@@ -274,7 +274,7 @@ namespace App.BatchPrint
             Preferences.FrameReviewLineOpacity = (int)OffsetYUpDown.Value;
             Preferences.FrameReviewTintOpacity = (int)RotationUpDown.Value;
             Preferences.OpenOutputFolderAfterPrint = OpenOutputFolderCheck.Checked;
-            Preferences.DefaultReviewMode = StyleSelect.SelectedIndex == 1 ? TaskReviewMode.Frame : TaskReviewMode.Full;
+            Preferences.DefaultReviewMode = StyleSelect.SelectedIndex == 1 ? TaskReviewMode.AllSheets : TaskReviewMode.IssuesFirst;
             Preferences.HasLastPrintSettings = true;
             Preferences.LastPrinter = GetSelectedPrinter() ?? LazyStrings.GetString42();
             Preferences.LastPlotStyle = GetSelectedPlotStyle() ?? LazyStrings.GetString42();
@@ -294,16 +294,16 @@ namespace App.BatchPrint
             // does not touch the document returned by BuildDocument.
             PrintTaskDocument document = CloneViaJson<PrintTaskDocument>(BuildDocument());
             document.OutputKind = PrintTaskOutputKind.Pdf;
-            if (IsTrackingChanges) document.Settings.PdfSplitMode = PdfSplitMode.PerSheet;
-            HashSet<string> selectedIds = new HashSet<string>(entries.Select(BatchPrintForm.CachedDelegates.PageSheetId ?? (BatchPrintForm.CachedDelegates.PageSheetId = new Func<SheetEntry, string>(BatchPrintForm.CachedDelegates.Instance.PageSheetIdOf))));
+            if (IsTrackingChanges) document.Settings.PdfSplitMode = (int)PdfSplitMode.PerSheet;
+            HashSet<string> selectedIds = new HashSet<string>(entries.Select(BatchPrintForm.CachedDelegates.PageSheetId ?? (BatchPrintForm.CachedDelegates.PageSheetId = new Func<SheetEntry, string>(BatchPrintForm.CachedDelegates.Instance.SheetIdOf))));
             // A sheet is selected only if its id is among the given entries; every other sheet in
             // the copy is deselected.
             foreach (PrintTaskSheet sheet in document.Sheets) sheet.Selected = selectedIds.Contains(sheet.SheetId);
             // ToDictionary throws if two entries produce the same key, so the entries must have
             // distinct keys.
-            Dictionary<string, SheetLayout> layouts = entries.ToDictionary(BatchPrintForm.CachedDelegates.PageSourceName ?? (BatchPrintForm.CachedDelegates.PageSourceName = new Func<SheetEntry, string>(BatchPrintForm.CachedDelegates.Instance.PageSheetKey)), factory.ResolveOptions);
+            Dictionary<string, SheetLayout> layouts = entries.ToDictionary(BatchPrintForm.CachedDelegates.PageSourceName ?? (BatchPrintForm.CachedDelegates.PageSourceName = new Func<SheetEntry, string>(BatchPrintForm.CachedDelegates.Instance.SheetIdOf)), factory.ResolveOptions);
             PrintPlan plan = PrintPlan.Create(document, layouts, null);
-            return plan.Requests.Select(factory.CreateTaskOptions).ToList();
+            return plan.Entries.Select(factory.CreateTaskOptions).ToList();
         }
 
         private bool ShowConfirmDialog(IList<OutputFile> files, IList<SheetEntry> entries, bool showFiles, string outputFolder)
@@ -350,12 +350,12 @@ namespace App.BatchPrint
                 browse.Grid.Columns.Add(LazyStrings.LoadString844(), LazyStrings.LoadString845());
                 // File rows show the file name, its sheet count and its folder; they appear only
                 // when showFiles is true.
-                if (showFiles) foreach (OutputFile file in dialogContext.Context.Tasks) browse.Grid.Rows.Add(Path.GetFileName(file.FilePath), file.Sheets.Count, Path.GetDirectoryName(file.FilePath));
+                if (showFiles) foreach (OutputFile file in dialogContext.Context.Tasks) browse.Grid.Rows.Add(Path.GetFileName(file.FilePath), file.sourceFiles.Count, Path.GetDirectoryName(file.FilePath));
                 if (pending.Count > 0) {
                     BatchOutputOptions batchOptions = BuildBatchOptions();
                     // Each pending sheet gets one row with a count of 1. Its third column combines
                     // the printer, the resolved paper format and the scale.
-                    foreach (SheetEntry entry in pending) { SheetLayout resolved = batchOptions.ResolveFor(entry.layout, GetSelectedPlotStyle(), true); browse.Grid.Rows.Add(entry.layout.Status + LazyStrings.GetString78() + entry.layout.StatusText, 1, ResolvePrinterName(entry, dialogContext.Context.OutputFolder) + LazyStrings.GetString286() + resolved.FormatSize() + LazyStrings.LoadString846() + resolved.ScaleLabel()); }
+                    foreach (SheetEntry entry in pending) { SheetLayout resolved = batchOptions.ResolveFor(entry.layout, GetSelectedPlotStyle(), true); browse.Grid.Rows.Add(entry.layout.Status + LazyStrings.GetString78() + entry.layout.StatusText, 1, ResolvePrinterName(entry, dialogContext.Context.OutputFolder) + LazyStrings.GetString286() + resolved.FormatSize + LazyStrings.LoadString846() + resolved.ScaleLabel); }
                 }
                 layout.Controls.Add(browse.Grid, 0, 1);
                 FlowLayoutPanel buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = true, Padding = new Padding(0, 12, 0, 0) };

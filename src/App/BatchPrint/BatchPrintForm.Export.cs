@@ -18,7 +18,7 @@ namespace App.BatchPrint
 {
     public partial class BatchPrintForm : System.Windows.Forms.Form
     {
-        private async void RunBatchAsync()
+        private async void OnExportDwgClick(object sender, EventArgs e)
         {
             if (this.isBusy || this.ValidateAccess(LazyStrings.GetString14(), LazyStrings.aBZ()) == false)
             {
@@ -98,13 +98,13 @@ namespace App.BatchPrint
                     this.IsLocked = false;
                     // The session folder name is a prefix, a timestamp and the first 6 characters
                     // of a new GUID. This keeps two runs started in the same second apart.
-                    var sessionRoot = Path.Combine(this.GetSessionFolder(), LazyStrings.abA(), LazyStrings.aba() + DateTime.Now.ToString(LazyStrings.abB()) + LazyStrings.LookupString945() + Guid.NewGuid().ToString(LazyStrings.GetString90()).Substring(0, 6));
+                    var sessionRoot = Path.Combine(this.GetSessionFolder(), LazyStrings.abA(), LazyStrings.aba() + DateTime.Now.ToString(LazyStrings.abB()) + LazyStrings.LookupString945() + Guid.NewGuid().ToString().Substring(0, 6));
                     Directory.CreateDirectory(sessionRoot);
                     manifest.OutputFile = Path.Combine(sessionRoot, LazyStrings.abb());
                     // Each sheet is first written under a per-run staging folder inside the chosen
                     // folder, one subfolder per SheetId. A TargetPath only ever receives a file
                     // that has been fully exported.
-                    var stagingRoot = Path.Combine(folderDialog.SelectedPath, LazyStrings.abC() + Guid.NewGuid().ToString(LazyStrings.GetString90()));
+                    var stagingRoot = Path.Combine(folderDialog.SelectedPath, LazyStrings.abC() + Guid.NewGuid().ToString());
                     foreach (var exportItem in manifest.ExportItems)
                     {
                         exportItem.StagedPath = Path.Combine(stagingRoot, exportItem.SheetId, Path.GetFileName(exportItem.TargetPath));
@@ -233,7 +233,7 @@ namespace App.BatchPrint
             }
         }
 
-        private async void HandleClickAsync(object sender, EventArgs e)
+        private async void OnPreviewSheetClick(object sender, EventArgs e)
         {
             if (this.isBusy || this.GetSelectedSheet() == null || this.ValidateAccess(LazyStrings.GetString14(), LazyStrings.abI()) == false)
             {
@@ -354,7 +354,7 @@ namespace App.BatchPrint
             // The cache key includes the assembly's ModuleVersionId. Any rebuild of the plug-in
             // therefore invalidates every cached PDF, even when the sheet and options are
             // unchanged.
-            context.StatusMessage = PlanKeys.ComputeCacheKey(context.Options, context.Task.drawing.taskSource, context.Task.taskSheet, targetRoot, context.Options.ResolveFor(context.Task.layout, layout, true).PaperName(), expectedFingerprint, typeof(BatchPrintForm).Assembly.ManifestModule.ModuleVersionId.ToString());
+            context.StatusMessage = PlanKeys.ComputeCacheKey(context.Options, context.Task.drawing.taskSource, context.Task.taskSheet, targetRoot, context.Options.ResolveFor(context.Task.layout, layout, true).PaperName, expectedFingerprint, typeof(BatchPrintForm).Assembly.ManifestModule.ModuleVersionId.ToString());
             this.LogMessage(LazyStrings.abL() + context.Task.layout.Status + LazyStrings.GetString108() + sw.Elapsed.TotalSeconds.ToString(LazyStrings.LoadString868()) + LazyStrings.LookupString919());
             sw.Restart();
 
@@ -371,7 +371,7 @@ namespace App.BatchPrint
             // exists. Its content hash must also match the stored one.
             if (!context.Task.drawing.taskSource.ReadCurrentDocument && context.UseAlternateStatus && context.Task.taskSheet.RenderFingerprint == context.StatusMessage && !string.IsNullOrWhiteSpace(context.Task.taskSheet.OutputPath) && File.Exists(context.Task.taskSheet.OutputPath))
             {
-                var cachedFile = FileFingerprint.FromContent(context.Task.taskSheet.OutputPath);
+                var cachedFile = PrintSourceIdentity.Capture(context.Task.taskSheet.OutputPath);
                 // The hash comparison ignores case, so an upper- or lower-case hex digest read
                 // back from storage still matches.
                 if (string.Equals(cachedFile.Sha256, context.Task.taskSheet.OutputSha256, StringComparison.OrdinalIgnoreCase))
@@ -450,14 +450,14 @@ namespace App.BatchPrint
                             var roundtripOptions = context.Options.ResolveFor(context.Task.layout, layout, true);
                             // Paper sizes are in millimetres and PDF pages in points, at 72 points
                             // per 25.4 mm. For example, a 420 mm width expects about 1190.55 pt.
-                            double expectedWidthPt = roundtripOptions.ScaledWidth() * 72d / 25.4;
-                            double expectedHeightPt = roundtripOptions.ScaledHeight() * 72d / 25.4;
+                            double expectedWidthPt = roundtripOptions.ScaledWidth * 72d / 25.4;
+                            double expectedHeightPt = roundtripOptions.ScaledHeight * 72d / 25.4;
                             if (!PdfPageProcessor.IsPageSizeMatching(pdfDocCheck.Pages[0], expectedWidthPt, expectedHeightPt))
                                 throw new InvalidDataException(LazyStrings.abQ());
                         }
                     }
 
-                    var outputInfo = FileFingerprint.FromContent(executor.ResultPath);
+                    var outputInfo = PrintSourceIdentity.Capture(executor.ResultPath);
 
                     // Path, hash and cache key are stored together only after every check has
                     // passed. A later call can reuse the file only if all three still agree.

@@ -15,18 +15,12 @@ using Analysis;
 using Resources;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using AcDb = Autodesk.AutoCAD.DatabaseServices;
+using PrintSchemeStore = AcadPlotTools.PrintSchemeStore;
 
 namespace App.BatchPrint
 {
     public partial class BatchPrintForm : Form
     {
-        /// <summary>
-        /// Imports the CAD core routine that reads a named environment setting into a
-        /// caller-supplied buffer. The size argument is the capacity of that buffer.
-        /// </summary>
-        [DllImport("accore.dll", EntryPoint = "acedGetEnv", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-        private static extern int acedGetEnv(string name, StringBuilder buffer, nuint size);
-
         /// <summary>把对话框上的参数写入打印选项（方案配置 + 本次任务）。</summary>
         private void CopyOptionsFromForm(BatchOutputOptions options)
         {
@@ -124,7 +118,7 @@ namespace App.BatchPrint
                 RightToLeft = CenterPlotCheck.Checked,
                 BottomToTop = BottomToTopCheck.Checked,
                 ExcludeEmpty = ExcludeEmptyCheck.Checked,
-                LayoutFallback = arr.Checked,
+                LayoutFallback = PlotOption03.Checked,
                 DropInner = DropInnerCheck.Checked,
                 DeepSearch = DeepSearchCheck.Checked,
                 BackupAlgorithm = BackupAlgorithmCheck.Checked,
@@ -296,7 +290,7 @@ namespace App.BatchPrint
             CenterPlotCheck.Checked = scheme.RightToLeft;
             BottomToTopCheck.Checked = scheme.BottomToTop;
             ExcludeEmptyCheck.Checked = scheme.ExcludeEmpty;
-            arr.Checked = scheme.LayoutFallback;
+            PlotOption03.Checked = scheme.LayoutFallback;
             DropInnerCheck.Checked = scheme.DropInner;
             DeepSearchCheck.Checked = scheme.DeepSearch;
             BackupAlgorithmCheck.Checked = scheme.BackupAlgorithm;
@@ -560,14 +554,14 @@ namespace App.BatchPrint
 
         private string GetSelectedPrinter() => PaperSizeCombo.SelectedItem?.ToString();
 
-        private PaperSizeMode GetPaperSizingMode()
+        private PaperSizingMode GetPaperSizingMode()
         {
             // A missing FormatBox means the original size. Index 1 means fixed scale, index 2
             // fixed paper, and anything else the original size.
-            if (this.FormatBox is null) return PaperSizeMode.Original;
-            if (this.FormatBox.SelectedIndex == 1) return PaperSizeMode.FixedScale;
-            if (this.FormatBox.SelectedIndex == 2) return PaperSizeMode.FixedPaper;
-            return PaperSizeMode.Original;
+            if (this.FormatBox is null) return PaperSizingMode.Original;
+            if (this.FormatBox.SelectedIndex == 1) return PaperSizingMode.FixedScale;
+            if (this.FormatBox.SelectedIndex == 2) return PaperSizingMode.FixedPaper;
+            return PaperSizingMode.Original;
         }
 
         /// <summary>按图纸尺寸模式切换固定比值 / 纸张下拉框的启用状态。</summary>
@@ -606,14 +600,14 @@ namespace App.BatchPrint
         }
 
         /// <summary>按大图框处理下拉返回对应策略。</summary>
-        private OversizeAction GetOversizeMode()
+        private OversizeMode GetOversizeMode()
         {
             // A missing combo or any other index gives Off.
             return OversizeCombo?.SelectedIndex switch
             {
-                1 => OversizeAction.Fit,
-                2 => OversizeAction.Drop,
-                _ => OversizeAction.Off
+                1 => OversizeMode.Fit,
+                2 => OversizeMode.Drop,
+                _ => OversizeMode.Off
             };
         }
 
@@ -627,7 +621,7 @@ namespace App.BatchPrint
                 ForceOrientation = CenterPlotCheck.Checked,
                 SkipHidden = BottomToTopCheck.Checked,
                 EnableLogging = ExcludeEmptyCheck is not null && ExcludeEmptyCheck.Checked,
-                EnableSheetMatching = arr is null || arr.Checked,
+                EnableSheetMatching = PlotOption03 is null || PlotOption03.Checked,
                 UseLayerFilter = DropInnerCheck is null || DropInnerCheck.Checked,
                 ScaleToFit = DeepSearchCheck is null || DeepSearchCheck.Checked,
                 ValidateNames = BackupAlgorithmCheck is null || BackupAlgorithmCheck.Checked,

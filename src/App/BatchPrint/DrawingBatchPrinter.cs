@@ -11,6 +11,8 @@ using CadBatchPrint.Core;
 using AcadPlotTools;
 using Analysis;
 using Resources;
+using PaperLayout = AcadPlotTools.SheetRect;
+using PdfMerger = AcadPlotTools.PdfMerger;
 
 namespace App.BatchPrint
 {
@@ -353,7 +355,7 @@ namespace App.BatchPrint
                     using (EntityHider.Hide(db, sheet, outputOptions.DoNotPrintOuterFrame))
                     {
                         plotter.PlotExtents(db, window, size.Width, size.Height,
-                            outputOptions.ResolveFor(sheet, plotStyle, true).PaperName(), sheet.SheetId, size.Scale);
+                            outputOptions.ResolveFor(sheet, plotStyle, true).PaperName, sheet.SheetId, size.Scale);
                     }
                     log(string.Format(LazyStrings.ox(), index, device));
                 }
@@ -379,7 +381,7 @@ namespace App.BatchPrint
         {
             // Width and height are put in order so that width is always the long side. For
             // example, 297 × 420 becomes 420 × 297.
-            PaperLayout paper = outputOptions.ResolveFor(sheet, plotStyle, true).GetPaper();
+            PaperLayout paper = outputOptions.ResolveFor(sheet, plotStyle, true).Paper;
             double width = paper.Width;
             double height = paper.Height;
             double scale = paper.Scale;
@@ -442,7 +444,7 @@ namespace App.BatchPrint
             // The temporary folder sits beside the output PDF and gets a new GUID name each run,
             // so runs into the same folder never clash.
             string tempFolder = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(pdfPath)),
-                LazyStrings.PF() + Guid.NewGuid().ToString(LazyStrings.GetString90()));
+                LazyStrings.PF() + Guid.NewGuid().ToString());
             Directory.CreateDirectory(tempFolder);
             List<string> pagePaths = new List<string>();
             List<SheetInfo> pageSheets = new List<SheetInfo>();
@@ -468,9 +470,9 @@ namespace App.BatchPrint
                     var size = this.GetPlotSize(sheet, device, true);
                     // Landscape sheets with an Auto plot area and no white margin are plotted from
                     // their layout, not from a window. They get no page resize later.
-                    if (sheet.IsLandscape && outputOptions.ResolveFor(sheet, plotStyle, true).GetPlotArea() == PlotAreaMode.Auto && outputOptions.WhiteMarginMm <= 0d)
+                    if (sheet.IsLandscape && outputOptions.ResolveFor(sheet, plotStyle, true).PlotKind == LayoutSource.Auto && outputOptions.WhiteMarginMm <= 0d)
                     {
-                        plotter.PlotLayout(db, sheet.SheetId, pagePath, outputOptions.ResolveFor(sheet, plotStyle, true).PaperName());
+                        plotter.PlotLayout(db, sheet.SheetId, pagePath, outputOptions.ResolveFor(sheet, plotStyle, true).PaperName);
                         pending.Add((pagePath, index, sheet, false, 0d, 0d));
                         Progress?.Invoke(index, sheets.Count);
                         continue;
@@ -479,10 +481,10 @@ namespace App.BatchPrint
                     using (EntityHider.Hide(db, sheet, outputOptions.DoNotPrintOuterFrame))
                     {
                         plotter.PlotView(db, window, pagePath, size.Width, size.Height,
-                            outputOptions.ResolveFor(sheet, plotStyle, true).PaperName(), sheet.SheetId, size.Scale);
+                            outputOptions.ResolveFor(sheet, plotStyle, true).PaperName, sheet.SheetId, size.Scale);
                     }
                     bool resize = outputOptions.PdfPageSize == PdfPageSizeMode.Frame && size.Width > 0d && size.Height > 0d;
-                    bool landscape = outputOptions.ResolveFor(sheet, plotStyle, true).IsLandscape();
+                    bool landscape = outputOptions.ResolveFor(sheet, plotStyle, true).IsLandscape;
                     // Sizes are in mm with width as the long side. Portrait output swaps them so
                     // the PDF page keeps the layout's orientation.
                     double pageWidth = (landscape ? size.Width : size.Height) * PointsPerMm;
@@ -535,7 +537,6 @@ namespace App.BatchPrint
                         }
                         else
                         {
-                            FileSafety.ValidatePdfHeader(page.Path);
                             try
                             {
                                 pagePaths.Add(page.Path);
@@ -628,7 +629,7 @@ namespace App.BatchPrint
             // real output.
             string outputPath = FileNameHelper.GetUniqueFileName(pdfPath, null);
             string tempFolder = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(outputPath)),
-                LazyStrings.PK() + Guid.NewGuid().ToString(LazyStrings.GetString90()));
+                LazyStrings.PK() + Guid.NewGuid().ToString());
             Directory.CreateDirectory(tempFolder);
             // Sheets are grouped by the same key that picks the plot settings. Each group becomes
             // one multi-page PDF, and the original index is kept for progress and bookmarks.
@@ -664,7 +665,7 @@ namespace App.BatchPrint
                             // last-page flag, so the plotter can open the group file on the first
                             // page and close it on the last.
                             plotter.PlotPages(db, window, groupPath, items.Count, p + 1, p == items.Count - 1,
-                                size.Width, size.Height, outputOptions.ResolveFor(sheet, plotStyle, true).PaperName(),
+                                size.Width, size.Height, outputOptions.ResolveFor(sheet, plotStyle, true).PaperName,
                                 sheet.SheetId, size.Scale);
                         }
                         Progress?.Invoke(items[p].index + 1, sheets.Count);
@@ -674,9 +675,9 @@ namespace App.BatchPrint
                 // Every group file and the merged result must start with a PDF header before the
                 // temporary folder is deleted.
                 foreach (string path in groupPaths)
-                    FileSafety.ValidatePdfHeader(path);
+                    if (!HasPdfHeader(path)) throw new InvalidDataException(LazyStrings.InvalidPdfHeaderMessage() + path);
                 PdfMerger.MergeWithBookmarks(groupPaths, outputPath, outputOptions.CreatePdfBookmarks ? bookmarks : null);
-                FileSafety.ValidatePdfHeader(outputPath);
+                if (!HasPdfHeader(outputPath)) throw new InvalidDataException(LazyStrings.InvalidPdfHeaderMessage() + outputPath);
             }
             finally
             {
@@ -713,8 +714,8 @@ namespace App.BatchPrint
                 size.Width.ToString(LazyStrings.PL(), CultureInfo.InvariantCulture),
                 size.Height.ToString(LazyStrings.PL(), CultureInfo.InvariantCulture),
                 size.Scale.ToString(LazyStrings.PL(), CultureInfo.InvariantCulture),
-                layout.PaperName() ?? LazyStrings.GetString42(),
-                layout.IsLandscape() ? LazyStrings.PM() : LazyStrings.Pl()
+                layout.PaperName ?? LazyStrings.GetString42(),
+                layout.IsLandscape ? LazyStrings.PM() : LazyStrings.Pl()
             });
         }
 
@@ -726,9 +727,9 @@ namespace App.BatchPrint
             // layout's content rectangle, measured from the frame's lower-left corner.
             if (width <= 0d || height <= 0d) return window;
             SheetLayout layout = outputOptions.ResolveFor(sheet, plotStyle, true);
-            double left = window.MinPoint.X + layout.ContentLeft();
-            double bottom = window.MinPoint.Y + layout.ContentTop();
-            return new Extents2d(left, bottom, left + layout.ContentWidth(), bottom + layout.ContentHeight());
+            double left = window.MinPoint.X + layout.ContentLeft;
+            double bottom = window.MinPoint.Y + layout.ContentTop;
+            return new Extents2d(left, bottom, left + layout.ContentWidth, bottom + layout.ContentHeight);
         }
 
         // ============================================================
@@ -827,13 +828,13 @@ namespace App.BatchPrint
         private string SizeLabel(SheetInfo sheet)
         {
             if (sheet == null) return LazyStrings.Pp();
-            return outputOptions.ResolveFor(sheet, plotStyle, true).FormatSize();
+            return outputOptions.ResolveFor(sheet, plotStyle, true).FormatSize;
         }
 
         private string HeightLabel(SheetInfo sheet)
         {
             if (sheet == null) return LazyStrings.PQ();
-            double height = outputOptions.ResolveFor(sheet, plotStyle, true).GetPaper().Height;
+            double height = outputOptions.ResolveFor(sheet, plotStyle, true).Paper.Height;
             if (height <= 0d) return LazyStrings.PQ();
             return LazyStrings.Pq() + Math.Round(height, 3).ToString(CultureInfo.InvariantCulture) + LazyStrings.PR();
         }
@@ -841,7 +842,7 @@ namespace App.BatchPrint
         private string ScaleLabel(SheetInfo sheet)
         {
             if (sheet == null) return LazyStrings.Pr();
-            double ratio = outputOptions.ResolveFor(sheet, plotStyle, true).GetScaleRatio();
+            double ratio = outputOptions.ResolveFor(sheet, plotStyle, true).Scale;
             if (ratio <= 0d) return LazyStrings.Pr();
             double rounded = Math.Round(ratio);
             // Ratios close to a whole number snap to it. The tolerance is 0.02 or 1.5 % of the
@@ -902,6 +903,19 @@ namespace App.BatchPrint
             {
                 return false;
             }
+        }
+    }
+
+    /// <summary>A frame paired with its position in the list it came from.</summary>
+    internal sealed class IndexedFrame<TFrame, TIndex>
+    {
+        public readonly TFrame frame;
+        public readonly TIndex index;
+
+        public IndexedFrame(TFrame frame, TIndex index)
+        {
+            this.frame = frame;
+            this.index = index;
         }
     }
 }

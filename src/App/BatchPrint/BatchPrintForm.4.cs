@@ -391,7 +391,11 @@ namespace App.BatchPrint
                     // min(max(185, 130), max(140, 228)) = 185. Field width at 96 DPI = max(145,
                     // 600 − 185 − 24) = 391.
                     int labelWidth = Math.Min(Math.Max(185, size + 30), Math.Max(140, (int)(availableWidth * 0.38)));
-                    int fieldWidth = Math.Max(145, availableWidth - labelWidth - (int)(24f * container.DeviceDpi / 96f));
+                    // The container's DPI is read from its graphics, which Mono provides (DeviceDpi it
+                    // does not).
+                    float dpi;
+                    using (Graphics graphics = container.CreateGraphics()) dpi = graphics.DpiX;
+                    int fieldWidth = Math.Max(145, availableWidth - labelWidth - (int)(24f * dpi / 96f));
                     ComboBox combo = child as ComboBox;
                     if (combo != null && combo.FlatStyle == FlatStyle.Popup)
                     {
@@ -406,7 +410,10 @@ namespace App.BatchPrint
                             + SystemInformation.VerticalScrollBarWidth + 24);
                     }
                     child.Margin = new Padding(0);
-                    child.Width = fieldWidth;
+                    // An AutoSize or docked control keeps the size its layout gives it; WinForms
+                    // ignores a width set on it. Setting it anyway makes Mono's layout size it back,
+                    // which raises this handler again without end.
+                    if (!child.AutoSize && child.Dock == DockStyle.None) child.Width = fieldWidth;
                     // The current height becomes the minimum height, or the preferred height if
                     // the control has not been sized yet.
                     child.MinimumSize = new Size(0, child.Height > 0 ? child.Height : child.PreferredSize.Height);

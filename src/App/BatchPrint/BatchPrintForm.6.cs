@@ -124,8 +124,9 @@ namespace App.BatchPrint
             section.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             container.Controls.Add(section);
             // The section title is the key used by NamedControls, PresetCombo and the button Tag,
-            // so ShowPage must be given this exact title.
-            NamedControls.Add(handler.FileName, section);
+            // so ShowPage must be given this exact title. Titles that read alike (the hidden
+            // texts read blank) share one key, which then names the later section.
+            NamedControls[handler.FileName] = section;
             RowControlMap.Add(section, new List<ControlPair>());
             PresetCombo.Items.Add(handler.FileName);
             Button sectionButton = CreateActionButton(handler.FileName, handler.OpenPath, false, 112);

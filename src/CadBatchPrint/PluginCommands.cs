@@ -183,9 +183,10 @@ namespace CadBatchPrint
         /// </summary>
         private static void ShowMainWindow(int tabIndex, string featureCode, bool directPage = false, string settingGroup = null)
         {
-            // A null or blank featureCode skips the licence check, which is how the About commands
-            // open with no licence.
-            if (!string.IsNullOrWhiteSpace(featureCode) && !RequireFeature(featureCode, LazyStrings.GetString33()))
+            // A null featureCode skips the licence check, which is how the About commands open with
+            // no licence. A feature name that reads blank (the hidden texts read blank) is still
+            // checked, so the licence stays in force.
+            if (featureCode != null && !RequireFeature(featureCode, LazyStrings.GetString33()))
             {
                 tabIndex = 4;
                 settingGroup = null;

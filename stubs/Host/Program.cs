@@ -43,7 +43,7 @@ namespace StandInHost
 
             Type[] types = LoadTypes(plugin);
             var applications = new List<IExtensionApplication>();
-            foreach (Type type in types.Where(t => { try { return typeof(IExtensionApplication).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract; } catch (System.Exception) { return false; } }))
+            foreach (Type type in types.Where(t => typeof(IExtensionApplication).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract))
             {
                 try
                 {
@@ -55,7 +55,7 @@ namespace StandInHost
             }
             var commands = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
             foreach (Type type in types)
-                foreach (MethodInfo method in SafeMethods(type))
+                foreach (MethodInfo method in type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static))
                 {
                     CommandMethodAttribute[] names;
                     // A method whose signature names an assembly missing here (WPF) cannot be inspected, nor run.
@@ -122,7 +122,6 @@ namespace StandInHost
             catch (ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null).ToArray(); }
         }
 
-        private static MethodInfo[] SafeMethods(Type type) { try { return type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static); } catch (System.Exception) { return new MethodInfo[0]; } }
         private static void Report(string what, System.Exception ex) => Console.Out.WriteLine(what + ": " + ex);
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using AcadPlotTools;
 using App.BatchPrint;
@@ -127,7 +128,8 @@ namespace CadBatchPrint.Tests
                     host.StandardInput.Close();
                     string output = host.StandardOutput.ReadToEnd();
                     Assert.True(host.WaitForExit(60000));
-                    Assert.Equal(commands.Select(c => "Command: " + c), Lines(output).Where(line => line.StartsWith("Command: ")));
+                    // A message written without a line end leaves the next prompt on its line.
+                    Assert.Equal(commands, Regex.Matches(output, @"Command: (\w+)").Cast<Match>().Select(match => match.Groups[1].Value));
                     Assert.DoesNotContain("Exception", output);
                 }
             }

@@ -118,8 +118,17 @@ namespace StandInHost
         private static Type[] LoadTypes(string plugin)
         {
             Assembly assembly = Assembly.LoadFrom(Path.GetFullPath(plugin));
-            try { return assembly.GetTypes(); }
-            catch (ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null).ToArray(); }
+            Type[] types;
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
+            return types.Where(LaysOut).ToArray();
+        }
+
+        /// <summary>Mono hands out a type whose fields name WPF types, and fails when it first lays it out.</summary>
+        private static bool LaysOut(Type type)
+        {
+            try { typeof(IExtensionApplication).IsAssignableFrom(type); return true; }
+            catch (TypeLoadException) { return false; }
         }
 
         private static void Report(string what, System.Exception ex) => Console.Out.WriteLine(what + ": " + ex);

@@ -178,9 +178,10 @@ namespace AcadPlotTools
             if (!rooted && path.Split('/', '\\').Any(name => name == ".."))
                 throw new InvalidDataException(CadBatchPrintLocalization.Text("任务中的相对路径不能包含上级或当前目录引用。"));
             string root = Path.GetPathRoot(path) ?? string.Empty;
-            // A rooted path needs a root of at least two characters that ends in a separator. This
-            // rejects "\dir" (no drive) and "C:dir" (drive-relative); "C:\" is accepted.
-            if (rooted && (root.TrimEnd('\\', '/').Length < 2
+            // A rooted path needs a root of at least two characters that ends in a separator, or
+            // the root "/" where "/" is the separator. This rejects "\dir" (no drive) and "C:dir"
+            // (drive-relative); "C:\" and "/" are accepted.
+            if (rooted && !(root == "/" && Path.DirectorySeparatorChar == '/') && (root.TrimEnd('\\', '/').Length < 2
                 || (!root.EndsWith("\\", StringComparison.Ordinal) && !root.EndsWith("/", StringComparison.Ordinal))))
                 throw new InvalidDataException(CadBatchPrintLocalization.Text("任务中的绝对路径不安全。"));
             string fullPath = Path.GetFullPath(rooted ? path : Path.Combine(taskDirectory, path));
@@ -456,12 +457,13 @@ namespace AcadPlotTools
                 // above.
                 if (sheet == null || string.IsNullOrWhiteSpace(sheet.SheetId) || !identifiers.Add(sheet.SheetId) || !sources.Contains(sheet.SourceGuid))
                     throw new InvalidDataException(CadBatchPrintLocalization.Text("任务中的图框编号重复或引用了未知图纸。"));
-                // Bounds must be valid even for whole-layout sheets. The enum-like integers are
-                // limited to their known ranges: Source 0-5, SourceKind 0-11, Grade 0-4.
+                // Bounds must be valid even for whole-layout sheets. The enum-like integers must
+                // each be a member of its enum: Source an EntityKind, SourceKind a DrawingInfo,
+                // Grade a LabelKind.
                 if (sheet.Bounds == null || !sheet.Bounds.IsValid()
-                    || sheet.Source < 0 || sheet.Source > 5
-                    || sheet.SourceKind < 0 || sheet.SourceKind > 11
-                    || sheet.Grade < 0 || sheet.Grade > 4 || sheet.Order < 0
+                    || !Enum.IsDefined(typeof(global::Analysis.EntityKind), sheet.Source)
+                    || !Enum.IsDefined(typeof(global::Analysis.DrawingInfo), sheet.SourceKind)
+                    || !Enum.IsDefined(typeof(global::Analysis.LabelKind), sheet.Grade) || sheet.Order < 0
                     || !IsFinite(sheet.WidthMm) || !IsFinite(sheet.HeightMm)
                     || !IsFinite(sheet.PaperLongMm) || !IsFinite(sheet.PaperShortMm)
                     || !IsFinite(sheet.Confidence) || double.IsNaN(sheet.Rotation) || double.IsInfinity(sheet.Rotation))

@@ -296,8 +296,11 @@ namespace AcadPlotTools
         private static bool IsAbsoluteLocalPath(string path)
         {
             if (String.IsNullOrWhiteSpace(path)) return false;
-            // Accepts drive paths such as C:\x or C:/x; other forms must start with one of the two
-            // prefixes and contain at least two segments, as in a server and share.
+            // Accepts drive paths such as C:\x or C:/x, and paths from the root where "/" is the
+            // separator, such as /home/x; other forms must start with one of the two prefixes and
+            // contain at least two segments, as in a server and share.
+            if (Path.DirectorySeparatorChar == '/' && path[0] == '/')
+                return true;
             if (path.Length >= 3 && Char.IsLetter(path[0]) && path[1] == ':' && (path[2] == '\\' || path[2] == '/'))
                 return true;
             if (path.StartsWith(LazyStrings.To(), StringComparison.Ordinal) ||

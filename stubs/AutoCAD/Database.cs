@@ -192,11 +192,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The whole file is read by ReadDwgFile, so the file is never held open.</summary>
         public void CloseInput(bool closeFile) { }
 
-        public void SaveAs(string fileName, DwgVersion version)
-        {
-            DrawingFile.Save(this, fileName);
-            Filename = Path.GetFullPath(fileName);
-        }
+        /// <summary>Writes the file; the database keeps the name it was read under (the plug-in checks that).</summary>
+        public void SaveAs(string fileName, DwgVersion version) => DrawingFile.Save(this, fileName);
 
         /// <summary>The objects the database itself owns: the tables and the named objects dictionary.</summary>
         internal IEnumerable<ObjectId> TopLevelIds =>

@@ -488,7 +488,7 @@ namespace App.BatchPrint
 
             internal bool IsSelectedTask(SheetEntry sheet)
             {
-                return sheet.drawing == SelectedSource;
+                return sheet.drawing == SelectedSource && sheet.taskSheet.Selected;
             }
 
             internal bool OutputExists(SheetEntry sheet)

@@ -225,6 +225,8 @@ namespace App.BatchPrint
             this.SyncOutputControls(true);
             // The click handlers are attached last, so no click can reach a half-built tab.
             toolButton1.Click += handlers.OnAddFilesClick; toolButton2.Click += handlers.OnAddFolderClick; scanButton.Click += this.OnBrowseClick; toolButton4.Click += handlers.OnRemoveClick; toolButton5.Click += handlers.OnClearClick; handlers.ResetButton.Click += this.OnRunBatchClick;
+            // The batch list saved by an earlier window comes back once the grid is built.
+            RestoreCheckpointRows();
         }
 
         /// <summary>

@@ -160,7 +160,6 @@ namespace App.BatchPrint
             OpenFileDialog openFileDialog = new OpenFileDialog
             {
                 Title = LazyStrings.GetString399(),
-                Filter = LazyStrings.GetString400(),
                 Multiselect = true,
                 CheckFileExists = true
             };

@@ -335,8 +335,7 @@ namespace App.BatchPrint
             {
                 using (OpenFileDialog dialog = new OpenFileDialog
                 {
-                    Multiselect = true,
-                    Filter = LazyStrings.aam()
+                    Multiselect = true
                 })
                 {
                     if (dialog.ShowDialog() == DialogResult.OK)

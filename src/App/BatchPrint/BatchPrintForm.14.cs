@@ -452,7 +452,6 @@ namespace App.BatchPrint
 			{
 				using (OpenFileDialog openFileDialog = new OpenFileDialog())
 				{
-					openFileDialog.Filter = LazyStrings.LookupString1187();
 					if (openFileDialog.ShowDialog(Holder.Form) == DialogResult.OK)
 					{
 						SelectedFile = openFileDialog.FileName;

@@ -473,7 +473,6 @@ namespace App.BatchPrint
         {
             using (var dialog = new SaveFileDialog
             {
-                Filter = LazyStrings.LookupString935(),
                 FileName = LogFolder + LazyStrings.LookupString936()
             })
             {

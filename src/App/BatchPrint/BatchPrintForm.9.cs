@@ -962,7 +962,6 @@ namespace App.BatchPrint
             using (var dialog = new System.Windows.Forms.OpenFileDialog())
             {
                 dialog.Title = LazyStrings.LookupString1085();
-                dialog.Filter = LazyStrings.LookupString1086();
                 dialog.Multiselect = true;
                 if (dialog.ShowDialog(this) != DialogResult.OK)
                     return;

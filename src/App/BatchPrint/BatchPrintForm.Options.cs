@@ -218,7 +218,6 @@ namespace App.BatchPrint
             using var dialog = new SaveFileDialog
             {
                 Title = LazyStrings.LoadString455(),
-                Filter = LazyStrings.LoadString456(),
                 DefaultExt = LazyStrings.LoadString457(),
                 AddExtension = true,
                 FileName = LazyStrings.LoadString458()
@@ -239,7 +238,6 @@ namespace App.BatchPrint
             using var dialog = new OpenFileDialog
             {
                 Title = LazyStrings.LoadString463(),
-                Filter = LazyStrings.LoadString464(),
                 Multiselect = false
             };
             if (dialog.ShowDialog(this) != DialogResult.OK) return;

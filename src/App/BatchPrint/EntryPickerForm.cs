@@ -297,7 +297,6 @@ namespace App.BatchPrint
                     using (System.Windows.Forms.OpenFileDialog fileDialog = new System.Windows.Forms.OpenFileDialog()
                     {
                         Title = Resources.LazyStrings.LookupString1306(),
-                        Filter = Resources.LazyStrings.GetString400(),
                         Multiselect = false,
                         CheckFileExists = true
                     })

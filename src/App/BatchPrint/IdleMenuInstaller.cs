@@ -36,8 +36,8 @@ namespace App.BatchPrint
 
             // An immediate attempt is made here, so the menu can appear without waiting for the
             // first Idle event; the Idle handler covers the case where the application object is
-            // not ready yet.
-            Attempt(LazyStrings.LookupString1226());
+            // not ready yet. A true result ends the Idle attempts as it does there.
+            if (Attempt(LazyStrings.LookupString1226())) Stop();
         }
 
         /// <summary>Stops listening on the Idle event.</summary>
@@ -65,7 +65,8 @@ namespace App.BatchPrint
             // The next slot is booked before the attempt, so a slow or failing attempt still waits
             // the full 3 seconds.
             _nextCommandAttemptUtc = DateTime.UtcNow.AddSeconds(3);
-            Attempt(LazyStrings.LookupString1228());
+            // True means the menu is in place or retrying won't cure the failure: no more attempts.
+            if (Attempt(LazyStrings.LookupString1228())) Stop();
         }
 
         private static bool Attempt(string eventRef)

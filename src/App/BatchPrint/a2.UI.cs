@@ -91,7 +91,6 @@ namespace App.BatchPrint
             if (isBusy) return;
             using (var dialog = new SaveFileDialog
             {
-                Filter = Resources.LazyStrings.LookupString1187(),
                 FileName = LogFolder + Resources.LazyStrings.LookupString1188()
             })
             if (dialog.ShowDialog(this) == DialogResult.OK)
@@ -510,7 +509,7 @@ namespace App.BatchPrint
                 buttons.Controls.Add(open);
                 buttons.Controls.Add(CreateActionButton(Resources.LazyStrings.LookupString1207(), delegate
                 {
-                    using (var browse = new OpenFileDialog { Filter = Resources.LazyStrings.LookupString1187() })
+                    using (var browse = new OpenFileDialog())
                     {
                         if (browse.ShowDialog(dialog) != DialogResult.OK) return;
                         selected = browse.FileName;

@@ -317,13 +317,12 @@ namespace AcadPlotTools
             try {
                 using (PdfSharp.Drawing.XPdfForm ai = PdfSharp.Drawing.XPdfForm.FromFile(aa)) using (PdfSharp.Pdf.PdfDocument aj = new PdfSharp.Pdf.PdfDocument()) {
                 ai.PageNumber = 1; var ak = aj.AddPage(); ak.Width = PdfSharp.Drawing.XUnit.FromPoint(ad); ak.Height = PdfSharp.Drawing.XUnit.FromPoint(ae);
-                double al = Math.Min(ad / ab, ae / ac), am = ab * al, an = ac * al, ao = (ad - am) * 0.5, ap = (ae - an) * 0.5;
+                double al = Math.Min(ad / ai.PointWidth, ae / ai.PointHeight), am = ai.PointWidth * al, an = ai.PointHeight * al, ao = (ad - am) * 0.5, ap = (ae - an) * 0.5;
                 using (var aq = PdfSharp.Drawing.XGraphics.FromPdfPage(ak)) aq.DrawImage(ai, ao, ap, am, an);
                 aj.Save(af); }
-                // The original is deleted before the move because File.Move fails when the
-                // destination exists; if the move fails, the finally block still removes the temp
-                // file and the source is lost.
-                System.IO.File.Delete(aa); System.IO.File.Move(af, aa);
+                // The original is replaced in one step, so if the replace fails the source stays
+                // in place and the finally block removes the temp file.
+                System.IO.File.Replace(af, aa, null);
             } finally { try { if (System.IO.File.Exists(af)) System.IO.File.Delete(af); } catch { } }
         }
 
@@ -344,10 +343,10 @@ namespace AcadPlotTools
                 // height.
                 double ao = Math.Min(ab / af.Width, ac / af.Height), ap = -af.X * ao, aq = (ae - al.PointHeight - af.Y) * ao, ar = al.PointWidth * ao, @as = al.PointHeight * ao;
                 using (var at = PdfSharp.Drawing.XGraphics.FromPdfPage(an)) at.DrawImage(al, ap, aq, ar, @as); am.Save(ag); }
-                // The replaced file is reopened and checked against the target within
+                // The new file is reopened and checked against the target within
                 // 2.834645669291339 points, which is one millimetre at 72 points per inch; a
-                // mismatch throws after the original is already gone.
-                System.IO.File.Delete(aa); System.IO.File.Move(ag, aa); VerifyPageSize(aa, ab, ac, 2.834645669291339);
+                // mismatch throws before the original is replaced.
+                VerifyPageSize(ag, ab, ac, 2.834645669291339); System.IO.File.Replace(ag, aa, null);
             } finally { try { if (System.IO.File.Exists(ag)) System.IO.File.Delete(ag); } catch { } }
         }
         internal static bool IsPageSizeMatching(PdfSharp.Pdf.PdfPage aa, double ab, double ac)

@@ -60,8 +60,8 @@ namespace AcadPlotTools {
             // which gets an empty suffix, and " ctb.pss" both match. With both flags on, " ctb
             // scaled.pss" also matches.
             string suffix = ac
-                ? (ad ? "ctb template-scaled.pss" : "ctb template.pss")
-                : (ad ? "ctb scaled.pss" : string.Empty);
+                ? (ad ? " ctb template-scaled.pss" : " ctb template.pss")
+                : (ad ? " ctb scaled.pss" : string.Empty);
 
             // The stored setting may list several entries separated by '&'; any single match
             // counts.

@@ -43,8 +43,8 @@ namespace Analysis
                 // A seed is dropped only when its cluster holds at least two distinct non-blank
                 // labels, compared trimmed and upper case.
                 if (texts.Count < 2) continue;
-                double width = batch.Max(x => x.Extents.MaxPoint.X) - batch.Min(x => x.Extents.MinPoint.X);
-                double height = batch.Max(x => x.Extents.MaxPoint.Y) - batch.Min(x => x.Extents.MinPoint.Y);
+                double width = batch.Max(x => x.Center().X) - batch.Min(x => x.Center().X);
+                double height = batch.Max(x => x.Center().Y) - batch.Min(x => x.Center().Y);
                 // A cluster is kept when it spans less than 12% of the seed in both directions,
                 // because the frames then sit almost on top of one another.
                 if (width < Width(seed) * 0.12 && height < Height(seed) * 0.12) continue;

@@ -52,6 +52,26 @@ namespace CadBatchPrint.Tests
         }
 
         [Fact]
+        public void AFrameCentredInALargerOneOnAnotherLayerKeepsTheLargerOne()
+        {
+            using (var db = new Database(true, true))
+            {
+                AddFrames(db, new[] { 0.0, 0, 841, 594 }, new[] { 210.5, 148.5, 420, 297 });
+                // The frames get distinct layers, so the overlap pass sees two different labels
+                // on frames that sit almost on top of one another.
+                using (Transaction tr = db.TransactionManager.StartTransaction())
+                {
+                    var space = (BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace], OpenMode.ForRead);
+                    foreach (ObjectId id in space)
+                        if (tr.GetObject(id, OpenMode.ForWrite) is Polyline frame) frame.Layer = frame.GetPoint2dAt(0).X == 0 ? "OUTER" : "INNER";
+                    tr.Commit();
+                }
+                List<SheetInfo> sheets = EntityGrouper.AnalyzeDatabase(db, new SizingOptions { AutoScale = false });
+                Assert.Contains(sheets, s => s.Width == 841 && s.Height == 594);
+            }
+        }
+
+        [Fact]
         public void AFrameDrawnAt1To100GetsItsPaperSize()
         {
             SheetInfo sheet = Assert.Single(Analyze(new SizingOptions(), new[] { 0.0, 0, 42000, 29700 }));

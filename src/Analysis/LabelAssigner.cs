@@ -350,10 +350,10 @@ namespace Analysis
                 {
                     string normalized = Sanitize(candidate.Text);
                     bool dateLike = Regex.IsMatch(normalized, @"(?i)^(?:20)?\d{2}[\\/\-.|年]\d{1,2}(?:[\\/\-.|月]\d{1,2}[日号]?|月)?(?:[\\/\-.|]\d{1,2})?$");
-                    // For drawing numbers, date-like text gets its score multiplied by 0.35, which
-                    // strongly favours it. Page-count text such as "3/12" is multiplied by 1.2,
+                    // For drawing numbers, date-like text gets its score divided by 0.35, which
+                    // strongly penalises it. Page-count text such as "3/12" is multiplied by 1.2,
                     // which penalises it.
-                    if (dateLike) scoreDistance *= 0.35;
+                    if (dateLike) scoreDistance /= 0.35;
                     else if (Regex.IsMatch(normalized, @"^第?\d+(?:\s*/\s*\d+)?(?:页|张|图)?$")) scoreDistance *= 1.2;
                 }
                 else if (refineFields)

@@ -134,6 +134,53 @@ namespace CadBatchPrint.Tests
             });
         }
 
+        /// <summary>Typed input that closes the review as its first prompt asks for a frame, as a user closing it does.</summary>
+        sealed class CloseOnPrompt : StringReader
+        {
+            public Form Review;
+            public CloseOnPrompt() : base("") { }
+            public override string ReadLine() { Review?.Close(); return null; }
+        }
+
+        [Fact]
+        public void WindowComesBackWhenTheReviewCloses()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "review-" + Guid.NewGuid().ToString("N") + ".dwg");
+            using (var db = new Database(true, true)) db.SaveAs(path, DwgVersion.Current);
+            Document document = AcadApplication.DocumentManager.Open(path, false);
+            TextReader input = Autodesk.AutoCAD.EditorInput.Editor.Input;
+            var typed = new CloseOnPrompt();
+            Autodesk.AutoCAD.EditorInput.Editor.Input = typed;
+            try
+            {
+                using (var answer = new Timer { Interval = 50 })
+                using (var window = new BatchPrintForm(5))
+                {
+                    // Adding a drawing without frames tells so in a box, answered by its button.
+                    answer.Tick += (sender, e) =>
+                    {
+                        foreach (Form box in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
+                            box.Controls.OfType<Button>().First().PerformClick();
+                    };
+                    answer.Start();
+                    Call(window, "OpenFile", path, null, document);
+                    window.Show();
+                    var drawing = Field<List<App.BatchPrint.DrawingEntry>>(window, "entries").Single();
+                    // The review hides the window and shows itself, which starts the frame pick.
+                    window.VisibleChanged += (sender, e) => typed.Review = Field<Form>(window, "previewForm");
+                    Call(window, "ShowReview", document, drawing, true);
+                    Assert.True(typed.Review.IsDisposed);
+                    Assert.True(window.Visible);
+                }
+            }
+            finally
+            {
+                Autodesk.AutoCAD.EditorInput.Editor.Input = input;
+                document.CloseAndDiscard();
+                File.Delete(path);
+            }
+        }
+
         /// <summary>
         /// The batch list comes back into the list of drawings as the window opens, and the window writes it again (here
         /// with each file measured anew). The task view that the window then switches to lists the task's drawings.

@@ -149,6 +149,8 @@ namespace App.BatchPrint
                 Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.DocumentToBeDestroyed -= OnDocumentClosing;
                 Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= OnIdle;
                 IsUpdating = false;
+                // The main window comes back unless it was closed while the review was open.
+                if (!IsDisposed && !Disposing) Show();
             };
             // The main window is hidden while the review runs. If the modeless dialog fails, the
             // review state is reset, the main window is shown again, and the error is rethrown.

@@ -179,6 +179,7 @@ namespace App.BatchPrint
         // ============================================================
         private void ProcessSingleFile(string filePath)
         {
+            this.deferLastMerge = false;
             DocumentCollection dm = AcadApp.DocumentManager;
             // The drawing is opened read-write, because the layer, colour and font changes below
             // edit the database. The finally block always discards those edits when it closes the
@@ -415,7 +416,7 @@ namespace App.BatchPrint
                     // Shrink keeps any set scale. Otherwise it uses paper long side ÷ frame long
                     // side. For example, 420 mm paper on a 42,000-unit frame gives 0.01.
                     double frameSize = Math.Max(sheet.Width, sheet.Height);
-                    double fitScale = scale > 0d ? scale : frameSize > 0d ? width / frameSize : 0d;
+                    double fitScale = scale > 0d ? scale : frameSize > 0d ? largest.Item2 / frameSize : 0d;
                     log(LazyStrings.Pb() + requested + LazyStrings.PC() + device + LazyStrings.Pc() + available + LazyStrings.PD());
                     return (largest.Item2, largest.Item3, fitScale);
                 }
@@ -549,6 +550,8 @@ namespace App.BatchPrint
                             }
                         }
                     }
+                    foreach (string failure in failures)
+                        log(failure);
                     if (pagePaths.Count == 0)
                     {
                         string lastFailure = failures.Count > 0 ? failures[failures.Count - 1] : LazyStrings.acH();

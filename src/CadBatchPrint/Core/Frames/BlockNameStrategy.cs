@@ -141,7 +141,7 @@ namespace CadBatchPrint.Core.Frames
                     {
                         // Reference extents are in owner coordinates and must be moved into WCS.
                         // The refined rectangle below is already in WCS.
-                        if (!it.IsIdentity) ext.TransformBy(it.Xform);
+                        if (!it.IsIdentity && !usedVisibleContent) ext.TransformBy(it.Xform);
                     }
                     else if (nameOrLayer && hasRefinedRect)
                     {
@@ -440,9 +440,9 @@ namespace CadBatchPrint.Core.Frames
                     }
 
                     string txt = "";
-                    if (ent is DBText dbt) txt = dbt.TextString;
+                    if (ent is AttributeDefinition ad) txt = (ad.Tag + " " + ad.TextString);
+                    else if (ent is DBText dbt) txt = dbt.TextString;
                     else if (ent is MText mt) txt = mt.Text;
-                    else if (ent is AttributeDefinition ad) txt = (ad.Tag + " " + ad.TextString);
                     if (string.IsNullOrWhiteSpace(txt)) continue;
                     // Spaces are removed and the text is uppercased, so "图 号" and "Dwg No" still
                     // match.
@@ -493,11 +493,11 @@ namespace CadBatchPrint.Core.Frames
                 {
                     var entity = tr.GetObject(entityId, OpenMode.ForRead) as Entity;
                     string text =
-                        entity is DBText ? ((DBText)entity).TextString :
-                        entity is MText ? ((MText)entity).Text :
                         entity is AttributeDefinition
                             ? ((AttributeDefinition)entity).Tag + " "
-                              + ((AttributeDefinition)entity).TextString
+                              + ((AttributeDefinition)entity).TextString :
+                        entity is DBText ? ((DBText)entity).TextString :
+                        entity is MText ? ((MText)entity).Text
                         : string.Empty;
                     if (string.IsNullOrWhiteSpace(text)) continue;
                     string normalized = text.ToUpperInvariant().Replace(" ", string.Empty);

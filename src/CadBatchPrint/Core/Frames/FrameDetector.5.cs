@@ -89,6 +89,10 @@ namespace CadBatchPrint.Core.Frames
                 // They are also removed from the container set, so the policy switch below only
                 // sees containers without this title evidence.
                 containers.RemoveWhere(titledContainers.Contains);
+                childrenOfContainer.RemoveWhere(k => !containers.Any(c => !object.ReferenceEquals(c, k)
+                    && k.LayoutId == c.LayoutId
+                    && BArea(k) < BArea(c) * 0.9
+                    && Contains(c.Bounds, k.Center)));
             }
 
             switch (opt.GroupingPolicy)

@@ -361,6 +361,7 @@ namespace CadBatchPrint.Core.Frames
             List<FrameCandidate> synthesized = new List<FrameCandidate>();
             foreach (FrameCandidate anchor in sheets)
             {
+                int synthesizedBefore = synthesized.Count;
                 double sheetW = Bw(anchor);
                 double sheetH = Bh(anchor);
                 if (sheetW <= 0 || sheetH <= 0) continue;
@@ -437,7 +438,7 @@ namespace CadBatchPrint.Core.Frames
                     }
                     // Once any sheet is produced from an anchor, the remaining peers of that
                     // anchor are not tried. Later anchors are still processed.
-                    if (synthesized.Count > 0) break;
+                    if (synthesized.Count > synthesizedBefore) break;
                 }
             }
             if (synthesized.Count > 0)

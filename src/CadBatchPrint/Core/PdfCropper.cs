@@ -63,19 +63,18 @@ namespace CadBatchPrint.Core
                     page.Height = XUnit.FromPoint(targetHPt);
                     // The content is scaled evenly and centred, so a change in aspect ratio leaves
                     // equal white bands on opposite sides.
-                    double scale = Math.Min(targetWPt / contentWPt, targetHPt / contentHPt);
-                    double drawWidth = contentWPt * scale;
-                    double drawHeight = contentHPt * scale;
+                    double scale = Math.Min(targetWPt / form.PointWidth, targetHPt / form.PointHeight);
+                    double drawWidth = form.PointWidth * scale;
+                    double drawHeight = form.PointHeight * scale;
                     double x = (targetWPt - drawWidth) * 0.5;
                     double y = (targetHPt - drawHeight) * 0.5;
                     using (XGraphics graphics = XGraphics.FromPdfPage(page))
                         graphics.DrawImage(form, x, y, drawWidth, drawHeight);
                     output.Save(temp);
                 }
-                // The original file is deleted before the move, because File.Move does not
+                // The original file is replaced in one step, because File.Move does not
                 // overwrite on .NET Framework.
-                System.IO.File.Delete(pdfPath);
-                System.IO.File.Move(temp, pdfPath);
+                System.IO.File.Replace(temp, pdfPath, null);
             }
             finally
             {
@@ -127,11 +126,10 @@ namespace CadBatchPrint.Core
                     using (XGraphics graphics = XGraphics.FromPdfPage(page)) graphics.DrawImage(form, x, y, width, height);
                     output.Save(temp);
                 }
-                System.IO.File.Delete(pdfPath);
-                System.IO.File.Move(temp, pdfPath);
                 // The 1 mm tolerance (72/25.4, about 2.83 pt) catches driver output that differs
-                // from the requested size.
-                VerifyPageSize(pdfPath, targetWPt, targetHPt, 72.0 / 25.4);
+                // from the requested size; the original is replaced only after the check.
+                VerifyPageSize(temp, targetWPt, targetHPt, 72.0 / 25.4);
+                System.IO.File.Replace(temp, pdfPath, null);
             }
             finally
             {

@@ -102,9 +102,8 @@ static class PdfMerger
                 source.Save(output);
             }
             // The source is rewritten through a temporary copy; the finally block removes that
-            // copy if the delete or move fails.
-            System.IO.File.Delete(path);
-            System.IO.File.Move(output, path);
+            // copy if the replace fails, which leaves the original in place.
+            System.IO.File.Replace(output, path, null);
         }
         finally
         {

@@ -99,9 +99,10 @@ public static class PrintTaskStore
         // folder.
         if (!rooted && value.Split('/', '\\').Any(part => part == "..")) throw new InvalidDataException("任务内容相对路径不能包含上级目录。");
         var pathRoot = Path.GetPathRoot(value) ?? "";
-        // A rooted path must carry a full root such as "C:\" or a UNC share; a drive-relative
-        // "C:x" or a bare "\x" is refused.
-        if (rooted && (pathRoot.TrimEnd('\\', '/').Length < 2 || (!pathRoot.EndsWith("\\", StringComparison.Ordinal) && !pathRoot.EndsWith("/", StringComparison.Ordinal)))) throw new InvalidDataException("任务内容的绝对路径不完整。");
+        // A rooted path must carry a full root such as "C:\", "/" where "/" is the separator, or
+        // a UNC share; a drive-relative "C:x" or a bare "\x" is refused.
+        bool uncRoot = pathRoot.StartsWith("\\\\", StringComparison.Ordinal) || pathRoot.StartsWith("//", StringComparison.Ordinal);
+        if (rooted && !(pathRoot == "/" && Path.DirectorySeparatorChar == '/') && (pathRoot.TrimEnd('\\', '/').Length < 2 || (!uncRoot && !pathRoot.EndsWith("\\", StringComparison.Ordinal) && !pathRoot.EndsWith("/", StringComparison.Ordinal)))) throw new InvalidDataException("任务内容的绝对路径不完整。");
         var full = Path.GetFullPath(rooted ? value : Path.Combine(directory, value));
         // The trailing separator on root stops a sibling folder such as "Tasks\abc2" from matching
         // "Tasks\abc".

@@ -26,16 +26,40 @@ namespace CadBatchPrint.Core
                     ? CreateCleanSavedDocument(originalPath, destinationDwg) : Create(doc.Database, destinationDwg, originalPath, true, false);
                 // The active-document check runs after capture because SaveAs and the helper
                 // databases could switch the active window.
-                if (active != Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument)
-                    throw new InvalidOperationException("捕获期间活动图纸发生切换，请切回原图后重试。");
-                if (clean)
+                try
                 {
-                    int after = Convert.ToInt32(Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable("DBMOD"));
-                    ValidateModificationState(before, after);
-                    if (after != before) warnings.Add("捕获期间窗口或视图状态更新；原有未保存标志已保留。");
+                    if (active != Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument)
+                        throw new InvalidOperationException("捕获期间活动图纸发生切换，请切回原图后重试。");
+                    if (clean)
+                    {
+                        int after = Convert.ToInt32(Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable("DBMOD"));
+                        ValidateModificationState(before, after);
+                        if (after != before) warnings.Add("捕获期间窗口或视图状态更新；原有未保存标志已保留。");
+                    }
+                }
+                catch
+                {
+                    DeleteSnapshot(destinationDwg);
+                    throw;
                 }
                 return warnings;
             }
+        }
+
+        private static void DeleteSnapshot(string destinationDwg)
+        {
+            // Removes the copy, its listed assets and manifest written by this run.
+            string destination = Path.GetFullPath(destinationDwg);
+            string baseDirectory = Path.GetDirectoryName(destination);
+            try
+            {
+                foreach (var dependency in ReadFrozenDependencies(destination))
+                    try { if (dependency != null && !string.IsNullOrWhiteSpace(dependency.RelativePath)) File.Delete(Path.Combine(baseDirectory, dependency.RelativePath)); } catch { }
+            }
+            catch { }
+            try { if (File.Exists(destination)) File.Delete(destination); } catch { }
+            try { if (File.Exists(destination + ".assets.json")) File.Delete(destination + ".assets.json"); } catch { }
+            try { if (Directory.Exists(destination + "_assets") && !Directory.EnumerateFileSystemEntries(destination + "_assets").Any()) Directory.Delete(destination + "_assets"); } catch { }
         }
 
         private static List<string> CreateCleanSavedDocument(string originalPath, string destinationDwg)

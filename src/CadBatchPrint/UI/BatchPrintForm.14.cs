@@ -165,6 +165,8 @@ namespace CadBatchPrint.UI
                 if (!string.IsNullOrWhiteSpace(cached))
                 {
                     File.Copy(cached, stagedFile, false);
+                    // The session file has no outlines; requested bookmarks are added to the copy.
+                    if (item.CreateBookmarks) PdfMerger.AddBookmarks(stagedFile, item.BookmarkTitles);
                     copied = item.SheetIds.Count;
                     Log("复用同文件会话 PDF，跳过重复合并：" + Path.GetFileName(cached));
                 }
@@ -235,6 +237,9 @@ namespace CadBatchPrint.UI
                     StringComparison.OrdinalIgnoreCase))) return null;
             string candidate = Path.Combine(directory, "session.pdf");
             if (!File.Exists(candidate)) return null;
+            // Only when every page of the item is the session file itself (single pages not kept)
+            // is that file the delivery; separate page files are merged in the item's order.
+            if (pagePaths.Any(p => !string.Equals(Path.GetFullPath(p), Path.GetFullPath(candidate), StringComparison.OrdinalIgnoreCase))) return null;
             try
             {
                 using (var doc = PdfSharp.Pdf.IO.PdfReader.Open(

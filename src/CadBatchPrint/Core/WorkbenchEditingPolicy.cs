@@ -8,6 +8,7 @@ namespace CadBatchPrint.Core
 {
     public sealed class WorkbenchFilterItem
     {
+        public string SheetId;
         public string SourceKey;
         public string LayoutKey;
         public string SearchText;

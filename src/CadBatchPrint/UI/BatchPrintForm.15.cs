@@ -52,6 +52,7 @@ namespace CadBatchPrint.UI
             // area comparison.
             var items = all.Select(s => new WorkbenchFilterItem
             {
+                SheetId = s.State.SheetId,
                 SourceKey = s.State.SourceGuid,
                 LayoutKey = string.IsNullOrWhiteSpace(s.Frame.LayoutName) ? s.Frame.SpaceName : s.Frame.LayoutName,
                 SearchText = string.Join(" ", s.Source.State.DisplayName, s.Frame.DrawingNo, s.Frame.DrawingName,
@@ -490,7 +491,11 @@ namespace CadBatchPrint.UI
             var sheets = OrdinaryWorkbenchDrawingSelected("\n\nDWG 只能输出普通绘图框；纸张套布局或图纸集请到 PDF 输出。");
             if (sheets.Count == 0) return;
             var printer = SelectedPrinter();
-            if (string.IsNullOrWhiteSpace(printer)) throw new InvalidOperationException("当前任务没有打印设备。");
+            if (string.IsNullOrWhiteSpace(printer))
+            {
+                WpfMessageBox.Show("当前任务没有打印设备。", "无法保存", WpfMessageBoxButton.OK, WpfMessageBoxImage.Warning);
+                return;
+            }
             var style = SelectedPlotStyle();
             if (!ConfirmWorkbenchPdfPasswords(sheets, printer, style)) return;
             var destinations = new List<WorkbenchSubmissionDestination>();
@@ -546,7 +551,11 @@ namespace CadBatchPrint.UI
             var sheets = PrintableWorkbenchSelected();
             if (sheets.Count == 0) return;
             var printer = SelectedPrinter();
-            if (string.IsNullOrWhiteSpace(printer)) throw new InvalidOperationException("当前任务没有打印设备。");
+            if (string.IsNullOrWhiteSpace(printer))
+            {
+                WpfMessageBox.Show("当前任务没有打印设备。", "预览失败", WpfMessageBoxButton.OK, WpfMessageBoxImage.Warning);
+                return;
+            }
             var style = SelectedPlotStyle();
             if (!ConfirmWorkbenchPdfPasswords(sheets, printer, style)) return;
             WorkbenchPreviewWindow window = null;
@@ -575,7 +584,7 @@ namespace CadBatchPrint.UI
                     PreviewOnly = true,
                     SessionPath = Path.Combine(TaskDirectory, "output-session.json")
                 }, (index, file, name, done) => RenderWorkbenchPage(sheets[index], taskOutput, printer, style, true).Wait(),
-                    index => { _outputCompleted = index; ShowOutputStage("正在生成预览"); }));
+                    index => { Invoke((Action)(() => { _outputCompleted = index; ShowOutputStage("正在生成预览"); })); }));
                 _outputCompleted = sheets.Count;
                 Log("预览生成完成：" + sheets.Count + " 张；" + _outputClock.Elapsed.TotalSeconds.ToString("0") + " 秒");
                 window = new WorkbenchPreviewWindow(sheets);
@@ -633,13 +642,13 @@ namespace CadBatchPrint.UI
 
             _batchRunning = true;
             var outputSucceeded = false;
-            if (currentSource != null)
-            {
-                FlushWorkbenchVisibility(currentSource);
-                await RenderRemovedWorkbenchPages(currentSource);
-            }
             try
             {
+                if (currentSource != null)
+                {
+                    FlushWorkbenchVisibility(currentSource);
+                    await RenderRemovedWorkbenchPages(currentSource);
+                }
                 var taskOutput = await Task.Run(() => PrintSchemeStore.Load().Output);
                 ValidateWorkbenchOutput(taskOutput, sheets, printer, style);
                 _outputCompleted = 0;
@@ -658,7 +667,7 @@ namespace CadBatchPrint.UI
                 var outputDirectory = destination.Directory;
                 ShowOutputStage("正在保存 " + suffix);
                 var items = await Task.Run(() => createTask(sheets, taskOutput, printer, style, outputDirectory,
-                    resourceBySheet, (current, source) => { _outputCompleted = current; ShowOutputStage("正在保存 " + suffix + "：" + source); }, out coordinateRewrite));
+                    resourceBySheet, (current, source) => { Invoke((Action)(() => { _outputCompleted = current; ShowOutputStage("正在保存 " + suffix + "：" + source); })); }, out coordinateRewrite));
                 await Task.Run(() => validateTask(items, sheets, taskOutput, printer, style, outputDirectory,
                     _taskDefinition.FileNaming.CollisionStrategy, savedSources));
                 // The coordinate rewrite runs only when createTask produced one. Its result is

@@ -231,7 +231,7 @@ namespace CadBatchPrint.UI
                     var number = _workbenchSheets.IndexOf(sheet) + 1;
                     var progress = new Progress<int>(p => WorkbenchProgress(number, totalSheets, sheet.Frame.DrawingNo, p));
                     try { await ProcessWorkbenchSheetAsync(sheet, progress, i + 1, pending.Count); }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!(ex is OperationCanceledException))
                     {
                         Log("图号 " + sheet.Frame.DrawingNo + " 出图失败：" + ex.Message);
                         // A sheet whose submission awaits review keeps that state instead of being
@@ -258,8 +258,8 @@ namespace CadBatchPrint.UI
             {
                 // Busy state and the automatic-folder flag are always cleared, including after
                 // cancellation or failure.
-                SetWorkbenchBusy(false); _batchCancel = null;
                 _automaticFolderActive = false;
+                SetWorkbenchBusy(false); _batchCancel = null;
             }
         }
 

@@ -58,7 +58,7 @@ namespace CadBatchPrint.UI
                 createDeliveryPdf = needsPdf && !output.KeepIndividualPdfPages;
                 // An unclear earlier submission blocks the whole run, so a sheet that may already
                 // be on paper is not printed twice.
-                if (sheets.Any(s => s.State.Status == "不确定，需核对")) throw new InvalidOperationException("有图纸的上次打印提交状态不明确。请先核对打印机队列和纸张，避免重复打印。");
+                if (sheets.Any(s => s.State.Status == "不确定，需核对" || s.State.Status == "提交状态待核对")) throw new InvalidOperationException("有图纸的上次打印提交状态不明确。请先核对打印机队列和纸张，避免重复打印。");
                 if (sheets.Any(s => s.State.Status == "已提交"))
                 {
                     // Sheets already submitted are dropped rather than resubmitted; reprinting
@@ -166,7 +166,7 @@ namespace CadBatchPrint.UI
                     // CancellationToken.None means it cannot be cancelled once started.
                     var regenerated = await System.Threading.Tasks.Task.Factory.StartNew(() => ExecutePlanWithLineage(plan, sheets, output), CancellationToken.None, System.Threading.Tasks.TaskCreationOptions.None, System.Threading.Tasks.TaskScheduler.Default);
                     _taskOutputFiles.AddRange(regenerated);
-                    foreach (var source in _workbenchSources.Where(s => s.State.Status == "待确认" || s.State.Status == "已提交" || s.State.Status == "完成"))
+                    foreach (var source in _workbenchSources.Where(s => sheets.Any(x => x.Source == s) && (s.State.Status == "待确认" || s.State.Status == "已提交" || s.State.Status == "完成")))
                     {
                         source.State.Status = "完成";
                         // A source's output files are the plan items holding at least one of its

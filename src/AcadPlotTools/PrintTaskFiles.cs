@@ -178,11 +178,12 @@ namespace AcadPlotTools
             if (!rooted && path.Split('/', '\\').Any(name => name == ".."))
                 throw new InvalidDataException(CadBatchPrintLocalization.Text("任务中的相对路径不能包含上级或当前目录引用。"));
             string root = Path.GetPathRoot(path) ?? string.Empty;
-            // A rooted path needs a root of at least two characters that ends in a separator, or
-            // the root "/" where "/" is the separator. This rejects "\dir" (no drive) and "C:dir"
-            // (drive-relative); "C:\" and "/" are accepted.
+            // A rooted path needs a root of at least two characters that ends in a separator or is
+            // a network share, or the root "/" where "/" is the separator. This rejects "\dir" (no
+            // drive) and "C:dir" (drive-relative); "C:\", "\\server\share" and "/" are accepted.
+            bool shareRoot = root.StartsWith("\\\\", StringComparison.Ordinal) || root.StartsWith("//", StringComparison.Ordinal);
             if (rooted && !(root == "/" && Path.DirectorySeparatorChar == '/') && (root.TrimEnd('\\', '/').Length < 2
-                || (!root.EndsWith("\\", StringComparison.Ordinal) && !root.EndsWith("/", StringComparison.Ordinal))))
+                || (!shareRoot && !root.EndsWith("\\", StringComparison.Ordinal) && !root.EndsWith("/", StringComparison.Ordinal))))
                 throw new InvalidDataException(CadBatchPrintLocalization.Text("任务中的绝对路径不安全。"));
             string fullPath = Path.GetFullPath(rooted ? path : Path.Combine(taskDirectory, path));
             // This second check catches any relative path that still resolves outside the task

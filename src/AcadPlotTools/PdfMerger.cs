@@ -23,9 +23,8 @@ namespace AcadPlotTools {
                     document.Save(tempPath);
                 }
                 // The original is only replaced after the new copy is fully saved and the document
-                // is closed.
-                File.Delete(pdfPath);
-                File.Move(tempPath,pdfPath);
+                // is closed, in one step, so a failed replace leaves it in place.
+                File.Replace(tempPath,pdfPath,null);
             }
             finally {
                 try { if(File.Exists(tempPath))File.Delete(tempPath); } catch { }

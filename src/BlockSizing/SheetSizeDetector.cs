@@ -88,10 +88,10 @@ namespace BlockSizing
                     if (!hasExtents && isFrame && allowChildExtents && TryGetChildExtents(tr, blockRef, occurrence.Transform, out var childExtents, out var childCount)) { extents = childExtents; hasExtents = childCount >= 2; usedChildExtents = hasExtents; }
                     if (hasExtents)
                     {
-                        // occurrence.Transform is applied only when IsIdentityTransform is false. This assumes that in
-                        // the other case the extents are already in the target space, so applying
-                        // it twice would shift the sheet.
-                        if (!occurrence.IsIdentityTransform) extents.TransformBy(occurrence.Transform);
+                        // occurrence.Transform is applied only when IsIdentityTransform is false and the
+                        // extents do not come from the children, which TryGetChildExtents has already
+                        // moved into the target space; applying it twice would shift the sheet.
+                        if (!occurrence.IsIdentityTransform && !usedChildExtents) extents.TransformBy(occurrence.Transform);
                     }
                     else if (isFrame && hasFrame)
                     {
@@ -279,7 +279,7 @@ namespace BlockSizing
                         if (isFrameLayer) frameLayer = true;
                         if (polySize.HasValue && Math.Min(polyWidth, polyHeight) >= options.MinSideLength) sizedFrame = true;
                     }
-                    var text = child is DBText dbText ? dbText.TextString : child is MText mText ? mText.Text : child is AttributeDefinition attDef ? attDef.Tag + LazyStrings.GetString78() + attDef.TextString : LazyStrings.GetString42();
+                    var text = child is AttributeDefinition attDef ? attDef.Tag + LazyStrings.GetString78() + attDef.TextString : child is DBText dbText ? dbText.TextString : child is MText mText ? mText.Text : LazyStrings.GetString42();
                     if (!string.IsNullOrWhiteSpace(text))
                     {
                         // Attribute text is joined with a separator and then stripped, so tag and
@@ -316,7 +316,7 @@ namespace BlockSizing
                 foreach (var childId in record)
                 {
                     var child = tr.GetObject(childId, OpenMode.ForRead) as Entity;
-                    var text = child is DBText dbText ? dbText.TextString : child is MText mText ? mText.Text : child is AttributeDefinition attDef ? attDef.Tag + LazyStrings.GetString78() + attDef.TextString : string.Empty;
+                    var text = child is AttributeDefinition attDef ? attDef.Tag + LazyStrings.GetString78() + attDef.TextString : child is DBText dbText ? dbText.TextString : child is MText mText ? mText.Text : string.Empty;
                     if (string.IsNullOrWhiteSpace(text)) continue;
                     var upper = text.ToUpperInvariant().Replace(LazyStrings.GetString78(), string.Empty);
                     if (upper.Contains(LazyStrings.LoadString700()) || upper.Contains(LazyStrings.LoadString729()) || upper.Contains(LazyStrings.YR()) || upper.Contains(LazyStrings.aDX()) || upper.Contains(LazyStrings.zk()) || upper.Contains(LazyStrings.aDD()) || upper.Contains(LazyStrings.aAY()) || upper.Contains(LazyStrings.aAw()) || upper.Contains(LazyStrings.aAB())) return true;

@@ -840,9 +840,9 @@ namespace App.BatchPrint
 
 			private BatchPrintForm2 dialog;
 
-			private J dialogOutcome;
+			private ReviewDecision dialogOutcome;
 
-			private J outcome;
+			private ReviewDecision outcome;
 
 			private DocumentLock secondLock;
 
@@ -854,7 +854,7 @@ namespace App.BatchPrint
 
 			private string report;
 
-			private TaskAwaiter<J> dialogAwaiter;
+			private TaskAwaiter<ReviewDecision> dialogAwaiter;
 
 			private TaskAwaiter<string> stringAwaiter;
 		}

@@ -9,7 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using PrintJobResult = App.BatchPrint.J;
+using PrintJobResult = App.BatchPrint.ReviewDecision;
 using LicenseService = AcadPlotTools.LicenseService;
 
 namespace App.BatchPrint

@@ -507,7 +507,7 @@ namespace App.BatchPrint
         /// <summary>
         /// Review bar: puts the last left-out sheet back in.
         /// </summary>
-        private void J()
+        private void RestoreLastExcludedSheet()
         {
             if (SheetStack.Count == 0) return;
             SheetStack.Pop().taskSheet.Selected = true;
@@ -520,7 +520,7 @@ namespace App.BatchPrint
         /// Review bar: picks a missing frame in the drawing under review, with the bar hidden
         /// meanwhile.
         /// </summary>
-        private void au()
+        private void PickMissingFrame()
         {
             Form dialog = previewForm;
             if (dialog == null) return;
@@ -550,7 +550,7 @@ namespace App.BatchPrint
         /// Review bar in a folder review: 1 skips the drawing and opens the next, any other value
         /// pauses the review.
         /// </summary>
-        private void ac(int step)
+        private void SkipOrPauseReview(int step)
         {
             if (step > 0)
             {
@@ -569,7 +569,7 @@ namespace App.BatchPrint
         /// <summary>
         /// The queued drawing that holds this document, or null when none does.
         /// </summary>
-        private DrawingEntry ag(Document document)
+        private DrawingEntry FindEntryForDocument(Document document)
         {
             return entries.FirstOrDefault(entry => document != null && ReferenceEquals(entry.document, document));
         }

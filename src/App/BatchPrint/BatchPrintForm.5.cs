@@ -87,14 +87,14 @@ namespace App.BatchPrint
 				Padding = new Padding(0, 8, 0, 0)
             };
 			buttons.Controls.Add(CreateActionButton(Resources.LazyStrings.LoadString662(), PickFrame, false, 100));
-			buttons.Controls.Add(CreateActionButton(Resources.LazyStrings.LoadString663(), (o, _) => J(), false, 100));
-			buttons.Controls.Add(CreateActionButton(Resources.LazyStrings.LoadString636(), (_, __) => au(), false, 100));
+			buttons.Controls.Add(CreateActionButton(Resources.LazyStrings.LoadString663(), (o, _) => RestoreLastExcludedSheet(), false, 100));
+			buttons.Controls.Add(CreateActionButton(Resources.LazyStrings.LoadString636(), (_, __) => PickMissingFrame(), false, 100));
 			buttons.Controls.Add(CreateActionButton(Resources.LazyStrings.LoadString664(), (o, args) => OnExcludeSheet(o, args), false, 110));
             buttons.Controls.Add(CreateActionButton(IsPreviewVisible ? Resources.LazyStrings.LoadString666() : Resources.LazyStrings.LoadString665(), (_, __) => previewForm?.Close(), true, IsPreviewVisible ? 175 : 110));
             if (IsPreviewVisible)
             {
-                buttons.Controls.Add(CreateActionButton(Resources.LazyStrings.LoadString667(), (_, __) => ac(1), false, 100));
-                buttons.Controls.Add(CreateActionButton(Resources.LazyStrings.LoadString668(), (_, __) => ac(-1), false, 100));
+                buttons.Controls.Add(CreateActionButton(Resources.LazyStrings.LoadString667(), (_, __) => SkipOrPauseReview(1), false, 100));
+                buttons.Controls.Add(CreateActionButton(Resources.LazyStrings.LoadString668(), (_, __) => SkipOrPauseReview(-1), false, 100));
                 ListBox drawingList = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false };
                 foreach (string path in ExcludedLayouts)
                 {
@@ -114,8 +114,8 @@ namespace App.BatchPrint
             previewForm.Shown += (o, _) =>
             {
                 Rectangle bounds = previewForm.Bounds;
-                // With no result from ag for the document, the window is kept short and centred.
-                if (ag(activeDocument) == null)
+                // With no result from FindEntryForDocument for the document, the window is kept short and centred.
+                if (FindEntryForDocument(activeDocument) == null)
                 {
                     bounds.Height = Math.Min(bounds.Height, 190);
                     previewForm.StartPosition = FormStartPosition.CenterScreen;

@@ -17,7 +17,7 @@ namespace App.BatchPrint
     /// What the review of one drawing in a batch decided: print the ticked sheets, skip the
     /// drawing, or stop the batch.
     /// </summary>
-    public enum J
+    public enum ReviewDecision
     {
         Stop,
         Skip,
@@ -39,7 +39,7 @@ namespace App.BatchPrint
         private readonly bool batchMode;
         private readonly BatchOutputOptions outputOptions;
         private readonly Action<bool> openFolderChanged;
-        private readonly TaskCompletionSource<J> result = new TaskCompletionSource<J>();
+        private readonly TaskCompletionSource<ReviewDecision> result = new TaskCompletionSource<ReviewDecision>();
         private readonly DataGridView grid;
 
         public BatchPrintForm2(Document document, List<SheetInfo> sheets, Action<string> log, string plotStyle, string printer, bool batchMode, BatchOutputOptions outputOptions, List<string> messages, Action<bool> openFolderChanged)
@@ -92,9 +92,9 @@ namespace App.BatchPrint
             if (batchMode)
             {
                 Button skip = ControlFactory.CreateButton(LazyStrings.LoadString667(), false, 110);
-                skip.Click += (sender, e) => Finish(J.Skip);
+                skip.Click += (sender, e) => Finish(ReviewDecision.Skip);
                 Button stop = ControlFactory.CreateButton(LazyStrings.LoadString668(), false, 90);
-                stop.Click += (sender, e) => Finish(J.Stop);
+                stop.Click += (sender, e) => Finish(ReviewDecision.Stop);
                 buttons.Controls.Add(skip);
                 buttons.Controls.Add(stop);
             }
@@ -108,13 +108,13 @@ namespace App.BatchPrint
             root.Controls.Add(buttons, 0, 2);
             Controls.Add(root);
             // Closing the window without a choice stops the batch.
-            FormClosed += (sender, e) => result.TrySetResult(J.Stop);
+            FormClosed += (sender, e) => result.TrySetResult(ReviewDecision.Stop);
         }
 
         /// <summary>
         /// Completes with the decision once the user chooses, or with Stop when the window closes.
         /// </summary>
-        public Task<J> ResultTask()
+        public Task<ReviewDecision> ResultTask()
         {
             return result.Task;
         }
@@ -128,7 +128,7 @@ namespace App.BatchPrint
             return grid.Rows.Cast<DataGridViewRow>().Where(row => row.Cells[0].Value is bool ticked && ticked).Select(row => (SheetInfo)row.Tag).ToList();
         }
 
-        private void Finish(J decision)
+        private void Finish(ReviewDecision decision)
         {
             result.TrySetResult(decision);
             Close();
@@ -138,7 +138,7 @@ namespace App.BatchPrint
         {
             if (batchMode)
             {
-                Finish(J.Print);
+                Finish(ReviewDecision.Print);
                 return;
             }
             List<SheetInfo> selected = PendingItems();
@@ -157,7 +157,7 @@ namespace App.BatchPrint
                     log(output);
                     if (outputOptions.OpenOutputFolderAfterPrint) ExplorerLauncher.OpenInExplorer(Path.GetDirectoryName(output), log);
                 }
-                Finish(J.Print);
+                Finish(ReviewDecision.Print);
             }
             catch (Exception ex)
             {

@@ -9,8 +9,8 @@ using ImageSource = System.Windows.Media.ImageSource;
 
 namespace App.BatchPrint
 {
-    /// <summary>The ribbon and menu icons, in the order RibbonIcons draws them; k.A is the embedded print icon.</summary>
-    internal enum k { A, a, B, b, C, c }
+    /// <summary>The ribbon and menu icons, in the order RibbonIcons draws them; RibbonIconKind.A is the embedded print icon.</summary>
+    internal enum RibbonIconKind { A, a, B, b, C, c }
 
     /// <summary>按需绘制并缓存 16/32 图标；主图标优先取嵌入资源。</summary>
     internal static class RibbonIcons
@@ -21,13 +21,13 @@ namespace App.BatchPrint
         /// </summary>
         private static readonly Dictionary<string, ImageSource> Cache = new Dictionary<string, ImageSource>();
 
-        public static ImageSource GetIcon(k icon, int size)
+        public static ImageSource GetIcon(RibbonIconKind icon, int size)
         {
             string key = icon.ToString() + Resources.LazyStrings.GetString61() + size.ToString();
             ImageSource cached;
             if (Cache.TryGetValue(key, out cached)) return cached;
-            // Only k.A tries the embedded resource; every other kind is always drawn.
-            ImageSource image = icon == k.A ? LoadEmbeddedIcon(size) : DrawIcon(icon, size);
+            // Only RibbonIconKind.A tries the embedded resource; every other kind is always drawn.
+            ImageSource image = icon == RibbonIconKind.A ? LoadEmbeddedIcon(size) : DrawIcon(icon, size);
             Cache[key] = image;
             return image;
         }
@@ -37,7 +37,7 @@ namespace App.BatchPrint
             using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(Resources.LazyStrings.Os()))
             {
                 // A missing resource falls back to the drawn version of the same icon.
-                if (s == null) return DrawIcon(k.A, size);
+                if (s == null) return DrawIcon(RibbonIconKind.A, size);
                 BitmapImage r = new BitmapImage();
                 r.BeginInit();
                 // OnLoad decodes at once, so the stream can be disposed when the using block ends;
@@ -52,7 +52,7 @@ namespace App.BatchPrint
             }
         }
 
-        private static ImageSource DrawIcon(k icon, int size)
+        private static ImageSource DrawIcon(RibbonIconKind icon, int size)
         {
             using (Bitmap bmp = new Bitmap(size, size, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
             {
@@ -73,31 +73,31 @@ namespace App.BatchPrint
                     {
                         switch (icon)
                         {
-                        case k.A:
+                        case RibbonIconKind.A:
                             DrawPage(g, 8, 3, 17, 19, scale, bluePen, paleBrush);
                             g.FillRectangle(blueBrush, Scaled(5, 18, 23, 9, scale));
                             g.FillRectangle(Brushes.White, Scaled(9, 21, 15, 3, scale));
                             break;
-                        case k.a:
+                        case RibbonIconKind.a:
                             DrawPage(g, 4, 7, 16, 20, scale, cyanPen, paleBrush);
                             DrawPage(g, 9, 3, 17, 21, scale, bluePen, Brushes.White);
                             g.DrawLine(greenPen, 13 * scale, 17 * scale, 22 * scale, 17 * scale);
                             g.DrawLine(greenPen, 13 * scale, 21 * scale, 22 * scale, 21 * scale);
                             break;
-                        case k.B:
+                        case RibbonIconKind.B:
                             // Font size has a floor of 9 px so the text stays readable at 16 px,
                             // where 20 * 0.5 would give 10, and below.
                             using (Font newFont = new Font(Resources.LazyStrings.OT(), Math.Max(9f, 20f * scale), FontStyle.Bold, GraphicsUnit.Pixel)) { g.DrawString(Resources.LazyStrings.Ot(), newFont, blueBrush, 2 * scale, 3 * scale); }
                             g.DrawEllipse(greenPen, Scaled(17, 16, 12, 12, scale)); g.DrawLine(greenPen, 20 * scale, 22 * scale, 23 * scale, 25 * scale); g.DrawLine(greenPen, 23 * scale, 25 * scale, 28 * scale, 18 * scale);
                             break;
-                        case k.b:
+                        case RibbonIconKind.b:
                             DrawOutline(g, bluePen, Scaled(4, 5, 18, 18, scale)); g.DrawEllipse(cyanPen, Scaled(16, 16, 11, 11, scale)); g.DrawLine(cyanPen, 25 * scale, 25 * scale, 30 * scale, 30 * scale);
                             break;
-                        case k.C:
+                        case RibbonIconKind.C:
                             using (SolidBrush folderBrush = new SolidBrush(Color.FromArgb(245, 158, 11))) { g.FillRectangle(folderBrush, Scaled(3, 10, 26, 17, scale)); g.FillRectangle(folderBrush, Scaled(5, 6, 11, 7, scale)); }
                             DrawOutline(g, bluePen, Scaled(3, 10, 26, 17, scale));
                             break;
-                        case k.c:
+                        case RibbonIconKind.c:
                             g.FillEllipse(blueBrush, Scaled(3, 3, 26, 26, scale));
                             using (Font newFont = new Font(Resources.LazyStrings.OT(), Math.Max(10f, 21f * scale), FontStyle.Bold, GraphicsUnit.Pixel)) { StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center }; g.DrawString(Resources.LazyStrings.OU(), newFont, Brushes.White, Scaled(3, 2, 26, 27, scale), sf); }
                             break;

@@ -168,9 +168,9 @@ namespace App.BatchPrint
         private static RibbonPanel CreateOutputPanel()
         {
             RibbonPanelSource source = new RibbonPanelSource { Id = Resources.LazyStrings.Ok(), Title = Resources.LazyStrings.OM() };
-            RibbonButton printButton = CreateButton(Resources.LazyStrings.LookupString1253(), Resources.LazyStrings.Om(), Resources.LazyStrings.LookupString1254(), k.A, true);
+            RibbonButton printButton = CreateButton(Resources.LazyStrings.LookupString1253(), Resources.LazyStrings.Om(), Resources.LazyStrings.LookupString1254(), RibbonIconKind.A, true);
             source.Items.Add(printButton);
-            RibbonButton previewButton = CreateButton(Resources.LazyStrings.LookupString1255(), Resources.LazyStrings.ON(), Resources.LazyStrings.LookupString1256(), k.a, true);
+            RibbonButton previewButton = CreateButton(Resources.LazyStrings.LookupString1255(), Resources.LazyStrings.ON(), Resources.LazyStrings.LookupString1256(), RibbonIconKind.a, true);
             source.Items.Add(previewButton);
             return new RibbonPanel { Source = source };
         }
@@ -178,19 +178,19 @@ namespace App.BatchPrint
         private static RibbonPanel CreateFramePanel()
         {
             RibbonPanelSource source = new RibbonPanelSource { Id = Resources.LazyStrings.OL(), Title = Resources.LazyStrings.On() };
-            RibbonButton frameButton = CreateButton(Resources.LazyStrings.LookupString1257(), Resources.LazyStrings.OO(), Resources.LazyStrings.LookupString1258(), k.B, true);
+            RibbonButton frameButton = CreateButton(Resources.LazyStrings.LookupString1257(), Resources.LazyStrings.OO(), Resources.LazyStrings.LookupString1258(), RibbonIconKind.B, true);
             source.Items.Add(frameButton);
             // Shares the frame icon with the frame button on purpose of the shown code: both use
-            // k.B.
-            RibbonButton redrawButton = CreateButton(Resources.LazyStrings.LookupString1259(), Resources.LazyStrings.Oo(), Resources.LazyStrings.LookupString1260(), k.B, true);
+            // RibbonIconKind.B.
+            RibbonButton redrawButton = CreateButton(Resources.LazyStrings.LookupString1259(), Resources.LazyStrings.Oo(), Resources.LazyStrings.LookupString1260(), RibbonIconKind.B, true);
             source.Items.Add(redrawButton);
-            RibbonButton layersButton = CreateButton(Resources.LazyStrings.GetString37(), Resources.LazyStrings.OP(), Resources.LazyStrings.LookupString1261(), k.b, true);
+            RibbonButton layersButton = CreateButton(Resources.LazyStrings.GetString37(), Resources.LazyStrings.OP(), Resources.LazyStrings.LookupString1261(), RibbonIconKind.b, true);
             source.Items.Add(layersButton);
-            RibbonButton styleButton = CreateButton(Resources.LazyStrings.GetString96(), Resources.LazyStrings.Op(), Resources.LazyStrings.LookupString1262(), k.b, true);
+            RibbonButton styleButton = CreateButton(Resources.LazyStrings.GetString96(), Resources.LazyStrings.Op(), Resources.LazyStrings.LookupString1262(), RibbonIconKind.b, true);
             source.Items.Add(styleButton);
-            RibbonButton detailsButton = CreateButton(Resources.LazyStrings.GetString41(), Resources.LazyStrings.OQ(), Resources.LazyStrings.LookupString1263(), k.b, true);
+            RibbonButton detailsButton = CreateButton(Resources.LazyStrings.GetString41(), Resources.LazyStrings.OQ(), Resources.LazyStrings.LookupString1263(), RibbonIconKind.b, true);
             source.Items.Add(detailsButton);
-            RibbonButton batchButton = CreateButton(Resources.LazyStrings.GetString19(), Resources.LazyStrings.Oq(), Resources.LazyStrings.LookupString1264(), k.C, true);
+            RibbonButton batchButton = CreateButton(Resources.LazyStrings.GetString19(), Resources.LazyStrings.Oq(), Resources.LazyStrings.LookupString1264(), RibbonIconKind.C, true);
             source.Items.Add(batchButton);
             return new RibbonPanel { Source = source };
         }
@@ -198,12 +198,12 @@ namespace App.BatchPrint
         private static RibbonPanel CreateHelpPanel()
         {
             RibbonPanelSource source = new RibbonPanelSource { Id = Resources.LazyStrings.Ol(), Title = Resources.LazyStrings.OR() };
-            RibbonButton helpButton = CreateButton(Resources.LazyStrings.LoadString603(), Resources.LazyStrings.Or(), Resources.LazyStrings.LookupString1267(), k.c, true);
+            RibbonButton helpButton = CreateButton(Resources.LazyStrings.LoadString603(), Resources.LazyStrings.Or(), Resources.LazyStrings.LookupString1267(), RibbonIconKind.c, true);
             source.Items.Add(helpButton);
             return new RibbonPanel { Source = source };
         }
 
-        private static RibbonButton CreateButton(string text, string description, string command, k icon, bool large)
+        private static RibbonButton CreateButton(string text, string description, string command, RibbonIconKind icon, bool large)
         {
             RibbonButton button = new RibbonButton();
             // Id and Name derive from the command, so each command name must be unique within the

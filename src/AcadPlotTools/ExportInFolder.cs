@@ -33,7 +33,7 @@ namespace AcadPlotTools {
         public static readonly string[] PaperNames = BuildPaperNames();
 
         static string[] BuildPaperNames() {
-            var aa = new List<string> {
+            var names = new List<string> {
                 "A0",
                 "A1横版",
                 "A1",
@@ -42,19 +42,19 @@ namespace AcadPlotTools {
             };
             // Each base size gets a plain extended entry plus four fixed extensions, e.g. "A1加长"
             // and "A1加长50%".
-            foreach (string ad in new[] { "A1横版", "A1", "A2横版", "A2" }) {
-                aa.Add(ad + "加长");
-                foreach (string ag in new[] { "50%", "25%", "75%", "加长一倍" })
-                    aa.Add(ad + "加长" + ag);
+            foreach (string baseName in new[] { "A1横版", "A1", "A2横版", "A2" }) {
+                names.Add(baseName + "加长");
+                foreach (string suffix in new[] { "50%", "25%", "75%", "加长一倍" })
+                    names.Add(baseName + "加长" + suffix);
             }
-            aa.Add(CustomSizeLabel);
-            return aa.ToArray();
+            names.Add(CustomSizeLabel);
+            return names.ToArray();
         }
 
-        public static CadBatchPrint.Core.SheetSizingOverride ResolvePaper(string aa, double ab, double ac, double ad, double ae) {
+        public static CadBatchPrint.Core.SheetSizingOverride ResolvePaper(string aa, double drawingWidth, double drawingHeight, double customFirstMm, double customSecondMm) {
             // The custom label takes the caller's paper sizes unchanged; the drawing size is
             // ignored.
-            if (aa == CustomSizeLabel) return CadBatchPrint.Core.SheetSizingOverride.ForPaper(ad, ae);
+            if (aa == CustomSizeLabel) return CadBatchPrint.Core.SheetSizingOverride.ForPaper(customFirstMm, customSecondMm);
             // 匹配自身的下拉选项；横版不改变尺寸。
             var match = System.Text.RegularExpressions.Regex.Match(
                 aa ?? string.Empty, @"^A([0-3])(?:横版)?(加长(50%|25%|75%|加长一倍)?)?$");
@@ -74,9 +74,9 @@ namespace AcadPlotTools {
                 // and never shrinks it. For A1 with a 3000 x 1000 drawing, the long side becomes
                 // max(841, 3 x 594) = 1782.
                 if (extension.Length == 0) {
-                    CadBatchPrint.Core.SheetSizingOverride.RequirePositive(ab, "drawing width");
-                    CadBatchPrint.Core.SheetSizingOverride.RequirePositive(ac, "drawing height");
-                    longMm = Math.Max(longMm, Math.Max(ab, ac) / Math.Min(ab, ac) * shortMm);
+                    CadBatchPrint.Core.SheetSizingOverride.RequirePositive(drawingWidth, "drawing width");
+                    CadBatchPrint.Core.SheetSizingOverride.RequirePositive(drawingHeight, "drawing height");
+                    longMm = Math.Max(longMm, Math.Max(drawingWidth, drawingHeight) / Math.Min(drawingWidth, drawingHeight) * shortMm);
                 } else {
                     // The labels do not map to the same fraction: "50%" adds 0.25 and "25%" adds
                     // 0.5. So A1加长50% gives 841 x 1.25 = 1051.25.
@@ -91,12 +91,12 @@ namespace AcadPlotTools {
 
         /// <summary>用已解析数值判断尺寸覆盖是否在 0.005mm 内相等。null 与非 FixedPaper 永不相等，
         /// NaN 同样。</summary>
-        public static bool SamePaper(CadBatchPrint.Core.SheetSizingOverride aa, CadBatchPrint.Core.SheetSizingOverride ab) {
-            return aa != null && ab != null
-                && aa.Mode == CadBatchPrint.Core.SheetSizingOverrideMode.FixedPaper
-                && ab.Mode == CadBatchPrint.Core.SheetSizingOverrideMode.FixedPaper
-                && Math.Abs(aa.PaperLongMm - ab.PaperLongMm) < 0.005
-                && Math.Abs(aa.PaperShortMm - ab.PaperShortMm) < 0.005;
+        public static bool SamePaper(CadBatchPrint.Core.SheetSizingOverride first, CadBatchPrint.Core.SheetSizingOverride second) {
+            return first != null && second != null
+                && first.Mode == CadBatchPrint.Core.SheetSizingOverrideMode.FixedPaper
+                && second.Mode == CadBatchPrint.Core.SheetSizingOverrideMode.FixedPaper
+                && Math.Abs(first.PaperLongMm - second.PaperLongMm) < 0.005
+                && Math.Abs(first.PaperShortMm - second.PaperShortMm) < 0.005;
         }
 
         /// <summary>返回满足过滤条件的 items 下标（保持原顺序）。
@@ -113,53 +113,53 @@ namespace AcadPlotTools {
 
             // First pass: the largest valid area for each sheet+paper group, with keys compared
             // case-insensitively. Null items are skipped in both passes.
-            var ac = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-            foreach (PrintItem ak in aa) {
-                if (ak == null) continue;
-                string al = GroupKey(ak);
-                double am = Area(ak);
-                double an;
-                if (!ac.TryGetValue(al, out an) || an < am) ac[al] = am;
+            var maxAreaByGroup = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+            foreach (PrintItem item in aa) {
+                if (item == null) continue;
+                string key = GroupKey(item);
+                double area = Area(item);
+                double currentMax;
+                if (!maxAreaByGroup.TryGetValue(key, out currentMax) || currentMax < area) maxAreaByGroup[key] = area;
             }
 
-            string ad = (ab.NameFilter ?? string.Empty).Trim();
+            string nameFilter = (ab.NameFilter ?? string.Empty).Trim();
             // With no criterion enabled, every item that passes the name filter is kept. With any
             // criterion enabled, an item must meet at least one of them.
-            bool ae = ab.MaxDifferencePercent.HasValue || ab.MatchAspectRatio || ab.IncludeFlagged;
-            var af = new List<int>();
-            for (int ap = 0; ap < aa.Count; ap++) {
-                PrintItem ar = aa[ap];
-                if (ar == null) continue;
-                if (ad.Length > 0 && (ar.Description ?? string.Empty).IndexOf(ad, StringComparison.CurrentCultureIgnoreCase) < 0) continue;
+            bool anyCriterion = ab.MaxDifferencePercent.HasValue || ab.MatchAspectRatio || ab.IncludeFlagged;
+            var result = new List<int>();
+            for (int index = 0; index < aa.Count; index++) {
+                PrintItem item = aa[index];
+                if (item == null) continue;
+                if (nameFilter.Length > 0 && (item.Description ?? string.Empty).IndexOf(nameFilter, StringComparison.CurrentCultureIgnoreCase) < 0) continue;
 
-                double @as = Area(ar);
-                double at = ac[GroupKey(ar)];
+                double area = Area(item);
+                double groupMax = maxAreaByGroup[GroupKey(item)];
                 // A zero area, from a non-positive or non-finite size, never passes. With 50%, a
                 // group max of 1000 keeps items of area up to 500.
-                bool au = ab.MaxDifferencePercent.HasValue && @as > 0 && at > 0 && @as <= at * ab.MaxDifferencePercent.Value / 100.0;
-                bool av = ab.MatchAspectRatio
-                    && IsFinite(ar.WidthMm) && IsFinite(ar.HeightMm)
-                    && Math.Min(ar.WidthMm, ar.HeightMm) > 0
-                    && (Math.Max(ar.WidthMm, ar.HeightMm) / Math.Min(ar.WidthMm, ar.HeightMm)) < 1.1;
-                if (ae && !au && !av && !(ab.IncludeFlagged && ar.IsPreferred)) continue;
-                af.Add(ap);
+                bool withinDifference = ab.MaxDifferencePercent.HasValue && area > 0 && groupMax > 0 && area <= groupMax * ab.MaxDifferencePercent.Value / 100.0;
+                bool nearlySquare = ab.MatchAspectRatio
+                    && IsFinite(item.WidthMm) && IsFinite(item.HeightMm)
+                    && Math.Min(item.WidthMm, item.HeightMm) > 0
+                    && (Math.Max(item.WidthMm, item.HeightMm) / Math.Min(item.WidthMm, item.HeightMm)) < 1.1;
+                if (anyCriterion && !withinDifference && !nearlySquare && !(ab.IncludeFlagged && item.IsPreferred)) continue;
+                result.Add(index);
             }
-            return af;
+            return result;
         }
 
         /// <summary>图纸名 + 纸张名 的分组键。</summary>
-        static string GroupKey(PrintItem aa) {
+        static string GroupKey(PrintItem item) {
             // The 0x1F separator keeps sheet "ab" with paper "c" from colliding with sheet "a"
             // with paper "bc".
-            return aa.SheetName + "\x1F" + aa.PaperName;
+            return item.SheetName + "\x1F" + item.PaperName;
         }
 
         /// <summary>面积 = WidthMm*HeightMm；尺寸非正或结果非有限时返回 0。</summary>
-        static double Area(PrintItem aa) {
-            double ab = aa.WidthMm * aa.HeightMm;
-            return (aa.WidthMm > 0 && aa.HeightMm > 0 && IsFinite(ab)) ? ab : 0;
+        static double Area(PrintItem item) {
+            double area = item.WidthMm * item.HeightMm;
+            return (item.WidthMm > 0 && item.HeightMm > 0 && IsFinite(area)) ? area : 0;
         }
 
-        static bool IsFinite(double aa) { return !double.IsNaN(aa) && !double.IsInfinity(aa); }
+        static bool IsFinite(double value) { return !double.IsNaN(value) && !double.IsInfinity(value); }
     }
 }

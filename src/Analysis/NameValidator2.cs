@@ -95,312 +95,312 @@ namespace Analysis
         /// A name must be 1 to 48 characters after cleaning and must contain at least one digit.
         /// Each check below only rejects, so their order affects cost, not the result.
         /// </summary>
-        internal static bool IsPlausibleName(string n)
+        internal static bool IsPlausibleName(string text)
         {
-            string o = Clean(n);
-            if (o.Length == 0 || o.Length > 48 || !o.Any(char.IsDigit))
+            string cleaned = Clean(text);
+            if (cleaned.Length == 0 || cleaned.Length > 48 || !cleaned.Any(char.IsDigit))
             {
                 return false;
             }
-            if (ContainsKeyword(o) || IsSpecification(o))
+            if (ContainsKeyword(cleaned) || IsSpecification(cleaned))
             {
                 return false;
             }
-            if (IsLabelWord(o))
+            if (IsLabelWord(cleaned))
             {
                 return false;
             }
-            if (Regex.IsMatch(o, LazyStrings.aAe()))
+            if (Regex.IsMatch(cleaned, LazyStrings.aAe()))
             {
                 return false;
             }
 
             // This stripped copy is used only for the next pattern test. The later checks still
             // run on the original text.
-            string p = Regex.Replace(o, LazyStrings.zj(), string.Empty);
-            if (Regex.IsMatch(p, LazyStrings.aAF()))
+            string stripped = Regex.Replace(cleaned, LazyStrings.zj(), string.Empty);
+            if (Regex.IsMatch(stripped, LazyStrings.aAF()))
             {
                 return false;
             }
-            if (o.EndsWith(LazyStrings.LookupString993(), StringComparison.Ordinal) ||
-                o.Contains(LazyStrings.GetString419()) ||
-                o.Contains(LazyStrings.LoadString489()) ||
-                o.Contains(LazyStrings.LookupString938()) ||
-                o.Contains(LazyStrings.vg()))
+            if (cleaned.EndsWith(LazyStrings.LookupString993(), StringComparison.Ordinal) ||
+                cleaned.Contains(LazyStrings.GetString419()) ||
+                cleaned.Contains(LazyStrings.LoadString489()) ||
+                cleaned.Contains(LazyStrings.LookupString938()) ||
+                cleaned.Contains(LazyStrings.vg()))
             {
                 return false;
             }
 
-            string q = Regex.Replace(o, LazyStrings.zj(), LazyStrings.GetString42());
-            if (Regex.IsMatch(q, LazyStrings.aAf()) || Regex.IsMatch(q, LazyStrings.aAG()))
+            string normalized = Regex.Replace(cleaned, LazyStrings.zj(), LazyStrings.GetString42());
+            if (Regex.IsMatch(normalized, LazyStrings.aAf()) || Regex.IsMatch(normalized, LazyStrings.aAG()))
             {
                 return false;
             }
 
             // Counts characters in U+4E00..U+9FFF, the CJK Unified Ideographs block. Ideographs
             // outside this block are not counted.
-            int r = q.Count(c => c >= '\u4E00' && c <= '\u9FFF');
-            if (DescriptiveTerms.Any(s => q.IndexOf(s, StringComparison.OrdinalIgnoreCase) >= 0) && r >= 3)
+            int ideographCount = normalized.Count(c => c >= '\u4E00' && c <= '\u9FFF');
+            if (DescriptiveTerms.Any(s => normalized.IndexOf(s, StringComparison.OrdinalIgnoreCase) >= 0) && ideographCount >= 3)
             {
                 return false;
             }
             // Long text with many ideographs reads as a description rather than a code. For
             // example, 15 characters with 5 ideographs is rejected.
-            if (q.Length > 14 && r > 4)
+            if (normalized.Length > 14 && ideographCount > 4)
             {
                 return false;
             }
             return true;
         }
 
-        internal static bool IsPlausibleNameScored(string n, double o, double p)
+        internal static bool IsPlausibleNameScored(string text, double relativeX, double relativeY)
         {
             // NaN must be rejected explicitly. Every comparison with NaN is false, so NaN would
             // pass the range test below.
-            if (double.IsNaN(o) || double.IsNaN(p))
+            if (double.IsNaN(relativeX) || double.IsNaN(relativeY))
             {
                 return false;
             }
             // The small margins above 1 and below 0 let values that are 1 or 0 with rounding error
             // pass. The text checks run only after the scores are in range.
-            if (o < 0.55 || o > 1.001 || p < -0.001 || p > 0.28)
+            if (relativeX < 0.55 || relativeX > 1.001 || relativeY < -0.001 || relativeY > 0.28)
             {
                 return false;
             }
-            return IsPlausibleName(n);
+            return IsPlausibleName(text);
         }
 
-        internal static bool IsPlausibleLabel(string n)
+        internal static bool IsPlausibleLabel(string text)
         {
-            string o = Clean(n);
+            string cleaned = Clean(text);
             // Labels may be up to 160 characters, far longer than names. Text with fewer than 2
             // characters is rejected.
-            if (o.Length < 2 || o.Length > 160)
+            if (cleaned.Length < 2 || cleaned.Length > 160)
             {
                 return false;
             }
-            if (ContainsKeyword(o) || IsSpecification(o) || IsLabelWord(o))
+            if (ContainsKeyword(cleaned) || IsSpecification(cleaned) || IsLabelWord(cleaned))
             {
                 return false;
             }
-            if (Regex.IsMatch(o, LazyStrings.aAg()))
+            if (Regex.IsMatch(cleaned, LazyStrings.aAg()))
             {
                 return false;
             }
-            if (Regex.IsMatch(o, LazyStrings.zc()))
+            if (Regex.IsMatch(cleaned, LazyStrings.zc()))
             {
                 return false;
             }
-            if (Regex.IsMatch(o, LazyStrings.aAH()))
+            if (Regex.IsMatch(cleaned, LazyStrings.aAH()))
             {
                 return false;
             }
-            if (Regex.IsMatch(o, LazyStrings.aAh()))
+            if (Regex.IsMatch(cleaned, LazyStrings.aAh()))
             {
                 return false;
             }
             // Any of these six markers, found anywhere and in any case, rejects the label.
-            int p = o.IndexOf(LazyStrings.aAI(), StringComparison.OrdinalIgnoreCase);
-            int q = o.IndexOf(LazyStrings.aAi(), StringComparison.OrdinalIgnoreCase);
-            int r = o.IndexOf(LazyStrings.aAJ(), StringComparison.OrdinalIgnoreCase);
-            int s = o.IndexOf(LazyStrings.aAj(), StringComparison.OrdinalIgnoreCase);
-            int t = o.IndexOf(LazyStrings.aAK(), StringComparison.OrdinalIgnoreCase);
-            int u = o.IndexOf(LazyStrings.aAk(), StringComparison.OrdinalIgnoreCase);
-            if (p >= 0 || q >= 0 || r >= 0 || s >= 0 || t >= 0 || u >= 0)
+            int markerIndex1 = cleaned.IndexOf(LazyStrings.aAI(), StringComparison.OrdinalIgnoreCase);
+            int markerIndex2 = cleaned.IndexOf(LazyStrings.aAi(), StringComparison.OrdinalIgnoreCase);
+            int markerIndex3 = cleaned.IndexOf(LazyStrings.aAJ(), StringComparison.OrdinalIgnoreCase);
+            int markerIndex4 = cleaned.IndexOf(LazyStrings.aAj(), StringComparison.OrdinalIgnoreCase);
+            int markerIndex5 = cleaned.IndexOf(LazyStrings.aAK(), StringComparison.OrdinalIgnoreCase);
+            int markerIndex6 = cleaned.IndexOf(LazyStrings.aAk(), StringComparison.OrdinalIgnoreCase);
+            if (markerIndex1 >= 0 || markerIndex2 >= 0 || markerIndex3 >= 0 || markerIndex4 >= 0 || markerIndex5 >= 0 || markerIndex6 >= 0)
             {
                 return false;
             }
             return true;
         }
 
-        internal static bool IsShortCode(string n)
+        internal static bool IsShortCode(string text)
         {
             // A short code is 1 to 10 characters with no digits at all. This is the opposite of a
             // name, which must contain a digit.
-            string o = Regex.Replace(Clean(n), LazyStrings.zj(), LazyStrings.GetString42());
-            if (o.Length == 0 || o.Length > 10 || o.Any(char.IsDigit))
+            string normalized = Regex.Replace(Clean(text), LazyStrings.zj(), LazyStrings.GetString42());
+            if (normalized.Length == 0 || normalized.Length > 10 || normalized.Any(char.IsDigit))
             {
                 return false;
             }
-            if (IsLabelWord(o) || IsSpecification(o))
+            if (IsLabelWord(normalized) || IsSpecification(normalized))
             {
                 return false;
             }
-            if (Regex.IsMatch(o, LazyStrings.aAL()))
+            if (Regex.IsMatch(normalized, LazyStrings.aAL()))
             {
                 return true;
             }
-            return Regex.IsMatch(o, LazyStrings.aAl());
+            return Regex.IsMatch(normalized, LazyStrings.aAl());
         }
 
         /// <summary>
         /// 合并"一级子项"标识和"图纸编号"，两段直接连写。
         /// </summary>
         internal static string MergeNameParts(
-            string n,
-            string o
+            string prefix,
+            string number
         )
         {
-            string p = Regex.Replace(Clean(n), LazyStrings.zj(), LazyStrings.GetString42());
-            string q = Regex.Replace(Clean(o), LazyStrings.zj(), LazyStrings.GetString42());
+            string normalizedPrefix = Regex.Replace(Clean(prefix), LazyStrings.zj(), LazyStrings.GetString42());
+            string normalizedNumber = Regex.Replace(Clean(number), LazyStrings.zj(), LazyStrings.GetString42());
 
             // If the prefix is not a short code, or the number fails the pattern, the cleaned
             // number is returned alone. The first part is then silently dropped.
-            if (!IsShortCode(p)
-                || !Regex.IsMatch(q, LazyStrings.zc()))
+            if (!IsShortCode(normalizedPrefix)
+                || !Regex.IsMatch(normalizedNumber, LazyStrings.zc()))
             {
-                return q;
+                return normalizedNumber;
             }
 
-            return p + q;
+            return normalizedPrefix + normalizedNumber;
         }
 
         /// <summary>
         /// 合并"一级子项"标签和"图纸编号"段值，中间加入分隔符。
         /// </summary>
         internal static string JoinNameParts(
-            string n,
-            string o
+            string prefix,
+            string number
         )
         {
             // Separators are trimmed at the joining ends so the inserted separator is not doubled.
             // For example, "A-" and "-12" do not produce "A--12".
-            string p = Regex.Replace(Clean(n), LazyStrings.zj(), string.Empty).TrimEnd('-', '_', '/');
-            string q = Regex.Replace(Clean(o), LazyStrings.zj(), string.Empty).TrimStart('-', '_', '/');
+            string trimmedPrefix = Regex.Replace(Clean(prefix), LazyStrings.zj(), string.Empty).TrimEnd('-', '_', '/');
+            string trimmedNumber = Regex.Replace(Clean(number), LazyStrings.zj(), string.Empty).TrimStart('-', '_', '/');
 
-            if (!IsShortCode(p) || !Regex.IsMatch(q, LazyStrings.zc()))
+            if (!IsShortCode(trimmedPrefix) || !Regex.IsMatch(trimmedNumber, LazyStrings.zc()))
             {
-                return q;
+                return trimmedNumber;
             }
 
-            return p + LazyStrings.LookupString945() + q;
+            return trimmedPrefix + LazyStrings.LookupString945() + trimmedNumber;
         }
 
-        internal static bool HasSpecialPattern(string n)
+        internal static bool HasSpecialPattern(string text)
         {
-            string o = Clean(n);
-            return Regex.IsMatch(o, LazyStrings.aAM());
+            string cleaned = Clean(text);
+            return Regex.IsMatch(cleaned, LazyStrings.aAM());
         }
 
         /// <summary>
         /// 在文本中查找标签，取标签之后的值。
         /// </summary>
         internal static bool TryExtractValue(
-            string n,
-            string o,
-            out string p
+            string text,
+            string key,
+            out string value
         )
         {
-            p = string.Empty;
-            if (string.IsNullOrWhiteSpace(n) || string.IsNullOrWhiteSpace(o))
+            value = string.Empty;
+            if (string.IsNullOrWhiteSpace(text) || string.IsNullOrWhiteSpace(key))
             {
                 return false;
             }
 
             // The normalised text drops whitespace and the characters _ - : ： . / \ and is
-            // upper-cased. The list r maps each normalised position back to its index in n.
-            string q = NormalizeWithIndexMap(n, out List<int> r);
-            string s = NormalizeKey(o);
-            if (q.Length == 0 || s.Length == 0)
+            // upper-cased. The list indexMap maps each normalised position back to its index in text.
+            string normalizedText = NormalizeWithIndexMap(text, out List<int> indexMap);
+            string normalizedKey = NormalizeKey(key);
+            if (normalizedText.Length == 0 || normalizedKey.Length == 0)
             {
                 return false;
             }
 
-            int t = q.IndexOf(s, StringComparison.OrdinalIgnoreCase);
-            if (t < 0)
+            int matchIndex = normalizedText.IndexOf(normalizedKey, StringComparison.OrdinalIgnoreCase);
+            if (matchIndex < 0)
             {
                 return false;
             }
 
-            // This is the normalised index of the last matched key character, and r turns it back
-            // into an original position. For example, n = "DWG: 12" gives "DWG12" with map
-            // [0,1,2,5,6]. If the key normalises to "DWG", u is 2 and v is 3, and ": 12" trims to
+            // This is the normalised index of the last matched key character, and indexMap turns it back
+            // into an original position. For example, text = "DWG: 12" gives "DWG12" with map
+            // [0,1,2,5,6]. If the key normalises to "DWG", lastKeyIndex is 2 and valueStart is 3, and ": 12" trims to
             // "12".
-            int u = t + s.Length - 1;
-            if (u < 0 || u >= r.Count)
+            int lastKeyIndex = matchIndex + normalizedKey.Length - 1;
+            if (lastKeyIndex < 0 || lastKeyIndex >= indexMap.Count)
             {
                 return false;
             }
 
-            int v = r[u] + 1;
+            int valueStart = indexMap[lastKeyIndex] + 1;
             // A key that ends the text still succeeds, with an empty value.
-            p = v < n.Length
-                ? n.Substring(v).TrimStart('：', ':', ' ', '\t', '=', '-', '_')
+            value = valueStart < text.Length
+                ? text.Substring(valueStart).TrimStart('：', ':', ' ', '\t', '=', '-', '_')
                 : string.Empty;
             return true;
         }
 
-        internal static bool ContainsKeyword(string n)
+        internal static bool ContainsKeyword(string text)
         {
-            string o = Clean(n);
+            string cleaned = Clean(text);
             return Regex.IsMatch(
-                o,
+                cleaned,
                 LazyStrings.aAm(),
                 RegexOptions.IgnoreCase
             );
         }
 
-        private static bool IsSpecification(string n)
+        private static bool IsSpecification(string text)
         {
-            string o = Regex.Replace(Clean(n), LazyStrings.zj(), LazyStrings.GetString42());
-            return Regex.IsMatch(o, LazyStrings.aAN());
+            string normalized = Regex.Replace(Clean(text), LazyStrings.zj(), LazyStrings.GetString42());
+            return Regex.IsMatch(normalized, LazyStrings.aAN());
         }
 
-        private static bool IsLabelWord(string n)
+        private static bool IsLabelWord(string text)
         {
-            string o = Regex.Replace(
-                Clean(n).ToUpperInvariant(),
+            string normalized = Regex.Replace(
+                Clean(text).ToUpperInvariant(),
                 LazyStrings.zi(),
                 LazyStrings.GetString42()
             );
 
             return LabelWords.Any(
-                s => o == s || o.StartsWith(s, StringComparison.Ordinal)
+                s => normalized == s || normalized.StartsWith(s, StringComparison.Ordinal)
             );
         }
 
-        private static string NormalizeWithIndexMap(string n, out List<int> o)
+        private static string NormalizeWithIndexMap(string text, out List<int> indexMap)
         {
             // The lists are created before the null check, so the out parameter is always
             // non-null, even for null or empty input.
-            o = new List<int>(n?.Length ?? 0);
-            StringBuilder p = new StringBuilder(n?.Length ?? 0);
-            if (string.IsNullOrEmpty(n))
+            indexMap = new List<int>(text?.Length ?? 0);
+            StringBuilder builder = new StringBuilder(text?.Length ?? 0);
+            if (string.IsNullOrEmpty(text))
             {
                 return string.Empty;
             }
 
-            for (int q = 0; q < n.Length; q++)
+            for (int index = 0; index < text.Length; index++)
             {
-                char r = n[q];
-                if (char.IsWhiteSpace(r)
-                    || r == '_'
-                    || r == '-'
-                    || r == ':'
-                    || r == '：'
-                    || r == '.'
-                    || r == '/'
-                    || r == '\\')
+                char character = text[index];
+                if (char.IsWhiteSpace(character)
+                    || character == '_'
+                    || character == '-'
+                    || character == ':'
+                    || character == '：'
+                    || character == '.'
+                    || character == '/'
+                    || character == '\\')
                 {
                     continue;
                 }
 
-                p.Append(char.ToUpperInvariant(r));
-                o.Add(q);
+                builder.Append(char.ToUpperInvariant(character));
+                indexMap.Add(index);
             }
 
-            return p.ToString();
+            return builder.ToString();
         }
 
-        private static string NormalizeKey(string n)
+        private static string NormalizeKey(string key)
         {
-            return Regex.Replace((n ?? string.Empty).ToUpperInvariant(), LazyStrings.zi(), string.Empty);
+            return Regex.Replace((key ?? string.Empty).ToUpperInvariant(), LazyStrings.zi(), string.Empty);
         }
 
-        private static string Clean(string n)
+        private static string Clean(string text)
         {
             // A null input becomes an empty string, so every caller gets a string and never null.
-            return Regex.Replace(n ?? string.Empty, LazyStrings.zj(), LazyStrings.GetString78()).Trim();
+            return Regex.Replace(text ?? string.Empty, LazyStrings.zj(), LazyStrings.GetString78()).Trim();
         }
     }
 }

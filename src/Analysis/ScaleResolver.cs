@@ -16,15 +16,15 @@ namespace Analysis
         /// <summary>
         /// Liefert den Faktor von Zeichnungseinheiten nach Millimeter.
         /// </summary>
-        public static double ResolveDrawingScale(Database n, SizingOptions o)
+        public static double ResolveDrawingScale(Database database, SizingOptions options)
         {
             // A positive MinScale overrides the drawing's unit setting entirely; the default of 0
             // lets the unit lookup below decide.
-            if (o.MinScale > 0) return o.MinScale;
+            if (options.MinScale > 0) return options.MinScale;
             // Each case returns the length of one drawing unit in millimetres, e.g. Inches gives
             // 25.4 and Feet gives 304.8. Unit values without a case fall through to the extents
             // check.
-            switch (n.Insunits)
+            switch (database.Insunits)
             {
                 case UnitsValue.Millimeters: return 1.0;
                 case UnitsValue.Centimeters: return 10.0;
@@ -45,23 +45,23 @@ namespace Analysis
             // is 10.
             try
             {
-                double fj = Math.Abs(n.Extmax.X - n.Extmin.X);
-                double fk = Math.Abs(n.Extmax.Y - n.Extmin.Y);
+                double extentWidth = Math.Abs(database.Extmax.X - database.Extmin.X);
+                double extentHeight = Math.Abs(database.Extmax.Y - database.Extmin.Y);
                 // Only a short side of at least 20 and below 100 is tested. Larger drawings are
                 // taken as millimetres without a sheet check.
-                double dj = Math.Min(fj, fk);
-                if (dj >= 20 && dj < 100)
+                double shortSide = Math.Min(extentWidth, extentHeight);
+                if (shortSide >= 20 && shortSide < 100)
                 {
-                    double dk = dj * 10;
-                    double dl = Math.Max(fj, fk) * 10;
-                    foreach (var dm in StandardSheets)
+                    double shortSideMm = shortSide * 10;
+                    double longSideMm = Math.Max(extentWidth, extentHeight) * 10;
+                    foreach (var sheet in StandardSheets)
                     {
                         // The tolerance is the larger of the absolute and the relative allowance.
                         // With the defaults of 5 and 0.03, a 297 edge allows 8.91 and a 210 edge
                         // allows 6.3.
-                        double dn = Math.Max(o.AbsoluteTolerance, dm.Item2 * o.RatioTolerance);
-                        double dp = Math.Max(o.AbsoluteTolerance, dm.Item3 * o.RatioTolerance);
-                        if (Math.Abs(dk - dm.Item2) <= dn && Math.Abs(dl - dm.Item3) <= dp)
+                        double widthTolerance = Math.Max(options.AbsoluteTolerance, sheet.Item2 * options.RatioTolerance);
+                        double lengthTolerance = Math.Max(options.AbsoluteTolerance, sheet.Item3 * options.RatioTolerance);
+                        if (Math.Abs(shortSideMm - sheet.Item2) <= widthTolerance && Math.Abs(longSideMm - sheet.Item3) <= lengthTolerance)
                             return 10.0;
                     }
                 }
@@ -72,143 +72,143 @@ namespace Analysis
         /// <summary>
         /// Sucht das passende Normblatt für die Seitenlängen mit dem Seitenverhältnis-Grenzwert der Optionen.
         /// </summary>
-        public static SheetSize? MatchSheetSize(double n, double o, SizingOptions p) { return MatchSheetSizeWithinRatio(n, o, p, p.MaxAspectRatio); }
+        public static SheetSize? MatchSheetSize(double width, double height, SizingOptions options) { return MatchSheetSizeWithinRatio(width, height, options, options.MaxAspectRatio); }
         /// <summary>
         /// Sucht das Normblatt und den Maßstab, die den Seitenlängen am nächsten kommen.
         /// </summary>
-        public static SheetSize? MatchSheetSizeWithinRatio(double n, double o, SizingOptions p, double q)
+        public static SheetSize? MatchSheetSizeWithinRatio(double width, double height, SizingOptions options, double maxAspectRatio)
         {
             // Sides are sorted so the short side is always compared with a sheet width and the
             // long side with a sheet length, whatever the orientation.
-            double r = Math.Min(n, o);
-            double s = Math.Max(n, o);
+            double shortSide = Math.Min(width, height);
+            double longSide = Math.Max(width, height);
             // Degenerate sizes of 1 or less return null, so the ratio below never divides by zero.
-            if (r <= 1.0 || s <= 1.0) return null;
-            if (r < p.MinSideLength) return null;
-            // Frames more elongated than the limit q are rejected before any sheet is tried. The
+            if (shortSide <= 1.0 || longSide <= 1.0) return null;
+            if (shortSide < options.MinSideLength) return null;
+            // Frames more elongated than the limit maxAspectRatio are rejected before any sheet is tried. The
             // default MaxAspectRatio is 2.5.
-            if ((s / r) > q) return null;
+            if ((longSide / shortSide) > maxAspectRatio) return null;
             SheetSize? best = null;
-            double bv = double.MaxValue;
+            double bestScore = double.MaxValue;
             // Candidates are tried in ScaleCandidates order. A later candidate replaces the
             // current best only with a strictly smaller score, so on a tie the earlier scale and
             // the earlier sheet win.
-            foreach (double dp in p.ScaleCandidates)
+            foreach (double scale in options.ScaleCandidates)
             {
-                foreach (var b in StandardSheets)
+                foreach (var sheet in StandardSheets)
                 {
-                    double ai = b.Item2 * dp;
-                    double aj = b.Item3 * dp;
-                    double ba = Math.Max(p.AbsoluteTolerance, ai * p.RatioTolerance);
+                    double scaledWidth = sheet.Item2 * scale;
+                    double scaledLength = sheet.Item3 * scale;
+                    double widthTolerance = Math.Max(options.AbsoluteTolerance, scaledWidth * options.RatioTolerance);
                     // The short side must fit the scaled sheet width within tolerance; otherwise
                     // this sheet and scale are skipped.
-                    if (Math.Abs(r - ai) > ba)
+                    if (Math.Abs(shortSide - scaledWidth) > widthTolerance)
                         continue;
-                    double bby = Math.Max(p.AbsoluteTolerance, aj * p.RatioTolerance);
+                    double lengthTolerance = Math.Max(options.AbsoluteTolerance, scaledLength * options.RatioTolerance);
                     // The overflow allowance is never smaller than the normal tolerance. Example:
                     // a 420 length with OverflowFactor 0.3 allows up to 126 beyond nominal.
-                    double bgu = Math.Max(bby, aj * p.OverflowFactor);
-                    double bh = 0.0;
+                    double overflowTolerance = Math.Max(lengthTolerance, scaledLength * options.OverflowFactor);
+                    double extension = 0.0;
                     // The branch order is the priority. An overshoot that snaps to an eighth step
                     // is tried first, then an exact length, then a small overflow, then a long
                     // side that equals another standard edge, and finally any other longer side.
-                    if (s > aj && TryGetEighthStep(s / aj - 1.0, out bh))
+                    if (longSide > scaledLength && TryGetEighthStep(longSide / scaledLength - 1.0, out extension))
                     {
-                        SheetSize cg = new SheetSize();
-                        cg.Name = string.Format(Resources.LazyStrings.GetString2536(), b.Item1, bh, dp);
-                        cg.Width = b.Item2;
-                        cg.Length = s / dp;
-                        cg.Multiplier = dp;
-                        var be = cg;
+                        SheetSize size = new SheetSize();
+                        size.Name = string.Format(Resources.LazyStrings.GetString2536(), sheet.Item1, extension, scale);
+                        size.Width = sheet.Item2;
+                        size.Length = longSide / scale;
+                        size.Multiplier = scale;
+                        var candidate = size;
                         // The score is the deviation of both sides from the extended nominal size,
                         // so a cleanly snapped extension scores close to 0.
-                        double bf = Math.Abs(r - ai) + Math.Abs(s - aj * (1.0 + bh));
-                        if (bf < bv) { bv = bf; best = be; }
+                        double score = Math.Abs(shortSide - scaledWidth) + Math.Abs(longSide - scaledLength * (1.0 + extension));
+                        if (score < bestScore) { bestScore = score; best = candidate; }
                     }
-                    else if (Math.Abs(s - aj) <= bby)
+                    else if (Math.Abs(longSide - scaledLength) <= lengthTolerance)
                     {
-                        SheetSize cg = new SheetSize();
+                        SheetSize size = new SheetSize();
 
-                        cg.Name = string.Format(Resources.LazyStrings.GetString2537(), b.Item1, dp);
-                        cg.Width = b.Item2;
-                        cg.Length = b.Item3;
-                        cg.Multiplier = dp;
-                        var be = cg;
-                        double bf = Math.Abs(r - ai) + Math.Abs(s - aj);
-                        if (bf < bv) { bv = bf; best = be; }
+                        size.Name = string.Format(Resources.LazyStrings.GetString2537(), sheet.Item1, scale);
+                        size.Width = sheet.Item2;
+                        size.Length = sheet.Item3;
+                        size.Multiplier = scale;
+                        var candidate = size;
+                        double score = Math.Abs(shortSide - scaledWidth) + Math.Abs(longSide - scaledLength);
+                        if (score < bestScore) { bestScore = score; best = candidate; }
                     }
-                    else if (s > aj && s <= aj + bgu)
+                    else if (longSide > scaledLength && longSide <= scaledLength + overflowTolerance)
                     {
-                        SheetSize cg = new SheetSize();
+                        SheetSize size = new SheetSize();
 
-                        cg.Name = string.Format(Resources.LazyStrings.GetString2537(), b.Item1, dp);
-                        cg.Width = b.Item2;
-                        cg.Length = b.Item3;
-                        cg.Multiplier = dp;
-                        var be = cg;
+                        size.Name = string.Format(Resources.LazyStrings.GetString2537(), sheet.Item1, scale);
+                        size.Width = sheet.Item2;
+                        size.Length = sheet.Item3;
+                        size.Multiplier = scale;
+                        var candidate = size;
                         // An overflow adds only 1% of its excess to the score, so it competes
                         // mainly on the short-side fit.
-                        double bf = Math.Abs(r - ai) + (s - aj) * 0.01;
-                        if (bf < bv) { bv = bf; best = be; }
+                        double score = Math.Abs(shortSide - scaledWidth) + (longSide - scaledLength) * 0.01;
+                        if (score < bestScore) { bestScore = score; best = candidate; }
                     }
-                    else if (s > aj && HasDistinctStandardEdge(s, aj, p))
+                    else if (longSide > scaledLength && HasDistinctStandardEdge(longSide, scaledLength, options))
                     {
-                        SheetSize cg = new SheetSize();
+                        SheetSize size = new SheetSize();
 
-                        cg.Name = string.Format(Resources.LazyStrings.GetString2537(), b.Item1, dp);
-                        cg.Width = b.Item2;
-                        cg.Length = b.Item3;
-                        cg.Multiplier = dp;
-                        var be = cg;
+                        size.Name = string.Format(Resources.LazyStrings.GetString2537(), sheet.Item1, scale);
+                        size.Width = sheet.Item2;
+                        size.Length = sheet.Item3;
+                        size.Multiplier = scale;
+                        var candidate = size;
                         // Long sides that match a different standard edge are weighted by 0.1%, so
                         // they rarely beat an exact or overflow match for another sheet.
-                        double bf = Math.Abs(r - ai) + Math.Abs(s - aj) * 0.001;
-                        if (bf < bv) { bv = bf; best = be; }
+                        double score = Math.Abs(shortSide - scaledWidth) + Math.Abs(longSide - scaledLength) * 0.001;
+                        if (score < bestScore) { bestScore = score; best = candidate; }
                     }
-                    else if (s > aj)
+                    else if (longSide > scaledLength)
                     {
-                        SheetSize cg = new SheetSize();
+                        SheetSize size = new SheetSize();
 
-                        cg.Name = string.Format(Resources.LazyStrings.GetString2538(), b.Item1, dp);
-                        cg.Width = b.Item2;
+                        size.Name = string.Format(Resources.LazyStrings.GetString2538(), sheet.Item1, scale);
+                        size.Width = sheet.Item2;
                         // Length holds the measured long side divided by the scale, not the
                         // nominal sheet length.
-                        cg.Length = s / dp;
-                        cg.Multiplier = dp;
-                        var be = cg;
-                        double bf = Math.Abs(r - ai) + (s - aj) * 0.001;
-                        if (bf < bv) { bv = bf; best = be; }
+                        size.Length = longSide / scale;
+                        size.Multiplier = scale;
+                        var candidate = size;
+                        double score = Math.Abs(shortSide - scaledWidth) + (longSide - scaledLength) * 0.001;
+                        if (score < bestScore) { bestScore = score; best = candidate; }
                     }
                 }
             }
             // Last resort when no scale candidate matched: frames within 0.05 of the √2 proportion
             // of A-series sheets are sized as a whole multiple of a standard sheet.
-            if (best == null && Math.Abs((s / r) - 1.41421356) <= 0.05)
+            if (best == null && Math.Abs((longSide / shortSide) - 1.41421356) <= 0.05)
             {
-                double ch = double.MaxValue;
-                foreach (var b in StandardSheets)
+                double bestDistance = double.MaxValue;
+                foreach (var sheet in StandardSheets)
                 {
-                    double ci = r / b.Item2;
+                    double multiple = shortSide / sheet.Item2;
                     // Multiples below 1 would describe a sheet smaller than A4 and are not
                     // considered.
-                    if (ci < 1.0)
+                    if (multiple < 1.0)
                         continue;
                     // The long side must imply the same multiple as the short side within 3%
                     // relative deviation.
-                    if (Math.Abs(s / b.Item3 - ci) / ci > 0.03)
+                    if (Math.Abs(longSide / sheet.Item3 - multiple) / multiple > 0.03)
                         continue;
                     // The sheet whose multiple lies closest to a whole number wins. Example: a
                     // short side of 1260 against 420 gives exactly 3, so the distance is 0.
-                    double cx = Math.Abs(ci - Math.Round(ci));
-                    if (cx < ch)
+                    double distance = Math.Abs(multiple - Math.Round(multiple));
+                    if (distance < bestDistance)
                     {
-                        ch = cx;
+                        bestDistance = distance;
                         best = new SheetSize
                         {
-                            Name = string.Format(Resources.LazyStrings.GetString2537(), b.Item1, Math.Round(ci)),
-                            Width = b.Item2,
-                            Length = b.Item3,
-                            Multiplier = Math.Round(ci)
+                            Name = string.Format(Resources.LazyStrings.GetString2537(), sheet.Item1, Math.Round(multiple)),
+                            Width = sheet.Item2,
+                            Length = sheet.Item3,
+                            Multiplier = Math.Round(multiple)
                         };
                     }
                 }
@@ -218,20 +218,20 @@ namespace Analysis
         /// <summary>
         /// Prüft, ob die lange Seite einer anderen Normkante entspricht und deutlich von der erwarteten Länge abweicht.
         /// </summary>
-        private static bool HasDistinctStandardEdge(double n, double o, SizingOptions p)
+        private static bool HasDistinctStandardEdge(double length, double expectedLength, SizingOptions options)
         {
             // Only a long side that exceeds the expected length is tested.
-            if (n <= o) return false;
-            // The tolerance here is relative to the measured side n, not to the sheet edge.
-            double q = Math.Max(p.AbsoluteTolerance, n * p.RatioTolerance);
-            foreach (var b in StandardSheets)
+            if (length <= expectedLength) return false;
+            // The tolerance here is relative to the measured length, not to the sheet edge.
+            double tolerance = Math.Max(options.AbsoluteTolerance, length * options.RatioTolerance);
+            foreach (var sheet in StandardSheets)
             {
                 // A match on either the width or the length of any standard sheet counts.
-                if (Math.Abs(n - b.Item2) <= q || Math.Abs(n - b.Item3) <= q)
+                if (Math.Abs(length - sheet.Item2) <= tolerance || Math.Abs(length - sheet.Item3) <= tolerance)
                 {
-                    // The edge must also differ from the expected length o by more than the
+                    // The edge must also differ from expectedLength by more than the
                     // tolerance, so a near-exact length is not counted twice.
-                    if (Math.Abs(n - o) > q)
+                    if (Math.Abs(length - expectedLength) > tolerance)
                         return true;
                 }
             }
@@ -240,36 +240,36 @@ namespace Analysis
         /// <summary>
         /// Rastet einen Verlängerungsanteil auf Achtelschritte zwischen 1/8 und 3 ein.
         /// </summary>
-        private static bool TryGetEighthStep(double n, out double o)
+        private static bool TryGetEighthStep(double fraction, out double step)
         {
-            o = 0.0;
-            if (n <= 0) return false;
+            step = 0.0;
+            if (fraction <= 0) return false;
             // Rounds to the nearest eighth. Steps 1 to 24 cover extensions from 1/8 to 3 times the
             // length. Example: 0.26 rounds to 2 eighths, which is 0.25; the difference is 0.01,
-            // which is within 0.015, so o = 0.25.
-            double p = Math.Round(n * 8.0);
-            if (p < 1 || p > 24)
+            // which is within 0.015, so step = 0.25.
+            double eighths = Math.Round(fraction * 8.0);
+            if (eighths < 1 || eighths > 24)
                 return false;
-            double q = p * 0.125;
+            double snapped = eighths * 0.125;
             // Extensions more than 0.015 away from an eighth are refused instead of being snapped.
-            if (Math.Abs(n - q) > 0.015)
+            if (Math.Abs(fraction - snapped) > 0.015)
                 return false;
-            o = q;
+            step = snapped;
             return true;
         }
         /// <summary>
         /// Erkennt ein verlängertes Normblatt anhand von Format und Verlängerungsanteil im Namen.
         /// </summary>
-        public static SheetSize? MatchSheetNameScale(string n, double o, double p, SizingOptions q) {
+        public static SheetSize? MatchSheetNameScale(string name, double width, double height, SizingOptions options) {
             // Two patterns must both match the name. The first yields the format group and the
             // second the extension ratio.
-            if (string.IsNullOrWhiteSpace(n)) return null;
+            if (string.IsNullOrWhiteSpace(name)) return null;
 
-            var tratioMatch = Regex.Match(n, Resources.LazyStrings.GetString2539(), RegexOptions.IgnoreCase);
+            var tratioMatch = Regex.Match(name, Resources.LazyStrings.GetString2539(), RegexOptions.IgnoreCase);
 
             if (!tratioMatch.Success) return null;
 
-            var tratioMatch2 = Regex.Match(n, Resources.LazyStrings.GetString2540(), RegexOptions.IgnoreCase);
+            var tratioMatch2 = Regex.Match(name, Resources.LazyStrings.GetString2540(), RegexOptions.IgnoreCase);
 
             if (!tratioMatch2.Success) return null;
 
@@ -291,8 +291,8 @@ namespace Analysis
             // the lookup here.
             if (string.IsNullOrEmpty(tBase.Item1)) return null;
 
-            double w = Math.Min(o, p);
-            double l = Math.Max(o, p);
+            double w = Math.Min(width, height);
+            double l = Math.Max(width, height);
 
             if (w <= 0 || l <= 0) return null;
 
@@ -303,14 +303,14 @@ namespace Analysis
             double tRoundedMult = Math.Round(tMult);
             if (tRoundedMult <= 0) return null;
 
-            double tTol = Math.Max(q.AbsoluteTolerance, tBase.Item2 * tRoundedMult * q.RatioTolerance);
+            double tTol = Math.Max(options.AbsoluteTolerance, tBase.Item2 * tRoundedMult * options.RatioTolerance);
 
             if (Math.Abs(w - tBase.Item2 * tRoundedMult) > tTol) return null;
 
             // Example: A3 with a ratio of 0.5 and a multiple of 1 gives 420 × 1.5 = 630 as the
             // expected long side.
             double tNetLengthShort = tBase.Item3 * (1.0 + tRatio) * tRoundedMult;
-            double tLengthTol = Math.Max(q.AbsoluteTolerance, tNetLengthShort * q.RatioTolerance);
+            double tLengthTol = Math.Max(options.AbsoluteTolerance, tNetLengthShort * options.RatioTolerance);
 
             if (Math.Abs(l - tNetLengthShort) > tLengthTol) return null;
 
@@ -325,34 +325,34 @@ namespace Analysis
         /// <summary>
         /// Erkennt ein vervielfachtes Normblatt anhand des Formats im Namen.
         /// </summary>
-        public static SheetSize? MatchSheetNameRatio(string n, double o, double p, SizingOptions q) {
-            if (string.IsNullOrWhiteSpace(n)) return null;
+        public static SheetSize? MatchSheetNameRatio(string name, double width, double height, SizingOptions options) {
+            if (string.IsNullOrWhiteSpace(name)) return null;
             // Names that contain this marker are not treated as multiplied formats.
-            if (n.Contains(Resources.LazyStrings.LookupString944())) return null;
-            var sqMatch = Regex.Match(n, Resources.LazyStrings.GetString2542(), RegexOptions.IgnoreCase);
+            if (name.Contains(Resources.LazyStrings.LookupString944())) return null;
+            var sqMatch = Regex.Match(name, Resources.LazyStrings.GetString2542(), RegexOptions.IgnoreCase);
             if (!sqMatch.Success) return null;
 
             string sqStr = Resources.LazyStrings.GetString1495() + sqMatch.Groups[1].Value;
             var sqBase = StandardSheets.FirstOrDefault(x => string.Equals(x.Item1, sqStr, StringComparison.OrdinalIgnoreCase));
             if (string.IsNullOrEmpty(sqBase.Item1)) return null;
 
-            double w = Math.Min(o, p);
-            double l = Math.Max(o, p);
+            double w = Math.Min(width, height);
+            double l = Math.Max(width, height);
             if (w <= 0 || l <= 0) return null;
             // Frames whose long-to-short ratio exceeds MaxScaleRatio, 4.2 by default, are
             // rejected.
-            if ((l / w) > q.MaxScaleRatio) return null;
+            if ((l / w) > options.MaxScaleRatio) return null;
 
             double tMult = w / sqBase.Item2;
             if (tMult <= 0) return null;
             double tRoundedMult = Math.Round(tMult);
             if (tRoundedMult <= 0) return null;
 
-            double tTol = Math.Max(q.AbsoluteTolerance, sqBase.Item2 * tRoundedMult * q.RatioTolerance);
+            double tTol = Math.Max(options.AbsoluteTolerance, sqBase.Item2 * tRoundedMult * options.RatioTolerance);
             if (Math.Abs(w - sqBase.Item2 * tRoundedMult) > tTol) return null;
 
             double nomLen = sqBase.Item3 * tRoundedMult;
-            double lenTol = Math.Max(q.AbsoluteTolerance, nomLen * q.RatioTolerance);
+            double lenTol = Math.Max(options.AbsoluteTolerance, nomLen * options.RatioTolerance);
 
             // A long side shorter than the nominal length minus the tolerance does not fit this
             // format.
@@ -381,116 +381,116 @@ namespace Analysis
         /// <summary>
         /// Passt die Ausdehnung an das erkannte Blatt an und liefert die Blattmaße in Millimeter.
         /// </summary>
-        public static bool FitExtentsToScale(SheetSize? n, Extents3d o, double p, out Extents3d q, out double r, out double s) {
-            // If the method fails, q stays the input extents and r and s hold the unscaled size in
+        public static bool FitExtentsToScale(SheetSize? sheet, Extents3d extents, double unitScale, out Extents3d fitted, out double widthMm, out double heightMm) {
+            // If the method fails, fitted stays the input extents and widthMm and heightMm hold the unscaled size in
             // millimetres. Callers get usable values even when it returns false.
-            q = o;
-            r = (o.MaxPoint.X - o.MinPoint.X) * p;
-            s = (o.MaxPoint.Y - o.MinPoint.Y) * p;
-            if (!n.HasValue || !n.Value.IsValid) return false;
-            var v = n.Value;
+            fitted = extents;
+            widthMm = (extents.MaxPoint.X - extents.MinPoint.X) * unitScale;
+            heightMm = (extents.MaxPoint.Y - extents.MinPoint.Y) * unitScale;
+            if (!sheet.HasValue || !sheet.Value.IsValid) return false;
+            var size = sheet.Value;
             // Without a stored multiplier, the multiple is derived from the smaller measured side
             // divided by the sheet width.
-            double w = v.Multiplier > 0 ? v.Multiplier : (Math.Min(r, s) / v.Width);
-            if (w <= 0 || v.Width <= 0 || v.Length <= 0) return false;
-            double x = o.MaxPoint.X - o.MinPoint.X;
-            double y = o.MaxPoint.Y - o.MinPoint.Y;
-            // The sheet size is converted back to drawing units by dividing by the unit factor p.
-            double z = v.Length * w / p;
-            double aa = v.Width * w / p;
+            double multiplier = size.Multiplier > 0 ? size.Multiplier : (Math.Min(widthMm, heightMm) / size.Width);
+            if (multiplier <= 0 || size.Width <= 0 || size.Length <= 0) return false;
+            double extentWidth = extents.MaxPoint.X - extents.MinPoint.X;
+            double extentHeight = extents.MaxPoint.Y - extents.MinPoint.Y;
+            // The sheet size is converted back to drawing units by dividing by the unit factor unitScale.
+            double sheetLength = size.Length * multiplier / unitScale;
+            double sheetWidth = size.Width * multiplier / unitScale;
             // The sheet's long side is laid along X when the extents are at least as wide as they
             // are high.
-            double ab = x >= y ? z : aa;
-            double ac = x >= y ? aa : z;
-            if (ab <= 0 || ac <= 0) return false;
+            double fittedWidth = extentWidth >= extentHeight ? sheetLength : sheetWidth;
+            double fittedHeight = extentWidth >= extentHeight ? sheetWidth : sheetLength;
+            if (fittedWidth <= 0 || fittedHeight <= 0) return false;
             // The sheet may exceed the extents by at most 2% on either axis; a larger sheet is
             // rejected.
-            if (ab > x * 1.02 || ac > y * 1.02) return false;
-            var ad = o.MinPoint;
+            if (fittedWidth > extentWidth * 1.02 || fittedHeight > extentHeight * 1.02) return false;
+            var origin = extents.MinPoint;
             // The fitted extents are anchored at the lower-left corner of the input and keep its
             // Z.
-            q = new Extents3d(ad, new Point3d(ad.X + ab, ad.Y + ac, ad.Z));
-            r = ab * p;
-            s = ac * p;
+            fitted = new Extents3d(origin, new Point3d(origin.X + fittedWidth, origin.Y + fittedHeight, origin.Z));
+            widthMm = fittedWidth * unitScale;
+            heightMm = fittedHeight * unitScale;
             return true;
         }
         /// <summary>
         /// Vergleicht einen Namen mit einem Platzhaltermuster; die erzeugten Ausdrücke werden zwischengespeichert.
         /// </summary>
-        public static bool MatchesPattern(string n, string o)
+        public static bool MatchesPattern(string name, string wildcardPattern)
         {
             // Empty names or patterns never match.
-            if (string.IsNullOrEmpty(n) || string.IsNullOrEmpty(o)) return false;
-            Regex r;
+            if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(wildcardPattern)) return false;
+            Regex regex;
             // The lock guards only the shared dictionary. Matching runs outside it on the cached
             // Regex.
             lock (PatternLock)
             {
                 // The cache key is the pattern text compared ordinally, so patterns that differ
                 // only in case are compiled separately.
-                if (!PatternCache.TryGetValue(o, out r))
+                if (!PatternCache.TryGetValue(wildcardPattern, out regex))
                 {
                     // The pattern is escaped first, so only the replaced wildcard tokens keep a
                     // special meaning; every other character is matched literally.
-                    string pattern = Resources.LazyStrings.GetString2543() + Regex.Escape(o).Replace(Resources.LazyStrings.GetString2544(), Resources.LazyStrings.GetString2545()).Replace(Resources.LazyStrings.GetString2546(), Resources.LazyStrings.GetString1506()) + Resources.LazyStrings.GetString2547();
-                    r = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-                    PatternCache[o] = r;
+                    string pattern = Resources.LazyStrings.GetString2543() + Regex.Escape(wildcardPattern).Replace(Resources.LazyStrings.GetString2544(), Resources.LazyStrings.GetString2545()).Replace(Resources.LazyStrings.GetString2546(), Resources.LazyStrings.GetString1506()) + Resources.LazyStrings.GetString2547();
+                    regex = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                    PatternCache[wildcardPattern] = regex;
                 }
             }
-            return r.IsMatch(n);
+            return regex.IsMatch(name);
         }
         /// <summary>
         /// True, wenn der Name zu einem der Muster passt.
         /// </summary>
-        public static bool AnyPatternMatches(string n, IEnumerable<string> o) {
+        public static bool AnyPatternMatches(string name, IEnumerable<string> patterns) {
             // A null pattern list matches nothing. An empty list also returns false.
-            if (o == null) return false;
-            return o.Any(p => MatchesPattern(n, p));
+            if (patterns == null) return false;
+            return patterns.Any(p => MatchesPattern(name, p));
         }
-        public static bool TryGetVertices(Polyline n)
+        public static bool TryGetVertices(Polyline polyline)
         {
             Point2d[] _;
-            return TryGetVertexPoints(n, out _);
+            return TryGetVertexPoints(polyline, out _);
         }
-        public static bool TryGetVertexPoints(Polyline n, out Point2d[] o)
+        public static bool TryGetVertexPoints(Polyline polyline, out Point2d[] points)
         {
-            o = null;
+            points = null;
             int[] indices;
-            if (!TryGetSimplifiedIndices(n, out indices)) return false;
-            o = indices.Select(n.GetPoint2dAt).ToArray();
+            if (!TryGetSimplifiedIndices(polyline, out indices)) return false;
+            points = indices.Select(polyline.GetPoint2dAt).ToArray();
             return true;
         }
-        internal static bool TryGetSimplifiedIndices(Polyline n, out int[] o)
+        internal static bool TryGetSimplifiedIndices(Polyline polyline, out int[] indices)
         {
-            o = null;
-            if (n == null) return false;
-            int num = n.NumberOfVertices;
+            indices = null;
+            if (polyline == null) return false;
+            int vertexCount = polyline.NumberOfVertices;
             // Only polylines with 4 to 64 vertices are examined; all others return false without
             // testing.
-            if (num < 4 || num > 64) return false;
-            var eckpunkte = new List<IndexedPoint>(num);
-            var bulgeWerte = new List<double>(num);
-            for (int i = 0; i < num; i++)
+            if (vertexCount < 4 || vertexCount > 64) return false;
+            var eckpunkte = new List<IndexedPoint>(vertexCount);
+            var bulgeWerte = new List<double>(vertexCount);
+            for (int i = 0; i < vertexCount; i++)
             {
-                var P = n.GetPoint2dAt(i);
-                eckpunkte.Add(new IndexedPoint(i, P.X, P.Y));
-                bulgeWerte.Add(n.GetBulgeAt(i));
+                var point = polyline.GetPoint2dAt(i);
+                eckpunkte.Add(new IndexedPoint(i, point.X, point.Y));
+                bulgeWerte.Add(polyline.GetBulgeAt(i));
             }
             IndexedPoint[] ecken;
-            if (!QuadDetector.TryFindQuad(eckpunkte, bulgeWerte, n.Closed, out ecken)) return false;
+            if (!QuadDetector.TryFindQuad(eckpunkte, bulgeWerte, polyline.Closed, out ecken)) return false;
             // Returns the indices of the four corners found, which refer to vertices of the
             // original polyline.
-            o = ecken.Select(ec => ec.Index).ToArray();
+            indices = ecken.Select(ec => ec.Index).ToArray();
             return true;
         }
-        public static bool TryGetGeometricExtents(Entity n, out Extents3d o)
+        public static bool TryGetGeometricExtents(Entity entity, out Extents3d extents)
         {
-            o = new Extents3d();
+            extents = new Extents3d();
             try
             {
                 // GeometricExtents throws for entities without extents; that case is reported as
                 // false with empty extents.
-                o = n.GeometricExtents;
+                extents = entity.GeometricExtents;
                 return true;
             }
             catch { return false; }

@@ -50,17 +50,17 @@ namespace CadBatchPrint.Core
                         // Units are set after choosing the media so that PlotPaperSize comes back
                         // in millimetres for that media.
                         psv.SetPlotPaperUnits(ps, PlotPaperUnit.Millimeters);
-                        Point2d sz = ps.PlotPaperSize;
-                        double w = Math.Max(sz.X, sz.Y);
-                        double h = Math.Min(sz.X, sz.Y);
+                        Point2d paperSize = ps.PlotPaperSize;
+                        double w = Math.Max(paperSize.X, paperSize.Y);
+                        double h = Math.Min(paperSize.X, paperSize.Y);
                         // Degenerate sizes of 1 mm or less on either edge are dropped so they can
                         // never be chosen as carrier paper.
                         if (w <= 1 || h <= 1) continue;
                         // A media counts as full bleed only when its name has both "full" and
                         // "bleed" in it, in any case.
-                        bool fb = name.IndexOf("full", StringComparison.OrdinalIgnoreCase) >= 0
+                        bool isFullBleed = name.IndexOf("full", StringComparison.OrdinalIgnoreCase) >= 0
                                && name.IndexOf("bleed", StringComparison.OrdinalIgnoreCase) >= 0;
-                        _cache[name] = (w, h, fb);
+                        _cache[name] = (w, h, isFullBleed);
                     }
                     catch { }
                 }
@@ -74,21 +74,21 @@ namespace CadBatchPrint.Core
         {
             EnsureCache(modelType, plotterPc3);
             string best = null;
-            double bw = 0, bh = 0, bestArea = 0;
+            double bestWidth = 0, bestHeight = 0, bestArea = 0;
             foreach (var kv in _cache)
             {
                 if (!kv.Value.fullBleed) continue;
                 double area = kv.Value.w * kv.Value.h;
-                if (area > bestArea) { bestArea = area; best = kv.Key; bw = kv.Value.w; bh = kv.Value.h; }
+                if (area > bestArea) { bestArea = area; best = kv.Key; bestWidth = kv.Value.w; bestHeight = kv.Value.h; }
             }
-            return best != null ? (best, bw, bh) : LargestMedia(modelType, plotterPc3);
+            return best != null ? (best, bestWidth, bestHeight) : LargestMedia(modelType, plotterPc3);
         }
 
         public static (string media, double w, double h) LargestMedia(bool modelType, string plotterPc3)
         {
             EnsureCache(modelType, plotterPc3);
             string best = null;
-            double bw = 0, bh = 0, bestArea = 0;
+            double bestWidth = 0, bestHeight = 0, bestArea = 0;
             foreach (var kv in _cache)
             {
                 double area = kv.Value.w * kv.Value.h;
@@ -96,12 +96,12 @@ namespace CadBatchPrint.Core
                 {
                     bestArea = area;
                     best = kv.Key;
-                    bw = kv.Value.w;
-                    bh = kv.Value.h;
+                    bestWidth = kv.Value.w;
+                    bestHeight = kv.Value.h;
                 }
             }
             // Returns a null media name with zero sizes when the cache is empty.
-            return (best, bw, bh);
+            return (best, bestWidth, bestHeight);
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace CadBatchPrint.Core
             double bestGap = double.MaxValue;
             foreach (var kv in _cache)
             {
-                var (w, h, fb) = kv.Value;
+                var (w, h, isFullBleed) = kv.Value;
                 // Allows media up to 2 mm smaller on each edge, so a 297 x 210 request still
                 // matches a 296 x 209 sheet.
                 if (w < longMm - 2 || h < shortMm - 2) continue;
@@ -123,7 +123,7 @@ namespace CadBatchPrint.Core
                 // for a 400 x 280 request gives 20 + 17 = 37.
                 double gap = (w - longMm) + (h - shortMm);
                 // A 0.5 mm bonus breaks near-ties in favour of full-bleed media.
-                if (fb) gap -= 0.5;
+                if (isFullBleed) gap -= 0.5;
                 if (gap < bestGap) { bestGap = gap; best = kv.Key; }
             }
             return best;

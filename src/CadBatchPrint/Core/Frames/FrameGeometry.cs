@@ -47,10 +47,10 @@ namespace CadBatchPrint.Core.Frames
             {
                 double w = Math.Abs(db.Extmax.X - db.Extmin.X);
                 double h = Math.Abs(db.Extmax.Y - db.Extmin.Y);
-                double mn = Math.Min(w, h);
-                if (mn >= 20 && mn < 100)
+                double shortEdge = Math.Min(w, h);
+                if (shortEdge >= 20 && shortEdge < 100)
                 {
-                    double wMm = mn * 10.0;
+                    double wMm = shortEdge * 10.0;
                     double hMm = Math.Max(w, h) * 10.0;
                     foreach (var s in Std)
                     {
@@ -173,17 +173,17 @@ namespace CadBatchPrint.Core.Frames
                 double diff = double.MaxValue;
                 foreach (var s in Std)
                 {
-                    double r = shortE / s.W;
-                    if (r < 1) continue;
-                    if (Math.Abs(longE / s.H - r) / r > 0.03) continue;
-                    double rr = Math.Abs(r - Math.Round(r));
-                    if (rr < diff)
+                    double multiple = shortE / s.W;
+                    if (multiple < 1) continue;
+                    if (Math.Abs(longE / s.H - multiple) / multiple > 0.03) continue;
+                    double distanceToWhole = Math.Abs(multiple - Math.Round(multiple));
+                    if (distanceToWhole < diff)
                     {
-                        diff = rr;
+                        diff = distanceToWhole;
                         best = new PaperMatch
                         {
-                            Label = s.Name + "(×" + Math.Round(r) + ")",
-                            ShortMm = s.W, LongMm = s.H, Scale = Math.Round(r)
+                            Label = s.Name + "(×" + Math.Round(multiple) + ")",
+                            ShortMm = s.W, LongMm = s.H, Scale = Math.Round(multiple)
                         };
                     }
                 }

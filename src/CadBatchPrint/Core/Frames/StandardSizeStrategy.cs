@@ -439,13 +439,13 @@ namespace CadBatchPrint.Core.Frames {
             public bool HasNearbyMatchingFrameLayerSheet(StandardRectangle current) {
                 var paper = current.Paper;
                 if (!paper.HasValue || Math.Abs(paper.Value.Scale - 1.0) > 0.05) return false;
-                var area = current.Bounds;
-                double cx = (area.MinPoint.X + area.MaxPoint.X) * 0.5;
-                double cy = (area.MinPoint.Y + area.MaxPoint.Y) * 0.5;
-                double localWidth = Math.Max(area.MaxPoint.X - area.MinPoint.X,
-                    area.MaxPoint.Y - area.MinPoint.Y);
-                double localHeight = Math.Min(area.MaxPoint.X - area.MinPoint.X,
-                    area.MaxPoint.Y - area.MinPoint.Y);
+                var bounds = current.Bounds;
+                double cx = (bounds.MinPoint.X + bounds.MaxPoint.X) * 0.5;
+                double cy = (bounds.MinPoint.Y + bounds.MaxPoint.Y) * 0.5;
+                double localWidth = Math.Max(bounds.MaxPoint.X - bounds.MinPoint.X,
+                    bounds.MaxPoint.Y - bounds.MinPoint.Y);
+                double localHeight = Math.Min(bounds.MaxPoint.X - bounds.MinPoint.X,
+                    bounds.MaxPoint.Y - bounds.MinPoint.Y);
                 foreach (var item in _frameRectangles) {
                     if (item.Item.LayoutId != current.Item.LayoutId || !item.Paper.HasValue ||
                         Math.Abs(item.Paper.Value.Scale - 1.0) > 0.05) continue;
@@ -577,16 +577,16 @@ namespace CadBatchPrint.Core.Frames {
 
         private static string RepeatedPanelSizeKey(RepeatedPanel panel)
         {
-            double short0 = Math.Min(panel.WidthMm, panel.HeightMm);
-            double long0 = Math.Max(panel.WidthMm, panel.HeightMm);
+            double shortEdge = Math.Min(panel.WidthMm, panel.HeightMm);
+            double longEdge = Math.Max(panel.WidthMm, panel.HeightMm);
             // Buckets each edge on a log scale of base 1.015, so a bucket spans about 1.5% of the
             // size. Example: 42000 mm falls in bucket 715 and 42500 mm in bucket 716. Near-equal
             // copies normally share a key, but two sizes on either side of a bucket edge land in
             // different groups.
-            long sb = (long)Math.Round(Math.Log(short0) / Math.Log(1.015));
-            long lb = (long)Math.Round(Math.Log(long0) / Math.Log(1.015));
+            long shortBucket = (long)Math.Round(Math.Log(shortEdge) / Math.Log(1.015));
+            long longBucket = (long)Math.Round(Math.Log(longEdge) / Math.Log(1.015));
             // The layout handle is part of the key, so a family never spans two layouts.
-            return panel.Item.LayoutId.Handle.Value + ":" + sb + ":" + lb;
+            return panel.Item.LayoutId.Handle.Value + ":" + shortBucket + ":" + longBucket;
         }
 
         /// <summary>
@@ -813,8 +813,8 @@ namespace CadBatchPrint.Core.Frames {
                     it.Depth != 0 || !(it.Ent is Polyline pl) ||
                     !FrameGeometry.IsRectangleLike(pl) ||
                     FrameGeometry.AnyWildcardMatch(pl.Layer, opt.FrameLayers)) continue;
-                LayerRectStrategy.EdgeSizeMm(pl, it.Xform, mmPerUnit, out double p0, out double p1);
-                if (FrameGeometry.MatchStandard(p0, p1, opt) == null) continue;
+                LayerRectStrategy.EdgeSizeMm(pl, it.Xform, mmPerUnit, out double peerWidthMm, out double peerHeightMm);
+                if (FrameGeometry.MatchStandard(peerWidthMm, peerHeightMm, opt) == null) continue;
                 if (!FrameGeometry.TryGetExtents(pl, out var p)) continue;
                 if (!it.IsIdentity) p.TransformBy(it.Xform);
                 double pw = p.MaxPoint.X - p.MinPoint.X;
@@ -852,8 +852,8 @@ namespace CadBatchPrint.Core.Frames {
                 if (it.LayoutId != current.LayoutId ||
                     !(it.Ent is Polyline pl) || !FrameGeometry.IsRectangleLike(pl) ||
                     !FrameGeometry.AnyWildcardMatch(pl.Layer, opt.FrameLayers)) continue;
-                LayerRectStrategy.EdgeSizeMm(pl, it.Xform, mmPerUnit, out double p0, out double p1);
-                var peerPaper = FrameGeometry.MatchStandard(p0, p1, opt);
+                LayerRectStrategy.EdgeSizeMm(pl, it.Xform, mmPerUnit, out double peerWidthMm, out double peerHeightMm);
+                var peerPaper = FrameGeometry.MatchStandard(peerWidthMm, peerHeightMm, opt);
                 if (peerPaper == null || Math.Abs(peerPaper.Value.Scale - 1.0) > 0.05) continue;
                 if (!string.Equals(peerPaper.Value.Label, paper.Value.Label,
                                    StringComparison.OrdinalIgnoreCase)) continue;

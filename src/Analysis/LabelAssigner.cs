@@ -78,10 +78,10 @@ namespace Analysis
                         List<AttributeItem> nearbyAttributes = NearbyAttributes(sortedAttributes, item.Extents).OrderByDescending(n => n.Priority).ToList();
                         List<TextItem> nearbyCandidates = NearbyCandidates(sortedCandidates, item.Extents);
                         Func<string, bool> drawingNumberPredicate;
-                        if (refineFields) drawingNumberPredicate = NameValidator2.IsPlausibleName;
+                        if (refineFields) drawingNumberPredicate = TitleBlockTextValidator.IsPlausibleName;
                         else drawingNumberPredicate = IsStageText;
                         Func<string, bool> certificatePredicate;
-                        if (refineFields) certificatePredicate = NameValidator2.IsPlausibleLabel;
+                        if (refineFields) certificatePredicate = TitleBlockTextValidator.IsPlausibleLabel;
                         else certificatePredicate = IsProductNumber;
                         // Drawing number and certificate use stricter validators in refined mode
                         // and looser predicates otherwise.
@@ -284,7 +284,7 @@ namespace Analysis
                 foreach (string key in keys)
                 {
                     string suffix;
-                    if (!NameValidator2.TryExtractValue(candidate.Text, key, out suffix)) continue;
+                    if (!TitleBlockTextValidator.TryExtractValue(candidate.Text, key, out suffix)) continue;
                     // An inline value after the label wins first. The ordinal search is tried only
                     // when that value is empty or rejected and the fallback is allowed.
                     if (suffix.Length > 0 && !HasFieldLabel(suffix) && predicate(Sanitize(suffix))) return Sanitize(suffix);
@@ -343,7 +343,7 @@ namespace Analysis
                 else if (dy < 0 && Math.Abs(dy) <= belowY && Math.Abs(dx) <= sameLineY * 2.0) scoreDistance = distance * 1.1;
                 else if (dx < 0 && Math.Abs(dy) <= sameLineY) scoreDistance = distance * 1.25;
                 else if (dy > 0 && Math.Abs(dy) <= belowY && Math.Abs(dx) <= sameLineY * 2.0) scoreDistance = distance * 1.35;
-                else if (refineFields && !strictDrawingNumber && dx < 0 && Math.Abs(dy) <= pageShortSide * 0.18 && NameValidator2.HasSpecialPattern(candidate.Text) && IsTitleBlockText(candidate.Layer)) scoreDistance = distance * 0.25;
+                else if (refineFields && !strictDrawingNumber && dx < 0 && Math.Abs(dy) <= pageShortSide * 0.18 && TitleBlockTextValidator.HasSpecialPattern(candidate.Text) && IsTitleBlockText(candidate.Layer)) scoreDistance = distance * 0.25;
                 else continue;
 
                 if (strictDrawingNumber)
@@ -360,7 +360,7 @@ namespace Analysis
                 {
                     // These multipliers stack. Special-pattern CJK text taller than the label
                     // scores 0.16 × 0.72 × 0.62, about 0.071 of its distance.
-                    if (NameValidator2.HasSpecialPattern(candidate.Text)) scoreDistance *= 0.16;
+                    if (TitleBlockTextValidator.HasSpecialPattern(candidate.Text)) scoreDistance *= 0.16;
                     // The range 0x4E00–0x9FFF is the CJK Unified Ideographs block.
                     if (candidate.Text.Any(c => c >= 0x4E00 && c <= 0x9FFF)) scoreDistance *= 0.72;
                     if (candidate.Height > label.Height * 1.25) scoreDistance *= 0.62;
@@ -747,12 +747,12 @@ namespace Analysis
                 string value = Sanitize(attribute.Value);
                 double cx = (attribute.Position.X - extents.MinPoint.X) / width;
                 double cy = (attribute.Position.Y - extents.MinPoint.Y) / height;
-                if (!NameValidator2.IsPlausibleNameScored(value, cx, cy)) continue;
+                if (!TitleBlockTextValidator.IsPlausibleNameScored(value, cx, cy)) continue;
                 // cx and cy are positions as fractions of the sheet. Lower items and items further
                 // right score better. At cx 0.9 and cy 0.05, the score is 5 + 1.5 = 6.5. A tag
                 // that passes the name check subtracts 10.
                 double score = cy * 100.0 + (1 - cx) * 15.0;
-                if (NameValidator2.IsPlausibleName(attribute.Tag)) score -= 10.0;
+                if (TitleBlockTextValidator.IsPlausibleName(attribute.Tag)) score -= 10.0;
                 if (score >= bestScore) continue;
                 bestScore = score;
                 best = value;
@@ -776,7 +776,7 @@ namespace Analysis
 
                 foreach (TextItem codeCandidate in nearbyCandidates)
                 {
-                    if (!NameValidator2.IsShortCode(codeCandidate.Text)) continue;
+                    if (!TitleBlockTextValidator.IsShortCode(codeCandidate.Text)) continue;
 
                     double dx;
                     double dy;
@@ -790,7 +790,7 @@ namespace Analysis
                     if (score >= bestScore) continue;
 
                     bestScore = score;
-                    best = NameValidator2.MergeNameParts(codeCandidate.Text, key);
+                    best = TitleBlockTextValidator.MergeNameParts(codeCandidate.Text, key);
                 }
             }
 
@@ -804,7 +804,7 @@ namespace Analysis
 
                 foreach (TextItem codeCandidate in nearbyCandidates)
                 {
-                    if (!NameValidator2.IsShortCode(codeCandidate.Text)) continue;
+                    if (!TitleBlockTextValidator.IsShortCode(codeCandidate.Text)) continue;
 
                     double dx;
                     double dy;
@@ -824,7 +824,7 @@ namespace Analysis
                         if (score >= bestScore) continue;
 
                         bestScore = score;
-                        best = NameValidator2.JoinNameParts(codeCandidate.Text, key);
+                        best = TitleBlockTextValidator.JoinNameParts(codeCandidate.Text, key);
                     }
                 }
             }
@@ -835,7 +835,7 @@ namespace Analysis
         private static string EnrichWithHorizontalNumber(string value, List<TextItem> nearbyCandidates, Extents3d extents)
         {
             string key = Sanitize(value);
-            if (key.Length == 0 || NameValidator2.HasSpecialPattern(key) || nearbyCandidates == null || nearbyCandidates.Count == 0) return key;
+            if (key.Length == 0 || TitleBlockTextValidator.HasSpecialPattern(key) || nearbyCandidates == null || nearbyCandidates.Count == 0) return key;
 
             double shortSide = Math.Max(1.0, Math.Min(extents.MaxPoint.X - extents.MinPoint.X, extents.MaxPoint.Y - extents.MinPoint.Y));
             double bestScore = double.MaxValue;
@@ -850,7 +850,7 @@ namespace Analysis
                     string part = Sanitize(partCandidate.Text);
                     // Only a distinct part that passes the label check and has the special pattern
                     // can be merged.
-                    if (string.Equals(part, key, StringComparison.Ordinal) || !NameValidator2.IsPlausibleLabel(part) || !NameValidator2.HasSpecialPattern(part)) continue;
+                    if (string.Equals(part, key, StringComparison.Ordinal) || !TitleBlockTextValidator.IsPlausibleLabel(part) || !TitleBlockTextValidator.HasSpecialPattern(part)) continue;
 
                     double dx;
                     double dy;
@@ -879,7 +879,7 @@ namespace Analysis
             string key = Sanitize(value);
             // A value that already has the special pattern is kept as is. Otherwise the best
             // title-block candidate with that pattern replaces it, even if the value was empty.
-            if (NameValidator2.HasSpecialPattern(key) || nearbyCandidates == null || nearbyCandidates.Count == 0) return key;
+            if (TitleBlockTextValidator.HasSpecialPattern(key) || nearbyCandidates == null || nearbyCandidates.Count == 0) return key;
             double width = Math.Max(1.0, extents.MaxPoint.X - extents.MinPoint.X);
             double height = Math.Max(1.0, extents.MaxPoint.Y - extents.MinPoint.Y);
             double bestScore = double.MaxValue;
@@ -888,7 +888,7 @@ namespace Analysis
             foreach (TextItem candidate in nearbyCandidates)
             {
                 string text = Sanitize(candidate.Text);
-                if (!NameValidator2.IsPlausibleLabel(text) || !NameValidator2.HasSpecialPattern(text) || !IsTitleBlockText(candidate.Layer)) continue;
+                if (!TitleBlockTextValidator.IsPlausibleLabel(text) || !TitleBlockTextValidator.HasSpecialPattern(text) || !IsTitleBlockText(candidate.Layer)) continue;
                 double cx = (candidate.Position.X - extents.MinPoint.X) / width;
                 double cy = (candidate.Position.Y - extents.MinPoint.Y) / height;
                 // Right-half text in the lower 42% of the sheet starts at 0. Anything else starts

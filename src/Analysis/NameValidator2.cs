@@ -10,7 +10,7 @@ namespace Analysis
     /// <summary>
     /// 图签标题与标签文本的保守校验。
     /// </summary>
-    internal static class NameValidator2
+    internal static class TitleBlockTextValidator
     {
         /// <summary>
         /// Matched as case-insensitive substrings. A hit rejects a name only when the text also has

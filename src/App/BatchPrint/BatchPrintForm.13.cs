@@ -631,7 +631,7 @@ namespace App.BatchPrint
 
         private sealed class FormActivator
         {
-            public BatchPrintForm2 Window;
+            public SheetReviewForm Window;
 
             public BatchPrintForm ParentForm;
 

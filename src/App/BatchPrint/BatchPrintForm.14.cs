@@ -838,7 +838,7 @@ namespace App.BatchPrint
 
 			private DialogResult dialogResult;
 
-			private BatchPrintForm2 dialog;
+			private SheetReviewForm dialog;
 
 			private ReviewDecision dialogOutcome;
 

@@ -174,7 +174,7 @@ namespace App.BatchPrint
                             row.Cells[LazyStrings.GetString183()].Value = string.Format(LazyStrings.ReviewStatusFormat(), items.Count);
                             this.JobGrid.Refresh();
                             this.ReportProgress(serial, selectedCount, 0, items.Count, string.Format(LazyStrings.ReviewProgressFormat(), total, selectedCount, items.Count));
-                            using (var pdfForm = new BatchPrintForm2(document, items, new Action<string>(this.LogMessage), this.GetSelectedPlotStyle(), this.GetSelectedPrinter(), true,
+                            using (var pdfForm = new SheetReviewForm(document, items, new Action<string>(this.LogMessage), this.GetSelectedPlotStyle(), this.GetSelectedPrinter(), true,
                                  cmd, fontIssues,
                                  new Action<bool>(this.SetOpenOutputFolderChecked)))
                             {

@@ -392,7 +392,7 @@ namespace App.BatchPrint
         /// closes when it closes. If showing fails, this form is shown again and the exception
         /// still propagates.
         /// </summary>
-        private void ShowModeless(BatchPrintForm2 window)
+        private void ShowModeless(SheetReviewForm window)
         {
             if (window == null) return;
             window.Shown += delegate(object? sender, EventArgs e)
@@ -496,7 +496,7 @@ namespace App.BatchPrint
                     reviewEntries.Insert(0, LazyStrings.LoadString549());
                 }
 
-                BatchPrintForm2 form = new BatchPrintForm2(document, sheets, new Action<string>(LogMessage), GetSelectedPlotStyle(), GetSelectedPrinter(), false, outputOptions, reviewEntries, new Action<bool>(SetOpenOutputFolderChecked));
+                SheetReviewForm form = new SheetReviewForm(document, sheets, new Action<string>(LogMessage), GetSelectedPlotStyle(), GetSelectedPrinter(), false, outputOptions, reviewEntries, new Action<bool>(SetOpenOutputFolderChecked));
                 ShowModeless(form);
             }
             catch (Exception ex)

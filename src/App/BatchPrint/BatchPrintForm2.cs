@@ -29,7 +29,7 @@ namespace App.BatchPrint
     /// output. On its own it prints them to PDF; inside a batch it hands the decision back through
     /// ResultTask and the ticked sheets through PendingItems.
     /// </summary>
-    internal sealed class BatchPrintForm2 : Form
+    internal sealed class SheetReviewForm : Form
     {
         private readonly Document document;
         private readonly List<SheetInfo> sheets;
@@ -42,7 +42,7 @@ namespace App.BatchPrint
         private readonly TaskCompletionSource<ReviewDecision> result = new TaskCompletionSource<ReviewDecision>();
         private readonly DataGridView grid;
 
-        public BatchPrintForm2(Document document, List<SheetInfo> sheets, Action<string> log, string plotStyle, string printer, bool batchMode, BatchOutputOptions outputOptions, List<string> messages, Action<bool> openFolderChanged)
+        public SheetReviewForm(Document document, List<SheetInfo> sheets, Action<string> log, string plotStyle, string printer, bool batchMode, BatchOutputOptions outputOptions, List<string> messages, Action<bool> openFolderChanged)
         {
             this.document = document;
             this.sheets = sheets ?? new List<SheetInfo>();

@@ -18,7 +18,7 @@ namespace Resources
         }
 
         // Accessors that the code calls and no other piece declares. A numbered name reads slot N, a
-        // two-letter name the slot of its place in the M..z sequence (see LazyStrings.3.cs); where a slot
+        // two-letter name the slot of its place in the M..z sequence (see LazyStrings.TwoLetterAccessors.cs); where a slot
         // is declared under another name it is the same text, so the same slot, offset and length. The
         // others take free slots; their offsets chain inside the unused byte ranges.
         public static string LookupString872() => StringCache[872] ?? DecodeAndCache(872, 26670, 21);

@@ -64,7 +64,7 @@ namespace Analysis
                     foreach (var sizeGroup in state.Entities
                                  .Where(Selectors.Instance.IsEligibleKind)
                                  .GroupBy(Selectors.Instance.BuildSizeLabel)
-                                 .Where(Selectors.Instance.GroupOrder))
+                                 .Where(Selectors.Instance.HasAtLeastThree))
                     {
                         var members = sizeGroup.ToList();
 
@@ -90,7 +90,7 @@ namespace Analysis
                     ReportLines.Add(string.Format(LazyStrings.Xb(), state.Exclusions.Count));
                 }
 
-                var kindMatches = state.Entities.Where(Selectors.Instance.IsKindJ).ToList();
+                var kindMatches = state.Entities.Where(Selectors.Instance.IsModelKind).ToList();
                 // The overlap and connection passes run only when a handle group holds at least 50
                 // entries of this kind. Smaller groups skip this step entirely.
                 if (kindMatches.Count >= 50)
@@ -99,7 +99,7 @@ namespace Analysis
                     overlapFilter.Entities = kindMatches
                         .Where(Selectors.Instance.HasExtent)
                         .GroupBy(Selectors.Instance.BuildSizeKey)
-                        .Where(Selectors.Instance.GroupKey)
+                        .Where(Selectors.Instance.HasAtLeastFive)
                         .SelectMany(Selectors.Instance.GroupItems)
                         .ToList();
 
@@ -137,7 +137,7 @@ namespace Analysis
                         if (connectionFilter.Context.Entities.Count >= 20)
                         {
                             foreach (var kindGroup in state.Entities
-                                         .Where(Selectors.Instance.IsKindK)
+                                         .Where(Selectors.Instance.IsPaperKindWithoutStatus)
                                          .GroupBy(Selectors.Instance.BuildSizeKeyM)
                                          .Where(Selectors.Instance.HasAtLeastThreeC))
                             {
@@ -194,7 +194,7 @@ namespace Analysis
                 }
 
                 state.Candidates = references
-                    .Where(Selectors.Instance.IsKindL)
+                    .Where(Selectors.Instance.IsModelKindReference)
                     .GroupBy(Selectors.Instance.BuildSizeKeyO)
                     .Where(Selectors.Instance.HasAtLeastThreeE)
                     .Select(Selectors.Instance.FirstItem)

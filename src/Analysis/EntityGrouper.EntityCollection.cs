@@ -699,10 +699,10 @@ namespace Analysis
 						new Point3d(origin.X - sizeY * sin, origin.Y + sizeY * cos, origin.Z),
 						new Point3d(origin.X + sizeX * cos - sizeY * sin, origin.Y + sizeX * sin + sizeY * cos, origin.Z)
 					};
-					double minX = Enumerable.Min<Point3d>(corners, new Func<Point3d, double>(Selectors.Instance.PointX));
-					double minY = Enumerable.Min<Point3d>(corners, new Func<Point3d, double>(Selectors.Instance.PointY));
-					double maxX = Enumerable.Max<Point3d>(corners, new Func<Point3d, double>(Selectors.Instance.PointXB));
-					double maxY = Enumerable.Max<Point3d>(corners, new Func<Point3d, double>(Selectors.Instance.PointYB));
+					double minX = Enumerable.Min<Point3d>(corners, new Func<Point3d, double>(Selectors.Instance.PointXForMin));
+					double minY = Enumerable.Min<Point3d>(corners, new Func<Point3d, double>(Selectors.Instance.PointYForMin));
+					double maxX = Enumerable.Max<Point3d>(corners, new Func<Point3d, double>(Selectors.Instance.PointXForMax));
+					double maxY = Enumerable.Max<Point3d>(corners, new Func<Point3d, double>(Selectors.Instance.PointYForMax));
 					Extents3d extents = new Extents3d(new Point3d(minX, minY, origin.Z), new Point3d(maxX, maxY, origin.Z));
 					double paperLong = Math.Max(snapshot.MaxX, snapshot.MaxY);
 					double paperShort = Math.Min(snapshot.MaxX, snapshot.MaxY);

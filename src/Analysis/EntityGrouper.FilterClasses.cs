@@ -874,7 +874,7 @@ namespace Analysis
 
             private SheetInfo entity;
 
-            private List<SheetInfo> list2;
+            private List<SheetInfo> nearestGroup;
 
             private double bestDistance;
 
@@ -882,7 +882,7 @@ namespace Analysis
 
             private List<SheetInfo> group;
 
-            private SheetInfo item2;
+            private SheetInfo groupHead;
 
             private double distance;
 
@@ -927,10 +927,10 @@ namespace Analysis
                 orderedGroups = null;
                 columnEnumerator = null;
                 entity = null;
-                list2 = null;
+                nearestGroup = null;
                 groupEnumerator = default(List<List<SheetInfo>>.Enumerator);
                 group = null;
-                item2 = null;
+                groupHead = null;
                 groupSource = null;
                 group2 = null;
                 orderedEntities = null;

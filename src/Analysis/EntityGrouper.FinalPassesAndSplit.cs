@@ -141,19 +141,19 @@ ReportLines.Add(string.Format(LazyStrings.GetString2533(),selector.ExcludedEntit
 anchors=anchors.Where(selector.IsUnlisted).ToList();
 if(anchors.Count==0)return selector.Entities;
 var result=new List<SheetInfo>();
-foreach(var c in selector.Entities)
+foreach(var candidate in selector.Entities)
 {
 var expansion=new ExpansionFilter();
-expansion.Candidate=c;
+expansion.Candidate=candidate;
 // Frames related to an anchor are dropped so the anchor can stand in for them.
-if(c.Layout==EntityKind.Frame&&anchors.Any(expansion.IsRelated))continue;
-string layerKey=(c.Label+LazyStrings.GetString78()+c.Title).ToUpperInvariant();
-bool excluded=ShouldExclude(c,selector.Tolerances)||HasExcludedKeyword(layerKey);
+if(candidate.Layout==EntityKind.Frame&&anchors.Any(expansion.IsRelated))continue;
+string layerKey=(candidate.Label+LazyStrings.GetString78()+candidate.Title).ToUpperInvariant();
+bool excluded=ShouldExclude(candidate,selector.Tolerances)||HasExcludedKeyword(layerKey);
 bool overlapping=anchors.Any(expansion.IsOverlapping);
 // Non-frame candidates overlapping an anchor are dropped whether or not they look excluded.
-if(c.Layout!=EntityKind.Frame&&overlapping&&excluded)continue;
-if(c.Layout!=EntityKind.Frame&&overlapping)continue;
-result.Add(c);
+if(candidate.Layout!=EntityKind.Frame&&overlapping&&excluded)continue;
+if(candidate.Layout!=EntityKind.Frame&&overlapping)continue;
+result.Add(candidate);
 }
 // Anchors are added bottom to top, then left to right, and only when no kept candidate already
 // relates to them.
@@ -192,7 +192,7 @@ var result=new List<SheetInfo>();int removedCount=0;
 foreach(var group in candidates.GroupBy(Selectors.Instance.BuildHandleName))
 {
 var members=group.ToList();
-var anchors=members.Where(Selectors.Instance.IsKindWithBounds).Where(Selectors.Instance.HasPositiveWidth).ToList();
+var anchors=members.Where(Selectors.Instance.IsKindWithBounds).Where(Selectors.Instance.HasPositiveArea).ToList();
 if(anchors.Count==0){result.AddRange(members);continue;}
 foreach(var member in members)
 {

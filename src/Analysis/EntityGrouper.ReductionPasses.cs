@@ -15,9 +15,9 @@ namespace Analysis
 
             HashSet<SheetInfo> seeds = new HashSet<SheetInfo>();
             HashSet<SheetInfo> dense = new HashSet<SheetInfo>();
-            foreach (SheetInfo c in all)
+            foreach (SheetInfo sheet in all)
             {
-                SheetInfo seed = c;
+                SheetInfo seed = sheet;
                 // The neighbour list includes the seed itself, so UnitPrecision is compared with
                 // the seed plus its overlaps.
                 List<SheetInfo> near = all.Where(x => ReferenceEquals(x, seed) || IsOverlapping(seed, x)).ToList();

@@ -32,7 +32,7 @@ namespace Analysis
 				return false;
 			}
 
-			internal bool IsMatchingKind(SheetInfo au)
+			internal bool IsBlockKind(SheetInfo au)
 			{
 				return au.Layout == EntityKind.Block;
 			}
@@ -42,7 +42,7 @@ namespace Analysis
 				return au.SheetId.Handle.Value;
 			}
 
-			internal bool GroupOrder(IGrouping<long, SheetInfo> au)
+			internal bool HasAtLeastTwo(IGrouping<long, SheetInfo> au)
 			{
 				// Only handles that appear at least twice form a group here.
 				return au.Count() >= 2;
@@ -73,42 +73,42 @@ namespace Analysis
 				return au;
 			}
 
-			internal bool IsKindB(SheetInfo au)
+			internal bool IsBlockKindAfterDistinct(SheetInfo au)
 			{
 				return au.Layout == EntityKind.Block;
 			}
 
-			internal bool IsKindC(SheetInfo au)
+			internal bool IsBlockKindAfterBestPerGroup(SheetInfo au)
 			{
 				return au.Layout == EntityKind.Block;
 			}
 
-			internal bool IsKindD(SheetInfo au)
+			internal bool IsBlockKindAfterOverlapCollapse(SheetInfo au)
 			{
 				return au.Layout == EntityKind.Block;
 			}
 
-			internal bool IsKindE(SheetInfo au)
+			internal bool IsBlockKindAfterIsolatedPairs(SheetInfo au)
 			{
 				return au.Layout == EntityKind.Block;
 			}
 
-			internal bool IsKindF(SheetInfo au)
+			internal bool IsBlockKindAfterParallelConsolidation(SheetInfo au)
 			{
 				return au.Layout == EntityKind.Block;
 			}
 
-			internal bool IsKindG(SheetInfo au)
+			internal bool IsBlockKindAfterWeakDuplicates(SheetInfo au)
 			{
 				return au.Layout == EntityKind.Block;
 			}
 
-			internal bool IsKindH(SheetInfo au)
+			internal bool IsBlockKindAfterLayerGrouping(SheetInfo au)
 			{
 				return au.Layout == EntityKind.Block;
 			}
 
-			internal bool IsKindI(SheetInfo au)
+			internal bool IsBlockKindAfterReferenceMerge(SheetInfo au)
 			{
 				return au.Layout == EntityKind.Block;
 			}
@@ -169,12 +169,12 @@ namespace Analysis
 				return EntityGrouper.GetDisplayKey(au) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1);
 			}
 
-			internal bool GroupOrder(IGrouping<string, SheetInfo> au)
+			internal bool HasAtLeastThree(IGrouping<string, SheetInfo> au)
 			{
 				return au.Count() >= 3;
 			}
 
-			internal bool IsKindJ(SheetInfo au)
+			internal bool IsModelKind(SheetInfo au)
 			{
 				return au.Layout == EntityKind.Model;
 			}
@@ -193,7 +193,7 @@ namespace Analysis
 				return EntityGrouper.GetDisplayKey(au) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1);
 			}
 
-			internal bool GroupKey(IGrouping<string, SheetInfo> au)
+			internal bool HasAtLeastFive(IGrouping<string, SheetInfo> au)
 			{
 				// Groups of five or more entries pass this test.
 				return au.Count() >= 5;
@@ -225,7 +225,7 @@ namespace Analysis
 				return au.Count() >= 3;
 			}
 
-			internal bool IsKindK(SheetInfo au)
+			internal bool IsPaperKindWithoutStatus(SheetInfo au)
 			{
 				if (au.Layout == EntityKind.Paper)
 				{
@@ -279,7 +279,7 @@ namespace Analysis
 				return false;
 			}
 
-			internal bool IsKindL(SheetInfo au)
+			internal bool IsModelKindReference(SheetInfo au)
 			{
 				return au.Layout == EntityKind.Model;
 			}
@@ -319,22 +319,22 @@ namespace Analysis
 				return new System.Text.RegularExpressions.Regex(au);
 			}
 
-			internal double PointX(Point3d au)
+			internal double PointXForMin(Point3d au)
 			{
 				return au.X;
 			}
 
-			internal double PointY(Point3d au)
+			internal double PointYForMin(Point3d au)
 			{
 				return au.Y;
 			}
 
-			internal double PointXB(Point3d au)
+			internal double PointXForMax(Point3d au)
 			{
 				return au.X;
 			}
 
-			internal double PointYB(Point3d au)
+			internal double PointYForMax(Point3d au)
 			{
 				return au.Y;
 			}
@@ -476,7 +476,7 @@ namespace Analysis
 				return Math.Min(au.Width, au.Height);
 			}
 
-			internal double Identity2(double au)
+			internal double SizeSortKey(double au)
 			{
 				return au;
 			}
@@ -486,7 +486,7 @@ namespace Analysis
 				return Math.Max(0.0, au.Width * au.Height);
 			}
 
-			internal double Identity3(double au)
+			internal double AreaSortKey(double au)
 			{
 				return au;
 			}
@@ -501,7 +501,7 @@ namespace Analysis
 				return default(GridIndex);
 			}
 
-			internal bool IsKindN(SheetInfo au)
+			internal bool IsBlockKindLayoutOrSheetEntry(SheetInfo au)
 			{
 				if (au.Layout == EntityKind.Block)
 				{
@@ -728,7 +728,7 @@ namespace Analysis
 				return false;
 			}
 
-			internal bool HasPositiveWidth(SheetInfo au)
+			internal bool HasPositiveArea(SheetInfo au)
 			{
 				return EntityGrouper.Area(au) > 0.0;
 			}
@@ -835,10 +835,10 @@ namespace Analysis
 		{
 			public List<BlockRef> Regions;
 
-			internal bool Overlaps(SheetInfo al)
+			internal bool Overlaps(SheetInfo sheet)
 			{
 				RegionContext context = new RegionContext();
-				context.Entity = al;
+				context.Entity = sheet;
 				return Regions.Any(context.ContainsCenter);
 			}
 		}
@@ -847,15 +847,15 @@ namespace Analysis
 		{
 			public SheetInfo Entity;
 
-			internal bool ContainsCenter(BlockRef au)
+			internal bool ContainsCenter(BlockRef region)
 			{
 				// A region bound to a block id matches only sheets with that same id; a region
 				// with a null id is tested on geometry alone.
-				if (!au.BlockId.IsNull && Entity.SheetId != au.BlockId)
+				if (!region.BlockId.IsNull && Entity.SheetId != region.BlockId)
 				{
 					return false;
 				}
-				Extents3d bounds = au.Bounds;
+				Extents3d bounds = region.Bounds;
 				// Center of the sheet extents, for example min X 0 and max X 420 give 210.
 				double centerX = (Entity.Extents.MinPoint.X + Entity.Extents.MaxPoint.X) * 0.5;
 				double centerY = (Entity.Extents.MinPoint.Y + Entity.Extents.MaxPoint.Y) * 0.5;
@@ -871,13 +871,13 @@ namespace Analysis
 		{
 			public HashSet<ObjectId> Ids;
 
-			internal bool IsExcluded(SheetInfo al)
+			internal bool IsExcluded(SheetInfo sheet)
 			{
 				// Landscape entries, and entries whose layout name equals the fixed name, always
 				// count; any other entry counts only when its id is not in Ids.
-				if (!al.IsLandscape && !(al.LayoutName == LazyStrings.GetString416()))
+				if (!sheet.IsLandscape && !(sheet.LayoutName == LazyStrings.GetString416()))
 				{
-					return !Ids.Contains(al.SheetId);
+					return !Ids.Contains(sheet.SheetId);
 				}
 				return true;
 			}
@@ -889,9 +889,9 @@ namespace Analysis
 
 			public SizingOptions Settings;
 
-			internal double ComputeArea(Entity al)
+			internal double ComputeArea(Entity entity)
 			{
-				return EntityGrouper.MeasureEntityArea(Transaction, al, Settings);
+				return EntityGrouper.MeasureEntityArea(Transaction, entity, Settings);
 			}
 		}
 
@@ -901,40 +901,40 @@ namespace Analysis
 
 			public List<SheetInfo> Blocked;
 
-			internal void ReportProgress(int al)
+			internal void ReportProgress(int count)
 			{
 				// Progress runs from 17 to 27: the count is capped at 320000 and scaled to 0..10
 				// in long arithmetic, so 160000 maps to 17 + 5 = 22 and any count above the cap
 				// stays at 27.
-				EntityGrouper.ReportProgress(Context, 17 + (int)(Math.Min(al, 320000) * 10L / 320000L), LazyStrings.GetString3059(), al, 320000L);
+				EntityGrouper.ReportProgress(Context, 17 + (int)(Math.Min(count, 320000) * 10L / 320000L), LazyStrings.GetString3059(), count, 320000L);
 			}
 
-			internal bool IsEligible(SheetInfo al)
+			internal bool IsEligible(SheetInfo sheet)
 			{
 				// Hidden or excluded entries never pass; of the rest, landscape ones always pass
 				// and others need a Sequence of at least TextHeightLimit.
-				if (!al.IsExcluded && !al.IsHidden)
+				if (!sheet.IsExcluded && !sheet.IsHidden)
 				{
-					return al.IsLandscape || al.Sequence >= Context.TextHeightLimit;
+					return sheet.IsLandscape || sheet.Sequence >= Context.TextHeightLimit;
 				}
 				return false;
 			}
 
-			internal bool IsVisible(SheetInfo al)
+			internal bool IsVisible(SheetInfo sheet)
 			{
 				// Landscape or HasError entries pass at once; others need a Sequence of at least
 				// TextHeightLimit.
-				if (!al.IsLandscape && !al.HasError)
+				if (!sheet.IsLandscape && !sheet.HasError)
 				{
-					return al.Sequence >= Context.TextHeightLimit;
+					return sheet.Sequence >= Context.TextHeightLimit;
 				}
 				return true;
 			}
 
-			internal bool IsUnblocked(SheetInfo al)
+			internal bool IsUnblocked(SheetInfo sheet)
 			{
 				SameHandleMatcher matcher = new SameHandleMatcher();
-				matcher.Target = al;
+				matcher.Target = sheet;
 				// Blocked is matched by SheetId alone, so any blocked entry with the same id hides
 				// this one whatever its layout.
 				return !Blocked.Any(matcher.IsSameEntity);
@@ -949,9 +949,9 @@ namespace Analysis
 
 			public Func<Tuple<ObjectId, Entity>, double> Selector;
 
-			internal double ComputeSampleArea(Tuple<ObjectId, Entity> al)
+			internal double ComputeSampleArea(Tuple<ObjectId, Entity> sample)
 			{
-				return EntityGrouper.MeasureEntityArea(Transaction, al.Item2, Reporter.Context);
+				return EntityGrouper.MeasureEntityArea(Transaction, sample.Item2, Reporter.Context);
 			}
 		}
 
@@ -959,42 +959,42 @@ namespace Analysis
 		{
 			public Dictionary<long, List<SheetInfo>> EntitiesByHandle;
 
-			internal bool IsNotOutlier(SheetInfo al)
+			internal bool IsNotOutlier(SheetInfo sheet)
 			{
 				// Entries with HasError are always kept, before any size test runs.
-				if (al.HasError)
+				if (sheet.HasError)
 				{
 					return true;
 				}
 				// Only entries marked IsExcluded go on to the median test; all others pass.
-				if (!al.IsExcluded)
+				if (!sheet.IsExcluded)
 				{
 					return true;
 				}
 				// An entry whose handle has no group in the dictionary is kept as is.
-				if (!EntitiesByHandle.TryGetValue(al.SheetId.Handle.Value, out var value))
+				if (!EntitiesByHandle.TryGetValue(sheet.SheetId.Handle.Value, out var handleGroup))
 				{
 					return true;
 				}
-				List<double> list = (from item in value
+				List<double> sizes = (from item in handleGroup
 					select Math.Min(EntityGrouper.Width(item), EntityGrouper.Height(item)) into width
 					where width > 0.0
 					orderby width
 					select width).ToList();
 				// Fewer than two sized entries under the handle give no median to compare against,
 				// so the entry is kept.
-				if (list.Count < 2)
+				if (sizes.Count < 2)
 				{
 					return true;
 				}
 				// Median of the positive minimum dimensions: with sizes 10, 20, 40 it is 20; with
 				// 10, 20, 40, 80 it is (20 + 40) / 2 = 30.
-				double num = ((list.Count % 2 == 1) ? list[list.Count / 2] : ((list[list.Count / 2 - 1] + list[list.Count / 2]) * 0.5));
-				double num2 = Math.Min(EntityGrouper.Width(al), EntityGrouper.Height(al));
+				double median = ((sizes.Count % 2 == 1) ? sizes[sizes.Count / 2] : ((sizes[sizes.Count / 2 - 1] + sizes[sizes.Count / 2]) * 0.5));
+				double smallerSide = Math.Min(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet));
 				// Keeps an excluded entry only when its smaller side is at least 1.5 times the
 				// median of its handle group, so with a median of 30 a sheet needs a smaller side
 				// of 45 or more.
-				return num2 >= num * 1.5;
+				return smallerSide >= median * 1.5;
 			}
 		}
 
@@ -1002,9 +1002,9 @@ namespace Analysis
 		{
 			public SheetInfo Target;
 
-			internal bool IsSameEntity(SheetInfo al)
+			internal bool IsSameEntity(SheetInfo sheet)
 			{
-				return al.SheetId == Target.SheetId;
+				return sheet.SheetId == Target.SheetId;
 			}
 		}
 
@@ -1014,15 +1014,15 @@ namespace Analysis
 
 			public HashSet<string> ExcludedLayers;
 
-			internal bool PassesNameFilter(SheetInfo al)
+			internal bool PassesNameFilter(SheetInfo sheet)
 			{
 				// An entry matches when its Title or Comment is an excluded name, or its Notes or
 				// Label is an excluded layer; null fields are read as the fallback string.
-				if (ExcludedNames.Contains(al.Title ?? LazyStrings.GetString42()) || ExcludedNames.Contains(al.Comment ?? LazyStrings.GetString42()) || ExcludedLayers.Contains(al.Notes ?? LazyStrings.GetString42()))
+				if (ExcludedNames.Contains(sheet.Title ?? LazyStrings.GetString42()) || ExcludedNames.Contains(sheet.Comment ?? LazyStrings.GetString42()) || ExcludedLayers.Contains(sheet.Notes ?? LazyStrings.GetString42()))
 				{
 					return true;
 				}
-				return ExcludedLayers.Contains(al.Label ?? LazyStrings.GetString42());
+				return ExcludedLayers.Contains(sheet.Label ?? LazyStrings.GetString42());
 			}
 		}
 

@@ -86,7 +86,7 @@ namespace Analysis
                                 while (this.columnEnumerator.MoveNext())
                                 {
                                     this.entity = this.columnEnumerator.Current;
-                                    this.list2 = null;
+                                    this.nearestGroup = null;
                                     this.bestDistance = double.MaxValue;
                                     this.groupEnumerator = this.groups.GetEnumerator();
                                     try
@@ -97,30 +97,30 @@ namespace Analysis
                                             // Every group is created holding one sheet, so index 0
                                             // always exists. The head is the group's first-added
                                             // sheet, not its leftmost or topmost.
-                                            this.item2 = this.group[0];
+                                            this.groupHead = this.group[0];
                                             // A sheet can only join a group whose head passes
                                             // HasAlignedLeft within the tolerance. If no group
                                             // passes, the sheet starts a new group.
-                                            bool flag = !EntityGrouper.HasAlignedLeft(this.entity, this.item2, this.tolerance);
+                                            bool flag = !EntityGrouper.HasAlignedLeft(this.entity, this.groupHead, this.tolerance);
                                             if (!flag)
                                             {
                                                 // The nearest aligned head wins. For example, a
                                                 // sheet with MinX 105 compared against aligned heads
                                                 // at 100 and 108 gets distances 5 and 3, so it joins
                                                 // the 108 group.
-                                                this.distance = Math.Abs(this.entity.Extents.MinPoint.X - this.item2.Extents.MinPoint.X);
+                                                this.distance = Math.Abs(this.entity.Extents.MinPoint.X - this.groupHead.Extents.MinPoint.X);
                                                 // The comparison is strict, so on equal distances
                                                 // the earlier-created group keeps the sheet.
                                                 bool flag2 = this.distance < this.bestDistance;
                                                 if (flag2)
                                                 {
-                                                    this.list2 = this.group;
+                                                    this.nearestGroup = this.group;
                                                     this.bestDistance = this.distance;
                                                 }
                                                 // These are cleared only on the aligned path. On the
                                                 // other path they hold the last visited group until
                                                 // the next iteration overwrites them.
-                                                this.item2 = null;
+                                                this.groupHead = null;
                                                 this.group = null;
                                             }
                                         }
@@ -132,7 +132,7 @@ namespace Analysis
                                     // The struct enumerator is reset to default so that Dispose
                                     // does not touch a stale copy.
                                     this.groupEnumerator = default(List<List<SheetInfo>>.Enumerator);
-                                    bool flag3 = this.list2 == null;
+                                    bool flag3 = this.nearestGroup == null;
                                     if (flag3)
                                     {
                                         this.groups.Add(new List<SheetInfo>
@@ -142,9 +142,9 @@ namespace Analysis
                                     }
                                     else
                                     {
-                                        this.list2.Add(this.entity);
+                                        this.nearestGroup.Add(this.entity);
                                     }
-                                    this.list2 = null;
+                                    this.nearestGroup = null;
                                     this.entity = null;
                                 }
                             }
@@ -292,23 +292,23 @@ namespace Analysis
             private SheetInfo entityCurrent;
 
             [System.Diagnostics.DebuggerHidden]
-            public RowSweepIterator(int P)
+            public RowSweepIterator(int initialState)
             {
-                this.state = P;
+                this.state = initialState;
                 this.initialThreadId = Environment.CurrentManagedThreadId;
             }
 
             [System.Diagnostics.DebuggerHidden]
             void IDisposable.Dispose()
             {
-                int num = this.state;
+                int currentState = this.state;
                 // Only states -4, -3 and 1 have open enumerators. The inner one is released first,
                 // and the row enumerator is released in finally even if the inner Dispose throws.
-                if (num == -4 || num == -3 || num == 1)
+                if (currentState == -4 || currentState == -3 || currentState == 1)
                 {
                     try
                     {
-                        if (num == -4 || num == 1)
+                        if (currentState == -4 || currentState == 1)
                         {
                             this.DisposeEntityEnumerator();
                         }

@@ -197,7 +197,7 @@ namespace Analysis
 
                 // On large block-heavy drawings, a candidate set with no sheet of the matching
                 // kind is discarded as a whole. The pass does not keep part of the set.
-                if (entityCount >= 150000 && blockReferenceCount >= 50000 && sheets.Count > 0 && !sheets.Any(Selectors.Instance.IsMatchingKind))
+                if (entityCount >= 150000 && blockReferenceCount >= 50000 && sheets.Count > 0 && !sheets.Any(Selectors.Instance.IsBlockKind))
                 {
                     int discarded = sheets.Count;
                     sheets.Clear();
@@ -270,7 +270,7 @@ namespace Analysis
                 OutlierFilter outlierFilter = new OutlierFilter();
                 int countBefore = sheets.Count;
                 ScoreSheets(sheets, options);
-                outlierFilter.EntitiesByHandle = sheets.Where(reporter.IsEligible).GroupBy(Selectors.Instance.HandleValue).Where(Selectors.Instance.GroupOrder).ToDictionary(Selectors.Instance.GroupKey, Selectors.Instance.GroupItems);
+                outlierFilter.EntitiesByHandle = sheets.Where(reporter.IsEligible).GroupBy(Selectors.Instance.HandleValue).Where(Selectors.Instance.HasAtLeastTwo).ToDictionary(Selectors.Instance.GroupKey, Selectors.Instance.GroupItems);
                 int countBeforeOutliers = sheets.Count;
                 sheets = sheets.Where(outlierFilter.IsNotOutlier).ToList();
                 if (sheets.Count != countBeforeOutliers)
@@ -326,30 +326,30 @@ namespace Analysis
             // From here on reporter.Blocked holds the working list. Each pass replaces it with a
             // new list, except the exclusion call with the snapshots, which works in place.
             reporter.Blocked = DistinctByKey(sheets);
-            ReportLines.Add(string.Format(LazyStrings.wo(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsKindB)));
+            ReportLines.Add(string.Format(LazyStrings.wo(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsBlockKindAfterDistinct)));
             LabelAssigner.AssignRefinedLabels(database, reporter.Blocked, false);
             // The group, overlap, pair and layer reductions run only when the layer filter is on.
             // Each step logs the count that remains.
             if (options.UseLayerFilter)
             {
                 reporter.Blocked = PickBestPerGroup(reporter.Blocked, options);
-                ReportLines.Add(string.Format(LazyStrings.wP(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsKindC)));
+                ReportLines.Add(string.Format(LazyStrings.wP(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsBlockKindAfterBestPerGroup)));
                 reporter.Blocked = CollapseOverlaps(reporter.Blocked, options);
-                ReportLines.Add(string.Format(LazyStrings.wp(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsKindD)));
+                ReportLines.Add(string.Format(LazyStrings.wp(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsBlockKindAfterOverlapCollapse)));
                 reporter.Blocked = RemoveIsolatedPairs(reporter.Blocked, options);
-                ReportLines.Add(string.Format(LazyStrings.wQ(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsKindE)));
+                ReportLines.Add(string.Format(LazyStrings.wQ(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsBlockKindAfterIsolatedPairs)));
                 reporter.Blocked = ConsolidateParallel(reporter.Blocked, options);
-                ReportLines.Add(string.Format(LazyStrings.wq(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsKindF)));
+                ReportLines.Add(string.Format(LazyStrings.wq(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsBlockKindAfterParallelConsolidation)));
                 reporter.Blocked = RemoveWeakDuplicates(reporter.Blocked, options);
-                ReportLines.Add(string.Format(LazyStrings.wR(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsKindG)));
+                ReportLines.Add(string.Format(LazyStrings.wR(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsBlockKindAfterWeakDuplicates)));
                 reporter.Blocked = GroupByLayer(reporter.Blocked, options);
-                ReportLines.Add(string.Format(LazyStrings.wr(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsKindH)));
+                ReportLines.Add(string.Format(LazyStrings.wr(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsBlockKindAfterLayerGrouping)));
             }
 
             reporter.Blocked = MergeReferenceCandidates(reporter.Blocked, candidates, options);
             if (candidates.Count > 0)
             {
-                ReportLines.Add(string.Format(LazyStrings.wS(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsKindI)));
+                ReportLines.Add(string.Format(LazyStrings.wS(), reporter.Blocked.Count, reporter.Blocked.Count(Selectors.Instance.IsBlockKindAfterReferenceMerge)));
             }
 
             reporter.Blocked = CollapseBySheet(reporter.Blocked, options);

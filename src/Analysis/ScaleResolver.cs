@@ -720,62 +720,62 @@ namespace Analysis
     /// </summary>
     internal static class SheetRules
     {
-        internal static bool IsFitValid(SheetRules.FitCriteria n) {
-            if (!n.HasLayout || n.IsFixed || !n.HasBounds || !n.IsValid) return false;
-            if (!n.HasScale) return false;
+        internal static bool IsFitValid(SheetRules.FitCriteria criteria) {
+            if (!criteria.HasLayout || criteria.IsFixed || !criteria.HasBounds || !criteria.IsValid) return false;
+            if (!criteria.HasScale) return false;
             // The short side must be below 45% of the long side, so only clearly elongated fits
             // pass.
-            if ((n.MinSide <= 0 || n.MaxSide <= 0) ||
-                n.MinSide >= n.MaxSide * 0.45) return false;
-            if (n.IsScaled || n.IsRotated) return false;
+            if ((criteria.MinSide <= 0 || criteria.MaxSide <= 0) ||
+                criteria.MinSide >= criteria.MaxSide * 0.45) return false;
+            if (criteria.IsScaled || criteria.IsRotated) return false;
             return true;
         }
-        internal static bool IsLayoutValid(SheetRules.LayoutCriteria n) {
-            if (!n.IsEnabled) return false;
-            if (n.IsLocked) return false;
-            if (n.HasMargins || n.HasBorder) return true;
-            return n.IsAutoFit;
+        internal static bool IsLayoutValid(SheetRules.LayoutCriteria criteria) {
+            if (!criteria.IsEnabled) return false;
+            if (criteria.IsLocked) return false;
+            if (criteria.HasMargins || criteria.HasBorder) return true;
+            return criteria.IsAutoFit;
         }
-        internal static bool IsAspectValid(SheetRules.AspectCriteria n) {
-            if (n.IsSquare) return true;
-            if (!n.IsSet || n.MaxRatio <= 0) return false;
+        internal static bool IsAspectValid(SheetRules.AspectCriteria criteria) {
+            if (criteria.IsSquare) return true;
+            if (!criteria.IsSet || criteria.MaxRatio <= 0) return false;
             // Fails when the maximum ratio is below 45% of a set minimum.
-            if (n.MinRatio > 0 && n.MaxRatio < n.MinRatio * 0.45) return false;
+            if (criteria.MinRatio > 0 && criteria.MaxRatio < criteria.MinRatio * 0.45) return false;
             return true;
         }
-        internal static bool IsIndexInRange(SheetRules.IndexRange n) {
+        internal static bool IsIndexInRange(SheetRules.IndexRange range) {
             // All three ranges must be strictly ascending; equal bounds fail.
-            return n.MinRow < n.MaxRow && n.MinColumn < n.MaxColumn && n.MinPage < n.MaxPage;
+            return range.MinRow < range.MaxRow && range.MinColumn < range.MaxColumn && range.MinPage < range.MaxPage;
         }
-        internal static bool IsExtentValid(SheetRules.ExtentCriteria n) {
-            if (n.IsFixedExtent) return true;
-            if (!n.HasExtent) return false;
-            return n.Extent >= n.Limit;
+        internal static bool IsExtentValid(SheetRules.ExtentCriteria criteria) {
+            if (criteria.IsFixedExtent) return true;
+            if (!criteria.HasExtent) return false;
+            return criteria.Extent >= criteria.Limit;
         }
-        internal static bool IsMarginValid(SheetRules.MarginCriteria n) {
+        internal static bool IsMarginValid(SheetRules.MarginCriteria criteria) {
             // When the margin flag is not set, the check always passes.
-            if (!n.IsValidMargin) return true;
-            if (!(n.HasCustom || n.IsExact)) return false;
+            if (!criteria.IsValidMargin) return true;
+            if (!(criteria.HasCustom || criteria.IsExact)) return false;
             // Needs custom or exact margins plus either a landscape paper size or both the print
             // and plot flags.
-            if (n.IsLandscape && n.HasPaperSize) return true;
-            if (n.HasPrint && n.HasPlot) return true;
+            if (criteria.IsLandscape && criteria.HasPaperSize) return true;
+            if (criteria.HasPrint && criteria.HasPlot) return true;
             return false;
         }
-        internal static bool IsScaleValid(SheetRules.ScaleCriteria n) {
-            return n.HasFrame && n.HasTitle && n.HasSize && n.HasPaper &&
-                   n.Width >= n.MinWidth &&
-                   n.Scale > 0 && n.Scale <= n.MaxScale;
+        internal static bool IsScaleValid(SheetRules.ScaleCriteria criteria) {
+            return criteria.HasFrame && criteria.HasTitle && criteria.HasSize && criteria.HasPaper &&
+                   criteria.Width >= criteria.MinWidth &&
+                   criteria.Scale > 0 && criteria.Scale <= criteria.MaxScale;
         }
-        internal static bool IsRatioValid(SheetRules.RatioCriteria n) {
+        internal static bool IsRatioValid(SheetRules.RatioCriteria criteria) {
             // All flags must be set and every value must lie within its fixed bound; the ratio
             // window is 0.78 to 0.985.
-            return n.IsReadyRatio && n.IsRotatedRatio && n.HasHeight &&
-                   n.Limit >= 180 &&
-                   n.Ratio >= 0.78 && n.Ratio <= 0.985 &&
-                   n.RatioTolerance <= 0.02 &&
-                   n.MaxError <= 0.25 &&
-                   n.Score >= 0.6;
+            return criteria.IsReadyRatio && criteria.IsRotatedRatio && criteria.HasHeight &&
+                   criteria.Limit >= 180 &&
+                   criteria.Ratio >= 0.78 && criteria.Ratio <= 0.985 &&
+                   criteria.RatioTolerance <= 0.02 &&
+                   criteria.MaxError <= 0.25 &&
+                   criteria.Score >= 0.6;
         }
 
         internal struct FitCriteria

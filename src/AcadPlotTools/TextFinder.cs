@@ -15,8 +15,7 @@ namespace AcadPlotTools
     public static class TextFinder
     {
         /// <summary>
-        /// Caps the result list so that huge drawings stay bounded. The literal 5000 below repeats
-        /// this value and must change with it.
+        /// Caps the result list so that huge drawings stay bounded.
         /// </summary>
         private const int MaxEntries = 5000;
 
@@ -47,7 +46,7 @@ namespace AcadPlotTools
                     return result;
                 foreach (ObjectId recordId in blockTable)
                 {
-                    if (result.Count >= 5000)
+                    if (result.Count >= MaxEntries)
                     {
                         break;
                     }
@@ -69,14 +68,14 @@ namespace AcadPlotTools
 
         private static void CollectFromBlock(Transaction tr, BlockTableRecord record, ObjectId styleId, string layoutName, ObjectId ownerId, List<Matrix3d> transforms, HashSet<ObjectId> visited, int depth, List<TextEntry> result)
         {
-            if (record == null || depth > MaxDepth || result.Count >= 5000 || visited.Contains(record.ObjectId))
+            if (record == null || depth > MaxDepth || result.Count >= MaxEntries || visited.Contains(record.ObjectId))
                 return;
             // A copy, not the shared set: sibling references to the same block must each be
             // walked, and only the current ancestor chain counts as a cycle.
             HashSet<ObjectId> nextVisited = new HashSet<ObjectId>(visited){ record.ObjectId };
             foreach (ObjectId entityId in record)
             {
-                if (!(result.Count < 5000))
+                if (!(result.Count < MaxEntries))
                 {
                     return;
                 }
@@ -147,7 +146,7 @@ namespace AcadPlotTools
 
         private static void AddIfMatching(Entity entity, ObjectId styleId, string layoutName, ObjectId entryId, List<Matrix3d> transforms, bool isNested, List<TextEntry> result)
         {
-            if (entity == null || !(result.Count < 5000))
+            if (entity == null || !(result.Count < MaxEntries))
                 return;
             AttributeDefinition attributeDefinition = entity as AttributeDefinition;
             // A non-constant attribute definition is only a template, and its value is shown

@@ -65,7 +65,7 @@ namespace AcadPlotTools
         /// </summary>
         public static DrawingSummary ReportTextStyles(Database db)
         {
-            return PatchDbFontSubstitutesInternal(db, false, (HashSet<ObjectId>?)null, null, null, true);
+            return PatchDbFontSubstitutesInternal(db, false, null, null, null, true);
         }
 
         public static DrawingSummary ReportTextStyles(Database db, IEnumerable<ObjectId> sourceEntityIds)
@@ -78,12 +78,12 @@ namespace AcadPlotTools
         /// </summary>
         public static DrawingSummary FixTextStyles(Database db)
         {
-            return PatchDbFontSubstitutesInternal(db, true, (HashSet<ObjectId>?)null, null, null, true);
+            return PatchDbFontSubstitutesInternal(db, true, null, null, null, true);
         }
 
         public static DrawingSummary FixTextStyles(Database db, string? defaultShx, string? defaultBigFontShx)
         {
-            return PatchDbFontSubstitutesInternal(db, true, (HashSet<ObjectId>?)null, defaultShx, defaultBigFontShx, true);
+            return PatchDbFontSubstitutesInternal(db, true, null, defaultShx, defaultBigFontShx, true);
         }
 
         public static DrawingSummary FixTextStyles(Database db, IEnumerable<ObjectId> sourceEntityIds)
@@ -98,7 +98,7 @@ namespace AcadPlotTools
 
         public static DrawingSummary PreviewTextStyleFix(Database db, string? defaultShx, string? defaultBigFontShx)
         {
-            return PatchDbFontSubstitutesInternal(db, true, (HashSet<ObjectId>?)null, defaultShx, defaultBigFontShx, false);
+            return PatchDbFontSubstitutesInternal(db, true, null, defaultShx, defaultBigFontShx, false);
         }
 
         public static int ApplyStyleRequests(Database db, IEnumerable<BlockInfo> requests, out List<string> messages)

@@ -84,8 +84,7 @@ namespace App.BatchPrint
 				}
 				// CancellationToken.None means a cancel here never abandons the merge part-way; it
 				// is checked once it has finished.
-				string text3 = await Task.Factory.StartNew<string>(task, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
-				mergedSourcePdfPath = text3;
+				mergedSourcePdfPath = await Task.Factory.StartNew<string>(task, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
 			}
 			if (this.IsLocked)
 			{
@@ -235,7 +234,7 @@ namespace App.BatchPrint
 					{
 						this.previewForm.Close();
 					}
-					this.RedrawFrames((Document)null, (string)null);
+					this.RedrawFrames(null, null);
 					this.LogMessage(LazyStrings.aCa());
 					for (int i = 0; i < sheetsToPrint.Count; i++)
 					{

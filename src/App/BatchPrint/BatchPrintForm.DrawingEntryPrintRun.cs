@@ -182,8 +182,7 @@ namespace App.BatchPrint
                         // printed a second time.
                         if (!printedPaths.TryGetValue(sheet.taskSheet.SheetId, out outputPath))
                         {
-                            var resultPath = await PrintItemAsync(sheet, filter.OutputOptions, printer, filter.FileSuffix, false);
-                            outputPath = resultPath;
+                            outputPath = await PrintItemAsync(sheet, filter.OutputOptions, printer, filter.FileSuffix, false);
                         }
 
                         // Only PDF sheets store an output path; printer sheets are marked

@@ -271,7 +271,7 @@ namespace App.BatchPrint
                     options.TemplateId = options.Entries[0].BlockId;
                 }
 
-                List<SheetInfo> list = ExecuteBatch(obj.Database, options, obj.Source.taskSource.DisplayName, (Action<PageRecord>)null);
+                List<SheetInfo> list = ExecuteBatch(obj.Database, options, obj.Source.taskSource.DisplayName, null);
                 obj.Source.taskSource.Warnings.AddRange(ExcludedNames.Where(obj.IsNotWarned));
                 try
                 {

@@ -331,7 +331,7 @@ namespace App.BatchPrint
                 var scope = new DisposableAction { database = database };
                 // A side database needs no document lock, so the scope factory yields null.
                 // Disposing the scope disposes the database.
-                scope.createScope = () => (IDisposable)null;
+                scope.createScope = () => null;
                 scope.disposeAction = database.Dispose;
                 return scope;
             }

@@ -102,7 +102,7 @@ namespace App.BatchPrint
 
         private static Button CreateMenuButton(string text, Action<ContextMenuStrip> buildMenu)
         {
-            var button = CreateActionButton(text, (EventHandler)null, false, 100);
+            var button = CreateActionButton(text, null, false, 100);
             var menu = new ContextMenuStrip();
             buildMenu(menu);
             button.ContextMenuStrip = menu;

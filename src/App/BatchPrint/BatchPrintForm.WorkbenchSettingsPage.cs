@@ -97,7 +97,7 @@ namespace App.BatchPrint
             OffsetXUpDown = new NumericUpDown { Minimum = 0.1M, Maximum = 3M, DecimalPlaces = 1, Increment = 0.1M, Value = 0.9M };
             OffsetYUpDown = new NumericUpDown { Minimum = 0M, Maximum = 100M, Value = 100M };
             RotationUpDown = new NumericUpDown { Minimum = 0M, Maximum = 100M, Value = 15M };
-            AddRowField(reviewSection, LazyStrings.GetString42(), CreateCellGrid(Tuple.Create<string, Control>(LazyStrings.LoadString822(), OffsetXUpDown), Tuple.Create<string, Control>(LazyStrings.LoadString823(), OffsetYUpDown), Tuple.Create<string, Control>(LazyStrings.LoadString824(), RotationUpDown), Tuple.Create<string, Control>(LazyStrings.GetString42(), (System.Windows.Forms.Control)null)));
+            AddRowField(reviewSection, LazyStrings.GetString42(), CreateCellGrid(Tuple.Create<string, Control>(LazyStrings.LoadString822(), OffsetXUpDown), Tuple.Create<string, Control>(LazyStrings.LoadString823(), OffsetYUpDown), Tuple.Create<string, Control>(LazyStrings.LoadString824(), RotationUpDown), Tuple.Create<string, Control>(LazyStrings.GetString42(), null)));
             // Any of the three values changing marks the settings dirty.
             foreach (NumericUpDown numeric in new[] { OffsetXUpDown, OffsetYUpDown, RotationUpDown }) numeric.ValueChanged += OnDirtyChanged;
             AddFullWidthLabel(reviewSection, LazyStrings.LoadString825());
@@ -362,12 +362,12 @@ namespace App.BatchPrint
                 FlowLayoutPanel buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = true, Padding = new Padding(0, 12, 0, 0) };
                 // With a RightToLeft flow the first control added sits rightmost, so the browse
                 // button appears to the right of OK and Cancel.
-                Button okButton = CreateActionButton(hasPending ? LazyStrings.LoadString849() : (showFiles ? LazyStrings.LoadString848() : LazyStrings.LoadString847()), (EventHandler)null, true, 150);
+                Button okButton = CreateActionButton(hasPending ? LazyStrings.LoadString849() : (showFiles ? LazyStrings.LoadString848() : LazyStrings.LoadString847()), null, true, 150);
                 okButton.DialogResult = DialogResult.OK;
-                Button cancelButton = CreateActionButton(LazyStrings.LoadString850(), (EventHandler)null, false, 110);
+                Button cancelButton = CreateActionButton(LazyStrings.LoadString850(), null, false, 110);
                 cancelButton.DialogResult = DialogResult.Cancel;
                 if (showFiles) {
-                    Button browseButton = CreateActionButton(LazyStrings.LoadString851(), (EventHandler)null, false, 120);
+                    Button browseButton = CreateActionButton(LazyStrings.LoadString851(), null, false, 120);
                     browseButton.Click += browse.OnBrowseFolderClick;
                     buttons.Controls.Add(browseButton);
                 }
@@ -384,8 +384,7 @@ namespace App.BatchPrint
                 dialogContext.Dialog.Size = new Size(Math.Min(dialogContext.Dialog.Width, workingArea.Width - 24), Math.Min(dialogContext.Dialog.Height, workingArea.Height - 24));
                 // Only OK counts as acceptance; Cancel, Esc and closing the window all return
                 // false. The using block disposes the dialog after it closes.
-                bool accepted = dialogContext.Dialog.ShowDialog(this) == DialogResult.OK;
-                return accepted;
+                return dialogContext.Dialog.ShowDialog(this) == DialogResult.OK;
             }
         }
     }

@@ -14,396 +14,396 @@ namespace Analysis
 		{
 			public static readonly Selectors Instance = new Selectors();
 
-			internal long CountObjectIds(BlockEntry au)
+			internal long CountObjectIds(BlockEntry entry)
 			{
 				// Counting enumerates every ObjectId in the block, so its cost grows with the
 				// block's size.
-				return au.Block.Cast<ObjectId>().LongCount();
+				return entry.Block.Cast<ObjectId>().LongCount();
 			}
 
-			internal bool IsBlockReference(BlockOccurrence au)
+			internal bool IsBlockReference(BlockOccurrence occurrence)
 			{
 				// Only top-level occurrences count; a BlockReference found at a nested depth is
 				// rejected.
-				if (au.Depth == 0)
+				if (occurrence.Depth == 0)
 				{
-					return au.Entity is BlockReference;
+					return occurrence.Entity is BlockReference;
 				}
 				return false;
 			}
 
-			internal bool IsBlockKind(SheetInfo au)
+			internal bool IsBlockKind(SheetInfo sheet)
 			{
-				return au.Layout == EntityKind.Block;
+				return sheet.Layout == EntityKind.Block;
 			}
 
-			internal long HandleValue(SheetInfo au)
+			internal long HandleValue(SheetInfo sheet)
 			{
-				return au.SheetId.Handle.Value;
+				return sheet.SheetId.Handle.Value;
 			}
 
-			internal bool HasAtLeastTwo(IGrouping<long, SheetInfo> au)
+			internal bool HasAtLeastTwo(IGrouping<long, SheetInfo> group)
 			{
 				// Only handles that appear at least twice form a group here.
-				return au.Count() >= 2;
+				return group.Count() >= 2;
 			}
 
-			internal long GroupKey(IGrouping<long, SheetInfo> au)
+			internal long GroupKey(IGrouping<long, SheetInfo> group)
 			{
-				return au.Key;
+				return group.Key;
 			}
 
-			internal List<SheetInfo> GroupItems(IGrouping<long, SheetInfo> au)
+			internal List<SheetInfo> GroupItems(IGrouping<long, SheetInfo> group)
 			{
-				return au.ToList();
+				return group.ToList();
 			}
 
-			internal double MinDimension(SheetInfo au)
+			internal double MinDimension(SheetInfo sheet)
 			{
-				return Math.Min(EntityGrouper.Width(au), EntityGrouper.Height(au));
+				return Math.Min(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet));
 			}
 
-			internal bool IsPositive(double au)
+			internal bool IsPositive(double value)
 			{
-				return au > 0.0;
+				return value > 0.0;
 			}
 
-			internal double Identity(double au)
+			internal double Identity(double value)
 			{
-				return au;
+				return value;
 			}
 
-			internal bool IsBlockKindAfterDistinct(SheetInfo au)
+			internal bool IsBlockKindAfterDistinct(SheetInfo sheet)
 			{
-				return au.Layout == EntityKind.Block;
+				return sheet.Layout == EntityKind.Block;
 			}
 
-			internal bool IsBlockKindAfterBestPerGroup(SheetInfo au)
+			internal bool IsBlockKindAfterBestPerGroup(SheetInfo sheet)
 			{
-				return au.Layout == EntityKind.Block;
+				return sheet.Layout == EntityKind.Block;
 			}
 
-			internal bool IsBlockKindAfterOverlapCollapse(SheetInfo au)
+			internal bool IsBlockKindAfterOverlapCollapse(SheetInfo sheet)
 			{
-				return au.Layout == EntityKind.Block;
+				return sheet.Layout == EntityKind.Block;
 			}
 
-			internal bool IsBlockKindAfterIsolatedPairs(SheetInfo au)
+			internal bool IsBlockKindAfterIsolatedPairs(SheetInfo sheet)
 			{
-				return au.Layout == EntityKind.Block;
+				return sheet.Layout == EntityKind.Block;
 			}
 
-			internal bool IsBlockKindAfterParallelConsolidation(SheetInfo au)
+			internal bool IsBlockKindAfterParallelConsolidation(SheetInfo sheet)
 			{
-				return au.Layout == EntityKind.Block;
+				return sheet.Layout == EntityKind.Block;
 			}
 
-			internal bool IsBlockKindAfterWeakDuplicates(SheetInfo au)
+			internal bool IsBlockKindAfterWeakDuplicates(SheetInfo sheet)
 			{
-				return au.Layout == EntityKind.Block;
+				return sheet.Layout == EntityKind.Block;
 			}
 
-			internal bool IsBlockKindAfterLayerGrouping(SheetInfo au)
+			internal bool IsBlockKindAfterLayerGrouping(SheetInfo sheet)
 			{
-				return au.Layout == EntityKind.Block;
+				return sheet.Layout == EntityKind.Block;
 			}
 
-			internal bool IsBlockKindAfterReferenceMerge(SheetInfo au)
+			internal bool IsBlockKindAfterReferenceMerge(SheetInfo sheet)
 			{
-				return au.Layout == EntityKind.Block;
+				return sheet.Layout == EntityKind.Block;
 			}
 
-			internal bool IsNamedAndLabeled(SheetInfo au)
+			internal bool IsNamedAndLabeled(SheetInfo sheet)
 			{
-				if (au.Layout == EntityKind.Model)
+				if (sheet.Layout == EntityKind.Model)
 				{
-					return EntityGrouper.HasExcludedKeyword((au.Label + LazyStrings.GetString78() + au.Title).ToUpperInvariant());
+					return EntityGrouper.HasExcludedKeyword((sheet.Label + LazyStrings.GetString78() + sheet.Title).ToUpperInvariant());
 				}
 				return false;
 			}
 
-			internal bool IsNamedEntity(SheetInfo au)
+			internal bool IsNamedEntity(SheetInfo sheet)
 			{
-				return string.Equals(au.LayoutName, LazyStrings.GetString416(), StringComparison.OrdinalIgnoreCase);
+				return string.Equals(sheet.LayoutName, LazyStrings.GetString416(), StringComparison.OrdinalIgnoreCase);
 			}
 
-			internal bool IsFlagged(SheetInfo au)
+			internal bool IsFlagged(SheetInfo sheet)
 			{
-				return au.IsReady;
+				return sheet.IsReady;
 			}
 
-			internal string BuildHandleKey(SheetInfo au)
+			internal string BuildHandleKey(SheetInfo sheet)
 			{
-				return au.SheetId.Handle.Value + LazyStrings.LookupString959() + au.LayoutName;
+				return sheet.SheetId.Handle.Value + LazyStrings.LookupString959() + sheet.LayoutName;
 			}
 
-			internal bool IsLargeEnough(SheetInfo au)
+			internal bool IsLargeEnough(SheetInfo sheet)
 			{
 				// Rotation and ScaleFactor must both be above zero; such an entry then passes when
 				// it is model or paper, or printed, and otherwise only when IsPriority holds.
-				if (au.Rotation > 0.0 && au.ScaleFactor > 0.0)
+				if (sheet.Rotation > 0.0 && sheet.ScaleFactor > 0.0)
 				{
-					if (!EntityGrouper.IsModelOrPaper(au) && !au.IsPrinted)
+					if (!EntityGrouper.IsModelOrPaper(sheet) && !sheet.IsPrinted)
 					{
-						return EntityGrouper.IsPriority(au);
+						return EntityGrouper.IsPriority(sheet);
 					}
 					return true;
 				}
 				return false;
 			}
 
-			internal bool IsEligibleKind(SheetInfo au)
+			internal bool IsEligibleKind(SheetInfo sheet)
 			{
-				if (au.Layout == EntityKind.Model && !EntityGrouper.IsModelOrPaper(au))
+				if (sheet.Layout == EntityKind.Model && !EntityGrouper.IsModelOrPaper(sheet))
 				{
-					return EntityGrouper.Area(au) > 0.0;
+					return EntityGrouper.Area(sheet) > 0.0;
 				}
 				return false;
 			}
 
-			internal string BuildSizeLabel(SheetInfo au)
+			internal string BuildSizeLabel(SheetInfo sheet)
 			{
 				// Key joins the display key with the longer and the shorter side, each rounded to
 				// one decimal, so 297.04 by 420.0 and 420.0 by 297.04 both give the same key
 				// ending 420 and 297.
-				return EntityGrouper.GetDisplayKey(au) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1);
+				return EntityGrouper.GetDisplayKey(sheet) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1);
 			}
 
-			internal bool HasAtLeastThree(IGrouping<string, SheetInfo> au)
+			internal bool HasAtLeastThree(IGrouping<string, SheetInfo> group)
 			{
-				return au.Count() >= 3;
+				return group.Count() >= 3;
 			}
 
-			internal bool IsModelKind(SheetInfo au)
+			internal bool IsModelKind(SheetInfo sheet)
 			{
-				return au.Layout == EntityKind.Model;
+				return sheet.Layout == EntityKind.Model;
 			}
 
-			internal bool HasExtent(SheetInfo au)
+			internal bool HasExtent(SheetInfo sheet)
 			{
-				if (au.Rotation > 0.0)
+				if (sheet.Rotation > 0.0)
 				{
-					return au.ScaleFactor > 0.0;
+					return sheet.ScaleFactor > 0.0;
 				}
 				return false;
 			}
 
-			internal string BuildSizeKey(SheetInfo au)
+			internal string BuildSizeKey(SheetInfo sheet)
 			{
-				return EntityGrouper.GetDisplayKey(au) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1);
+				return EntityGrouper.GetDisplayKey(sheet) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1);
 			}
 
-			internal bool HasAtLeastFive(IGrouping<string, SheetInfo> au)
+			internal bool HasAtLeastFive(IGrouping<string, SheetInfo> group)
 			{
 				// Groups of five or more entries pass this test.
-				return au.Count() >= 5;
+				return group.Count() >= 5;
 			}
 
-			internal IEnumerable<SheetInfo> GroupItems(IGrouping<string, SheetInfo> au)
+			internal IEnumerable<SheetInfo> GroupItems(IGrouping<string, SheetInfo> group)
 			{
-				return au;
+				return group;
 			}
 
-			internal bool IsUnsized(SheetInfo au)
+			internal bool IsUnsized(SheetInfo sheet)
 			{
 				// Both Rotation and ScaleFactor must be zero or below; a single positive value
 				// already makes the entry sized.
-				if (au.Rotation <= 0.0 && au.ScaleFactor <= 0.0)
+				if (sheet.Rotation <= 0.0 && sheet.ScaleFactor <= 0.0)
 				{
-					return !EntityGrouper.IsModelOrPaper(au);
+					return !EntityGrouper.IsModelOrPaper(sheet);
 				}
 				return false;
 			}
 
-			internal string BuildSizeKeyL(SheetInfo au)
+			internal string BuildSizeKeyL(SheetInfo sheet)
 			{
-				return EntityGrouper.GetDisplayKey(au) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1);
+				return EntityGrouper.GetDisplayKey(sheet) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1);
 			}
 
-			internal bool HasAtLeastThreeB(IGrouping<string, SheetInfo> au)
+			internal bool HasAtLeastThreeB(IGrouping<string, SheetInfo> group)
 			{
-				return au.Count() >= 3;
+				return group.Count() >= 3;
 			}
 
-			internal bool IsPaperKindWithoutStatus(SheetInfo au)
+			internal bool IsPaperKindWithoutStatus(SheetInfo sheet)
 			{
-				if (au.Layout == EntityKind.Paper)
+				if (sheet.Layout == EntityKind.Paper)
 				{
-					return !EntityGrouper.IsModelOrPaper(au);
+					return !EntityGrouper.IsModelOrPaper(sheet);
 				}
 				return false;
 			}
 
-			internal string BuildSizeKeyM(SheetInfo au)
+			internal string BuildSizeKeyM(SheetInfo sheet)
 			{
-				return EntityGrouper.GetDisplayKey(au) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1);
+				return EntityGrouper.GetDisplayKey(sheet) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1);
 			}
 
-			internal bool HasAtLeastThreeC(IGrouping<string, SheetInfo> au)
+			internal bool HasAtLeastThreeC(IGrouping<string, SheetInfo> group)
 			{
-				return au.Count() >= 3;
+				return group.Count() >= 3;
 			}
 
-			internal bool IsZeroKindWithSize(SheetInfo au)
+			internal bool IsZeroKindWithSize(SheetInfo sheet)
 			{
-				if (au.Layout == EntityKind.Block && au.Rotation > 0.0)
+				if (sheet.Layout == EntityKind.Block && sheet.Rotation > 0.0)
 				{
-					return EntityGrouper.IsModelOrPaper(au);
+					return EntityGrouper.IsModelOrPaper(sheet);
 				}
 				return false;
 			}
 
-			internal string BuildDimensionKey(SheetInfo au)
+			internal string BuildDimensionKey(SheetInfo sheet)
 			{
 				// Rotation and ScaleFactor are rounded to whole numbers here, so 12.4 and 11.6
 				// both land in the bucket 12.
-				return au.Label + LazyStrings.LookupString959() + Math.Round(au.Rotation) + LazyStrings.LookupString959() + Math.Round(au.ScaleFactor);
+				return sheet.Label + LazyStrings.LookupString959() + Math.Round(sheet.Rotation) + LazyStrings.LookupString959() + Math.Round(sheet.ScaleFactor);
 			}
 
-			internal bool HasAtLeastThreeD(IGrouping<string, SheetInfo> au)
+			internal bool HasAtLeastThreeD(IGrouping<string, SheetInfo> group)
 			{
-				return au.Count() >= 3;
+				return group.Count() >= 3;
 			}
 
-			internal IEnumerable<SheetInfo> GroupItemsD(IGrouping<string, SheetInfo> au)
+			internal IEnumerable<SheetInfo> GroupItemsD(IGrouping<string, SheetInfo> group)
 			{
-				return au;
+				return group;
 			}
 
-			internal bool IsSmallAndSized(SheetInfo au)
+			internal bool IsSmallAndSized(SheetInfo sheet)
 			{
-				if (EntityGrouper.IsModelOrPaper(au))
+				if (EntityGrouper.IsModelOrPaper(sheet))
 				{
-					return EntityGrouper.IsCandidate(au);
+					return EntityGrouper.IsCandidate(sheet);
 				}
 				return false;
 			}
 
-			internal bool IsModelKindReference(SheetInfo au)
+			internal bool IsModelKindReference(SheetInfo sheet)
 			{
-				return au.Layout == EntityKind.Model;
+				return sheet.Layout == EntityKind.Model;
 			}
 
-			internal string BuildSizeKeyO(SheetInfo au)
+			internal string BuildSizeKeyO(SheetInfo sheet)
 			{
-				return EntityGrouper.GetDisplayKey(au) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1);
+				return EntityGrouper.GetDisplayKey(sheet) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1);
 			}
 
-			internal bool HasAtLeastThreeE(IGrouping<string, SheetInfo> au)
+			internal bool HasAtLeastThreeE(IGrouping<string, SheetInfo> group)
 			{
-				return au.Count() >= 3;
+				return group.Count() >= 3;
 			}
 
-			internal SheetInfo FirstItem(IGrouping<string, SheetInfo> au)
+			internal SheetInfo FirstItem(IGrouping<string, SheetInfo> group)
 			{
-				return au.First();
+				return group.First();
 			}
 
-			internal bool IsNotBlank(string au)
+			internal bool IsNotBlank(string text)
 			{
-				return !string.IsNullOrWhiteSpace(au);
+				return !string.IsNullOrWhiteSpace(text);
 			}
 
-			internal bool IsMarked(SheetInfo au)
+			internal bool IsMarked(SheetInfo sheet)
 			{
-				return au.IsLandscape;
+				return sheet.IsLandscape;
 			}
 
-			internal ObjectId GetObjectId(SheetInfo au)
+			internal ObjectId GetObjectId(SheetInfo sheet)
 			{
-				return au.SheetId;
+				return sheet.SheetId;
 			}
 
-			internal System.Text.RegularExpressions.Regex BuildRegex(string au)
+			internal System.Text.RegularExpressions.Regex BuildRegex(string text)
 			{
-				return new System.Text.RegularExpressions.Regex(au);
+				return new System.Text.RegularExpressions.Regex(text);
 			}
 
-			internal double PointXForMin(Point3d au)
+			internal double PointXForMin(Point3d point)
 			{
-				return au.X;
+				return point.X;
 			}
 
-			internal double PointYForMin(Point3d au)
+			internal double PointYForMin(Point3d point)
 			{
-				return au.Y;
+				return point.Y;
 			}
 
-			internal double PointXForMax(Point3d au)
+			internal double PointXForMax(Point3d point)
 			{
-				return au.X;
+				return point.X;
 			}
 
-			internal double PointYForMax(Point3d au)
+			internal double PointYForMax(Point3d point)
 			{
-				return au.Y;
+				return point.Y;
 			}
 
-			internal SheetInfo PickBest(IGrouping<string, SheetInfo> au)
+			internal SheetInfo PickBest(IGrouping<string, SheetInfo> group)
 			{
 				// Ordering picks entries with HasError first, then among those the larger area
 				// (area counts as 0 for the rest), then higher Sequence, then positive Rotation,
 				// then the lowest Layout value; First throws on an empty group, which grouping
 				// never yields.
-				return au.OrderByDescending((SheetInfo x) => x.HasError).ThenByDescending((SheetInfo x) => x.HasError ? EntityGrouper.Area(x) : 0.0).ThenByDescending((SheetInfo x) => x.Sequence)
+				return group.OrderByDescending((SheetInfo x) => x.HasError).ThenByDescending((SheetInfo x) => x.HasError ? EntityGrouper.Area(x) : 0.0).ThenByDescending((SheetInfo x) => x.Sequence)
 					.ThenByDescending((SheetInfo x) => x.Rotation > 0.0)
 					.ThenBy((SheetInfo x) => (int)x.Layout)
 					.First();
 			}
 
-			internal bool IsFlaggedL(SheetInfo au)
+			internal bool IsFlaggedL(SheetInfo sheet)
 			{
-				return au.HasError;
+				return sheet.HasError;
 			}
 
-			internal double AreaIfFlagged(SheetInfo au)
+			internal double AreaIfFlagged(SheetInfo sheet)
 			{
-				if (!au.HasError)
+				if (!sheet.HasError)
 				{
 					return 0.0;
 				}
-				return EntityGrouper.Area(au);
+				return EntityGrouper.Area(sheet);
 			}
 
-			internal double ReadRatio(SheetInfo au)
+			internal double ReadRatio(SheetInfo sheet)
 			{
-				return au.Sequence;
+				return sheet.Sequence;
 			}
 
-			internal bool IsPositiveHeight(SheetInfo au)
+			internal bool IsPositiveHeight(SheetInfo sheet)
 			{
-				return au.Rotation > 0.0;
+				return sheet.Rotation > 0.0;
 			}
 
-			internal int KindAsInt(SheetInfo au)
+			internal int KindAsInt(SheetInfo sheet)
 			{
-				return (int)au.Layout;
+				return (int)sheet.Layout;
 			}
 
-			internal bool HasHandleNotMarked(SheetInfo au)
+			internal bool HasHandleNotMarked(SheetInfo sheet)
 			{
-				if (!au.ViewportId.IsNull)
+				if (!sheet.ViewportId.IsNull)
 				{
-					return !au.IsLandscape;
+					return !sheet.IsLandscape;
 				}
 				return false;
 			}
 
-			internal string BuildHandlePair(SheetInfo au)
+			internal string BuildHandlePair(SheetInfo sheet)
 			{
-				return au.SheetId.Handle.Value + LazyStrings.LookupString959() + au.LayoutName + LazyStrings.LookupString959() + au.ViewportId.Handle.Value;
+				return sheet.SheetId.Handle.Value + LazyStrings.LookupString959() + sheet.LayoutName + LazyStrings.LookupString959() + sheet.ViewportId.Handle.Value;
 			}
 
-			internal bool IsKindM(SheetInfo au)
+			internal bool IsKindM(SheetInfo sheet)
 			{
-				return au.Layout == EntityKind.Block;
+				return sheet.Layout == EntityKind.Block;
 			}
 
-			internal bool IsRelevantName(SheetInfo au)
+			internal bool IsRelevantName(SheetInfo sheet)
 			{
 				// A null Label becomes the fixed fallback string before upper-casing, so the
 				// keyword tests never see null.
-				string text = (au.Label ?? LazyStrings.GetString42()).ToUpperInvariant();
+				string text = (sheet.Label ?? LazyStrings.GetString42()).ToUpperInvariant();
 				// Any one of these substrings or prefixes makes the name relevant; the last
 				// Contains is checked only when all the others fail.
 				if (!text.Contains(LazyStrings.GetString1810()) && !text.Contains(LazyStrings.GetString1811()) && !text.Contains(LazyStrings.GetString1812()) && !text.Contains(LazyStrings.GetString1813()) && !text.StartsWith(LazyStrings.GetString1814()) && !text.StartsWith(LazyStrings.GetString1815()) && !text.Contains(LazyStrings.GetString171()) && !text.Contains(LazyStrings.GetString170()) && !text.Contains(LazyStrings.GetString169()) && !text.Contains(LazyStrings.GetString168()))
@@ -413,421 +413,421 @@ namespace Analysis
 				return true;
 			}
 
-			internal double MinY(SheetInfo au)
+			internal double MinY(SheetInfo sheet)
 			{
-				return au.Extents.MinPoint.Y;
+				return sheet.Extents.MinPoint.Y;
 			}
 
-			internal double MinX(SheetInfo au)
+			internal double MinX(SheetInfo sheet)
 			{
-				return au.Extents.MinPoint.X;
+				return sheet.Extents.MinPoint.X;
 			}
 
-			internal string GroupKeyString(IGrouping<string, SheetInfo> au)
+			internal string GroupKeyString(IGrouping<string, SheetInfo> group)
 			{
-				return au.Key;
+				return group.Key;
 			}
 
-			internal int CountItems(IGrouping<string, SheetInfo> au)
+			internal int CountItems(IGrouping<string, SheetInfo> group)
 			{
-				return au.Count();
+				return group.Count();
 			}
 
-			internal bool IsFlaggedN(SheetInfo au)
+			internal bool IsFlaggedN(SheetInfo sheet)
 			{
-				if (au.IsDuplicate)
+				if (sheet.IsDuplicate)
 				{
-					return au.Layout == EntityKind.Block;
+					return sheet.Layout == EntityKind.Block;
 				}
 				return false;
 			}
 
-			internal string BuildFullKey(SheetInfo au)
+			internal string BuildFullKey(SheetInfo sheet)
 			{
-				return au.SheetId.Handle.Value + LazyStrings.LookupString959() + au.LayoutName + LazyStrings.LookupString959() + (au.Label ?? LazyStrings.GetString42()).ToUpperInvariant() + LazyStrings.LookupString959() + (au.Title ?? LazyStrings.GetString42()).ToUpperInvariant();
+				return sheet.SheetId.Handle.Value + LazyStrings.LookupString959() + sheet.LayoutName + LazyStrings.LookupString959() + (sheet.Label ?? LazyStrings.GetString42()).ToUpperInvariant() + LazyStrings.LookupString959() + (sheet.Title ?? LazyStrings.GetString42()).ToUpperInvariant();
 			}
 
-			internal bool HasAtLeastFour(IGrouping<string, SheetInfo> au)
+			internal bool HasAtLeastFour(IGrouping<string, SheetInfo> group)
 			{
 				// Groups of four or more entries pass this test.
-				return au.Count() >= 4;
+				return group.Count() >= 4;
 			}
 
-			internal string GroupKeyStringG(IGrouping<string, SheetInfo> au)
+			internal string GroupKeyStringG(IGrouping<string, SheetInfo> group)
 			{
-				return au.Key;
+				return group.Key;
 			}
 
 			/// <summary>
 			/// Returns a pair of values taken from this group: first from the sorted smaller sides,
 			/// then from the sorted areas.
 			/// </summary>
-			internal Tuple<double, double> ComputeRange(IGrouping<string, SheetInfo> au)
+			internal Tuple<double, double> ComputeRange(IGrouping<string, SheetInfo> group)
 			{
 				// Both lists are sorted ascending before FilterCandidates sees them; areas are
 				// clamped at 0 so a negative width times height cannot enter the list.
-				List<double> sizes = au.Select((SheetInfo x) => Math.Min(x.Width, x.Height)).OrderBy((double value) => value).ToList();
-				List<double> areas = au.Select((SheetInfo x) => Math.Max(0.0, x.Width * x.Height)).OrderBy((double value) => value).ToList();
+				List<double> sizes = group.Select((SheetInfo x) => Math.Min(x.Width, x.Height)).OrderBy((double value) => value).ToList();
+				List<double> areas = group.Select((SheetInfo x) => Math.Max(0.0, x.Width * x.Height)).OrderBy((double value) => value).ToList();
 				return Tuple.Create(EntityGrouper.FilterCandidates(sizes), EntityGrouper.FilterCandidates(areas));
 			}
 
-			internal double MinOfPair(SheetInfo au)
+			internal double MinOfPair(SheetInfo sheet)
 			{
-				return Math.Min(au.Width, au.Height);
+				return Math.Min(sheet.Width, sheet.Height);
 			}
 
-			internal double SizeSortKey(double au)
+			internal double SizeSortKey(double value)
 			{
-				return au;
+				return value;
 			}
 
-			internal double MaxProduct(SheetInfo au)
+			internal double MaxProduct(SheetInfo sheet)
 			{
-				return Math.Max(0.0, au.Width * au.Height);
+				return Math.Max(0.0, sheet.Width * sheet.Height);
 			}
 
-			internal double AreaSortKey(double au)
+			internal double AreaSortKey(double value)
 			{
-				return au;
+				return value;
 			}
 
-			internal SheetInfo Self(SheetInfo au)
+			internal SheetInfo Self(SheetInfo sheet)
 			{
-				return au;
+				return sheet;
 			}
 
-			internal GridIndex DefaultValue(SheetInfo au)
+			internal GridIndex DefaultValue(SheetInfo sheet)
 			{
 				return default(GridIndex);
 			}
 
-			internal bool IsBlockKindLayoutOrSheetEntry(SheetInfo au)
+			internal bool IsBlockKindLayoutOrSheetEntry(SheetInfo sheet)
 			{
-				if (au.Layout == EntityKind.Block)
+				if (sheet.Layout == EntityKind.Block)
 				{
-					if (!EntityGrouper.IsLayoutText((au.Label + LazyStrings.GetString78() + au.Title).ToUpperInvariant()))
+					if (!EntityGrouper.IsLayoutText((sheet.Label + LazyStrings.GetString78() + sheet.Title).ToUpperInvariant()))
 					{
-						return EntityGrouper.IsValidSheetEntry(au);
+						return EntityGrouper.IsValidSheetEntry(sheet);
 					}
 					return true;
 				}
 				return false;
 			}
 
-			internal bool IsFlaggedZ(SheetInfo au)
+			internal bool IsFlaggedZ(SheetInfo sheet)
 			{
-				return au.HasError;
+				return sheet.HasError;
 			}
 
-			internal double ReadRatioZ(SheetInfo au)
+			internal double ReadRatioZ(SheetInfo sheet)
 			{
-				return au.Sequence;
+				return sheet.Sequence;
 			}
 
-			internal bool HasPositiveHeight(SheetInfo au)
+			internal bool HasPositiveHeight(SheetInfo sheet)
 			{
-				return au.Rotation > 0.0;
+				return sheet.Rotation > 0.0;
 			}
 
-			internal bool HasPositiveHeightA(SheetInfo au)
+			internal bool HasPositiveHeightA(SheetInfo sheet)
 			{
-				return au.Rotation > 0.0;
+				return sheet.Rotation > 0.0;
 			}
 
-			internal double ReadRatioB(SheetInfo au)
+			internal double ReadRatioB(SheetInfo sheet)
 			{
-				return au.Sequence;
+				return sheet.Sequence;
 			}
 
-			internal bool IsKindO(SheetInfo au)
+			internal bool IsKindO(SheetInfo sheet)
 			{
-				return au.Layout == EntityKind.Block;
+				return sheet.Layout == EntityKind.Block;
 			}
 
-			internal string FormatSummary(SheetInfo au)
+			internal string FormatSummary(SheetInfo sheet)
 			{
 				// Area is divided by one million and rounded to a whole number before formatting.
-				return string.Format(LazyStrings.GetString3058(), au.Layout, Math.Round(EntityGrouper.Area(au) / 1000000.0), au.Rotation > 0.0);
+				return string.Format(LazyStrings.GetString3058(), sheet.Layout, Math.Round(EntityGrouper.Area(sheet) / 1000000.0), sheet.Rotation > 0.0);
 			}
 
-			internal string NormalizeName(SheetInfo au)
+			internal string NormalizeName(SheetInfo sheet)
 			{
 				// Each of Status and StatusText is stripped by the same pattern and null is read
 				// as the fallback string; the joined result is trimmed and upper-cased so case and
 				// outer spaces do not split names.
-				return (System.Text.RegularExpressions.Regex.Replace(au.Status ?? LazyStrings.GetString42(), LazyStrings.GetString2414(), LazyStrings.GetString42()) + LazyStrings.LookupString959() + System.Text.RegularExpressions.Regex.Replace(au.StatusText ?? LazyStrings.GetString42(), LazyStrings.GetString2414(), LazyStrings.GetString42())).Trim().ToUpperInvariant();
+				return (System.Text.RegularExpressions.Regex.Replace(sheet.Status ?? LazyStrings.GetString42(), LazyStrings.GetString2414(), LazyStrings.GetString42()) + LazyStrings.LookupString959() + System.Text.RegularExpressions.Regex.Replace(sheet.StatusText ?? LazyStrings.GetString42(), LazyStrings.GetString2414(), LazyStrings.GetString42())).Trim().ToUpperInvariant();
 			}
 
-			internal bool IsNotSeparator(string au)
+			internal bool IsNotSeparator(string text)
 			{
-				return au != LazyStrings.LookupString959();
+				return text != LazyStrings.LookupString959();
 			}
 
-			internal double StartX(SheetInfo au)
+			internal double StartX(SheetInfo sheet)
 			{
-				return au.Center().X;
+				return sheet.Center().X;
 			}
 
-			internal double StartXB(SheetInfo au)
+			internal double StartXB(SheetInfo sheet)
 			{
-				return au.Center().X;
+				return sheet.Center().X;
 			}
 
-			internal double StartY(SheetInfo au)
+			internal double StartY(SheetInfo sheet)
 			{
-				return au.Center().Y;
+				return sheet.Center().Y;
 			}
 
-			internal double StartYB(SheetInfo au)
+			internal double StartYB(SheetInfo sheet)
 			{
-				return au.Center().Y;
+				return sheet.Center().Y;
 			}
 
-			internal string BuildHandleLabel(SheetInfo au)
+			internal string BuildHandleLabel(SheetInfo sheet)
 			{
-				return au.SheetId.Handle.Value + LazyStrings.LookupString959() + au.LayoutName;
+				return sheet.SheetId.Handle.Value + LazyStrings.LookupString959() + sheet.LayoutName;
 			}
 
-			internal bool IsKindPositive(SheetInfo au)
+			internal bool IsKindPositive(SheetInfo sheet)
 			{
-				if (au.Layout == EntityKind.Model)
+				if (sheet.Layout == EntityKind.Model)
 				{
-					return au.Rotation > 0.0;
+					return sheet.Rotation > 0.0;
 				}
 				return false;
 			}
 
-			internal bool IsKindPositiveB(SheetInfo au)
+			internal bool IsKindPositiveB(SheetInfo sheet)
 			{
-				if (au.Layout == EntityKind.Model)
+				if (sheet.Layout == EntityKind.Model)
 				{
-					return au.Rotation > 0.0;
+					return sheet.Rotation > 0.0;
 				}
 				return false;
 			}
 
-			internal bool IsLargeKind(SheetInfo au)
+			internal bool IsLargeKind(SheetInfo sheet)
 			{
 				// Requires a non-Block layout, selection, positive Rotation and ScaleFactor, and a
 				// positive width and height.
-				if (au.Layout != EntityKind.Block && au.IsSelected && au.Rotation > 0.0 && au.ScaleFactor > 0.0 && EntityGrouper.Width(au) > 0.0)
+				if (sheet.Layout != EntityKind.Block && sheet.IsSelected && sheet.Rotation > 0.0 && sheet.ScaleFactor > 0.0 && EntityGrouper.Width(sheet) > 0.0)
 				{
-					return EntityGrouper.Height(au) > 0.0;
+					return EntityGrouper.Height(sheet) > 0.0;
 				}
 				return false;
 			}
 
-			internal bool IsSmallKind(SheetInfo au)
+			internal bool IsSmallKind(SheetInfo sheet)
 			{
 				// Block entries that are unprinted, free of errors, and have a positive width and
 				// height.
-				if (au.Layout == EntityKind.Block && !au.IsPrinted && !au.HasError && EntityGrouper.Width(au) > 0.0)
+				if (sheet.Layout == EntityKind.Block && !sheet.IsPrinted && !sheet.HasError && EntityGrouper.Width(sheet) > 0.0)
 				{
-					return EntityGrouper.Height(au) > 0.0;
+					return EntityGrouper.Height(sheet) > 0.0;
 				}
 				return false;
 			}
 
-			internal string BuildLabel(SheetInfo au)
+			internal string BuildLabel(SheetInfo sheet)
 			{
-				return au.Label + LazyStrings.LookupString959() + EntityGrouper.GetDisplayKey(au) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1);
+				return sheet.Label + LazyStrings.LookupString959() + EntityGrouper.GetDisplayKey(sheet) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1);
 			}
 
-			internal bool HasAtLeastThreeF(IGrouping<string, SheetInfo> au)
+			internal bool HasAtLeastThreeF(IGrouping<string, SheetInfo> group)
 			{
-				return au.Count() >= 3;
+				return group.Count() >= 3;
 			}
 
-			internal IEnumerable<SheetInfo> GroupItemsI(IGrouping<string, SheetInfo> au)
+			internal IEnumerable<SheetInfo> GroupItemsI(IGrouping<string, SheetInfo> group)
 			{
-				return au;
+				return group;
 			}
 
-			internal bool IsSizedKey(SheetInfo au)
+			internal bool IsSizedKey(SheetInfo sheet)
 			{
-				if (au.Layout == EntityKind.Block && au.Rotation > 0.0 && au.ScaleFactor > 0.0)
+				if (sheet.Layout == EntityKind.Block && sheet.Rotation > 0.0 && sheet.ScaleFactor > 0.0)
 				{
-					return EntityGrouper.IsLayoutText((au.Label + LazyStrings.GetString78() + au.Title).ToUpperInvariant());
+					return EntityGrouper.IsLayoutText((sheet.Label + LazyStrings.GetString78() + sheet.Title).ToUpperInvariant());
 				}
 				return false;
 			}
 
-			internal bool IsSizedKindB(SheetInfo au)
+			internal bool IsSizedKindB(SheetInfo sheet)
 			{
-				if (au.Layout == EntityKind.Model && au.IsSelected && au.Rotation > 0.0 && au.ScaleFactor > 0.0)
+				if (sheet.Layout == EntityKind.Model && sheet.IsSelected && sheet.Rotation > 0.0 && sheet.ScaleFactor > 0.0)
 				{
-					return EntityGrouper.IsLayoutText((au.Label + LazyStrings.GetString78() + au.Title).ToUpperInvariant());
+					return EntityGrouper.IsLayoutText((sheet.Label + LazyStrings.GetString78() + sheet.Title).ToUpperInvariant());
 				}
 				return false;
 			}
 
-			internal string BuildBoundsKey(SheetInfo au)
+			internal string BuildBoundsKey(SheetInfo sheet)
 			{
 				// Extents are rounded to two decimals, so corners that differ by less than 0.005
 				// give the same key and count as one entry.
-				return au.SheetId.Handle.Value + LazyStrings.LookupString959() + au.LayoutName + LazyStrings.LookupString959() + au.ViewportId.Handle.Value + LazyStrings.LookupString959() + Math.Round(au.Extents.MinPoint.X, 2) + LazyStrings.LookupString959() + Math.Round(au.Extents.MinPoint.Y, 2) + LazyStrings.LookupString959() + Math.Round(au.Extents.MaxPoint.X, 2) + LazyStrings.LookupString959() + Math.Round(au.Extents.MaxPoint.Y, 2);
+				return sheet.SheetId.Handle.Value + LazyStrings.LookupString959() + sheet.LayoutName + LazyStrings.LookupString959() + sheet.ViewportId.Handle.Value + LazyStrings.LookupString959() + Math.Round(sheet.Extents.MinPoint.X, 2) + LazyStrings.LookupString959() + Math.Round(sheet.Extents.MinPoint.Y, 2) + LazyStrings.LookupString959() + Math.Round(sheet.Extents.MaxPoint.X, 2) + LazyStrings.LookupString959() + Math.Round(sheet.Extents.MaxPoint.Y, 2);
 			}
 
-			internal SheetInfo PickFirstDescending(IGrouping<string, SheetInfo> au)
+			internal SheetInfo PickFirstDescending(IGrouping<string, SheetInfo> group)
 			{
 				// Highest Sequence wins; area only breaks ties.
-				return au.OrderByDescending((SheetInfo x) => x.Sequence).ThenByDescending((SheetInfo x) => EntityGrouper.Area(x)).First();
+				return group.OrderByDescending((SheetInfo x) => x.Sequence).ThenByDescending((SheetInfo x) => EntityGrouper.Area(x)).First();
 			}
 
-			internal double ReadRatioJ(SheetInfo au)
+			internal double ReadRatioJ(SheetInfo sheet)
 			{
-				return au.Sequence;
+				return sheet.Sequence;
 			}
 
-			internal double ReadAreaK(SheetInfo au)
+			internal double ReadAreaK(SheetInfo sheet)
 			{
-				return EntityGrouper.Area(au);
+				return EntityGrouper.Area(sheet);
 			}
 
-			internal string BuildLabelK(SheetInfo au)
+			internal string BuildLabelK(SheetInfo sheet)
 			{
-				return au.Label + LazyStrings.LookupString959() + EntityGrouper.GetDisplayKey(au) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1);
+				return sheet.Label + LazyStrings.LookupString959() + EntityGrouper.GetDisplayKey(sheet) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1);
 			}
 
-			internal bool HasAtLeastThreeJ(IGrouping<string, SheetInfo> au)
+			internal bool HasAtLeastThreeJ(IGrouping<string, SheetInfo> group)
 			{
-				return au.Count() >= 3;
+				return group.Count() >= 3;
 			}
 
-			internal IEnumerable<SheetInfo> GroupItemsJ(IGrouping<string, SheetInfo> au)
+			internal IEnumerable<SheetInfo> GroupItemsJ(IGrouping<string, SheetInfo> group)
 			{
-				return au;
+				return group;
 			}
 
-			internal string BuildLabelL(SheetInfo au)
+			internal string BuildLabelL(SheetInfo sheet)
 			{
-				return au.Label + LazyStrings.LookupString959() + EntityGrouper.GetDisplayKey(au) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(au), EntityGrouper.Height(au)), 1);
+				return sheet.Label + LazyStrings.LookupString959() + EntityGrouper.GetDisplayKey(sheet) + LazyStrings.LookupString959() + Math.Round(Math.Max(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1) + LazyStrings.LookupString959() + Math.Round(Math.Min(EntityGrouper.Width(sheet), EntityGrouper.Height(sheet)), 1);
 			}
 
-			internal double MinYB(SheetInfo au)
+			internal double MinYB(SheetInfo sheet)
 			{
-				return au.Extents.MinPoint.Y;
+				return sheet.Extents.MinPoint.Y;
 			}
 
-			internal double MinXB(SheetInfo au)
+			internal double MinXB(SheetInfo sheet)
 			{
-				return au.Extents.MinPoint.X;
+				return sheet.Extents.MinPoint.X;
 			}
 
-			internal string BuildHandleName(SheetInfo au)
+			internal string BuildHandleName(SheetInfo sheet)
 			{
-				return au.SheetId.Handle.Value + LazyStrings.LookupString959() + au.LayoutName;
+				return sheet.SheetId.Handle.Value + LazyStrings.LookupString959() + sheet.LayoutName;
 			}
 
-			internal bool IsKindWithBounds(SheetInfo au)
+			internal bool IsKindWithBounds(SheetInfo sheet)
 			{
-				if (au.Layout == EntityKind.Block)
+				if (sheet.Layout == EntityKind.Block)
 				{
-					return EntityGrouper.IsCandidate2(au);
+					return EntityGrouper.IsCandidate2(sheet);
 				}
 				return false;
 			}
 
-			internal bool HasPositiveArea(SheetInfo au)
+			internal bool HasPositiveArea(SheetInfo sheet)
 			{
-				return EntityGrouper.Area(au) > 0.0;
+				return EntityGrouper.Area(sheet) > 0.0;
 			}
 
-			internal CompositeKey<int, string> BuildGroupKey(SheetInfo au)
+			internal CompositeKey<int, string> BuildGroupKey(SheetInfo sheet)
 			{
 				// A null layout name takes the fallback string so groups always have a non-null
 				// key.
-				return new CompositeKey<int, string>(EntityGrouper.GetTypeRank(au), au.LayoutName ?? LazyStrings.GetString42());
+				return new CompositeKey<int, string>(EntityGrouper.GetTypeRank(sheet), sheet.LayoutName ?? LazyStrings.GetString42());
 			}
 
-			internal int GroupOrder(IGrouping<CompositeKey<int, string>, SheetInfo> au)
+			internal int GroupOrder(IGrouping<CompositeKey<int, string>, SheetInfo> group)
 			{
-				return au.Key.Order;
+				return group.Key.Order;
 			}
 
-			internal string GroupKey(IGrouping<CompositeKey<int, string>, SheetInfo> au)
+			internal string GroupKey(IGrouping<CompositeKey<int, string>, SheetInfo> group)
 			{
-				return au.Key.Space;
+				return group.Key.Space;
 			}
 
-			internal double MaxY(SheetInfo au)
+			internal double MaxY(SheetInfo sheet)
 			{
-				return au.Extents.MaxPoint.Y;
+				return sheet.Extents.MaxPoint.Y;
 			}
 
-			internal double MinXC(SheetInfo au)
+			internal double MinXC(SheetInfo sheet)
 			{
-				return au.Extents.MinPoint.X;
+				return sheet.Extents.MinPoint.X;
 			}
 
-			internal double MinOfMinY(List<SheetInfo> au)
+			internal double MinOfMinY(List<SheetInfo> sheets)
 			{
-				return au.Min((SheetInfo x) => x.Extents.MinPoint.Y);
+				return sheets.Min((SheetInfo x) => x.Extents.MinPoint.Y);
 			}
 
-			internal double MinYC(SheetInfo au)
+			internal double MinYC(SheetInfo sheet)
 			{
-				return au.Extents.MinPoint.Y;
+				return sheet.Extents.MinPoint.Y;
 			}
 
-			internal double MaxOfMaxY(List<SheetInfo> au)
+			internal double MaxOfMaxY(List<SheetInfo> sheets)
 			{
-				return au.Max((SheetInfo x) => x.Extents.MaxPoint.Y);
+				return sheets.Max((SheetInfo x) => x.Extents.MaxPoint.Y);
 			}
 
-			internal double MaxYB(SheetInfo au)
+			internal double MaxYB(SheetInfo sheet)
 			{
-				return au.Extents.MaxPoint.Y;
+				return sheet.Extents.MaxPoint.Y;
 			}
 
-			internal double MaxX(SheetInfo au)
+			internal double MaxX(SheetInfo sheet)
 			{
-				return au.Extents.MaxPoint.X;
+				return sheet.Extents.MaxPoint.X;
 			}
 
-			internal double MinXD(SheetInfo au)
+			internal double MinXD(SheetInfo sheet)
 			{
-				return au.Extents.MinPoint.X;
+				return sheet.Extents.MinPoint.X;
 			}
 
-			internal double MinXE(SheetInfo au)
+			internal double MinXE(SheetInfo sheet)
 			{
-				return au.Extents.MinPoint.X;
+				return sheet.Extents.MinPoint.X;
 			}
 
-			internal double MaxYC(SheetInfo au)
+			internal double MaxYC(SheetInfo sheet)
 			{
-				return au.Extents.MaxPoint.Y;
+				return sheet.Extents.MaxPoint.Y;
 			}
 
-			internal double MaxOfMaxX(List<SheetInfo> au)
+			internal double MaxOfMaxX(List<SheetInfo> sheets)
 			{
-				return au.Max((SheetInfo x) => x.Extents.MaxPoint.X);
+				return sheets.Max((SheetInfo x) => x.Extents.MaxPoint.X);
 			}
 
-			internal double MaxXB(SheetInfo au)
+			internal double MaxXB(SheetInfo sheet)
 			{
-				return au.Extents.MaxPoint.X;
+				return sheet.Extents.MaxPoint.X;
 			}
 
-			internal double MinOfMinX(List<SheetInfo> au)
+			internal double MinOfMinX(List<SheetInfo> sheets)
 			{
-				return au.Min((SheetInfo x) => x.Extents.MinPoint.X);
+				return sheets.Min((SheetInfo x) => x.Extents.MinPoint.X);
 			}
 
-			internal double MinXF(SheetInfo au)
+			internal double MinXF(SheetInfo sheet)
 			{
-				return au.Extents.MinPoint.X;
+				return sheet.Extents.MinPoint.X;
 			}
 
-			internal double MinYD(SheetInfo au)
+			internal double MinYD(SheetInfo sheet)
 			{
-				return au.Extents.MinPoint.Y;
+				return sheet.Extents.MinPoint.Y;
 			}
 
-			internal double MaxYD(SheetInfo au)
+			internal double MaxYD(SheetInfo sheet)
 			{
-				return au.Extents.MaxPoint.Y;
+				return sheet.Extents.MaxPoint.Y;
 			}
 		}
 

@@ -78,10 +78,10 @@ namespace AcadPlotTools {
                     CadBatchPrint.Core.SheetSizingOverride.RequirePositive(drawingHeight, "drawing height");
                     longMm = Math.Max(longMm, Math.Max(drawingWidth, drawingHeight) / Math.Min(drawingWidth, drawingHeight) * shortMm);
                 } else {
-                    // The labels do not map to the same fraction: "50%" adds 0.25 and "25%" adds
-                    // 0.5. So A1加长50% gives 841 x 1.25 = 1051.25.
-                    double extra = extension == "50%" ? 0.25 :
-                        extension == "25%" ? 0.5 :
+                    // Each label adds its own share: "25%" adds 0.25 and "50%" adds 0.5. So
+                    // A1加长25% gives 841 x 1.25 = 1051.25.
+                    double extra = extension == "50%" ? 0.5 :
+                        extension == "25%" ? 0.25 :
                         extension == "75%" ? 0.75 : 1.0;
                     longMm *= (1.0 + extra);
                 }

@@ -113,5 +113,13 @@ namespace CadBatchPrint.Tests
             Assert.Throws<InvalidDataException>(() => PrintTaskFiles.WriteTaskFile(Path.Combine(dir, "task.json"), task));
             Assert.False(File.Exists(Path.Combine(dir, "task.json")));
         }
+
+        [Fact]
+        public void ExtendedPaperPresetLengthensTheLongSideByItsShare()
+        {
+            // What the window's sheet paper list resolves for a picked preset.
+            Assert.Equal(841 * 1.25, PaperSizeHelper.ResolvePaper("A1加长25%", 3000, 1000, 420, 297).PaperLongMm, 3);
+            Assert.Equal(841 * 1.5, PaperSizeHelper.ResolvePaper("A1加长50%", 3000, 1000, 420, 297).PaperLongMm, 3);
+        }
     }
 }

@@ -7,6 +7,7 @@ using AcadPlotTools;
 using App.BatchPrint;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using Xunit;
 using AcadApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -131,6 +132,44 @@ namespace CadBatchPrint.Tests
                     Assert.True(noPlot.IsPlottable && !noPlot.IsOff && !noPlot.IsFrozen);
                     // A plotted layer that is only off is left as it is.
                     Assert.True(((LayerTableRecord)tr.GetObject(table["OFF"], OpenMode.ForRead)).IsOff);
+                }
+            }
+        }
+
+        [Fact]
+        public void ABlockThatCannotBeExplodedGetsNoCopyOfItsAttributeText()
+        {
+            using (var db = new Database(true, true))
+            {
+                ObjectId referenceId, spaceId;
+                using (Transaction tr = db.TransactionManager.StartTransaction())
+                {
+                    var table = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
+                    // A block holding a proxy of an unknown application, which can't be exploded.
+                    var block = new BlockTableRecord { Name = "TITLE" };
+                    ObjectId blockId = table.Add(block);
+                    tr.AddNewlyCreatedDBObject(block, true);
+                    var proxy = new ProxyEntity();
+                    block.AppendEntity(proxy);
+                    tr.AddNewlyCreatedDBObject(proxy, true);
+                    spaceId = table[BlockTableRecord.ModelSpace];
+                    var space = (BlockTableRecord)tr.GetObject(spaceId, OpenMode.ForWrite);
+                    var reference = new BlockReference(Point3d.Origin, blockId);
+                    referenceId = space.AppendEntity(reference);
+                    tr.AddNewlyCreatedDBObject(reference, true);
+                    var attribute = new AttributeReference { Tag = "NO", TextString = "A-01" };
+                    reference.AttributeCollection.AppendAttribute(attribute);
+                    tr.AddNewlyCreatedDBObject(attribute, true);
+                    tr.Commit();
+                }
+
+                // The window's explode button (past its licence check) and the later version's repair.
+                Assert.Equal(0, LayerCleaner.ExplodeBlockReferences(db, new[] { referenceId }, 12));
+                Assert.Equal(0, CadBatchPrint.Core.DrawingRepairService.SuperExplode(db, new[] { referenceId }, 12));
+                using (Transaction tr = db.TransactionManager.StartTransaction())
+                {
+                    var space = (BlockTableRecord)tr.GetObject(spaceId, OpenMode.ForRead);
+                    Assert.Equal(new[] { referenceId }, space.Cast<ObjectId>().ToArray());
                 }
             }
         }

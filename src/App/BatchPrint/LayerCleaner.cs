@@ -220,8 +220,11 @@ namespace App.BatchPrint
 
                     try
                     {
-                        // Visible attributes are exploded first into the same owner, because
-                        // exploding the reference itself does not keep their text.
+                        // The reference is exploded first, so one that can't be leaves no
+                        // attribute text behind. Visible attributes are then added to the same
+                        // owner, because exploding the reference itself does not keep their text.
+                        var parts = new DBObjectCollection();
+                        blockRef.Explode(parts);
                         foreach (ObjectId attributeId in blockRef.AttributeCollection)
                         {
                             var attribute = tr.GetObject(attributeId, OpenMode.ForRead) as AttributeReference;
@@ -240,8 +243,6 @@ namespace App.BatchPrint
                             }
                         }
 
-                        var parts = new DBObjectCollection();
-                        blockRef.Explode(parts);
                         AppendExploded(owner, tr, parts, pending, item.Item2, maxDepth);
                         // The reference is erased only after its parts are appended, so an
                         // exception before this point leaves the original in place.

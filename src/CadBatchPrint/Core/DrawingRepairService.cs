@@ -185,8 +185,11 @@ namespace CadBatchPrint.Core {
 					if (owner == null) continue;
 
 					try {
-						// Keep the visible attribute texts as normal drawing entities
-						// before exploding the block itself.
+						// The block is exploded first, so one that can't be leaves no attribute
+						// text behind; the visible attribute texts are kept as normal drawing
+						// entities before its parts are appended.
+						var parts = new DBObjectCollection();
+						br.Explode(parts);
 						foreach (ObjectId attributeId in br.AttributeCollection) {
 							var reference = tr.GetObject(attributeId, OpenMode.ForRead) as AttributeReference;
 							// Invisible attributes are dropped; only visible ones are kept as
@@ -203,8 +206,6 @@ namespace CadBatchPrint.Core {
 							}
 						}
 
-						var parts = new DBObjectCollection();
-						br.Explode(parts);
 						AppendExploded(owner, tr, parts, queue, current.Item2, maxDepth);
 						// The reference is erased only after its parts were appended to the same
 						// owner; any failure leaves it in place and uncounted.
